@@ -1,0 +1,9 @@
+namespace loadpad.Classes
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class SupportSincronizationClass
+    {
+    }
+}

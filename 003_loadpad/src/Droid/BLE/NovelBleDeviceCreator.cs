@@ -1,0 +1,18 @@
+using loadpad.BLE;
+using loadpad.BleNovel;
+using loadpad.Interfaces;
+
+namespace loadpad.Droid.BLE
+{
+    public class NovelBleDeviceCreator : IBleDeviceCreator
+    {
+        /// <summary>
+        /// Wraps construction so shared code can create platform devices without knowing the
+        /// Android type.
+        /// </summary>
+        public IBleDevice CreateDevice(NovelDevicesList owner, string id)
+        {
+            return (IBleDevice)new NovelBleDevice(owner, id);
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using Java.Util;
+
+namespace loadpad.Droid.Helpers
+{
+    public static class JavaHelpers
+    {
+        /// <summary>
+        /// Both types use the standard hyphenated text form, so converting through strings keeps
+        /// the value.
+        /// </summary>
+        public static UUID FromGuid(System.Guid guid)
+        {
+            return UUID.FromString(guid.ToString());
+        }
+
+        public static System.Guid FromUuid(UUID uuid)
+        {
+            // A null UUID maps to Guid.Empty instead of throwing.
+            if (uuid == null)
+            {
+                return System.Guid.Parse(@"00000000-0000-0000-0000-000000000000");
+            }
+            var result= System.Guid.Parse(uuid.ToString());
+            return result;
+        }
+
+        public static bool AreEqual(System.Guid guid, UUID uuid)
+        {
+            // Comparison is by text; Guid prints lowercase, so a UUID printed in uppercase would
+            // not match.
+            return guid.ToString() == uuid.ToString();
+        }
+
+        public static bool AreEqual(UUID uuid, System.Guid guid)
+        {
+            return AreEqual(guid, uuid);
+        }
+    }
+}
