@@ -7,6 +7,13 @@ using System.Threading;
 namespace CommonLib.Interfaces
 {
     /// <summary>
+    /// A list of samples of type T.
+    /// </summary>
+    public interface IDataList<T>
+    {
+    }
+
+    /// <summary>
     /// Samples of one device, kept in a thread-safe large list together with step, stride and drop
     /// statistics.
     /// </summary>

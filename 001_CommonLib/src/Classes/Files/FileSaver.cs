@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime;
 using System.Threading.Tasks;
 using CommonLib.Interfaces;
-using LibUtilities;
+using static CommonLib.Classes.LibUtilities;
 
 namespace CommonLib.Classes.Files
 {
@@ -211,11 +211,10 @@ namespace CommonLib.Classes.Files
                                     {
                                         for (int d = 0; d < header.DevicesCount; d++)
                                         {
-                                            // The per-device window is exclusive at both ends: a
-                                            // row must be greater than the start point and less
-                                            // than the end point.
+                                            // The per-device window holds its start point and
+                                            // ends before its end point, as the row range does.
                                             bool ch = EndPoints == null || lines < EndPoints[d];
-                                            bool ch2 = StartPoints == null || lines > StartPoints[d];
+                                            bool ch2 = StartPoints == null || lines >= StartPoints[d];
 
                                             bool f3 = ch && ch2;
 

@@ -281,7 +281,7 @@ namespace CommonLib.Classes.Files
                 if (readData)
                 {
                     fileList.TrimBadData();
-                    fileList.Recalculate();
+                    fileList.Recalculate().GetAwaiter().GetResult();
                 }
             }
             catch (Exception)
@@ -466,7 +466,7 @@ namespace CommonLib.Classes.Files
 
             _fileOffset += LibConsts.CommentLength;
 
-            Header.Kennung = BitConverter.ToChar(buffer, _fileOffset);
+            Header.Kennung = (char) buffer[_fileOffset];
             _fileOffset++;
             // Lower and upper limits are 4-byte floats following the 1-byte step.
             Header.LowerLimit = BitConverter.ToSingle(buffer, _fileOffset);
@@ -709,10 +709,8 @@ namespace CommonLib.Classes.Files
 
             var readCount = readSize / ((deviceSensorCount + 1) * 4);
 
-            if (Convert.ToInt32(readCount) != readCount)
-            {
-                readSize = Convert.ToInt32(readCount);
-            }
+            // A chunk holds whole records only.
+            readSize = readCount * recordSize;
 
             // Number of chunks needed to cover the block, plus one.
             var bigCounter = count / readCount + 1;
@@ -723,8 +721,8 @@ namespace CommonLib.Classes.Files
                 // Uses half the processors, but at least one.
                 var procCount = Math.Max(1, Environment.ProcessorCount / 2);
 
-                // Limit the task start count due to memory concerns
-                var partc = count / 5000 + 1;
+                // One part per chunk.
+                var partc = bigCounter;
                 var dataPiece = new System.Collections.Generic.List<IMeasurementData>[procCount];
 
                 // Each batch starts procCount consecutive parts and waits for them. part is
@@ -811,6 +809,7 @@ namespace CommonLib.Classes.Files
                     try
                     {
                         var realReadCount = readCount;
+                        var chunkSize = readSize;
 
                         lock (_lock)
                         {
@@ -819,14 +818,14 @@ namespace CommonLib.Classes.Files
                             _stream.Position = startPos + shift;
                             // The last chunk is clipped to the bytes left in the device block, and
                             // its record count is recomputed from the clipped size.
-                            if (shift + readSize > size)
+                            if (shift + chunkSize > size)
                             {
-                                readSize = size - shift;
-                                realReadCount = readSize / ((deviceSensorCount + 1) * 4);
+                                chunkSize = Math.Max(0, size - shift);
+                                realReadCount = chunkSize / recordSize;
                             }
 
-                            buffer = binaryReader.ReadBytes(readSize);
-                            shift += readSize;
+                            buffer = binaryReader.ReadBytes(chunkSize);
+                            shift += chunkSize;
                         }
 
                         for (var a = 0; a < realReadCount; a++)

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using CommonLib.Interfaces;
-using LibUtilities;
+using static CommonLib.Classes.LibUtilities;
 
 namespace CommonLib.Classes.Files
 {

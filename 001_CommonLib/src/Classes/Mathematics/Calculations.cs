@@ -167,7 +167,7 @@ namespace CommonLib.Classes.Mathematics
                 }
                 // FromStart divides by the whole file length, the other modes by the measured
                 // interval.
-                var totalTime = _options.HowToCalculate == CalculateBy.FromStart ? fileList.MaxTime : statistic.MeasurementDuration;
+                var totalTime = _options.HowToCalculate == CalculateBy.All ? fileList.MaxTime : statistic.MeasurementDuration;
                 if (totalTime > 0)
                 {
                     var maxForceforAblt = maxHave ? maxForce : 0.0;
@@ -254,7 +254,7 @@ namespace CommonLib.Classes.Mathematics
                 {
                     // Regions are counted only when force lines are shown; otherwise pointCount
                     // still grows but every count stays 0.
-                    if (_options.HowToCalculate == CalculateBy.FromStart || _options.HowToCalculate == CalculateBy.ForRange)
+                    if (_options.HowToCalculate == CalculateBy.All || _options.HowToCalculate == CalculateBy.ForRange)
                     {
                         pointCount++;
                         if (isKinematic)
@@ -324,15 +324,15 @@ namespace CommonLib.Classes.Mathematics
             }
             // The difference is in raw frames; multiplying by the frame time in ms and dividing by
             // 1000 gives force times seconds, e.g. 500 * 10 / 1000 = 5.
-            var lastFti = _options.HowToCalculate == CalculateBy.FromStart
+            var lastFti = _options.HowToCalculate == CalculateBy.All
                 ? data.SumForFTI
                 : data[upper].FTI - data[statistic.LowerBound].FTI;
             statistic.ForceTimeIntegral = lastFti * statistic.TimePerFrame / 1000.0;
 
-            if (_options.HowToCalculate == CalculateBy.FromStart || _options.HowToCalculate == CalculateBy.ForRange)
+            if (_options.HowToCalculate == CalculateBy.All || _options.HowToCalculate == CalculateBy.ForRange)
             {
                 var numberOfSteps = 1;
-                if (data.StepCount > 0 && _options.HowToCalculate == CalculateBy.FromStart)
+                if (data.StepCount > 0 && _options.HowToCalculate == CalculateBy.All)
                 {
                     numberOfSteps = data.StepCount;
                 }
@@ -416,10 +416,10 @@ namespace CommonLib.Classes.Mathematics
                         break;
                     }
                 default:
-                    if (fileList.CanCalculateStatistic() || _options.HowToCalculate == CalculateBy.FromStart ||
+                    if (fileList.CanCalculateStatistic() || _options.HowToCalculate == CalculateBy.All ||
                         _options.HowToCalculate == CalculateBy.ForRange)
                     {
-                        if (_options.HowToCalculate != CalculateBy.FromStart)
+                        if (_options.HowToCalculate != CalculateBy.All)
                         {
                             var curFrame = _options.CurFrame(statistic.Index);
                             if (curFrame > -1 && curFrame < data.Count && data[curFrame].InStep &&
@@ -463,7 +463,7 @@ namespace CommonLib.Classes.Mathematics
                         statistic.AveragePeakForce = Consts.LibConsts.MyInfinity;
                     }
 
-                    statistic.StepCount = _options.HowToCalculate == CalculateBy.FromStart ? data.StepCount : points;
+                    statistic.StepCount = _options.HowToCalculate == CalculateBy.All ? data.StepCount : points;
                     break;
             }
             if (statistic.Parent.PressureInsteadOfForces && statistic.SensorCount == 1 &&
@@ -509,7 +509,7 @@ namespace CommonLib.Classes.Mathematics
             }
 
             // too short duration didn't allowed
-            if ((fileList.MaxTime < fileList.Settings.CadenceOverSecs && _options.HowToCalculate == CalculateBy.FromStart) ||
+            if ((fileList.MaxTime < fileList.Settings.CadenceOverSecs && _options.HowToCalculate == CalculateBy.All) ||
                 (_statistic.MeasurementDuration < fileList.Settings.CadenceOverSecs && _options.HowToCalculate == CalculateBy.ForRange))
             {
                 return Task.FromResult(false);

@@ -4,7 +4,7 @@ using System;
 using System.Text;
 using System.Linq;
 using System.Collections.Generic;
-using LibUtilities;
+using static CommonLib.Classes.LibUtilities;
 // ReSharper disable InconsistentNaming
 // ReSharper disable ConvertToAutoPropertyWhenPossible
 
@@ -135,7 +135,7 @@ namespace CommonLib.Classes.Mathematics
                         {
                             TimeToAblt = data[UpperBound].CurrentTime;
                         }
-                        else if (options.HowToCalculate == CalculateBy.IncludingAll)
+                        else if (options.HowToCalculate == CalculateBy.All)
                         {
                             TimeToAblt = data.Max(d => d.CurrentTime);
                         }
@@ -210,7 +210,7 @@ namespace CommonLib.Classes.Mathematics
             var foundTime = false;
             // IncludingAll only fills the times and returns the stride count kept by the data
             // list.
-            if (options.HowToCalculate == CalculateBy.IncludingAll)
+            if (options.HowToCalculate == CalculateBy.All)
             {
                 for (int i = lower; i < upper; i++)
                 {

@@ -18,7 +18,7 @@ using System.Collections.Concurrent;
 
 namespace CommonLib.Classes
 {
-    public class ThreadSafeStList<T> : IList<T>, IEnumerable<T>
+    public class ThreadSafeList<T> : IList<T>, IEnumerable<T>, Interfaces.IThreadSafeList<T>
     {
         /// <summary>
         /// The inner list is the only state and also serves as the lock object, so all locked
@@ -30,7 +30,7 @@ namespace CommonLib.Classes
         /// <summary>
         /// A null argument leaves the list empty, because AddRange returns early on null.
         /// </summary>
-        public ThreadSafeStList(IEnumerable<T> items = null)
+        public ThreadSafeList(IEnumerable<T> items = null)
         {
             AddRange(items);
         }
@@ -221,7 +221,7 @@ namespace CommonLib.Classes
             }
         }
 
-        internal int LastIndexOf(T item)
+        public int LastIndexOf(T item)
         {
             lock (items)
                 return items.LastIndexOf(item);

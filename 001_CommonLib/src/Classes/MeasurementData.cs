@@ -1,9 +1,7 @@
 using System;
-using CommonLib.Classes;
 using CommonLib.Interfaces;
-using loadpad.Interfaces;
 
-namespace loadpad.Helpers;
+namespace CommonLib.Classes;
 
 public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
 {
@@ -41,48 +39,6 @@ public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
         baj = value;
     } }
 
-    public MeasurementData(IRawMeasurementData rawData, bool isRecovered)
-        : this(rawData.Device.LeftRight)
-    {
-        CurrentTime = (float)rawData.Device.TotalFramesCount * (float)rawData.Device.StoredScanPeriod / 1000f;
-        CurrentParcelNumber = rawData.CurrentParcelNumber;
-        rawData.Device.TotalFramesCount++;
-        IsRecovered = isRecovered;
-        IsService = rawData.IsService;
-        FillForcesInDroppedFrame(((IDescriptionWithAreas)rawData.Device).SensorCount);
-    }
-
-    public MeasurementData(IMeasurementData raw, bool isRecovered, IRawMeasurementData rawData, byte length)
-        : this(rawData.Device.LeftRight)
-    {
-        CurrentTime = (float)Math.Round((float)(raw.CurrentTime + rawData.Device.StoredScanPeriod / 1000.0), 3);
-        CurrentParcelNumber = rawData.CurrentParcelNumber;
-        rawData.Device.TotalFramesCount++;
-        LeftRight = raw.LeftRight;
-        IsRecovered = isRecovered;
-        IsService = raw.IsService;
-        FillForcesInDroppedFrame(length);
-    }
-
-    public MeasurementData(IMeasurementData raw, IBleDevice device, float time, bool isRecovered)
-        : this(device.LeftRight)
-    {
-        CurrentTime = time;
-        device.TotalFramesCount++;
-        LeftRight = raw.LeftRight;
-        IsService = false;
-        IsRecovered = isRecovered;
-
-        if (IsRecovered)
-        {
-            FillForcesInDroppedFrame(((IDescriptionWithAreas)device).SensorCount);
-        }
-        else
-        {
-            CopyForces(raw.GetForces());
-        }
-    }
-
     public MeasurementData(LeftRightEnum leftRight)
     {
         this = default(MeasurementData);
@@ -94,7 +50,7 @@ public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
         IsService = false;
     }
 
-    private void FillForcesInDroppedFrame(int length)
+    public void FillForcesInDroppedFrame(int length)
     {
         if (!IsRecovered)
         {
@@ -173,7 +129,7 @@ public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
 
     public readonly TimeSpan CurrentTimeTS => TimeSpan.FromSeconds(CurrentTime);
 
-    public readonly string CurrentTimeTSstring => Utilities.FormatTime(CurrentTimeTS);
+    public readonly string CurrentTimeTSstring => LibUtilities.Utility.FormatTime(CurrentTimeTS);
 
     public static bool operator ==(MeasurementData a, object b)
     {
@@ -237,7 +193,7 @@ public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
             return;
         }
 
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < ForcesStruct.Length; i++)
         {
             SetForce(i, forcesFrom[i]);
         }
