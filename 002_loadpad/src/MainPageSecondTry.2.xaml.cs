@@ -17,13 +17,10 @@ using Xamarin.Forms.Xaml;
 using XFormsColor = Xamarin.Forms.Color;
 using loadpad.Classes;
 using CommonLib.Interfaces;
-using loadpad.Network;
 using NEWTON = Syncfusion.SfChart.XForms.NiceScale;
-using CommonLib.Savers;
 using loadpad.Popup;
 using System.Net.Sockets;
 using ByteSizeLib;
-using Map = loadpad.Helpers.Map;
 using Newtonsoft.Json;
 
 namespace loadpad
@@ -160,7 +157,7 @@ namespace loadpad
             if (App.Video) Time2video (index);
 			// The time label is used for file playback and for every trackball other than the
 			// first. With gait calculations, the first trackball shows forces instead.
-			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.NoCalculations || tbnum != 1)
+			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile || tbnum != 1)
 			{
 				var measurementTime = FileListClass.FLC.GetLongerDataList()[index].CurrentTimeTS;
 				// Sample times are relative to the start of the recording. When the header has no
@@ -189,7 +186,7 @@ namespace loadpad
 		{
 			switch (LastOperation)
 			{
-				case CommonLib.Classes.Mathematics.CalculationType.NoCalculations:
+				case CommonLib.Classes.Mathematics.CalculationType.FromFile:
 					// In a file without device descriptions there is no area to turn pressure into
 					// force, so only the pressure flag is copied.
 					if (PdoDataset.PD.DeviceDescriptions == null)
@@ -199,7 +196,7 @@ namespace loadpad
 
 					PdoDataset.PD.Threshold = LibGlobalSettings.Settings.LowerThresholdFile;
 					break;
-				case CommonLib.Classes.Mathematics.CalculationType.OnlineGaitCalculation:
+				case CommonLib.Classes.Mathematics.CalculationType.FromMeasure:
 					{
 						PdoDataset.PD.BodyWeight = LibGlobalSettings.Settings.BodyWeightInNewtons;
 						PdoDataset.PD.Threshold = LibGlobalSettings.Settings.LowerThresholdMeasure;
@@ -262,7 +259,7 @@ namespace loadpad
 		{
 			switch (LastOperation)
 			{
-				case CommonLib.Classes.Mathematics.CalculationType.NoCalculations:
+				case CommonLib.Classes.Mathematics.CalculationType.FromFile:
 					if (PdoDataset.PD.DeviceDescriptions != null)
 					{
 						plotV.ClearPlotSeries();
@@ -273,7 +270,7 @@ namespace loadpad
 						}
 					}
 					break;
-				case CommonLib.Classes.Mathematics.CalculationType.OnlineGaitCalculation:
+				case CommonLib.Classes.Mathematics.CalculationType.FromMeasure:
 					UpdateConnectedDevices();
 					if (PdoDataset.PD.DeviceDescriptions != null)
 					{
@@ -319,9 +316,9 @@ namespace loadpad
 
 		private void SetupInterface()
 		{
-			CutButton.IsVisible = Started && LastOperation == CommonLib.Classes.Mathematics.CalculationType.NoCalculations;
-			ZeroButton.Text = Started && LastOperation != CommonLib.Classes.Mathematics.CalculationType.OnlineGaitCalculation ? "Back" : "Zero";
-			StartButton.IsVisible = !Started || LastOperation == CommonLib.Classes.Mathematics.CalculationType.OnlineGaitCalculation;
+			CutButton.IsVisible = Started && LastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile;
+			ZeroButton.Text = Started && LastOperation != CommonLib.Classes.Mathematics.CalculationType.FromMeasure ? "Back" : "Zero";
+			StartButton.IsVisible = !Started || LastOperation == CommonLib.Classes.Mathematics.CalculationType.FromMeasure;
 		}
 
 		private async Task<bool> CheckBluetooth()
@@ -429,7 +426,7 @@ namespace loadpad
 		{
 			bool useFeedback = false;
 			if (!LibGlobalSettings.Settings.Biofeedback ||
-				_lastOperation == CommonLib.Classes.Mathematics.CalculationType.NoCalculations ||
+				_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile ||
 				PdoDataset.PD.DevicesCount == 0)
 				return true;
 			if (PdoDataset.PD.PdoDeviceDescriptions == null)
@@ -528,7 +525,7 @@ namespace loadpad
 		{
 			SaveStoredDevices();
 			CancelTaskCalc();
-			LastOperation = CommonLib.Classes.Mathematics.CalculationType.OnlineGaitCalculation;
+			LastOperation = CommonLib.Classes.Mathematics.CalculationType.FromMeasure;
 			if (e.ListChanged)
 			{
 				HideTrackBall();

@@ -8,16 +8,13 @@ using System.Threading.Tasks;
 using loadpad.Plot;
 using Xamarin.Forms;
 using Xamarin.Essentials;
-using CommonLib.Classes.Algorithm;
 using CommonLib.Classes;
 using CommonLib.Interfaces;
 using CommonLib.Classes.Mathematics;
 using Microsoft.AppCenter.Crashes;
 using loadpad.Popup;
-using loadpad.DiaryPages;
 using loadpad.FilesPages;
 using loadpad.FilesPagesHelpers;
-using loadpad.AssigmentPagesHelpers;
 using Rg.Plugins.Popup.Extensions;
 using static loadpad.Helpers.FileListClass;
 
@@ -25,13 +22,6 @@ namespace loadpad
 {
     public partial class MainPageSecondTry :ContentPage, ICallback, IMainPage
     {
-        private enum ForceReceiveTypes
-        {
-            MeasurementResult,
-            BipedalCalibration,
-            InBackground
-        }
-
         /// <summary>
         /// Calibration runs as a chain of stages: 0 asks for body weight, 1–2 zero each insole and
         /// start measuring, 3–4 record both feet's totals while weight is shifted onto each insole,
@@ -263,7 +253,7 @@ namespace loadpad
 
             // File-based scaling applies only while the last operation is ELC and the option is
             // on. Otherwise the configured pressure or force maximum is used.
-            if (LibGlobalSettings.Settings.UseMaxForceFromFile && this.LastOperation == Mathematics.CalculationType.ELC)
+            if (LibGlobalSettings.Settings.UseMaxForceFromFile && this.LastOperation == Mathematics.CalculationType.FromFile)
             {
                 if (FLC.TotalCount > 0)
                 {
@@ -457,16 +447,16 @@ namespace loadpad
 
                 // When the last result came from ELC, this tap only resets to DiscreteCoP and
                 // biofeedback selection. No zeroing is done until the next tap.
-                if (LastOperation == Mathematics.CalculationType.ELC)
+                if (LastOperation == Mathematics.CalculationType.FromFile)
                 {
                     _sensorForBiofeedback = SensorNotSelected;
-                    this.LastOperation = Mathematics.CalculationType.DiscreteCoP;
+                    this.LastOperation = Mathematics.CalculationType.FromMeasure;
                     return;
                 }
 
                 this.CancelTaskCalc();
 
-                this.LastOperation = Mathematics.CalculationType.DiscreteCoP;
+                this.LastOperation = Mathematics.CalculationType.FromMeasure;
                 DrawLegend();
 
 

@@ -1,13 +1,11 @@
 using loadpad.FilesPagesHelpers;
 using loadpad.Interfaces;
 using loadpad.Popup;
-using loadpad.Pressure;
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
 using Plugin.Settings.Abstractions;
 using CommonLib;
 using CommonLib.Classes;
-using CommonLib.Classes.BluetoothLE;
 using CommonLib.Interfaces;
 using Syncfusion.SfChart.XForms;
 using Syncfusion.SfPopupLayout.XForms;
@@ -22,7 +20,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static CommonLib.Classes.StaticHelpers;
 using static loadpad.Helpers.FileListClass;
 using static loadpad.Helpers.GlobalSettings;
 using static loadpad.Helpers.MeasurementDataProducer;
@@ -43,7 +40,7 @@ namespace loadpad
 				return;
 			}
 
-			if (_battery.RemainingChargePercent <= 2 && _battery.Status == BatteryState.Unknown)
+			if (_battery.RemainingChargePercent <= 2 && _battery.Status == BatteryStatus.Unknown)
 			{
 				DependencyService.Get<IMainActivity>().MakeLongToast("Low power");
 				return;
@@ -61,7 +58,7 @@ namespace loadpad
 			var firstDevice = ConnectedDevices.FirstOrDefault();
 			if (firstDevice == null)
 			{
-				LastOperation = Mathematics.CalculationType.BadData;
+				LastOperation = Mathematics.CalculationType.FromMeasure;
 				return;
 			}
 
@@ -79,7 +76,7 @@ namespace loadpad
 			{
 				var secondDevice = ConnectedDevices.Skip(1).First();
 				if (firstDevice != null && secondDevice != null)
-					if (firstDevice.LeftRight == secondDevice.LeftRight && firstDevice.LeftRight != LeftRightEnum.Both)
+					if (firstDevice.LeftRight == secondDevice.LeftRight && firstDevice.LeftRight != LeftRightEnum.None)
 					{
 						await DisplayAlert("Measurement will not be started", "Sensors have one side!", "OK");
 						return;
@@ -422,7 +419,7 @@ namespace loadpad
 					var measureError = false;
 					foreach (var bleDevice in ConnectedDevices)
 					{
-						if (bleDevice.GetCurrentForce(LibGlobalSettings.Settings.AudioOn == AudioOnType.Channels) <=
+						if (bleDevice.GetCurrentForce(LibGlobalSettings.Settings.AudioOn == AudioOnType.AveForce) <=
 								LibGlobalSettings.Settings.UpperZeroLimitVarianceMeasurement &&
 								!bleDevice.VarianceLimitsMeasured)
 						{
@@ -534,7 +531,7 @@ namespace loadpad
 
 				// In channel mode, feedback waits until more steps have been found than the number
 				// of cycles being averaged.
-				if (LibGlobalSettings.Settings.AudioOn == AudioOnType.Channels && values.StepDefinitions.Count <= LibGlobalSettings.Settings.AveragedCycles)
+				if (LibGlobalSettings.Settings.AudioOn == AudioOnType.AveForce && values.StepDefinitions.Count <= LibGlobalSettings.Settings.AveragedCycles)
 					return;
 
 				var soundStarted = false;
@@ -558,7 +555,7 @@ namespace loadpad
 						_lastFeedbackItem = values.Count;
 
 						break;
-					case FeedbackType.Vibration:
+					case FeedbackType.Vibrate:
 
 						// Vibration mode checks only the newest sample.
 						MakeFeedbackFor(values, values.Count - 1, sensor, ref soundStarted);
@@ -575,13 +572,13 @@ namespace loadpad
 		private void MakeFeedbackFor(IDataList data, int value, int curSensor, ref bool soundStarted)
 		{
 			var curValue = data.GetValueForDisplay(value, curSensor,
-				LibGlobalSettings.Settings.AudioOn == AudioOnType.Channels);
+				LibGlobalSettings.Settings.AudioOn == AudioOnType.AveForce);
 
 			// A negative display value is skipped and gives no feedback.
 			if (curValue < 0)
 				return;
 
-			var type = FeedbackSoundType.Default;
+			var type = FeedbackSoundType.None;
 
 			var lowerLimit = LibGlobalSettings.Settings.IsPressurePresent
 				? LibGlobalSettings.Settings.LowerPressureLimit
@@ -600,7 +597,7 @@ namespace loadpad
 					// limit takes the High type.
 					playSound = curValue >= lowerLimit && curValue <= upperLimit;
 					if (playSound)
-						type = FeedbackSoundType.Good;
+						type = FeedbackSoundType.Ok;
 
 					break;
 				case FeedbackKind.Bad:
@@ -608,10 +605,10 @@ namespace loadpad
 					var higherAware = curValue > upperLimit;
 					playSound = lowerAware || higherAware;
 					if (lowerAware)
-						type = FeedbackSoundType.Low;
+						type = FeedbackSoundType.Below;
 
 					if (higherAware)
-						type = FeedbackSoundType.High;
+						type = FeedbackSoundType.Above;
 
 					break;
 			}
@@ -626,7 +623,7 @@ namespace loadpad
 					DependencyService.Get<IMainActivity>().PlaySound(type);
 					soundStarted = true;
 					break;
-				case FeedbackType.Vibration:
+				case FeedbackType.Vibrate:
 
 					DependencyService.Get<IMainActivity>().MakeVibration(50);
 
@@ -711,7 +708,7 @@ namespace loadpad
 			{
 				var isReady = AreDevicesReady();
 
-				if (LastOperation == Mathematics.CalculationType.BadData)
+				if (LastOperation == Mathematics.CalculationType.FromMeasure)
 					ZeroButton.IsEnabled = isReady;
 
 				StartButton.IsEnabled = isReady;
@@ -766,9 +763,9 @@ namespace loadpad
 					return;
 				}
 
-				workingDirectory = Utilities.GetFullFileName(workingDirectory, FileKind.Pdo014C);
+				workingDirectory = Utilities.GetFullFileName(workingDirectory, FileKind.Pdo);
 
-				if (!Utilities.Exists(workingDirectory, FileKind.Pdo014C))
+				if (!Utilities.Exists(workingDirectory, FileKind.Pdo))
 				{
 					DependencyService.Get<IMainActivity>().MakeLongToast("File does not exist");
 					return;
@@ -776,7 +773,7 @@ namespace loadpad
 
 				_openFileName = workingDirectory;
 
-				PdoDataset.PD.LastOperation = Mathematics.CalculationType.LoaddataOnly;
+				PdoDataset.PD.LastOperation = Mathematics.CalculationType.FromFile;
 
 				var path = workFile.GetDeviceSpecificPath(workingDirectory);
 
@@ -793,7 +790,7 @@ namespace loadpad
 
 				Device.BeginInvokeOnMainThread(() =>
 				{
-					LastOperation = Mathematics.CalculationType.LoaddataOnly;
+					LastOperation = Mathematics.CalculationType.FromFile;
 
 					FilenameLabel.Text = fileInfo.SubjectName + " " +
 					                     fileInfo.FileDateTime.ToString("dd/MM/yy HH:mm:ss:fff");
@@ -938,7 +935,7 @@ namespace loadpad
 			// The maximum from the file gets 20% headroom, so a maximum of 500 gives an axis of
 			// 600. It is used only for loaded files with data. Otherwise the configured maximum is
 			// used.
-			var maximum = settings.UseMaxForceFromFile && LastOperation == Mathematics.CalculationType.LoaddataOnly && FLC.MaxCount > 0
+			var maximum = settings.UseMaxForceFromFile && LastOperation == Mathematics.CalculationType.FromFile && FLC.MaxCount > 0
 				? maxValue * 1.2
 				: settings.IsPressurePresent ? settings.MaxPressure : settings.MaxForce;
 			plotV.SetMaximumAndAutoscroll(maximum, FLC.TotalCount);

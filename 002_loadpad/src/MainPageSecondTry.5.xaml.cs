@@ -63,7 +63,7 @@ namespace loadpad
 
                         options = new CalculationOptions(PdoDataset.PD.DevicesCount)
                         {
-                            HowToCalculate = CalculateBy.BetweenFrames,
+                            HowToCalculate = CalculateBy.ForRange,
                             FrameFrom = iStart,
                             FrameTo = iEnd
                         };
@@ -74,7 +74,7 @@ namespace loadpad
                         // of the record.
                         options = new CalculationOptions(PdoDataset.PD.DevicesCount)
                         {
-                            HowToCalculate = CalculateBy.FromViewpointToEnd
+                            HowToCalculate = CalculateBy.All
                         };
                     }
                     await Calculations.Calculate(FileListClass.FLC, statistic, options);
@@ -130,9 +130,9 @@ namespace loadpad
         {
             switch (LastOperation)
             {
-                case CalculationType.NoData:
+                case CalculationType.FromFile:
                     return FileListClass.FLC.AccValues.Count > 0;
-                case CalculationType.MeasurementData:
+                case CalculationType.FromMeasure:
                     return LibGlobalSettings.Settings.Acceleration;
             }
             return false;
@@ -702,7 +702,7 @@ namespace loadpad
                 // A base name is derived only for a record opened from a file. With a cut, the cut
                 // period is appended, with ':' replaced by '-' because ':' is not usable in file
                 // names.
-                if (_openFileName != null && PdoDataset.PD.LastOperation == CalculationType.NoData)
+                if (_openFileName != null && PdoDataset.PD.LastOperation == CalculationType.FromFile)
                 {
                     baseFileName = Path.GetFileNameWithoutExtension(_openFileName);
                     if (CutOption)

@@ -1,9 +1,5 @@
 using CommonLib.Classes;
-using CommonLib.Classes.Error_classes;
 using CommonLib.Classes.Mathematics;
-using loadpad.AppSettings;
-using loadpad.DataEditor.Pages;
-using loadpad.Exceptions;
 using loadpad.FilesPagesHelpers;
 using loadpad.Helpers;
 using loadpad.Interfaces;
@@ -332,7 +328,7 @@ namespace loadpad
 
 			_realTimeLabel.Text = "";
 			RemoveChild();
-			if (PdoDataset.PD.LastOperation == Mathematics.CalculationType.RealTime)
+			if (PdoDataset.PD.LastOperation == Mathematics.CalculationType.FromMeasure)
 			{
 				_realTimeLabel.FontSize = 10;
 				if (_deviceOrientation == Orientation.Landscape)
@@ -415,7 +411,7 @@ namespace loadpad
 
 		void UpdateForceLabels(int index)
 		{
-			if (LastOperation != Mathematics.CalculationType.OneFile) return;
+			if (LastOperation != Mathematics.CalculationType.FromMeasure) return;
 			if (PdoDataset.PD?.DeviceDescriptions == null) return;
 
 			string errorMsg = $"PdoDataset.PD.DeviceDescriptions.Length ({PdoDataset.PD.DeviceDescriptions.Length}) ";

@@ -25,7 +25,6 @@ using CommonLib.Classes;
 using CommonLib.Interfaces;
 using CommonLib;
 using Microsoft.AppCenter.Analytics;
-using static loadpad.Helpers.GlobalRes;
 using Xamarin.Essentials;
 using System.IO;
 using loadpad.ServerTransfer;

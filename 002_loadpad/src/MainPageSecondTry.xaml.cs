@@ -6,7 +6,6 @@ using loadpad.Classes;
 using loadpad.Components;
 using loadpad.FilesPages;
 using loadpad.Helpers;
-using loadpad.Helpers.Crashes;
 using loadpad.Interfaces;
 using loadpad.Plot;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -14,7 +13,6 @@ using Microsoft.AppCenter.Analytics;
 using Plugin.Geolocator.Abstractions;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
-using static CommonLib.Classes.ACommon;
 using static loadpad.Helpers.Utilities;
 using System;
 using System.Collections.Concurrent;
@@ -31,7 +29,6 @@ using Xamarin.Forms.Shapes;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using System.IO.Compression;
-using static CommonLib.Classes.Device;
 
 using Color = Xamarin.Forms.Color;
 using Device = Xamarin.Forms.Device;
@@ -42,16 +39,8 @@ namespace loadpad
 {
     public partial class MainPageSecondTry : ContentPage, ICallback, IMainPage
     {
-        private enum ForceReceiveTypes { NoForce, AnyForce, BothForce };
-
         #region private variables
         private ForceReceiveTypes ForceReceiveType;
-
-        private enum Orientation
-        {
-            Portrait,
-            Landscape
-        }
 
         private TimeSpan _baseFileTime;
         public static bool CutOption;
@@ -233,9 +222,9 @@ namespace loadpad
                 PdoDataset.PD.LastOperation = value;
                 // Exactly one of the two data panels is visible: live values for RealTime, file
                 // data for OfflineFile.
-                MeasurementDataStackLayout.IsVisible = LastOperation == CalculationType.RealTime;
-                FileDataStackLayout.IsVisible = LastOperation == CalculationType.OfflineFile;
-                if (LastOperation == CalculationType.RealTime)
+                MeasurementDataStackLayout.IsVisible = LastOperation == CalculationType.FromMeasure;
+                FileDataStackLayout.IsVisible = LastOperation == CalculationType.FromFile;
+                if (LastOperation == CalculationType.FromMeasure)
                 {
                     FillChildLabelsLayout();
                 }
@@ -337,7 +326,7 @@ namespace loadpad
             ZeroButton.PropertyChanged += ZeroButtonPropertyChanged;
 
             // Going through the property performs the full interface setup for offline-file mode.
-            LastOperation = CalculationType.OfflineFile;
+            LastOperation = CalculationType.FromFile;
 
             TrackballOptionsButton.IsEnabled = false;
 
@@ -567,7 +556,7 @@ namespace loadpad
                     var defaultDelay = App.IsIOS ? 900 : 400;
                     Device.StartTimer(TimeSpan.FromMilliseconds(defaultDelay), () =>
                     {
-                        LastOperation = CalculationType.RealTime;
+                        LastOperation = CalculationType.FromMeasure;
                         CheckDevicesForObm();
                         return false;
                     });

@@ -58,8 +58,8 @@ namespace loadpad {
 			switch (globals.Units) {
 				// Replaying the stored unit reuses the click handler to highlight the button;
 				// because the units do not change, the weight conversion has no effect.
-				case WeightUnits.newton: UnitsButtonClick (UnitsNewtonButton, null); break;
-				case WeightUnits.pounds: UnitsButtonClick (UnitsLbsButton, null); break;
+				case WeightUnits.N: UnitsButtonClick (UnitsNewtonButton, null); break;
+				case WeightUnits.lbs: UnitsButtonClick (UnitsLbsButton, null); break;
 				case WeightUnits.kg: UnitsButtonClick (UnitsKgButton, null); break;
 			}
 
@@ -224,8 +224,8 @@ namespace loadpad {
 			// converted between them, e.g. a weight of 70 in kg is rescaled when pounds are
 			// chosen.
 			var oldUnits = LibGlobalSettings.Settings.Units;
-			if(isNewton) LibGlobalSettings.Settings.Units = WeightUnits.newton;
-			else if(isPounds) LibGlobalSettings.Settings.Units = WeightUnits.pounds;
+			if(isNewton) LibGlobalSettings.Settings.Units = WeightUnits.N;
+			else if(isPounds) LibGlobalSettings.Settings.Units = WeightUnits.lbs;
 			else LibGlobalSettings.Settings.Units = WeightUnits.kg;
 			LibGlobalSettings.Settings.BodyWeight = Helpers.Utilities.ConvertWeight(LibGlobalSettings.Settings.BodyWeight
 					, oldUnits, LibGlobalSettings.Settings.Units); 

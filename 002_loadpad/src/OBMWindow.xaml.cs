@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using loadpad.Classes;
 using loadpad.Helpers;
 using loadpad.Interfaces;
-using loadpad.Pages.Downloads;
 using loadpad.Popup;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -97,9 +97,9 @@ namespace loadpad
                 string extTmp;
 
                 // Any ASCII request makes the .txt name the one checked for duplicates.
-                var kind = withASCII || onlyASCII ? FileKind.ASCII : FileKind.PDO;
+                var kind = withASCII || onlyASCII ? FileKind.Ascii : FileKind.Pdo;
 
-                if (kind == FileKind.ASCII)
+                if (kind == FileKind.Ascii)
                 {
                     checkName = ascName;
                     extTmp = ".txt";
@@ -176,7 +176,7 @@ namespace loadpad
 
                             if (isOK)
                             {
-                                FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.PDO, "Measurement saved", comment));
+                                FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.Pdo, "Measurement saved", comment));
 
                             }
                         }
@@ -201,7 +201,7 @@ namespace loadpad
                                     // still tracked and retried as a chunked file.
                                     if (e.Message == "CoreFileError")
                                     {
-                                        FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename,FileKind.PDO, "Rewriting file", e));
+                                        FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename,FileKind.Pdo, "Rewriting file", e));
                                     }
 
                                     Utilities.TrackError(e);
@@ -219,7 +219,7 @@ namespace loadpad
                                 {
                                     DependencyService.Get<IFileWorker>().SaveFileAsync(filename, _myPDO.fileStream);
 
-                                    FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.PDO, "Measurement saved", comment));
+                                    FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.Pdo, "Measurement saved", comment));
 
                                 }
                              }
@@ -294,7 +294,7 @@ namespace loadpad
             {
                 // The short name is expanded to a full ASCII-file path before writing, and events
                 // report that expanded name.
-                filename = Utilities.GetFullFileName(filename, FileKind.ASCII);
+                filename = Utilities.GetFullFileName(filename, FileKind.Ascii);
 
                 // Cut lines come from static AccelerationClass state, so they must be set before
                 // this call.
@@ -302,11 +302,11 @@ namespace loadpad
 
                 if (result)
                 {
-                    FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.ASCII, "ASCII saved", comment));
+                    FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.Ascii, "ASCII saved", comment));
                 }
                 else
                 {
-                    FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename, FileKind.ASCII, "Error saving ASCII file"));
+                    FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename, FileKind.Ascii, "Error saving ASCII file"));
                 }
 
                 return result;
@@ -315,7 +315,7 @@ namespace loadpad
             {
                 Utilities.TrackError(ex);
 
-                FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename, FileKind.ASCII, "Error saving ASCII file", ex));
+                FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename, FileKind.Ascii, "Error saving ASCII file", ex));
                 return false;
             }
         }

@@ -28,7 +28,7 @@ namespace loadpad
                 case LeftRightEnum.Right:
                     SensorButtonClick(ButtonR, EventArgs.Empty);
                     break;
-                case LeftRightEnum.Neutral:
+                case LeftRightEnum.None:
                     SensorButtonClick(ButtonN, EventArgs.Empty);
                     break;
             }
@@ -83,7 +83,7 @@ namespace loadpad
 
         private async void DoneButtonClick(Object sender, EventArgs e)
         {
-            LeftRightEnum LR = LeftRightEnum.Neutral;
+            LeftRightEnum LR = LeftRightEnum.None;
             try
             {
                 // The side is read back from button styles, comparing by reference against the
@@ -98,7 +98,7 @@ namespace loadpad
                 }
                 else if (ButtonN.Style == downStyle)
                 {
-                    LR = LeftRightEnum.Neutral;
+                    LR = LeftRightEnum.None;
                 }
                 
                 byte sensType;
@@ -127,7 +127,7 @@ namespace loadpad
                             leftRight = 0x02;
                             break;
                         default:
-                        case LeftRightEnum.Neutral:
+                        case LeftRightEnum.None:
                             leftRight = 0x00;
                             break;
                     }

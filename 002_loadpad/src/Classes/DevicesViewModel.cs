@@ -1,4 +1,3 @@
-using CommonLib.Helpers;
 
 namespace loadpad.Classes
 {

@@ -34,7 +34,7 @@ namespace loadpad.Classes
                 // Any error, including a missing or malformed config, leaves all outputs turned
                 // off.
                 var filename = DependencyService.Get<IFileWorker>().GetWorkFolder() + "loadsol.config";
-                if (Utilities.Exists(filename, FileKind.File))
+                if (Utilities.Exists(filename, FileKind.Other))
                     using (var fs = new FileStream(filename, FileMode.Open))
                     {
                         var json = JsonValue.Load(fs);
@@ -69,8 +69,8 @@ namespace loadpad.Classes
               // session is deleted.
               LogFilename = DependencyService.Get<IFileWorker>().GetWorkFolder() + LogFilename;
               counter = 0;
-              if (Utilities.Exists(LogFilename, FileKind.File))
-                  Utilities.Delete(LogFilename, FileKind.File);
+              if (Utilities.Exists(LogFilename, FileKind.Other))
+                  Utilities.Delete(LogFilename, FileKind.Other);
               debugInitialized = true;
           }
           catch (Exception)

@@ -1,4 +1,3 @@
-using CommonLib.Helpers;
 using CommonLib.Interfaces;
 
 namespace loadpad.Classes

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using CommonLib.Interfaces;
-using CommonLib.Types;
 using loadpad.Helpers;
 using loadpad.Interfaces;
 

@@ -907,7 +907,7 @@ namespace loadpad.Classes
             IsConnected = AllDevicesConnected;
             if (IsMeasurementStarted)
             {
-                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.ReconnectSuccesfull);
+                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Connect);
             }
             if (DownloadRequired)
             {
@@ -934,7 +934,7 @@ namespace loadpad.Classes
             IsConnected = false;
             IsTransferring = false;
             if (IsMeasurementStarted)
-                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.LostConnection);
+                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Disconnect);
         }
         public void OnDeviceInfoAvailable()
         {

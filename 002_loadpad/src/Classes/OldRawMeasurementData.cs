@@ -1,4 +1,3 @@
-using CommonLib.Types;
 using loadpad.Interfaces;
 
 namespace loadpad.Classes

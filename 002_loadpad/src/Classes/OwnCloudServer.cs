@@ -172,7 +172,7 @@ namespace loadpad.Classes
                 // The download goes ahead only when exactly one item has the given name.
                 if (fileItem.Count() != 1)
                     return;
-                var downloadedFilename= Utilities.GetFullFileName(filename, FileKind.PdoPars);
+                var downloadedFilename= Utilities.GetFullFileName(filename, FileKind.Pdo);
                 // File.Create truncates an existing local file before the download starts, so a
                 // failed download leaves it empty.
                 using (var stream = File.Create(downloadedFilename))

@@ -67,7 +67,7 @@ namespace loadpad.Components
                         FootImage.Source = "foot_r.png";
                         IsVisible = true;
                         break;
-                    case LeftRightEnum.Undefined:
+                    case LeftRightEnum.None:
                         FootImage.Source = "";
                         IsVisible = false;
                         break;

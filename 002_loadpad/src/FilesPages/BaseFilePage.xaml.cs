@@ -13,6 +13,7 @@ using Syncfusion.XForms.TreeView;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ItemTappedEventArgs = Syncfusion.XForms.TreeView.ItemTappedEventArgs;
 
 namespace loadpad.FilesPages
 {

@@ -7,7 +7,6 @@ using DecaTec.WebDav.WebDavArguments;
 using loadpad.Classes;
 using loadpad.FilesPages;
 using loadpad.Helpers;
-using loadpad.Helpers.WebUtility;
 using loadpad.Interfaces;
 using System.Net.Http;
 using System.Resources;

@@ -38,7 +38,7 @@ namespace loadpad.Helpers
             var devs = pdoDataset.DeviceDescriptions.ToList();
             int headercount = devs.Count;
             // The array is sized for every description, but a slot is filled and i advances only
-            // for devices with recorded insole data. Trailing slots may therefore stay null.
+            // for devices with recorded insole data; the unused slots are cut off at the end.
             header = new PdoHeaders.HEADER[headercount];
             int i = 0;
             // Headers are ordered by LeftRight, not by the order of the descriptions.
@@ -136,6 +136,9 @@ namespace loadpad.Helpers
                     i++;
                 }
             }
+
+            // Slots of devices without data are dropped.
+            Array.Resize(ref header, i);
         }
     }
 }

@@ -3,7 +3,6 @@ namespace loadpad.Helpers
     using System;
     using CommonLib.Classes;
     using CommonLib.Interfaces;
-    using loadpad.Core;
 
     class DeviceUtilities : LibUtilities
     {

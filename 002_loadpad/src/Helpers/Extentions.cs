@@ -1,6 +1,5 @@
 namespace loadpad.Helpers
 {
-    using loadpad.Core;
     using System;
     using Xamarin.Forms;
 

@@ -546,7 +546,7 @@ namespace loadpad.Helpers
         /// </summary>
         public static float WeightInNewtons(float value)
         {
-            return Utilities.ConvertWeight(value, Settings.Units, WeightUnits.Newton);
+            return Utilities.ConvertWeight(value, Settings.Units, WeightUnits.N);
         }
 
         /// <summary>

@@ -9,7 +9,6 @@
  * "UpdateTree".
  */
 using CommonLib.Classes;
-using CommonLib.Functions;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
@@ -368,7 +367,7 @@ namespace loadpad.Helpers
         /// <returns>True on success</returns>
         public static async Task<bool> GoogleDriveApiDownload(string fileName)
         {
-            var Filename = Utilities.GetFullFileName(fileName, FileKind.VP3);
+            var Filename = Utilities.GetFullFileName(fileName, FileKind.Pdo);
             // Returns false when there is no token or no drive file has exactly this name; a
             // download that does not complete shows a toast and throws.
             CreateFlow();
@@ -410,7 +409,7 @@ namespace loadpad.Helpers
                         var count = resultLeght - 4 - start;
                         fileName = result.Substring(start, count);
                     }
-                    using (var s = new FileStream(Utilities.GetFullFileName(fileName, FileKind.VP3), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                    using (var s = new FileStream(Utilities.GetFullFileName(fileName, FileKind.Pdo), FileMode.OpenOrCreate, FileAccess.ReadWrite))
                     {
                         // The download leaves the position at the end, and without rewinding
                         // CopyToAsync would copy nothing.

@@ -1,7 +1,6 @@
 using System;
 using CommonLib.Classes;
 using CommonLib.Interfaces;
-using loadpad.Excepios;
 using loadpad.Interfaces;
 using Microsoft.AppCenter.Analytics;
 using Xamarin.Forms;
@@ -880,7 +879,7 @@ namespace loadpad.Helpers
                     App.Logger.WriteDebugLog(logText);
                 }
 
-                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.SMS_Tone);
+                DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Dropped);
             }
             finally
             {

@@ -26,7 +26,7 @@ public class PdoDataset : PdoHeader
     {
         get
         {
-            threshold = ((base.LastOperation == CalculationType.Measurement) ? LibGlobalSettings.Settings.LowerThresholdMeasure : LibGlobalSettings.Settings.LowerThresholdFile);
+            threshold = ((base.LastOperation == CalculationType.FromMeasure) ? LibGlobalSettings.Settings.LowerThresholdMeasure : LibGlobalSettings.Settings.LowerThresholdFile);
             return threshold;
         }
         set

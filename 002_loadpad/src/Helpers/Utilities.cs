@@ -7,8 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommonLib.Classes;
 using CommonLib.Classes.Mathematics;
-using loadpad.DrawChart;
-using loadpad.Reader;
 using Microsoft.AppCenter.Crashes;
 using Syncfusion.SfBusyIndicator.XForms;
 using Xamarin.Essentials;
@@ -94,10 +92,10 @@ namespace loadpad.Helpers
             float unitsFromCoeff;
             switch (unitsFrom)
             {
-                case WeightUnits.KiloNewton:
+                case WeightUnits.N:
                     unitsFromCoeff = 9.81f;
                     break;
-                case WeightUnits.Pound:
+                case WeightUnits.lbs:
                     unitsFromCoeff = 2.2046f;
                     break;
                 default:
@@ -114,10 +112,10 @@ namespace loadpad.Helpers
             float unitsToCoeff;
             switch (unitsTo)
             {
-                case WeightUnits.KiloNewton:
+                case WeightUnits.N:
                     unitsToCoeff = 9.81f;
                     break;
-                case WeightUnits.Pound:
+                case WeightUnits.lbs:
                     unitsToCoeff = 2.2046f;
                     break;
                 default:
@@ -302,7 +300,7 @@ namespace loadpad.Helpers
                     ext = ".txt";
                     break;
                 // Chp files get no extension added, since an empty suffix always matches EndsWith.
-                case FileKind.Chp:
+                case FileKind.Other:
                     break;
                 default:
                     break;

@@ -3,12 +3,7 @@ using CommonLib.Interfaces;
 using Syncfusion.SfBusyIndicator.XForms;
 using Syncfusion.SfChart.XForms;
 using Xamarin.Forms;
-using loadpad.Services;
-using loadpad.ViewModels;
-using loadpad.Views;
-using CommonLib.Views;
 using CommonLib.Classes;
-using CommonLib.Py;
 
 namespace loadpad.Plot
 {

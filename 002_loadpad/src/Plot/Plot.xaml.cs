@@ -1356,23 +1356,23 @@ namespace loadpad.Plot
                         {
                             if (leftFoot != null && rightFoot != null)
                             {
-                                if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.right)
+                                if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.Right)
                                 {
                                     fastLineSeries[leftFoot.DeviceName][0].Color = leftFoot == null ? Color.Red : leftFoot.TotalColor;
                                     fastLineSeries[rightFoot.DeviceName][0].Color = rightFoot == null ? Color.Blue : rightFoot.TotalColor;
                                 }
-                                else if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.left)
+                                else if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.Left)
                                 {
                                     fastLineSeries[rightFoot.DeviceName][0].Color = leftFoot.TotalColor;
                                 }
                             }
                             else if (rightFoot == null)
                             {
-                                if (leftFoot != null && leftFoot.LeftRight != LeftRightEnum.right)
+                                if (leftFoot != null && leftFoot.LeftRight != LeftRightEnum.Right)
                                 {
                                     fastLineSeries[rightFoot.DeviceName][0].Color = leftFoot == null ? Color.Blue : leftFoot.TotalColor;
                                 }
-                                if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.right)
+                                if (leftFoot != null && leftFoot.LeftRight == LeftRightEnum.Right)
                                 {
                                     fastLineSeries[leftFoot.DeviceName][0].Color = leftFoot == null ? Color.Red : leftFoot.TotalColor;
                                 }

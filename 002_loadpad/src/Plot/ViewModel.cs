@@ -312,14 +312,14 @@ namespace loadpad.Plot
                     if (FileListClass.FLC.AccValues.Count > 0)
                     {
                         var lastOrDefault =
-                            FileListClass.FLC.AccValues.LastOrDefault(df => df.tt <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pL].CurrentTime);
+                            FileListClass.FLC.AccValues.LastOrDefault(df => df.time <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pL].CurrentTime);
                         // The acceleration start is one sample before the last acceleration value
                         // at or before the cut start time. When nothing matches, IndexOf gives -1,
                         // and the result is -2.
                         accIndxDL[0] = (int)FileListClass.FLC.AccValues.IndexOf(lastOrDefault) - 1;
 
                         var defaultOrDefault =
-                            FileListClass.FLC.AccValues.LastOrDefault(df => df.tt <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pR].CurrentTime);
+                            FileListClass.FLC.AccValues.LastOrDefault(df => df.time <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pR].CurrentTime);
                         accIndxDL[1] = (int)FileListClass.FLC.AccValues.IndexOf(defaultOrDefault);
                     }
                 }
@@ -390,7 +390,7 @@ namespace loadpad.Plot
             // range, even if the data has changed.
             Coptions ??= new CalculationOptions(PdoDataset.PD.DevicesCount)
             {
-                HowToCalculate = CalculateBy.Area,
+                HowToCalculate = CalculateBy.ForRange,
                 FrameFrom = FileListClass.FLC.InsoleDataDictionary[firstDevice].Count - 1,
                 FrameTo = FileListClass.FLC.InsoleDataDictionary[secondDevice].Count - 1
             };
@@ -621,15 +621,15 @@ namespace loadpad.Plot
                         {
                             // Indices after 0 with a time of zero are skipped. The i <= 0 part can
                             // never be true here.
-                            if (i != 0 && (i <= 0 || FileListClass.FLC.AccValues[i].tt == 0))
+                            if (i != 0 && (i <= 0 || FileListClass.FLC.AccValues[i].time == 0))
                                 continue;
 
                             var accValue = FileListClass.FLC.AccValues[i];
-                            LiveCollectionOx.Add(new SeriesClassModel(accValue.tt, accValue.mAX, i, (byte)0));
+                            LiveCollectionOx.Add(new SeriesClassModel(accValue.time, accValue.mAX, i, (byte)0));
 
-                            LiveCollectionOy.Add(new SeriesClassModel(accValue.tt, accValue.mAY, i, (byte)0));
+                            LiveCollectionOy.Add(new SeriesClassModel(accValue.time, accValue.mAY, i, (byte)0));
 
-                            LiveCollectionOz.Add(new SeriesClassModel(accValue.tt, accValue.mAZ, i, (byte)0));
+                            LiveCollectionOz.Add(new SeriesClassModel(accValue.time, accValue.mAZ, i, (byte)0));
                         }
                         catch (Exception ex)
                         {
@@ -999,17 +999,17 @@ namespace loadpad.Plot
                                         // so they stay index-aligned. Only Ox is consulted for
                                         // positions.
                                         LiveCollectionOx.Insert(i + 1 + m,
-                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].tt,
+                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].time,
                                                                             Convert.ToSingle(FileListClass.FLC.AccValues[diffBPoints2].mAX),
                                                                             diffBPoints2,
                                                                             (byte)0));
                                         LiveCollectionOy.Insert(i + 1 + m,
-                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].tt,
+                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].time,
                                                                             Convert.ToSingle(FileListClass.FLC.AccValues[diffBPoints2].mAY),
                                                                             diffBPoints2,
                                                                             (byte)0));
                                         LiveCollectionOz.Insert(i + 1 + m,
-                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].tt,
+                                            new SeriesClassModel(FileListClass.FLC.AccValues[diffBPoints2].time,
                                                                             Convert.ToSingle(FileListClass.FLC.AccValues[diffBPoints2].mAZ),
                                                                             diffBPoints2,
                                                                             (byte)0));
@@ -1945,9 +1945,9 @@ namespace loadpad.Plot
                             if (i % 2 == 0)
                             {
                                 var a0Value = a0Collection[i];
-                                LiveCollectionOx.Add(new SeriesClassModel(a0Value.tt, Convert.ToSingle(a0Value.mAX), i, (byte)0));
-                                LiveCollectionOy.Add(new SeriesClassModel(a0Value.tt, Convert.ToSingle(a0Value.mAY), i, (byte)0));
-                                LiveCollectionOz.Add(new SeriesClassModel(a0Value.tt, Convert.ToSingle(a0Value.mAZ), i, (byte)0));
+                                LiveCollectionOx.Add(new SeriesClassModel(a0Value.time, Convert.ToSingle(a0Value.mAX), i, (byte)0));
+                                LiveCollectionOy.Add(new SeriesClassModel(a0Value.time, Convert.ToSingle(a0Value.mAY), i, (byte)0));
+                                LiveCollectionOz.Add(new SeriesClassModel(a0Value.time, Convert.ToSingle(a0Value.mAZ), i, (byte)0));
                             }
                         }
                     }

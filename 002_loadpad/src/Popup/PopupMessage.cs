@@ -5,7 +5,6 @@ using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
-using loadpad.Services;
 
 namespace loadpad.Popup
 {

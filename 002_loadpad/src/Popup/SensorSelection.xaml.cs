@@ -31,7 +31,7 @@ namespace loadpad.Popup
             ParentLayout.Children.Clear();
             var title = new Label() { Text = "Set biofeedback", FontAttributes = FontAttributes.Bold };
             ParentLayout.Children.Add(title);
-            var bfbLabel = CommonLib.Classes.LibGlobalSettings.Settings.AudioOn == CommonLib.Classes.AudioOnType.AudSensor;
+            var bfbLabel = CommonLib.Classes.LibGlobalSettings.Settings.AudioOn == CommonLib.Classes.AudioOnType.Force;
             var description = new Label
             {
                 Text = bfbLabel

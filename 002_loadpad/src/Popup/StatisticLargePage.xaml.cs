@@ -25,7 +25,7 @@ namespace loadpad.Popup
             // The grids are filled before the header labels are set.
             FillDataGrid();
 
-            var bodyW         = Utilities.ConvertWeight( PdoDataset.PD.BodyWeight, WeightUnits.Kg, LibGlobalSettings.Settings.Units );
+            var bodyW         = Utilities.ConvertWeight( PdoDataset.PD.BodyWeight, WeightUnits.kg, LibGlobalSettings.Settings.Units );
             // Converted from kilograms to the user's unit, then rounded to one decimal: 70.456
             // becomes 70.5.
             bodyW             = (float) Math.Round( bodyW, 1 );

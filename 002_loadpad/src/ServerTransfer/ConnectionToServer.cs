@@ -8,8 +8,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
 using CommonLib.Classes;
-using CommonLib.DataMdels;
-using CommonLib.View;
 using Force.Crc32;
 using loadpad.FilesPagesHelpers;
 using loadpad.Helpers;

@@ -289,7 +289,7 @@ namespace loadpad.BLE
                                     {
                                         if (IsMeasurementStarted)
                                         {
-                                            DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.SensingStarted);
+                                            DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Connect);
                                         }
                                     }
                                     else
@@ -325,7 +325,7 @@ namespace loadpad.BLE
                                     // during a measurement.
                                     if (((int)status == 8) || ((int)status == 62))
                                     {
-                                        DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.SensingStopped);
+                                        DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Disconnect);
                                     }
                                 }
                                 // Reconnects as a non-manual connection. Connect builds a new

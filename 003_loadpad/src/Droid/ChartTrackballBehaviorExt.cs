@@ -123,7 +123,7 @@ namespace loadpad.Droid
             totalStatistic = new TotalStatistic(header);
             calculationOptions = new CalculationOptions(descriptions?.Length ?? 0)
             {
-                HowToCalculate = CalculateBy.FramesBetweenStrikeAndToeOff
+                HowToCalculate = CalculateBy.TillCurrent
             };
         }
 
@@ -789,7 +789,7 @@ namespace loadpad.Droid
                                 }
                                 else if (NumofChartTrackBall == 2)
                                 {
-                                    calculationOptions.HowToCalculate = CalculateBy.FramesBetweenTrackBalls;
+                                    calculationOptions.HowToCalculate = CalculateBy.ForRange;
                                     // With two cursors the range spans both ends of this cursor's
                                     // frames and the frame stored by the first cursor in
                                     // FirstPointIndex. FrameTo is one past the largest, so the
@@ -845,7 +845,7 @@ namespace loadpad.Droid
                                         // 20 and 32 give dt = (10 + 12) / 2 = 11. This needs at
                                         // least four acceleration samples and at least three rows
                                         // in firstList.
-                                        double dt = (FileListClass.FLC.AccValues[2].tt - FileListClass.FLC.AccValues[1].tt + FileListClass.FLC.AccValues[3].tt - FileListClass.FLC.AccValues[2].tt) / 2.0;
+                                        double dt = (FileListClass.FLC.AccValues[2].time - FileListClass.FLC.AccValues[1].time + FileListClass.FLC.AccValues[3].time - FileListClass.FLC.AccValues[2].time) / 2.0;
                                         double df = firstList[2].CurrentTime - firstList[1].CurrentTime;
                                         // Estimates the acceleration sample that matches the force
                                         // row by scaling the row index by the ratio of the two

@@ -493,7 +493,7 @@ namespace loadpad.Droid
                     soundId = belowSound;
                     break;
 
-                case FeedbackSoundType.OK:
+                case FeedbackSoundType.Ok:
                     soundId = okSound;
                     break;
 

@@ -10,9 +10,6 @@ using T = System.Threading.Tasks.Task;
 using loadpad.googleAuth;
 using Xamarin.Essentials;
 
-using FileItem = CommonLib.BCL.FileItem;
-using FileType = loadpad.Interfaces.FileType;
-using IFileItem = CommonLib.BCL.IFileItem;
 using GoogleDrive = loadpad.FilesPages.GoogleDrivePage;
 
 [assembly: Xamarin.Forms.ExportRenderer(typeof(loadpad.GoogleLogin), typeof(LoginPageRenderer))]
