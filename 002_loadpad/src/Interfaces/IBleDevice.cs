@@ -162,6 +162,24 @@ namespace loadpad.Interfaces
 
         Task<bool> CheckForObmMode();
 
+        //! Force data has arrived since the measurement was started
+        bool IsStreamStarted { get; }
+
+        //! The last error the device reported, empty when none
+        string ErrorMessage { get; }
+
+        //! The start command was not answered and has to be sent again
+        bool NeedToResend { get; }
+
+        //! True when the radio module reported errors that end the measurement
+        bool RadioModuleErrorsProcess();
+
+        //! The device's last total force, or its average peak force
+        float GetCurrentForce(bool average);
+
+        //! The device was checked against the zero-variance limit in this measurement
+        bool VarianceLimitsMeasured { get; set; }
+
         /// <summary>
         /// Runs command, then waits up to timeoutSec for confirmationCode; failedAction is optional
         /// and may be null. The result can be Unknown, Confirmed or NotConfirmed.
