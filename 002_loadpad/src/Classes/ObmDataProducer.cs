@@ -178,7 +178,7 @@ namespace loadpad.Classes
             {
                 if (i % rawData.Device.SensorCount == 0)
                 {
-                    IMeasurementData measurementData = new MeasurementData(rawData, false);
+                    IMeasurementData measurementData = MeasurementDataFactory.Create(rawData, false);
                     for (int j = 0; j < rawData.Device.SensorCount; j++)
                     {
                         // If Forces.Length is not a multiple of SensorCount, the last frame reads

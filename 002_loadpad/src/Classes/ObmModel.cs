@@ -378,7 +378,7 @@ namespace loadpad.Classes
             await Application.Current.MainPage.Navigation.PushPopupAsync(dialog, false);
             await dialog.PopupClosedTask;
             // A cancelled dialog still downloads; it only saves an empty comment.
-            comment = dialog.Result == InputDialogResult.OK
+            comment = dialog.Result == DialogResult.Ok
                 ? dialog.Text
                 : "";
 
@@ -758,7 +758,7 @@ namespace loadpad.Classes
                     for (int i = count; i < producer.TotalFramesCountReceived; i++)
                     {
                         currentTime += GetPreciseTime(i);
-                        IMeasurementData item = new MeasurementData(lastItem, device, currentTime, true);
+                        IMeasurementData item = MeasurementDataFactory.Create(lastItem, device, currentTime, true);
                         dataList.Add(ref item);
 					}
                     count = dataList.Count;
@@ -810,7 +810,7 @@ namespace loadpad.Classes
                         catch (Exception) { }
                         // The frame is copied from the source with a new time on the regular grid
                         // at newIndex.
-                        MeasurementData item = new MeasurementData(dataList[(int)index], device, GetPreciseTime(newIndex));
+                        MeasurementData item = MeasurementDataFactory.Create(dataList[(int)index], device, GetPreciseTime(newIndex));
                         newDataList.Add(item);
                     }
                     if (newCount != newDataList.Count)// for debug purposes

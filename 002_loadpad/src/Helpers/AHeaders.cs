@@ -91,8 +91,8 @@ namespace loadpad.Helpers
                     }
 
                     //device color without alpha channel
-                    string hexcolor = GetHexColor((device as Helpers.IPdoDeviceDescription).TotalColor, false);
-                    hexcolor = RemoveAlphaChannel(hexcolor);
+                    string hexcolor = (device as Helpers.IPdoDeviceDescription).TotalColor.GetHexColor(false);
+                    hexcolor = hexcolor.RemoveAlphaChannel();
                     // Colour strings are written null-terminated.
                     header[i].DeviceColor = Encoding.UTF8.GetBytes(hexcolor + "\0");
 
@@ -119,7 +119,7 @@ namespace loadpad.Helpers
 
                         // for zone color
                         string sensorhexcolor = device.Zones[sensorcount].ColorName;
-                        sensorhexcolor = RemoveAlphaChannel(sensorhexcolor);
+                        sensorhexcolor = sensorhexcolor.RemoveAlphaChannel();
                         // Per-zone colour comes from the zone's ColorName, also without alpha and
                         // null-terminated.
                         header[i].SensorColors[sensorcount] = Encoding.UTF8.GetBytes(sensorhexcolor + "\0");

@@ -220,7 +220,7 @@ namespace loadpad.Helpers
                     // the first force of that frame.
                     if (i % ((IDescriptionWithAreas)rawData.Device).SensorCount == 0)
                     {
-                        IMeasurementData data = new MeasurementData(rawData, false);
+                        IMeasurementData data = MeasurementDataFactory.Create(rawData, false);
                         for (var j = 0; j < ((IDescriptionWithAreas)rawData.Device).SensorCount; j++)
                         {
                             data.SetForce(j, rawData.Forces[i + j]);
@@ -468,7 +468,7 @@ namespace loadpad.Helpers
                             for (var i = 0; i < framesCount; i++)
                             {
                                 var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                IMeasurementData newData = new MeasurementData(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                                IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
                                 if (!synchronizeAfterReconnect)
                                 {
                                     newData.CopyForces(lastData.GetForces());
@@ -540,7 +540,7 @@ namespace loadpad.Helpers
                         for (var i = 0; i < FramesAddNum; i++)
                         {
                             var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                            IMeasurementData newData = new MeasurementData(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                            IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
                             if (!synchronizeAfterReconnect)
                             {
                                 newData.CopyForces(lastData.GetForces());
@@ -631,7 +631,7 @@ namespace loadpad.Helpers
                     for (var i = 0; i < framesCount; i++)
                     {
                         var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                        IMeasurementData newData = new MeasurementData(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                        IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
                         if (!synchronizeAfterReconnect)
                         {
                             newData.CopyForces(lastData.GetForces());
@@ -732,7 +732,7 @@ namespace loadpad.Helpers
                                 for (var i = 0; i < fN; i++)
                                 {
                                     var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                    IMeasurementData newData = new MeasurementData(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)Device).SensorCount);
+                                    IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)Device).SensorCount);
                                     if (!synchronizeAfterReconnect)
                                     {
                                         newData.CopyForces(lastData.GetForces());
@@ -855,7 +855,7 @@ namespace loadpad.Helpers
                         // desync check in Produce skips it and does not treat the filled gap as
                         // drift.
                         _wasRecoveredFrame = true;
-                        IMeasurementData recoveredData = new MeasurementData(data, true);
+                        IMeasurementData recoveredData = MeasurementDataFactory.Create(data, true);
 
                         // Each recovered frame is labelled with its missing parcel's number.
                         // Example: current 10, three lost gives 7, 8 and 9, with all frames of one

@@ -139,7 +139,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
             {
                 FMessage = new float[3] { 1.1f, 2.2f, 3.3f };
                 string patientID = LibGlobalSettings.Settings.PatientID;
-                byte[] crypt = CryptClass.GetCrypt(serverside: true);
+                byte[] crypt = CryptClass.GetCrypt(true, true);
                 await SRHubConnection.InvokeAsync("TestConnectMessage", patientID.Length, crypt);
             }
             catch (Exception)
@@ -187,7 +187,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
                 if (IsConnected)
                 {
                     int[] messageHead = new int[3] { senscount, maxForce, multy };
-                    byte[] crypt = CryptClass.GetCrypt(serverside: true);
+                    byte[] crypt = CryptClass.GetCrypt(true, true);
                     await SRHubConnection.InvokeAsync("ServicePass", colors, messageHead, DeviceName, UserName.Length, crypt, DevCount, sessionID);
                 }
             }
@@ -211,7 +211,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
             {
                 if (IsConnected)
                 {
-                    byte[] crypt = CryptClass.GetCrypt(serverside: true);
+                    byte[] crypt = CryptClass.GetCrypt(true, true);
                     float[] messagehead = new float[8]
                     {
                         LibGlobalSettings.Settings.LowerLimit,
@@ -246,7 +246,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
             {
                 if (IsConnected)
                 {
-                    byte[] crypt = CryptClass.GetCrypt(serverside: true);
+                    byte[] crypt = CryptClass.GetCrypt(true, true);
                     IZone[] zones = ((IDescriptionWithAreas)device).Zones;
                     float[] array = new float[zones.Length];
                     for (int i = 0; i < zones.Length; i++)

@@ -266,7 +266,7 @@ namespace loadpad.Helpers
         /// Lengths are told apart by whether a leading '#' is present; a six-character or other
         /// value is returned unchanged.
         /// </summary>
-        public static string RemoveAlphaChannel(string color)
+        public static string RemoveAlphaChannel(this string color)
         {
             switch (color.Length)
             {
@@ -345,7 +345,7 @@ namespace loadpad.Helpers
                 layout.IsEnabled = value;
         }
 
-        public static void ShowProgress(SfBusyIndicator busyIndicator, string message, bool blockParent = true)
+        public static void ShowProgress(this SfBusyIndicator busyIndicator, string message, bool blockParent = true)
         {
             // A second call while already busy is ignored, so the first message and parent state
             // stay in place.
@@ -373,21 +373,21 @@ namespace loadpad.Helpers
             }
         }
 
-        public static void HideProgress(SfBusyIndicator busyIndicator)
+        public static void HideProgress(this SfBusyIndicator busyIndicator)
         {
             // The parent is re-enabled even if ShowProgress was called without blocking it.
             SetParentEnabled(busyIndicator, true);
             busyIndicator.IsBusy = false;
         }
 
-        public static bool IsPdoFile(string filename)
+        public static bool IsPdoFile(this string filename)
         {
             if (String.IsNullOrWhiteSpace(filename)) return false;
 
             return System.IO.Path.GetExtension(filename.ToLower()) == ".pdo";
         }
 
-        public static void TrackError(Exception e, KeyValuePair<string, string> additionalInfo = default(KeyValuePair<string, string>))
+        public static void TrackError(this Exception e, params KeyValuePair<string, string>[] additionalInfo)
         {
             var dictionary = new Dictionary<string, string>
             {
@@ -399,8 +399,8 @@ namespace loadpad.Helpers
                 dictionary.Add("inner exception", e.InnerException.Message);
 
             // A default pair has a null key, which marks that no extra info was given.
-            if (additionalInfo.Key != null)
-                dictionary.Add(additionalInfo.Key, additionalInfo.Value);
+            foreach (var info in additionalInfo)
+                if (info.Key != null) dictionary.Add(info.Key, info.Value);
 
             Crashes.TrackError(e, dictionary);
         }
