@@ -196,7 +196,7 @@ namespace loadpad.Helpers
             return millis * 10000;
         }
 
-        public static void SetText(Label label, double value, int precision, bool condition = true, string prefix = "", string suffix = "")
+        public static void SetText(this Label label, double value, int precision = 0, bool condition = true, string prefix = "", string suffix = "")
         {
             if (label == null)
                 return;
