@@ -94,7 +94,7 @@ namespace loadpad.Popup
         /// Each button goes in the next free grid column, so the order of the Add calls gives the
         /// left to right order.
         /// </summary>
-        private void AddButton(string name, Color backgroundColor, string title, EventHandler<EventArgs> handler)
+        private void AddButton(string name, Color backgroundColor, string title, EventHandler handler)
         {
             var button = new Button
             {
@@ -113,7 +113,7 @@ namespace loadpad.Popup
 
         private void AddOkButton()
         {
-            AddButton("Ok", Color.Black, Resource.localization.btn_ok, OnBtnOkClicked);
+            AddButton("Ok", Color.Black, "Ok", OnBtnOkClicked);
             // This styles only the first child, so when several buttons are added the first one is
             // restyled each time and later ones keep the black background.
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
@@ -123,7 +123,7 @@ namespace loadpad.Popup
 
         private void AddYesButton()
         {
-            AddButton("Yes", Color.Black, Resource.localization.btn_yes, OnBtnYesClicked);
+            AddButton("Yes", Color.Black, "Yes", OnBtnYesClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");
@@ -132,7 +132,7 @@ namespace loadpad.Popup
 
         private void AddNoButton()
         {
-            AddButton("No", Color.Black, Resource.localization.btn_no, OnBtnNoClicked);
+            AddButton("No", Color.Black, "No", OnBtnNoClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");
@@ -140,7 +140,7 @@ namespace loadpad.Popup
 
         private void AddCancelButton()
         {
-            AddButton("Cancel", Color.Black, Resource.localization.btn_cancel, OnBtnCancelClicked);
+            AddButton("Cancel", Color.Black, "Cancel", OnBtnCancelClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");
