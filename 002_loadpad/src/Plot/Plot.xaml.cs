@@ -843,7 +843,7 @@ namespace loadpad.Plot
             }
 
             double zPos = 0;
-            var start = Trackk.getTime();
+            Trackk.getTime();
 
             ZoomBehevior.EnableZooming = false;
             // zPos is the absolute axis fraction under the trackball: the trackball fraction alone
