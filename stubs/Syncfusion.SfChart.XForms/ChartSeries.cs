@@ -62,6 +62,10 @@ namespace Syncfusion.SfChart.XForms
         public bool EnableAntiAliasing { get; set; }
     }
 
+    public class ColumnSeries : CartesianSeries
+    {
+    }
+
     public class ChartDataPoint
     {
         public ChartDataPoint(object xValue, double yValue)
