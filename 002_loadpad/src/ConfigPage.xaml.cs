@@ -2,6 +2,7 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Services;
+using Rg.Plugins.Popup.Extensions;
 using loadpad.Popup;
 using loadpad.Classes;
 using CommonLib.Interfaces;

@@ -183,11 +183,13 @@ namespace loadpad {
 		}
 
 		void AutostoringSwitchToggled (object sender, ToggledEventArgs args) {
-			// Turning autostoring on or off also clears its two sub-options, so they start off
-			// whenever it is enabled again.
+			// Turning autostoring off also clears its two sub-options, so they start off whenever
+			// it is enabled again; turning it on (also when the stored value is bound) keeps them.
 			UpdateInterface ();
-			WithASCIISwitch.IsToggled = false;
-			WithCommentsSwitch.IsToggled = false;
+			if (!args.Value) {
+				WithASCIISwitch.IsToggled = false;
+				WithCommentsSwitch.IsToggled = false;
+			}
 		}
 
 		void BiofeedbackGoodButtonClick (object sender, EventArgs e) {
