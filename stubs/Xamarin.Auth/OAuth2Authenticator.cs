@@ -50,7 +50,7 @@ namespace Xamarin.Auth
         public Exception Exception { get; }
     }
 
-    public class OAuth2Authenticator
+    public partial class OAuth2Authenticator
     {
         internal static readonly HttpClient Http = new HttpClient();
         private readonly string scope;

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity, PageRenderer and alert handling; no drawing.
+// Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity, PageRenderer, ViewRenderer and alert handling; no drawing.
 // Hooks for the launcher and tests:
 //   Alerts.Open             open DisplayAlert / DisplayActionSheet requests (AlertArguments / ActionSheetArguments), oldest first
 //   Alerts.Answer(button)   answers the newest open alert that has this button; false if none has it
@@ -90,6 +90,22 @@ namespace Xamarin.Forms.Platform.Android
         internal void SetElement(Page page) => OnElementChanged(new ElementChangedEventArgs<Page>(null, page));
     }
 
+    public class ViewRenderer : global::Android.Views.View
+    {
+        public ViewRenderer(AContext context)
+        {
+            Context = context;
+        }
+
+        public AContext Context { get; }
+
+        protected virtual void OnElementChanged(ElementChangedEventArgs<View> e)
+        {
+        }
+
+        internal void SetElement(View view) => OnElementChanged(new ElementChangedEventArgs<View>(null, view));
+    }
+
     public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
     {
         public ElementChangedEventArgs(TElement oldElement, TElement newElement)
@@ -104,9 +120,10 @@ namespace Xamarin.Forms.Platform.Android
     }
 
     // Pages shown are platform-enabled, get their exported renderer once, and appear and disappear as navigation changes.
+    // Their views (and views added later) with an exported renderer get it once too.
     internal static class Screen
     {
-        private static readonly ConditionalWeakTable<Page, object> seen = new ConditionalWeakTable<Page, object>();
+        private static readonly ConditionalWeakTable<Element, object> seen = new ConditionalWeakTable<Element, object>();
         private static Dictionary<Type, Type> renderers;
         private static AActivity activity;
 
@@ -154,6 +171,11 @@ namespace Xamarin.Forms.Platform.Android
             {
                 seen.Add(page, null);
                 Render(page);
+                foreach (var element in page.Descendants())
+                {
+                    RenderView(element);
+                }
+                page.DescendantAdded += (s, e) => RenderView(e.Element);
                 if (page is NavigationPage nav)
                 {
                     nav.Pushed += (s, e) =>
@@ -179,11 +201,25 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
-        private static void Render(Page page)
+        private static void RenderView(Element element)
+        {
+            if (element is View view && !seen.TryGetValue(view, out _))
+            {
+                seen.Add(view, null);
+                Render(view);
+            }
+        }
+
+        private static void Render(VisualElement element)
         {
             if (renderers == null)
             {
                 renderers = new Dictionary<Type, Type>();
+                // Android loads all of the app's assemblies at start, so their renderers are found.
+                foreach (var name in activity.GetType().Assembly.GetReferencedAssemblies())
+                {
+                    Assembly.Load(name);
+                }
                 foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     foreach (var export in asm.GetCustomAttributes<ExportRendererAttribute>())
@@ -192,11 +228,13 @@ namespace Xamarin.Forms.Platform.Android
                     }
                 }
             }
-            for (var type = page.GetType(); type != null; type = type.BaseType)
+            for (var type = element.GetType(); type != null; type = type.BaseType)
             {
                 if (renderers.TryGetValue(type, out var renderer))
                 {
-                    ((PageRenderer)Activator.CreateInstance(renderer, activity)).SetElement(page);
+                    var made = Activator.CreateInstance(renderer, activity);
+                    (made as PageRenderer)?.SetElement((Page)element);
+                    (made as ViewRenderer)?.SetElement((View)element);
                     return;
                 }
             }
