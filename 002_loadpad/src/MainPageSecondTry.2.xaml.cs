@@ -50,7 +50,7 @@ namespace loadpad
 					{
 						idev.NeedReconnect = false;
 						idev.RegisterCallback(this);
-						idev.Connect(canBeAutoconnected: true);
+						idev.Connect(isManualConnection: false);
 						// The short pause spaces out the Connect calls, so the devices do not all
 						// start connecting in the same instant.
 						await Task.Delay(100);

@@ -16,6 +16,7 @@ using loadpad.Popup;
 using loadpad.FilesPages;
 using loadpad.FilesPagesHelpers;
 using Rg.Plugins.Popup.Extensions;
+using Mathematics = CommonLib.Classes.Mathematics;
 using static loadpad.Helpers.FileListClass;
 
 namespace loadpad
@@ -94,6 +95,7 @@ namespace loadpad
                         firstDevice.SendStartMeasurementCommand();
                         secondDevice.RegisterCallback(this);
                         secondDevice.SendStartMeasurementCommand();
+                        _maxMeasurementTime = TimeSpan.FromSeconds(LibGlobalSettings.Settings.MeasurementTime);
                         IsMeasurementStarted = true;
                         DoMeasurementTimer();
 
@@ -112,7 +114,7 @@ namespace loadpad
                     {
                         // With load on the first (left) device, both feet's totals are taken
                         // together, so the ratio between them is known at that moment.
-                        _cvalues[0][0] = GetTotalForce(LeftRightEnum.Left); _cvalues[1][0] = GetTotalForce(LeftRightEnum.Right);
+                        _cvalues[0][0] = GetAverageTotalForce(LeftRightEnum.Left, firstDevice, secondDevice); _cvalues[1][0] = GetAverageTotalForce(LeftRightEnum.Right, firstDevice, secondDevice);
                         DoBipedalCalibration(4);
                     }
                     else DoBipedalCalibration(8);
@@ -122,7 +124,7 @@ namespace loadpad
                 case 4:
                     if (await LoadDevice(secondDevice))
                     {
-                        _cvalues[0][1] = GetTotalForce(LeftRightEnum.Left); _cvalues[1][1] = GetTotalForce(LeftRightEnum.Right);
+                        _cvalues[0][1] = GetAverageTotalForce(LeftRightEnum.Left, firstDevice, secondDevice); _cvalues[1][1] = GetAverageTotalForce(LeftRightEnum.Right, firstDevice, secondDevice);
                         DoBipedalCalibration(5);
                     }
                     else DoBipedalCalibration(8);
@@ -142,9 +144,9 @@ namespace loadpad
                     break;
 
                 case 7:
-                    // CalculateCB returning false means the captured totals gave no usable
-                    // factors, which counts as a failure.
-                    if (CalculateCB(out _L, out _R))
+                    // TryCalculateCalibrationFactors returning false means the captured totals gave
+                    // no usable factors, which counts as a failure.
+                    if (TryCalculateCalibrationFactors(out _L, out _R, firstDevice, secondDevice))
                     {
                         // The value from the right-hand result goes to the left device and the
                         // left-hand result goes to the right device.
@@ -218,7 +220,7 @@ namespace loadpad
 
             try
             {
-                await Navigation.PushAsync(new OptionPages.SettingsPageNew(App.IsIOS), false);
+                await Navigation.PushAsync(new NewSettingsPage(), false);
             }
             catch (Exception ex)
             {

@@ -25,6 +25,7 @@ using static loadpad.Helpers.GlobalSettings;
 using static loadpad.Helpers.MeasurementDataProducer;
 using CommonLib.Classes.Files;
 using Page = Xamarin.Forms.Page;
+using Mathematics = CommonLib.Classes.Mathematics;
 
 // ReSharper disable PossiblyMistakenUseOfChar
 
@@ -340,6 +341,7 @@ namespace loadpad
 		{
 			InspectStartService = false;
 			var serviceCounter = 0;
+			var prevCurCount = 0;
 
 			plotV.RefreshSeries();
 
@@ -364,14 +366,13 @@ namespace loadpad
 
 				if (MeasurementTime > _maxMeasurementTime)
 				{
-					StopMeasurement(StopMeasurementReason.TimeIsUp);
+					StopMeasurement(StopMeasurementReason.MaxTimeReached);
 					return false; // runs only once
 				}
 
 				if (ConnectedDevices.Any(device => device.IsStreamStarted) ||
 				    ConnectedDevices.Any(device => device.ErrorMessage.Length > 0))
 				{
-					FLC.AccValues.Add(new AccData(ConnectedDevices[0]));
 					InspectStartService = true;
 				}
 
@@ -389,7 +390,7 @@ namespace loadpad
 
 				if (!IsMeasurementStarted) // stop button was pressed
 				{
-					StopMeasurement(StopMeasurementReason.ButtonWasPressed);
+					StopMeasurement(StopMeasurementReason.ButtonPressed);
 					TrackballOptionsButton.IsEnabled = true;
 					return false; // runs only once
 				}
@@ -438,7 +439,7 @@ namespace loadpad
 
 				FLC.TotalCount++;
 
-				if (MeasurementDataProducer.FConnecting)
+				if (MeasurementDataProducer.ConnectionLost)
 				{
 					var errorMessage = "Unknown error";
 					foreach (var bleDevice in ConnectedDevices)
@@ -470,6 +471,44 @@ namespace loadpad
 
 				return true;
 			});
+		}
+
+		/// <summary>
+		/// Time since the measurement started.
+		/// </summary>
+		private TimeSpan MeasurementTime => DateTime.Now - StartMeasureTime;
+
+		/// <summary>
+		/// Set by a timer tick's checks when the measurement cannot go on.
+		/// </summary>
+		private bool ErrorOccured { get; set; }
+
+		private bool ErrorHadOccured()
+		{
+			// A too small MTU cuts the parcels, so their data cannot be used.
+			ErrorOccured |= MeasurementDataProducer.IsBadMtu;
+			return ErrorOccured;
+		}
+
+		private bool TestCorruptedData()
+		{
+			return MeasurementDataProducer.CorruptedData;
+		}
+
+		/// <summary>
+		/// The check before an OBM run lasts three seconds; then the OBM run starts, unless the
+		/// check found data that was too high.
+		/// </summary>
+		private void TestMeasurementTime()
+		{
+			if (ForceReceiveType == ForceReceiveTypes.TestBeforeOBM && MeasurementTime > TimeSpan.FromSeconds(3))
+				_ = StartObmMeasurement(false);
+		}
+
+		private async void ShowObmErrorStop(string message)
+		{
+			StopMeasurement(StopMeasurementReason.ConnectionLost);
+			await DisplayAlert(Consts.ProgramCaption, message, "Ok");
 		}
 
 		private void CreateBackupHeader()

@@ -42,7 +42,7 @@ namespace loadpad
                     await WaitForBackgroundRecalc(false);
                     TotalStatistic statistic = new TotalStatistic(PdoDataset.PD);
                     CalculationOptions options;
-                    if (this.CutOption)
+                    if (CutOption)
                     {
                         // The trackball layout is refreshed on the main thread and then given 500
                         // ms, so the marker indices read below come from the updated layout.
@@ -686,6 +686,28 @@ namespace loadpad
             }
         }
 
+        /// <summary>
+        /// The name of a cut of the open file: the file's name and the cut period, with ':'
+        /// replaced by '-'.
+        /// </summary>
+        private string GetCutMeasFileNameBase()
+        {
+            return Path.GetFileNameWithoutExtension(_openFileName) + "_[" + plotV.GetCutPeriond().Replace(':', '-') + "]";
+        }
+
+        /// <summary>
+        /// Saves the record, or only its cut, as a PDO file with the comment.
+        /// </summary>
+        private void SaveClass(string comment)
+        {
+            var accelerationValues = LibGlobalSettings.Settings.Acceleration ? FileListClass.FLC.AccValues : null;
+            if (CutOption)
+                _saveClass.SaveStandartPDO(accelerationValues, null, _loadedFileHeader, false, comment,
+                    GetCutMeasFileNameBase(), false, plotV.LeftIndxDL[0], plotV.RigthIndxDL[1]);
+            else
+                _saveClass.SaveStandartPDO(accelerationValues, null, _loadedFileHeader, false, comment);
+        }
+
         private async void SaveASCIIButtonClick(object sender, EventArgs args)
         {
             if (FileListClass.FLC.IsEmpty || isASCIISaving)
@@ -865,8 +887,8 @@ namespace loadpad
                     curTime = FileListClass.FLC.MaxTime;
                 }
                 timeLabel.RealTime = TimeSpan.FromSeconds(curTime);
-                timeLabel.UseCut = this.CutOption;
-                if (this.CutOption)
+                timeLabel.UseCut = CutOption;
+                if (CutOption)
                 {
                     int iCut = DependencyService.Get<IXFormToNativeValueChartTranslator>().SecondPositionIndex();
                     var curTimeCut = FileListClass.FLC.GetTimeFromIndex(iCut);

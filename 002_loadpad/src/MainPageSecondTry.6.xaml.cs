@@ -14,6 +14,7 @@ using Xamarin.Forms.Xaml;
 using static loadpad.Helpers.FileListClass;
 using static loadpad.Helpers.MeasurementDataProducer;
 using static loadpad.Helpers.Utilities;
+using Mathematics = CommonLib.Classes.Mathematics;
 
 namespace loadpad
 {
@@ -467,7 +468,7 @@ namespace loadpad
 								// labels keep their old text and it adds nothing to the total.
 								if (i >= dataList.Count)
 									continue;
-								value = dataList.GetValueForDisplay(i);
+								value = dataList.GetValueForDisplay(i, 0);
 								// A negative value leaves both labels unchanged and is not summed.
 								if (value >= 0)
 								{
@@ -518,6 +519,15 @@ namespace loadpad
 					TotalForceLabel.Text =
 						totalForce.ToString("F" + format) + " " + LibGlobalSettings.Settings.DataUnits;
 			}
+		}
+
+		/// <summary>
+		/// Sets the text of a device's force or step label; a missing label is skipped.
+		/// </summary>
+		private static void Label(Label label, string text)
+		{
+			if (label != null)
+				label.Text = text;
 		}
 
 		private bool IsTotalForceVisible()

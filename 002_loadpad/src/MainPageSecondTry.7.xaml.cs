@@ -229,6 +229,52 @@ namespace loadpad
         }
 
         /// <summary>
+        /// Ends a running measurement: the devices stop streaming, the measurement service stops,
+        /// the user is told why, and a recording (not a calibration or the check before an OBM
+        /// run) is offered for saving. A call after the stop does nothing.
+        /// </summary>
+        private void StopMeasurement(StopMeasurementReason reason)
+        {
+            if (!IsMeasurementStarted)
+                return;
+
+            var receiveType = ForceReceiveType;
+            IsMeasurementStarted = false;
+            ForceReceiveType = ForceReceiveTypes.None;
+            foreach (var device in ConnectedDevices)
+            {
+                if (device.Ready)
+                {
+                    device.UnregisterCallback(this);
+                    device.SendStopMeasurementCommand(DateTime.Now);
+                }
+            }
+            DependencyService.Get<IMainActivity>().StopMeasurement();
+            SetStartButtonText("Start");
+
+            if (receiveType == ForceReceiveTypes.TestBeforeOBM)
+                _ = Popup.LoadIndicator.Hide();
+
+            string message = reason switch
+            {
+                StopMeasurementReason.ButtonPressed or StopMeasurementReason.BipedalCalibration => null,
+                StopMeasurementReason.MaxTimeReached => "Measurement time is over",
+                StopMeasurementReason.ConnectionLost => "Connection to the sensor is lost",
+                StopMeasurementReason.CorruptedData => DataTooHighMessage,
+                StopMeasurementReason.NeedToResend => "The sensor has to send its data again",
+                StopMeasurementReason.ServiceNotStarted => "No data came from the sensors",
+                StopMeasurementReason.RadioModuleError => "Radio module error",
+                StopMeasurementReason.DisbalanceError => "The force stays at zero. Check the insoles and make zero measurement.",
+                _ => "Measurement stopped: " + reason
+            };
+            if (message != null)
+                DependencyService.Get<IMainActivity>().MakeLongToast(message);
+
+            if (receiveType == ForceReceiveTypes.None)
+                InitFileSaving(reason);
+        }
+
+        /// <summary>
         /// Returns the average total force of the last three measured values of the requested side
         /// </summary>
         private int GetAverageTotalForce(LeftRightEnum leftRight, IBleDevice firstDevice, IBleDevice secondDevice)

@@ -31,6 +31,12 @@ namespace loadpad
             PhoneBatteryLow = 4,
             SilentCheck = 5,
             CorruptedData = 6,
+            BipedalCalibration = 7,
+            ErrorOccured = 8,
+            NeedToResend = 9,
+            ServiceNotStarted = 10,
+            RadioModuleError = 11,
+            DisbalanceError = 12,
         }
     }
 }

@@ -242,7 +242,7 @@ namespace loadpad
         private readonly object listLocker = new object();
         private readonly object locker = new object();
 
-        private (string address, int channel) _sensorForBiofeedback = SensorNotSelected;
+        private (string Label, int SensorNo) _sensorForBiofeedback = SensorNotSelected;
 
         private readonly string DataTooHighMessage = "Data values are too high." + Environment.NewLine +
                                                      "Make zero measurement and try again.";
@@ -294,7 +294,7 @@ namespace loadpad
             FileListClass.FLC.Parent = this;
 
 
-            _saveClass = SaveClass.Instanse();
+            _saveClass = loadpad.SaveClass.Instanse();
             _saveClass.FileSaved += SaveClassFileSaved;
             _saveClass.FileSavingError += SaveClassFileSavingError;
 
