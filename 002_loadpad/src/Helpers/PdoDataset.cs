@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using CommonLib.Classes;
 using CommonLib.Classes.Mathematics;
 using CommonLib.Interfaces;
@@ -13,7 +14,7 @@ public class PdoDataset : PdoHeader
     {
         get
         {
-            return (IPdoDeviceDescription[])(object)base.DeviceDescriptions;
+            return base.DeviceDescriptions?.Cast<IPdoDeviceDescription>().ToArray();
         }
         set
         {

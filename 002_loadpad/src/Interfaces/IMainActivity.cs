@@ -38,6 +38,8 @@ namespace loadpad
 
         void StartMeasurement();
 
+        void StopMeasurement();
+
         void ForcePosition();
 
         /// <summary>
