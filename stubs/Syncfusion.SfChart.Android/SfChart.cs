@@ -53,6 +53,14 @@ namespace Com.Syncfusion.Charts
 
         public ChartAxis PrimaryAxis => forms.PrimaryAxis == null ? null : new ChartAxis(forms.PrimaryAxis);
 
+        // The screen x of an axis value: the visible range runs across SeriesClipRect.
+        public float ValueToPoint(ChartAxis axis, double value)
+        {
+            double start = axis.Forms.CoefficientToValue(0), end = axis.Forms.CoefficientToValue(1);
+            RectF clip = SeriesClipRect;
+            return (float)(clip.Left + (value - start) / (end - start) * (clip.Right - clip.Left));
+        }
+
         public void TouchDown(float x, float y) => Each(t => t.OnTouchDown(x, y));
 
         public void TouchMove(float x, float y) => Each(t => t.OnTouchMove(x, y));
@@ -133,6 +141,8 @@ namespace Com.Syncfusion.Charts
         {
             this.axis = axis;
         }
+
+        internal XForms.ChartAxis Forms => axis;
 
         public double ZoomFactor
         {

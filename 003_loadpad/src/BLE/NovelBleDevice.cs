@@ -12,6 +12,7 @@ using System;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using CommonLib.Classes;
+using loadpad.BleNovel;
 using loadpad.Classes;
 using loadpad.Droid.BLE;
 using loadpad.Droid.Helpers;
@@ -20,7 +21,7 @@ using Xamarin.Forms;
 
 namespace loadpad.BLE
 {
-    public sealed class NovelBleDevice : NovelBleDeviceBase, IAndroidBleDevice
+    public sealed class NovelBleDevice : NovelBleDeviceBase, IAndroidBleDevice, IBleExecutorListener
     {
         /// <summary>
         /// Queues GATT operations and is also the callback handed to ConnectGatt. It is created

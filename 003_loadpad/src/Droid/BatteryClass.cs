@@ -8,6 +8,7 @@ using Android.App;
 using Android.Content;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.BatteryClass))]
 namespace loadpad.Droid
 {
     /// <summary>

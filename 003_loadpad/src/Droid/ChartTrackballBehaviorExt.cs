@@ -127,6 +127,25 @@ namespace loadpad.Droid
             };
         }
 
+        /// <summary>
+        /// The screen x of a time (OADate) on the chart, or 0 when it lies outside the shown part.
+        /// </summary>
+        public float GetPreviousTime(double time)
+        {
+            var position = AbsChartPosition(time);
+            return position < 0 || position > 1 ? 0 : Chart.ValueToPoint(Chart.PrimaryAxis, time);
+        }
+
+        /// <summary>
+        /// Where a time (OADate) lies in the shown part of the time axis: 0 at its left edge, 1 at
+        /// its right edge.
+        /// </summary>
+        public double AbsChartPosition(double time)
+        {
+            var clip = Chart.SeriesClipRect;
+            return (Chart.ValueToPoint(Chart.PrimaryAxis, time) - clip.Left) / (clip.Right - clip.Left);
+        }
+
         public void UseStatisticTrackBall(bool useStatisticLabel)
         {
             UseStatistic = useStatisticLabel;

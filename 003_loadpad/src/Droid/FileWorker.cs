@@ -7,6 +7,7 @@ using Android.OS;
 using Android.Content;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.FileWorker))]
 namespace loadpad.Droid
 {
     class FileWorker : Android.App.Activity, IFileWorker

@@ -120,7 +120,7 @@ namespace loadpad.Droid
             SetPermissions();
 
             base.OnCreate(bundle);
-            Popup.Init(this);
+            Rg.Plugins.Popup.Popup.Init(this);
 
             Xamarin.Essentials.Platform.Init(this, bundle);
 
@@ -128,6 +128,9 @@ namespace loadpad.Droid
             Forms.SetFlags("FastRenderers_Experimental");
             Xamarin.Forms.Forms.Init(this, bundle);
             SfPopupLayoutRenderer.Init();
+            // The app reaches this running activity through DependencyService.
+            DependencyService.RegisterSingleton<IMainActivity>(this);
+            DependencyService.RegisterSingleton<IVersionData>(this);
             LoadApplication(new App());
             global::Android.OS.Process.SetThreadPriority(global::Android.OS.ThreadPriority.UrgentDisplay);
 

@@ -7,7 +7,6 @@ using CommonLib.Classes;
 using CommonLib.Interfaces;
 using loadpad.Acceleration;
 using loadpad.Classes;
-using loadpad.Droid.Classes;
 using loadpad.Helpers;
 using loadpad.Interfaces;
 using System;
@@ -258,7 +257,7 @@ namespace loadpad.Droid
                 foreach (var device in Devices)
                 {
                     device.UnregisterCallback(this);
-                    device.SynchForTimer = SYNCTimer.NONE;
+                    device.SynchForTimer = SYNCTimer.TimerDisabled;
                 }
             }
             IsMeasurementStarted = false;

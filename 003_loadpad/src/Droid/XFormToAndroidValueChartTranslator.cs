@@ -10,6 +10,7 @@ using CommonLib.Interfaces;
 using Android.App;
 using loadpad.Helpers;
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.XFormToAndroidValueChartTranslator))]
 namespace loadpad.Droid
 {
 	/// <summary>

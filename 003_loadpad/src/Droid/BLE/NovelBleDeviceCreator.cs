@@ -2,6 +2,7 @@ using loadpad.BLE;
 using loadpad.BleNovel;
 using loadpad.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.BLE.NovelBleDeviceCreator))]
 namespace loadpad.Droid.BLE
 {
     public class NovelBleDeviceCreator : IBleDeviceCreator

@@ -11,6 +11,7 @@ using loadpad.BLE;
 using loadpad.BleNovel;
 using loadpad.Helpers;
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.BLE.NovelBleManager))]
 namespace loadpad.Droid.BLE
 {
     /// <summary>

@@ -5,6 +5,7 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using loadpad.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(loadpad.Droid.Helpers.DeviceKeyboard))]
 namespace loadpad.Droid.Helpers
 {
     public class DeviceKeyboard : IShowKeyboard

@@ -8,12 +8,12 @@ namespace loadpad.Droid.Helpers
         /// Both types use the standard hyphenated text form, so converting through strings keeps
         /// the value.
         /// </summary>
-        public static UUID FromGuid(System.Guid guid)
+        public static UUID FromGuid(this System.Guid guid)
         {
             return UUID.FromString(guid.ToString());
         }
 
-        public static System.Guid FromUuid(UUID uuid)
+        public static System.Guid FromUuid(this UUID uuid)
         {
             // A null UUID maps to Guid.Empty instead of throwing.
             if (uuid == null)
@@ -31,7 +31,7 @@ namespace loadpad.Droid.Helpers
             return guid.ToString() == uuid.ToString();
         }
 
-        public static bool AreEqual(UUID uuid, System.Guid guid)
+        public static bool AreEqual(this UUID uuid, System.Guid guid)
         {
             return AreEqual(guid, uuid);
         }
