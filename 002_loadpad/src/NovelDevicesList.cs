@@ -143,6 +143,7 @@ namespace loadpad
         public void DoCollectionChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(e);
+            PropertyChanged?.Invoke(this, e);
         }
 
         public void DoCollectionChanged()
@@ -192,8 +193,8 @@ namespace loadpad
         }
 
         /// <summary>
-        /// RaisePropertyChanged raises this event, while DoCollectionChanged(sender, e) goes
-        /// through the base OnPropertyChanged.
+        /// RaisePropertyChanged and DoCollectionChanged(sender, e) raise this event; the latter also
+        /// raises the base collection's.
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
 

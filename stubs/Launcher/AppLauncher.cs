@@ -166,7 +166,7 @@ namespace loadpad.Launcher
         }
 
         // Switch on when stubs/Insole lands: its loader creates, registers and returns the insoles of the device list file.
-        private static IEnumerable<SimulatedPeripheral> LoadInsoles(string file) => Array.Empty<SimulatedPeripheral>();
+        private static IEnumerable<SimulatedPeripheral> LoadInsoles(string file) => InsoleSimulator.Insole.Load(file);
 
         // Lets the main loop run what is due now and what that posts, then prints the screen and the new log lines.
         private string Show(string reply)

@@ -27,6 +27,7 @@ namespace Xamarin.Forms
             Device.PlatformServices = new AndroidPlatformServices(activity);
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
+            DependencyService.Register<IDeserializer, PropertiesDeserializer>();
             if (!subscribed)
             {
                 subscribed = true;
@@ -63,6 +64,36 @@ namespace Xamarin.Forms
     internal class SystemResourcesProvider : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();
+    }
+
+    // Application.Properties, kept as text values in a file in the app's data folder.
+    internal class PropertiesDeserializer : IDeserializer
+    {
+        private static string File => Path.Combine(global::Android.StandIn.Phone.DataFolder, "properties.json");
+
+        public Task<System.Collections.Generic.IDictionary<string, object>> DeserializePropertiesAsync()
+        {
+            var values = System.IO.File.Exists(File)
+                ? System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(System.IO.File.ReadAllText(File))
+                : new System.Collections.Generic.Dictionary<string, string>();
+            var properties = new System.Collections.Generic.Dictionary<string, object>();
+            foreach (var pair in values)
+            {
+                properties[pair.Key] = pair.Value;
+            }
+            return Task.FromResult<System.Collections.Generic.IDictionary<string, object>>(properties);
+        }
+
+        public Task SerializePropertiesAsync(System.Collections.Generic.IDictionary<string, object> properties)
+        {
+            var values = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (var pair in properties)
+            {
+                values[pair.Key] = pair.Value?.ToString();
+            }
+            System.IO.File.WriteAllText(File, System.Text.Json.JsonSerializer.Serialize(values));
+            return Task.CompletedTask;
+        }
     }
 
     internal class AndroidPlatformServices : IPlatformServices

@@ -399,7 +399,7 @@ namespace loadpad.Helpers
                 dictionary.Add("inner exception", e.InnerException.Message);
 
             // A default pair has a null key, which marks that no extra info was given.
-            foreach (var info in additionalInfo)
+            foreach (var info in additionalInfo ?? new KeyValuePair<string, string>[0])
                 if (info.Key != null) dictionary.Add(info.Key, info.Value);
 
             Crashes.TrackError(e, dictionary);
