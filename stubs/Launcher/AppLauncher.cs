@@ -165,7 +165,7 @@ namespace loadpad.Launcher
             Settle();
         }
 
-        // Switch on when stubs/Insole lands: its loader creates, registers and returns the insoles of the device list file.
+        // The simulated insoles of the device list file, created and registered.
         private static IEnumerable<SimulatedPeripheral> LoadInsoles(string file) => InsoleSimulator.Insole.Load(file);
 
         // Lets the main loop run what is due now and what that posts, then prints the screen and the new log lines.

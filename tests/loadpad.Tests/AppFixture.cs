@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using Android.StandIn;
+using loadpad.Launcher;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace loadpad.Tests
+{
+    /// <summary>
+    /// The app started through the launcher, as a user starts it, with the example insoles; one for the whole run,
+    /// since the phone it runs on is one per process.
+    /// </summary>
+    public class AppFixture : IDisposable
+    {
+        public string Data { get; } = Directory.CreateTempSubdirectory("loadpad-test").FullName;
+
+        public string Devices { get; }
+
+        public AppLauncher App { get; private set; }
+
+        public AppFixture()
+        {
+            var example = Path.Combine(AppContext.BaseDirectory, "example");
+            Devices = Path.Combine(Data, "devices", "devices.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(Devices));
+            foreach (var file in Directory.GetFiles(example))
+            {
+                File.Copy(file, Path.Combine(Path.GetDirectoryName(Devices), Path.GetFileName(file)));
+            }
+
+            Phone.Exit = () => { };
+            App = new AppLauncher(Data, Devices);
+            App.Start();
+        }
+
+        public string Run(params string[] commands) => commands.Select(App.Execute).LastOrDefault();
+
+        /// <summary>
+        /// The user closes the app and starts it again.
+        /// </summary>
+        public string Restart()
+        {
+            App.Stop();
+            App = new AppLauncher(Data, Devices);
+            return App.Start();
+        }
+
+        public void Dispose() => App.Stop();
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+}
