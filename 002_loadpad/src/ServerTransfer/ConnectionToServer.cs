@@ -261,7 +261,7 @@ namespace loadpad.ServerTransfer
 						Name = filename[(filename.LastIndexOf('/') + 1)..]
 					};
 
-					var strmArray = Encoding.ASCII.GetBytes(comment);
+					var strmArray = Encoding.ASCII.GetBytes(comment ?? "");
 
 					ft.barray = strmArray;
 					ft.barraylength = ft.barray.Length;
@@ -306,7 +306,7 @@ namespace loadpad.ServerTransfer
 					try
 					{
 						var sfile = Utilities.GetFullFileName(fileName);
-						fileStream = new FileStream(sfile, FileMode.OpenOrCreate);
+						fileStream = new FileStream(sfile, FileMode.Create);
 						writer = new BinaryWriter(fileStream);
 						if (dataStruct.Parts > 1)
 							await sslStream.WriteMessageAsync(TypeOfMessage.GETFILE);
@@ -380,7 +380,7 @@ namespace loadpad.ServerTransfer
 
 						byteSize += bytes;
 						byte[] arr;
-						if (byteSize == 16)
+						if (!downloadFile && byteSize >= 16)
 						{
 							arr = headerStream.ToArray();
 							var strId = Encoding.ASCII.GetString(arr, 0, 4);
@@ -395,7 +395,8 @@ namespace loadpad.ServerTransfer
 
 							headerStream.Flush();
 							headerStream.Position = 0;
-							byteSize = 0;
+							writer.Write(arr, 16, byteSize - 16);
+							byteSize -= 16;
 
 							downloadFile = true;
 						}
@@ -484,7 +485,7 @@ namespace loadpad.ServerTransfer
 
 					ushort filepart = 1;
 
-					var metafiletrance = new MetaFileTrance() { parts = (uint)(file.Length / TranferMaxLength + 1) };
+					var metafiletrance = new MetaFileTrance() { parts = (uint)((file.Length + TranferMaxLength - 1) / TranferMaxLength) };
 					var calculateNextSymbol = (file.Length <= TranferMaxLength || file.Length - file.Position <= TranferMaxLength) ? (int)(file.Length - file.Position) : TranferMaxLength;
 					
 					while (calculateNextSymbol > 0)
@@ -631,10 +632,7 @@ namespace loadpad.ServerTransfer
 							if (count == 0)
 							{
 								size = BitConverter.ToInt32(buffer, 0);
-								writer.Write(buffer, 4, bytes - 4);
-								readSize = bytes - 4;
-								if (size < 2048 && size == bytes - 4)
-									break;
+								readSize = -4;
 							}
 
 							writer.Write(buffer, 0, bytes);
@@ -642,7 +640,7 @@ namespace loadpad.ServerTransfer
 							count++;
 							readSize += bytes;
 
-							if (readSize > size)
+							if (readSize >= size)
 								break;
 						}
 						catch (Exception e)

@@ -53,7 +53,7 @@ namespace loadpad.Droid
                 CollectCG();
             }
 
-            return null;
+            return Task.CompletedTask;
         }
 
         public void ScanFileOrFolder(string[] paths)
