@@ -1,3 +1,4 @@
+using CommonLib.Classes;
 using loadpad.googleAuth;
 
 namespace loadpad.Helpers
@@ -51,6 +52,23 @@ namespace loadpad.Helpers
         /// Grants full Drive access, not a per-file scope.
         /// </summary>
         public const string Scope = "https://www.googleapis.com/auth/drive";
+
+        /// <summary>
+        /// The default of the GoogleApiServer setting: Google's own servers.
+        /// </summary>
+        public const string GoogleApis = "https://www.googleapis.com/";
+
+        private static string ApiServer => ((LibGlobalSettings.Settings as GlobalSettings)?.GoogleApiServer ?? GoogleApis).TrimEnd('/') + "/";
+
+        /// <summary>
+        /// Google's sign-in page is on accounts.google.com; a replacement set in GoogleApiServer
+        /// serves the sign-in page, the token endpoint and Drive from its own root.
+        /// </summary>
+        public static string AuthorizeUrl => ApiServer == GoogleApis ? "https://accounts.google.com/o/oauth2/v2/auth" : ApiServer + "o/oauth2/v2/auth";
+
+        public static string AccessTokenUrl => ApiServer + "oauth2/v4/token";
+
+        public static string DriveBaseUri => ApiServer + "drive/v3/";
 
 
 

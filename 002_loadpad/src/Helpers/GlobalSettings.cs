@@ -50,6 +50,12 @@ namespace loadpad.Helpers
 
         public string OwnCloudPassword { get; set; }
 
+        /// <summary>
+        /// Root address of Google's APIs, GConfiguration.GoogleApis by default; a local replacement
+        /// of Drive and the sign-in (e.g. "http://127.0.0.1:5080/") is set here for runs and tests.
+        /// </summary>
+        public string GoogleApiServer { get; set; }
+
         public bool AutostoringToICloud { get; set; }
 
         public bool CursorDetailed { get; set; }
@@ -172,6 +178,7 @@ namespace loadpad.Helpers
             InactivityTime = 60;
             ClearFlashAfterBtTransfer = false;
             DefaulMeasurementMode = DefaulMeasurementMode.Ask;
+            GoogleApiServer = GConfiguration.GoogleApis;
         }
 
         /// <summary>
@@ -404,6 +411,7 @@ namespace loadpad.Helpers
             OwnCloudServer = settings.GetValueOrDefault("GS_OwnCloudServer", OwnCloudServer);
             OwnCloudUserName = settings.GetValueOrDefault("GS_OwnCloudUserName", OwnCloudUserName);
             OwnCloudPassword = settings.GetValueOrDefault("GS_OwnCloudPassword", OwnCloudPassword);
+            GoogleApiServer = settings.GetValueOrDefault("GS_GoogleApiServer", GoogleApiServer);
             AutostoringToICloud = settings.GetValueOrDefault("GS_iCloudEnabled", AutostoringToICloud);
             // The InactivityTime setter clamps a negative stored value to 0.
             InactivityTime = settings.GetValueOrDefault("GS_InactivityTime", InactivityTime);
@@ -491,6 +499,7 @@ namespace loadpad.Helpers
             settings.AddOrUpdateValue("GS_OwnCloudServer", OwnCloudServer);
             settings.AddOrUpdateValue("GS_OwnCloudUserName", OwnCloudUserName);
             settings.AddOrUpdateValue("GS_OwnCloudPassword", OwnCloudPassword);
+            settings.AddOrUpdateValue("GS_GoogleApiServer", GoogleApiServer);
             settings.AddOrUpdateValue("GS_iCloudEnabled", AutostoringToICloud);
             settings.AddOrUpdateValue("GS_InactivityTime", InactivityTime);
             settings.AddOrUpdateValue("GS_ClearFlashAfterBtTransfer", ClearFlashAfterBtTransfer);

@@ -69,13 +69,13 @@ namespace loadpad.Helpers
         public static bool WasCanceled = false;
 
         /// <summary>
-        /// Url for authorization google page visiting
+        /// Url for authorization google page visiting (from the GoogleApiServer setting)
         /// </summary>
-        private const string AuthorizeUrl = "https://accounts.google.com/o/oauth2/v2/auth";
+        private static string AuthorizeUrl => GConfiguration.AuthorizeUrl;
         /// <summary>
-        ///  Url for getting token once authorized
+        ///  Url for getting token once authorized (from the GoogleApiServer setting)
         /// </summary>
-        private const string AccessTokenUrl = "https://www.googleapis.com/oauth2/v4/token";
+        private static string AccessTokenUrl => GConfiguration.AccessTokenUrl;
         private const bool IsUsingNativeUI = true;
         /// <summary>
         /// Holds the most recently constructed authenticator; CreateFlow reads its client id and
@@ -167,14 +167,12 @@ namespace loadpad.Helpers
 
                     var request = new OAuth2Request("POST", new Uri(AccessTokenUrl), values, Account);
                     var response = request.GetResponseAsync().Result;
-                    // Only access_token is taken from the response; the token type comes from the
-                    // "token_type" storage key, and Trim removes newline characters from both ends
-                    // of the serialized value.
+                    // The token and its type are read from the response as plain strings.
                     var jsonDictionary = JsonValue.Parse(response.GetResponseTextAsync().Result);
                     Token = new GoogleOAuthToken
                     {
-                        TokenType = SecureStorage.GetAsync("token_type").Result,
-                        AccessToken = jsonDictionary["access_token"].ToString().Trim('\n')
+                        TokenType = (string)jsonDictionary["token_type"],
+                        AccessToken = (string)jsonDictionary["access_token"]
                     };
                     return true;
                 }
@@ -294,17 +292,9 @@ namespace loadpad.Helpers
             }
             DriveService service = CreateDriveService();
             allFiles = await GetFilesFromApi(service);
-            string folderID = null;
-            if (allFiles != null && allFiles.Count > 0)
-            {
-                // Matches by substring across every visible file, not only the app folder, so
-                // "run1.pdo" counts as existing when "run1.pdo.bak" is present.
-                if (allFiles.Any(f => f.Name.IndexOf(filenameOnly) != -1)) return "File exists";
-                // When several folders share the name, the first one listed is used.
-                folderID = (from item in allFiles
-                            where item.Name == "Loadsol_PDO"
-                            select item.Id).FirstOrDefault();
-            }
+            // When several folders share the name, the first one listed is used; a file of the
+            // same name in it already exists.
+            if (FolderFiles(allFiles, out string folderID).Any(f => f.Name == filenameOnly)) return "File exists";
             // With no folder found, a new one is created synchronously in the drive root, and only
             // its id is requested back.
             if (folderID == null)//Check if folder exits
@@ -357,7 +347,9 @@ namespace loadpad.Helpers
             // A resumable upload is sent in the library's smallest chunk size (256 KB), so large
             // files take several requests.
             request.ChunkSize = ResumableUpload.MinimumChunkSize;
-            await request.UploadAsync();
+            var progress = await request.UploadAsync();
+            if (progress.Exception != null)
+                throw progress.Exception;
         }
 
         /// <summary>
@@ -368,7 +360,7 @@ namespace loadpad.Helpers
         public static async Task<bool> GoogleDriveApiDownload(string fileName)
         {
             var Filename = Utilities.GetFullFileName(fileName, FileKind.Pdo);
-            // Returns false when there is no token or no drive file has exactly this name; a
+            // Returns false when there is no token or no file in the app folder has this name; a
             // download that does not complete shows a toast and throws.
             CreateFlow();
             if (Token == null)
@@ -377,14 +369,8 @@ namespace loadpad.Helpers
             }
             DriveService service = CreateDriveService();
             IList<Google.Apis.Drive.v3.Data.File> allFiles = await GetFilesFromApi(service);
-            string fileid = null;
-            if (allFiles != null && allFiles.Count > 0)
-            {
-                // Exact name match anywhere on the drive; among duplicates the first one listed
-                // wins.
-                Google.Apis.Drive.v3.Data.File file = allFiles.FirstOrDefault(f => f.Name == fileName);
-                if (file != null) { fileid = file.Id; }
-            }
+            // Exact name match in the app folder; among duplicates the first one listed wins.
+            string fileid = FolderFiles(allFiles, out _).FirstOrDefault(f => f.Name == fileName)?.Id;
             if (fileid == null)
             {
                 return false;
@@ -409,14 +395,15 @@ namespace loadpad.Helpers
                         var count = resultLeght - 4 - start;
                         fileName = result.Substring(start, count);
                     }
-                    using (var s = new FileStream(Utilities.GetFullFileName(fileName, FileKind.Pdo), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                    using (var s = new FileStream(Utilities.GetFullFileName(fileName, FileKind.Pdo), FileMode.Create, FileAccess.ReadWrite))
                     {
                         // The download leaves the position at the end, and without rewinding
                         // CopyToAsync would copy nothing.
                         stream.Position = 0;
                         // After the copy, the platform IFileWorker receives the trimmed name
-                        // together with the still-open file stream.
-                        await stream.CopyToAsync(s).ContinueWith(t => DependencyService.Get<IFileWorker>().SaveFileAsync(fileName, s));
+                        // together with the still-open file stream (Android's returns no task).
+                        await stream.CopyToAsync(s);
+                        await (DependencyService.Get<IFileWorker>().SaveFileAsync(fileName, s) ?? Task.CompletedTask);
                     }
                     return true;
                 }
@@ -448,15 +435,10 @@ namespace loadpad.Helpers
             }
             DriveService service = CreateDriveService();
             IList<Google.Apis.Drive.v3.Data.File> allFiles = await GetFilesFromApi(service);
-            string fileid = null;
-            if (allFiles != null && allFiles.Count > 0)
-            {
-                Google.Apis.Drive.v3.Data.File file = allFiles.FirstOrDefault(f => f.Name == shortfilename);
-                if (file != null) { fileid = file.Id; }
-            }
+            string fileid = FolderFiles(allFiles, out _).FirstOrDefault(f => f.Name == shortfilename)?.Id;
             if (fileid == null)
             {
-                // A name not found on the drive still reports true, so false only ever means there
+                // A name not in the app folder still reports true, so false only ever means there
                 // was no token.
                 return true;
             }
@@ -488,12 +470,22 @@ namespace loadpad.Helpers
                 ClientId = Authenticator.ClientId,
                 ClientSecret = Authenticator.ClientSecret
             };
-            GoogleAuthorizationCodeFlow.Initializer initializer = new GoogleAuthorizationCodeFlow.Initializer
+            GoogleAuthorizationCodeFlow.Initializer initializer = new FlowInitializer
             {
                 ClientSecrets = clientSecrets,
                 ProjectId = "YOUR_GOOGLE_PROJECT_ID",
             };
             Flow = new GoogleAuthorizationCodeFlow(initializer);
+        }
+
+        /// <summary>
+        /// Google's flow on the sign-in and token addresses of the GoogleApiServer setting.
+        /// </summary>
+        private class FlowInitializer : GoogleAuthorizationCodeFlow.Initializer
+        {
+            public FlowInitializer() : base(AuthorizeUrl, AccessTokenUrl, GoogleAuthConsts.RevokeTokenUrl)
+            {
+            }
         }
 
         /// <summary>
@@ -514,6 +506,7 @@ namespace loadpad.Helpers
             {
                 HttpClientInitializer = credentials,
                 ApplicationName = ApplicationName,
+                BaseUri = GConfiguration.DriveBaseUri,
             });
             return service;
         }
@@ -539,6 +532,17 @@ namespace loadpad.Helpers
             return allFiles;
         }
 
+        /// <summary>
+        /// The direct children of the app folder "Loadsol_PDO" (the first one listed; files in
+        /// nested subfolders are left out), none when there is no such folder.
+        /// </summary>
+        private static IEnumerable<Google.Apis.Drive.v3.Data.File> FolderFiles(IList<Google.Apis.Drive.v3.Data.File> allFiles, out string folderID)
+        {
+            string id = allFiles.FirstOrDefault(item => item.Name == "Loadsol_PDO")?.Id;
+            folderID = id;
+            return allFiles.Where(item => id != null && item.Parents != null && item.Parents.Contains(id));
+        }
+
         internal static async Task GetFile(string token)
         {
             Dictionary<string, string> parameters = new Dictionary<string, string> { { "maxResults", "460" }, { "includeRemoved", "false" }, { "orderBy", "folder" } };
@@ -547,17 +551,7 @@ namespace loadpad.Helpers
             // Lists the whole drive again and takes the first item whose name matches the app
             // folder exactly; when there is no such folder the list is emptied.
             IList<Google.Apis.Drive.v3.Data.File> allFiles = await GetFilesFromApi(CreateDriveService());
-            string folderID = (from item in allFiles
-                               where item.Name == "Loadsol_PDO"
-                               select item.Id).FirstOrDefault();
-            if (folderID == null)
-            {
-                DiskFileNames.Clear();
-                return;
-            }
-            // Keeps only direct children of that folder; files in nested subfolders are left out.
-            var items = from item in allFiles.ToList()
-                        where item.Parents != null && item.Parents.Contains(folderID)
+            var items = from item in FolderFiles(allFiles, out _)
                         select new GoogleDriveFileInfo(item.Name, item.Description);
             // Case-sensitive substring filter, so "run1.pdo" is kept and "run1.PDO" is dropped.
             var res3 = from file in items where file.Name.IndexOf("pdo") != -1 select file;
