@@ -44,6 +44,7 @@ namespace loadpad.Launcher
                 AppContext.SetData("loadpad.DataFolder", Path.GetFullPath(dataFolder));
             }
             Phone.Start();
+            Phone.OtherApp = Browse;
             if (deviceList != null)
             {
                 insoles.AddRange(LoadInsoles(deviceList));
@@ -163,6 +164,30 @@ namespace loadpad.Launcher
             Stopped = true;
             Phone.Invoke(() => Phone.Activities.ToList().ForEach(a => a.Finish()));
             Settle();
+        }
+
+        // The phone's browser: it follows a web page's redirects until they leave the web, and hands that address
+        // to the app that takes it (a sign-in's redirect back to the app).
+        private static async void Browse(Intent intent)
+        {
+            try
+            {
+                using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
+                var address = intent.Data.ToString();
+                while (address.StartsWith("http"))
+                {
+                    using var response = await http.GetAsync(address).ConfigureAwait(false);
+                    address = response.Headers.Location?.OriginalString ?? "";
+                }
+                if (address.Length > 0)
+                {
+                    Phone.Invoke(() => Phone.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(address))));
+                }
+            }
+            catch (Exception e)
+            {
+                Phone.Log("browser: " + e.Message);
+            }
         }
 
         // The simulated insoles of the device list file, created and registered.
