@@ -204,6 +204,10 @@ namespace InsoleSimulator
                     break;
                 case CommandCalibrate:
                     var load = BitConverter.ToInt16(p, 1);
+                    if (load <= 0)
+                    {
+                        break;
+                    }
                     var total = current.Sum();
                     calibration = current.Select(f => (short)Math.Round(total > 0 ? load * f / total : load / (double)SensorCount)).ToArray();
                     if (ResolutionTable.Resolutions.ContainsValue(p[3]))
