@@ -338,6 +338,7 @@ namespace loadpad
             ProceedButtonsInLayout(MainLayout);
 
             _maxPlotYvalue = LibGlobalSettings.Settings.MaxForce;
+            MessagingCenter.Subscribe<Page, string>(this, "needUpdateYvalue", (page, s) => SetMaxYValueForPlot());
 
             MessagingCenter.Subscribe<IBleDevice>(this, "DeviceStateChnaged", sender =>
             {

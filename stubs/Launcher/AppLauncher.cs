@@ -285,8 +285,11 @@ namespace loadpad.Launcher
             switch (item)
             {
                 case Entry e:
+                    // The finger focuses the entry, types, and the keyboard's Done completes it and takes the focus away.
+                    ((IElementController)e).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
                     e.Text = text;
                     e.SendCompleted();
+                    ((IElementController)e).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
                     return null;
                 case Editor ed:
                     ed.Text = text;

@@ -361,7 +361,7 @@ namespace loadpad.Helpers
             PatientMode = settings.GetValueOrDefault("GS_PatientMode", false);
             try
             {
-                AccelerationYAxisMinValue = settings.GetValueOrDefault("GS_AccelerationYAxisMinValue", -2);
+                AccelerationYAxisMinValue = settings.GetValueOrDefault("GS_AccelerationYAxisMinValue", -2f);
             }
             catch (Exception)
             {
@@ -370,7 +370,7 @@ namespace loadpad.Helpers
 
             try
             {
-                AccelerationYAxisMaxValue = settings.GetValueOrDefault("GS_AccelerationYAxisMaxValue", 2);
+                AccelerationYAxisMaxValue = settings.GetValueOrDefault("GS_AccelerationYAxisMaxValue", 2f);
             }
             catch (Exception)
             {
@@ -550,8 +550,8 @@ namespace loadpad.Helpers
         }
 
         /// <summary>
-        /// A null input leaves the weight unchanged and nothing is saved. An empty string sets the
-        /// weight to 0 and saves it.
+        /// A null input leaves the weight unchanged and nothing is saved. An empty or non-numeric
+        /// string leaves the weight unchanged and saves the other settings.
         /// </summary>
         public static void UpdateWeightAndSave(string weight)
         {
@@ -562,7 +562,7 @@ namespace loadpad.Helpers
             // decimal separator is a comma; the catch handles this.
             try
             {
-                Settings.BodyWeight = weight == "" ? 0 : Convert.ToSingle(weight);
+                Settings.BodyWeight = Convert.ToSingle(weight);
             }
             catch (FormatException )
             {
