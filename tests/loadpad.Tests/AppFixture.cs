@@ -36,6 +36,7 @@ namespace loadpad.Tests
             App.Start();
         }
 
+        // ToList runs every command: on an array, Select then LastOrDefault would run only the last one.
         public string Run(params string[] commands) => commands.Select(App.Execute).ToList().LastOrDefault();
 
         /// <summary>
