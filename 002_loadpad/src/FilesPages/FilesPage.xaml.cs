@@ -469,7 +469,16 @@ namespace loadpad.FilesPages
 				// nothing is sent and no message is shown.
 				if (GoogleDriveRestApi.Flow.AuthorizationServerUrl != "" && GoogleDriveRestApi.Account != null)
 				{
-					var res = await GoogleDriveRestApi.UploadToGoogleDrive(a.FullFilename, a.Comments);
+					string res;
+					try
+					{
+						res = await GoogleDriveRestApi.UploadToGoogleDrive(a.FullFilename, a.Comments);
+					}
+					catch (Exception ex)
+					{
+						res = "Uploading to Google Drive failed";
+						Utilities.TrackError(ex);
+					}
 					DependencyService.Get<IMainActivity>().MakeLongToast(res);
 				}
 				// Cleared after every attempt so a cancelled sign-in does not block the next
