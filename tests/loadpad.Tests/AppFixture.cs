@@ -36,7 +36,8 @@ namespace loadpad.Tests
             App.Start();
         }
 
-        public string Run(params string[] commands) => commands.Select(App.Execute).LastOrDefault();
+        // ToList runs every command: on an array, Select then LastOrDefault would run only the last one.
+        public string Run(params string[] commands) => commands.Select(App.Execute).ToList().LastOrDefault();
 
         /// <summary>
         /// The user closes the app and starts it again.
