@@ -372,8 +372,8 @@ namespace loadpad.BLE
         private class ServiceRssiClass : ServiceAction
         {
             /// <summary>
-            /// Always returns true, so the next action starts without waiting for OnReadRemoteRssi.
-            /// The RSSI value only reaches the listener through that callback.
+            /// A started reading waits for OnReadRemoteRssi, which brings the value to the listener
+            /// and moves the queue on; a refused one is done at once.
             /// </summary>
             public override bool Execute(BluetoothGatt bluetoothGatt)
             {
@@ -381,6 +381,7 @@ namespace loadpad.BLE
                 {
                     var res = bluetoothGatt.ReadRemoteRssi();
                     WriteDebugLog(bluetoothGatt, "ReadRemoteRssi: " + res.ToString());
+                    return !res;
                 }
                 else
                 {
@@ -405,9 +406,8 @@ namespace loadpad.BLE
         private class ServiceMtuClass : ServiceAction
         {
             /// <summary>
-            /// Asks for an MTU of 509. Because the started request returns true, the queue keeps
-            /// going straight away. When RequestMtu refuses, false leaves currentAction set until a
-            /// GATT callback clears it.
+            /// Asks for an MTU of 509. A started request waits for OnMtuChanged; a refused one is
+            /// done at once.
             /// </summary>
             public override bool Execute(BluetoothGatt bluetoothGatt)
             {
@@ -415,14 +415,14 @@ namespace loadpad.BLE
                 {
                     var res = bluetoothGatt.RequestMtu(509);
                     WriteDebugLog(bluetoothGatt, "RequestMtu: " + res.ToString());
-                    return res;
+                    return !res;
                 }
                 else
                 {
                     WriteDebugLog(bluetoothGatt, "RequestMtu error.");
                 }
 
-                return false;
+                return true;
             }
         }
 

@@ -187,7 +187,11 @@ namespace loadpad.BLE
                     // autoConnect is false, which asks for a direct connection over LE transport.
                     // The executor receives all GATT callbacks for this link.
                     gattProfile = Device.ConnectGatt(Android.App.Application.Context, false, executor, BluetoothTransports.Le);
-                    if (gattProfile == null) return;
+                    if (gattProfile == null)
+                    {
+                        ConnectFailure("ConnectGatt failure", false);
+                        return;
+                    }
 
                     // The same flag holds each call's result only so it can be logged; none of the
                     // results changes the flow.
@@ -303,8 +307,11 @@ namespace loadpad.BLE
                         break;
                     case ProfileState.Disconnected:
                         WriteDebugLog("Disconnect with status " + status);
-                        // Base disconnect bookkeeping runs only for a fully connected device. The
-                        // profile is closed and dropped in both branches below.
+                        // An attempt that ends before the device is connected has failed: it is
+                        // reported below and not repeated. Base disconnect bookkeeping runs only
+                        // for a fully connected device. The profile is closed and dropped in both
+                        // branches below.
+                        var attemptFailed = !IsConnected && IsConnecting;
                         if (IsConnected) Disconnect();
                         // The four listed status codes close the profile and may play a sound and
                         // reconnect; any other status only closes it.
@@ -329,9 +336,10 @@ namespace loadpad.BLE
                                         DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Disconnect);
                                     }
                                 }
-                                // Reconnects as a non-manual connection. Connect builds a new
-                                // profile, because the old one is already closed and null.
-                                if (NeedReconnect) Connect(false);
+                                // Reconnects a lost link as a non-manual connection. Connect
+                                // builds a new profile, because the old one is already closed and
+                                // null.
+                                if (NeedReconnect && !attemptFailed) Connect(false);
                             }
                                 break;
 
@@ -345,6 +353,7 @@ namespace loadpad.BLE
                             }
                                 break;
                         }
+                        if (attemptFailed) ConnectFailure("GattStatus " + status, false);
                         break;
                     case ProfileState.Connecting:
                         NotifyOnConnecting(this);
@@ -441,7 +450,6 @@ namespace loadpad.BLE
             }
 
             const GattFormat bt16bit = GattFormat.Uint16;
-            const GattFormat bt32bit = GattFormat.Uint32;
 
             if (status == GattStatus.Success)
             {
@@ -487,7 +495,8 @@ namespace loadpad.BLE
 
                         for (var i = 0; i < SensorCount; i++)
                         {
-                            var zeroValue = characteristic.GetIntValue(bt32bit, pos)?.IntValue() ?? 0;
+                            // Each zero value is 3 bytes wide: a 16-bit low part and a high byte.
+                            var zeroValue = (characteristic.GetIntValue(bt16bit, pos)?.IntValue() ?? 0) | (characteristic.GetIntValue(GattFormat.Uint8, pos + 2)?.IntValue() ?? 0) << 16;
                             ZeroValues[i] = zeroValue;
                             pos += 3;
                         }

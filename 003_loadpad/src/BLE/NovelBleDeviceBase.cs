@@ -136,6 +136,7 @@ namespace loadpad.BleNovel
             {
                 DeviceName = value;
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(DeviceName));
                 OnPropertyChanged(nameof(FriendlyName));
             }
         }
