@@ -168,6 +168,7 @@ namespace loadpad
 					if (Device.TotalColor != obj.Selected)
 					{
 						Device.TotalColor = obj.Selected;
+						TotalColorBoxView.BackgroundColor = obj.Selected;
 						Device.Save();
 					}
 					MessagingCenter.Unsubscribe<SelectColorPage> (this, "ColorSelected");

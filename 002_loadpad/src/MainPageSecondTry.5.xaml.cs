@@ -927,7 +927,7 @@ namespace loadpad
         /// </summary>
         public void OnConnected(IBleDevice device)
         {
-            if (ConnectedDevices.Count == devicesToConnect.Count)
+            if (devicesToConnect.TrueForAll(d => d.IsConnected))
             {
                 MessagingCenter.Send(this, "StoredDeviceAreLoaded");
             }
@@ -958,13 +958,16 @@ namespace loadpad
                 else
                 {
                     // On cancel the device is dropped from the auto-connect list under listLocker.
-                    // Auto-connect stops once the list is empty.
+                    // Auto-connect stops once the list is empty, and ends with the others when
+                    // they are all connected.
                     lock (listLocker)
                     {
                         device.Disconnect();
                         devicesToConnect.Remove(device);
                         if (devicesToConnect.Count == 0)
                             CancelAutoconnect();
+                        else if (devicesToConnect.TrueForAll(d => d.IsConnected))
+                            MessagingCenter.Send(this, "StoredDeviceAreLoaded");
                     }
                 }
             });

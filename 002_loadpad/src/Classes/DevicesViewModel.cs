@@ -22,6 +22,7 @@ namespace loadpad.Classes
         internal readonly List<String> _messages;
         private CancellationTokenSource cancellationToken;
         private bool _isScanning;
+        private static int scanCount;
         public bool _wasDeleted;
         private bool _isConnecting;
         private string _buttonText;
@@ -204,6 +205,8 @@ namespace loadpad.Classes
                 foreach (var device in tempList)
                     if (device.IsSelected && !device.IsConnected)
                     {
+                        // A device found by a scan after the page appeared is not registered yet.
+                        device.RegisterCallback(this);
                         device.NeedReconnect = true;
                         device.Connect(true);
                         while (device.IsConnecting)
@@ -283,11 +286,14 @@ namespace loadpad.Classes
         private async void StartScan()
         {
             await Devices.DisconnectAll();
-            // The scan is stopped automatically after 15 seconds; returning false makes the timer
-            // fire only once.
+            // The scan is stopped automatically after 15 seconds, unless a later scan (of this
+            // page or of a later one) has started meanwhile; returning false makes the timer fire
+            // only once.
+            var scan = ++scanCount;
             Device.StartTimer(TimeSpan.FromMilliseconds(15000), () =>
             {
-                IsScanning = false;
+                if (scan == scanCount)
+                    IsScanning = false;
                 return false;
             });
             MeasurementDataProducer.ClearFlags();
