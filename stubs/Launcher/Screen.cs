@@ -71,7 +71,7 @@ namespace loadpad.Launcher
 
         public override string ToString() => text.ToString();
 
-        // KEY is a name or text as shown, or the start of one; KEY#N is the Nth view shown with it.
+        // KEY is a name, text or kind (Entry, Label...) as shown, or the start of one; KEY#N is the Nth view shown with it.
         public Target Find(string key)
         {
             int n = 1, hash = key.LastIndexOf('#');
@@ -169,6 +169,9 @@ namespace loadpad.Launcher
                 case ProgressBar pb:
                     value = pb.Progress.ToString("0.##");
                     break;
+                case BoxView box when names.ContainsKey(box) || box.AutomationId != null:
+                    value = box.BackgroundColor.ToHex();
+                    break;
                 case SfBusyIndicator busy:
                     value = busy.IsBusy ? "busy" : "idle";
                     break;
@@ -187,7 +190,7 @@ namespace loadpad.Launcher
                     leaf = false;
                     break;
             }
-            if (leaf && (label?.Length > 0 || value != null || names.ContainsKey(e)))
+            if (leaf && (label?.Length > 0 || value != null || names.ContainsKey(e) || e.AutomationId != null))
             {
                 Add(depth, e, e.GetType().Name, label, value);
             }
@@ -274,8 +277,9 @@ namespace loadpad.Launcher
         private void Add(int depth, object item, string kind, string label, string value)
         {
             var element = item is Row r ? r.Cell : item is Node ? null : item;
-            string name = element != null && names.TryGetValue(element, out var n) ? n : null;
-            var target = new Target(item, layer, name, label);
+            // A view with nothing else to show is shown by its AutomationId.
+            string name = element != null && names.TryGetValue(element, out var n) ? n : label?.Length > 0 || value != null ? null : (element as Element)?.AutomationId;
+            var target = new Target(item, layer, name, label, kind);
             string shown = name ?? label;
             int same = shown == null ? 0 : Targets.Count(t => t.Matches(shown, false));
             Targets.Add(target);
@@ -316,11 +320,11 @@ namespace loadpad.Launcher
     {
         private readonly string[] keys;
 
-        public Target(object item, int layer, string name, string label)
+        public Target(object item, int layer, string name, string label, string kind)
         {
             Item = item;
             Layer = layer;
-            keys = new[] { name, label, (item as Element)?.AutomationId };
+            keys = new[] { name, label, (item as Element)?.AutomationId, kind };
         }
 
         public object Item { get; }

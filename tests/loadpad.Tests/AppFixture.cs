@@ -36,7 +36,8 @@ namespace loadpad.Tests
             App.Start();
         }
 
-        public string Run(params string[] commands) => commands.Select(App.Execute).LastOrDefault();
+        // Runs every command in turn (Select with LastOrDefault would run the last one only).
+        public string Run(params string[] commands) => commands.Aggregate((string)null, (_, command) => App.Execute(command));
 
         /// <summary>
         /// The user closes the app and starts it again.

@@ -1,0 +1,163 @@
+using Xunit;
+
+namespace loadpad.Tests
+{
+    [Collection("App")]
+    public class SensorsTests
+    {
+        private readonly AppFixture _app;
+
+        public SensorsTests(AppFixture app) => _app = app;
+
+        // The sensors page with a list made by a new scan: SimLeft, SimRight, SimSix, none selected.
+        private string ScanAnew(bool open = true)
+        {
+            if (open)
+            {
+                _app.Run("tap SensorsButton");
+            }
+            return _app.Run("tap Remove all", "tap Ok", "wait 1", "tap Scan", "wait 1");
+        }
+
+        private void Setting(string tab, string command, string check = null)
+        {
+            var page = _app.Run("tap SettingsButton", "tap " + tab);
+            if (check == null || !page.Contains(check))
+            {
+                _app.Run(command);
+            }
+            _app.Run("back");
+        }
+
+        [Fact]
+        public void ScanConnectTwoInsolesAndGoLive()
+        {
+            _app.Run("tap SensorsButton");
+            Assert.DoesNotContain("Row ", _app.Run("tap Remove all", "tap Ok", "wait 1"));
+            var list = _app.Run("tap Scan", "wait 1");
+            Assert.Contains("Row \"SimLeft\"", list);
+            Assert.Contains("Row \"SimSix\"", list);
+            Assert.Contains("Button \"Connect\" (disabled)", list);
+
+            var connected = _app.Run("tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 3");
+            Assert.Contains("Row \"SimLeft (Left) | connected\"", connected);
+            Assert.Contains("Row \"SimRight (Right) | connected\"", connected);
+            Assert.Contains("BusyIndicator idle", connected);
+
+            var main = _app.Run("tap Start");
+            Assert.Contains("(MainPageSecondTry)", main);
+            Assert.Contains("Label SimLeftForce", main);
+            Assert.Contains("Label SimRightForce", main);
+            Assert.DoesNotContain("SimSixForce", main);
+        }
+
+        [Fact]
+        public void TheConfigurationAndTheConnectionAreBackAfterARestart()
+        {
+            Setting("Basic", "toggle UsePressureSwitch", "UsePressureSwitch on");
+            ScanAnew();
+            var config = _app.Run("tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 3", "tap Configure", "tap TotalColorBoxView", "tap Label#9", "back");
+            Assert.Contains("BoxView TotalColorBoxView #FF00FF66", config);
+            _app.Run("tap AreasButton", "type Entry#1 Heel", "type Entry#2 12.5", "tap 1", "tap Label#5", "back", "back", "back", "tap Start");
+
+            // A new process starts with its statics fresh.
+            MainPageSecondTry.FirstAppRun = true;
+            var start = _app.Restart();
+            Assert.Contains("StackLayout AutoconnectLayout", start);
+            Assert.Contains("Label \"SimRight\"", start);
+            try
+            {
+                Assert.Contains("Device SimRight not found. Try again?", _app.Run("insole SimRight off", "tap Connect", "wait 5"));
+                var live = _app.Run("insole SimRight on", "tap Ok", "wait 3");
+                Assert.Contains("Label SimLeftForce", live);
+                Assert.Contains("Label SimRightForce", live);
+            }
+            finally
+            {
+                _app.Run("insole SimRight on");
+            }
+
+            Assert.Contains("BoxView TotalColorBoxView #FF00FF66", _app.Run("tap SensorsButton", "tap Configure"));
+            var areas = _app.Run("tap AreasButton");
+            Assert.Contains("Entry \"Heel\"", areas);
+            Assert.Contains("Entry \"12.5\"", areas);
+            Assert.Contains("BoxView #FFCCFF00", areas);
+            _app.Run("back", "back", "back");
+            Setting("Basic", "toggle UsePressureSwitch", "UsePressureSwitch off");
+        }
+
+        [Fact]
+        public void RenamingReachesTheInsole()
+        {
+            ScanAnew();
+            _app.Run("tap unchecked.png#3", "tap Connect", "wait 3", "tap Configure#3", "tap Rename", "type NewInsoleName SixRenamed", "tap Save", "back");
+            try
+            {
+                Assert.Contains("Row \"SixRenamed\"", ScanAnew(false));
+            }
+            finally
+            {
+                _app.Run("tap unchecked.png#3", "tap Connect", "wait 3", "tap Configure#3", "tap Rename", "type NewInsoleName SimSix", "tap Save", "back", "back");
+            }
+        }
+
+        [Fact]
+        public void AnInsoleThatDoesNotAnswerFailsWhileTheOthersConnect()
+        {
+            ScanAnew();
+            try
+            {
+                var s = _app.Run("insole SimRight off", "tap unchecked.png", "tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 5");
+                Assert.Contains("alert \"loadsol\" \"Device  SimRight cannot be found.", s);
+                Assert.Contains("Row \"SimLeft (Left) | connected\"", s);
+                Assert.Contains("Row \"SimSix | connected\"", s);
+
+                // One switched off after connecting is lost, and so is the reconnection.
+                s = _app.Run("answer Ok", "insole SimSix off", "wait 4");
+                Assert.Contains("alert \"loadsol\" \"Device  SimSix cannot be found.", s);
+                Assert.Contains("Row \"SimLeft (Left) | connected\"", s);
+            }
+            finally
+            {
+                _app.Run("answer Ok", "insole SimRight on", "insole SimSix on", "back");
+            }
+        }
+
+        [Fact]
+        public void ZeroIsAnsweredByTheInsoleOrFails()
+        {
+            ScanAnew();
+            _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start");
+            var zeroed = _app.Run("tap ZeroButton", "tap Ok", "wait 1");
+            Assert.Contains("Button StartButton \"Start\"\n", zeroed);
+            Assert.DoesNotContain("alert", zeroed);
+            try
+            {
+                Assert.Contains("Unloading failed", _app.Run("tap ZeroButton", "insole SimLeft off", "tap Ok", "wait 6"));
+            }
+            finally
+            {
+                _app.Run("answer Ok", "insole SimLeft on");
+            }
+        }
+
+        [Fact]
+        public void InactivityInTheBackgroundDisconnects()
+        {
+            Setting("Advanced", "type InactivityTimeBox 2");
+            try
+            {
+                ScanAnew();
+                _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start", "pause", "wait 1", "resume", "wait 2");
+                Assert.Contains("Row \"SimLeft (Left) | connected\"", _app.Run("tap SensorsButton"));
+                _app.Run("back", "pause", "wait 3", "resume");
+                Assert.DoesNotContain("Row \"SimLeft (Left) | connected\"", _app.Run("tap SensorsButton"));
+                _app.Run("back");
+            }
+            finally
+            {
+                Setting("Advanced", "type InactivityTimeBox 60");
+            }
+        }
+    }
+}
