@@ -163,6 +163,12 @@ namespace loadpad.BleNovel
                 OnPropertyChanged(nameof(ConnectedImage));
                 if (value)
                 {
+                    if (!IsMeasurementStarted)
+                    {
+                        // A reconnect during a measurement sounds when its discovery starts.
+                        DependencyService.Get<IMainActivity>()?.PlaySound(FeedbackSoundType.Connect);
+                    }
+
                     ForEachCallback(callback => callback.OnConnected(this));
                 }
                 else
@@ -494,6 +500,7 @@ namespace loadpad.BleNovel
             WriteDebugLog("Connect failure: " + message);
             ErrorMessage = message;
             IsConnecting = false;
+            DependencyService.Get<IMainActivity>()?.PlaySound(FeedbackSoundType.Noconnect);
             ForEachCallback(callback => callback.OnConnectFailed(this, message));
             if (disconnect)
             {
