@@ -74,11 +74,11 @@ namespace loadpad
             string filename = args.Filename;
             string worksFolder = DependencyService.Get<IFileWorker>().GetWorkFolder();
             // The match ignores case and only checks that the work folder appears somewhere in the
-            // name. A bare name such as "a.pdo" becomes WorkFolder/a.pdo, while a name that
-            // already holds the folder path is kept as it is.
+            // name. A bare name such as "a" (a new save) or "a.pdo" becomes WorkFolder/a.pdo, while
+            // a name that already holds the folder path is kept as it is.
             if (!filename.ToLower().Contains(worksFolder.ToLower()))
             {
-                filename = Path.Combine(worksFolder, filename);
+                filename = Utilities.GetFullFileName(filename, args.FileKind);
             }
             if (args.FileKind == FileKind.Pdo)
             {

@@ -36,7 +36,7 @@ namespace loadpad.Tests
             App.Start();
         }
 
-        public string Run(params string[] commands) => commands.Select(App.Execute).LastOrDefault();
+        public string Run(params string[] commands) => commands.Select(App.Execute).ToArray().LastOrDefault();
 
         /// <summary>
         /// The user closes the app and starts it again.

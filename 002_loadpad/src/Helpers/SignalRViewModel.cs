@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,7 +17,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
 {
     public static object _lock = new object();
 
-    private static readonly Queue<Action> _queue = new Queue<Action>();
+    private readonly ConcurrentQueue<Action> _queue = new ConcurrentQueue<Action>();
 
     private readonly Thread _thread = new Thread(ThreadStart);
 
@@ -341,9 +342,9 @@ public class SignalRViewModel : BaseModelClass, IDisposable
         {
             if (signalRViewModel.IsConnected)
             {
-                while (_queue.Count > 0)
+                while (signalRViewModel._queue.TryDequeue(out Action send))
                 {
-                    _queue.Dequeue()?.Invoke();
+                    send?.Invoke();
                 }
             }
 
