@@ -164,6 +164,19 @@ namespace loadpad.Launcher
             Stopped = true;
             Phone.Invoke(() => Phone.Activities.ToList().ForEach(a => a.Finish()));
             Settle();
+            // The app's process ends here: the subscriptions of its pages and views end with it.
+            var center = MessagingCenter.Instance;
+            var all = (System.Collections.IDictionary)center.GetType().GetField("_subscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(center);
+            foreach (System.Collections.IList list in all.Values)
+            {
+                for (int i = list.Count - 1; i >= 0; i--)
+                {
+                    if (((WeakReference)list[i].GetType().GetProperty("Subscriber").GetValue(list[i])).Target is Element)
+                    {
+                        list.RemoveAt(i);
+                    }
+                }
+            }
         }
 
         // The phone's browser: it follows a web page's redirects until they leave the web, and hands that address

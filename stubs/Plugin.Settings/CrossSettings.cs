@@ -18,6 +18,7 @@ namespace Plugin.Settings
         // Each value is kept as [type name, invariant text], so a read with another type fails as on Android.
         private Dictionary<string, string[]> values;
         private string path;
+        private DateTime written;
 
         public T GetValueOrDefault<T>(string key, T defaultValue) where T : IConvertible
         {
@@ -53,9 +54,11 @@ namespace Plugin.Settings
         {
             var folder = AppContext.GetData("loadpad.DataFolder") as string ?? Directory.GetCurrentDirectory();
             var file = Path.Combine(folder, "prefs", "settings.json");
-            if (file != path)
+            // Read again when another process changed the file, as a new app process does.
+            if (file != path || File.GetLastWriteTimeUtc(file) != written)
             {
                 path = file;
+                written = File.GetLastWriteTimeUtc(file);
                 values = File.Exists(file)
                     ? JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(file))
                     : new Dictionary<string, string[]>();
@@ -67,6 +70,7 @@ namespace Plugin.Settings
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, JsonSerializer.Serialize(values));
+            written = File.GetLastWriteTimeUtc(path);
         }
     }
 }

@@ -49,6 +49,33 @@ namespace loadpad.Tests
             return App.Start();
         }
 
+        /// <summary>
+        /// The app as on a phone where it ran before but keeps nothing: closed, its data and the insoles' kept state
+        /// removed (the work folder stays, empty), and started again (what a new process would start with, statics
+        /// included).
+        /// </summary>
+        public string Reset()
+        {
+            App.Stop();
+            foreach (var entry in Directory.EnumerateFileSystemEntries(Data).Where(e => e != Path.GetDirectoryName(Devices)))
+            {
+                if (Directory.Exists(entry))
+                {
+                    Directory.Delete(entry, true);
+                }
+                else
+                {
+                    File.Delete(entry);
+                }
+            }
+
+            Directory.CreateDirectory(Path.Combine(Data, "data", "dataPDO"));
+            MainPageSecondTry.FirstAppRun = true;
+            MainPageSecondTry.StoredDevicesCount = -1;
+            App = new AppLauncher(Data, Devices);
+            return App.Start();
+        }
+
         public void Dispose() => App.Stop();
     }
 

@@ -12,7 +12,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public CalibrationTests(AppFixture app) => _app = app;
+        public CalibrationTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         private static NovelBleDeviceBase Insole(string name) =>
             (NovelBleDeviceBase)App.AppMainPage.Devices.First(d => d.Name == name);

@@ -19,7 +19,11 @@ namespace loadpad.Tests
         private static readonly WebApplication Server = StartServer();
         private readonly AppFixture _app;
 
-        public GoogleDriveTests(AppFixture app) => _app = app;
+        public GoogleDriveTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         private static WebApplication StartServer()
         {

@@ -14,7 +14,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public OwnCloudTests(AppFixture app) => _app = app;
+        public OwnCloudTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         [Fact]
         public void AMeasurementIsUploadedListedDownloadedAndReplacedOnTheServer()

@@ -19,7 +19,11 @@ namespace loadpad.Tests
         private readonly AppFixture _app;
         private OwnServer _server;
 
-        public OwnServerTests(AppFixture app) => _app = app;
+        public OwnServerTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         public async Task InitializeAsync()
         {

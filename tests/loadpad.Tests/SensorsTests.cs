@@ -7,7 +7,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public SensorsTests(AppFixture app) => _app = app;
+        public SensorsTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         // The sensors page with a list made by a new scan: SimLeft, SimRight, SimSix, none selected.
         private string ScanAnew(bool open = true)

@@ -8,24 +8,15 @@ using Xunit;
 namespace loadpad.Tests
 {
     [Collection("App")]
-    public class SettingsPageTests : IDisposable
+    public class SettingsPageTests
     {
         private readonly AppFixture _app;
 
         public SettingsPageTests(AppFixture app)
         {
             _app = app;
-            Reset();
+            _app.Reset();
         }
-
-        public void Dispose() => Reset();
-
-        // The settings of a fresh phone, before and after each test.
-        private static void Reset() => Phone.Invoke(() =>
-        {
-            LibGlobalSettings.Settings.SetDefaultValues();
-            LibGlobalSettings.Settings.Save();
-        });
 
         [Fact]
         public void ChangedSettingsShowOnTheMainPageAndSurviveARestart()

@@ -7,7 +7,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public StartTests(AppFixture app) => _app = app;
+        public StartTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         [Fact]
         public void TheMainPageOffersToStartAndOpensTheSensors()
