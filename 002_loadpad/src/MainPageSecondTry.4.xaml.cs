@@ -370,6 +370,13 @@ namespace loadpad
 					return false; // runs only once
 				}
 
+				// A phone about to switch off ends the run, so the data is saved while it still can be.
+				if (_battery.RemainingChargePercent <= 2 && _battery.Status != BatteryStatus.Charging)
+				{
+					StopMeasurement(StopMeasurementReason.PhoneBatteryLow);
+					return false;
+				}
+
 				if (ConnectedDevices.Any(device => device.IsStreamStarted) ||
 				    ConnectedDevices.Any(device => device.ErrorMessage.Length > 0))
 				{
@@ -456,13 +463,15 @@ namespace loadpad
 				}
 
 
-				// The plot and the time caption are refreshed every 100 new samples instead of on
-				// every tick.
+				// The plot, the force labels and the time caption are refreshed every 100 new
+				// samples instead of on every tick.
 				if (FLC.CurCount - prevCurCount >= 100)
 				{
 					prevCurCount = FLC.CurCount;
 
 					UpdateRealTime();
+
+					UpdateForceLabels(int.MaxValue);
 
 					UpdateTimeCaption(TimeLabel);
 				}

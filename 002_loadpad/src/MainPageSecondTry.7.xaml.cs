@@ -259,6 +259,7 @@ namespace loadpad
             {
                 StopMeasurementReason.ButtonPressed or StopMeasurementReason.BipedalCalibration => null,
                 StopMeasurementReason.MaxTimeReached => "Measurement time is over",
+                StopMeasurementReason.PhoneBatteryLow => "Low power",
                 StopMeasurementReason.ConnectionLost => "Connection to the sensor is lost",
                 StopMeasurementReason.CorruptedData => DataTooHighMessage,
                 StopMeasurementReason.NeedToResend => "The sensor has to send its data again",

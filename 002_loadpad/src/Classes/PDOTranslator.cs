@@ -154,8 +154,7 @@ namespace loadpad.Classes
                 WriteFixed(w, header.SensorColors[i], 8);
             }
 
-            var commentLength = Math.Min(header.comment?.Length ?? 0, LibConsts.CommentLength);
-            w.Write(commentLength);
+            w.Write(Math.Min(header.comment_length, LibConsts.CommentLength));
             WriteFixed(w, header.comment, LibConsts.CommentLength);
             w.Write(header.kennung);
             w.Write(header.limit_low);

@@ -41,6 +41,7 @@ namespace loadpad.Popup
         }
         protected override void OnDisappearing()
         {
+            MessagingCenter.Unsubscribe<Object>(this, nameof(PopupWithWait));
             taskCompletionSource.SetResult(true);
             App.IsModal = false;
             base.OnDisappearing();
