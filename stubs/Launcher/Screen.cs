@@ -38,6 +38,7 @@ namespace loadpad.Launcher
             foreach (var popup in PopupNavigation.Instance.PopupStack)
             {
                 layer++;
+                Names(popup);
                 Line(0, "popup " + popup.GetType().Name);
                 Children(popup, 1);
             }

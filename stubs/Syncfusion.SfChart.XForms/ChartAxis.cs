@@ -42,7 +42,14 @@ namespace Syncfusion.SfChart.XForms
 
         public double ZoomFactor { get; set; } = 1;
 
-        public double ZoomPosition { get; set; }
+        private double zoomPosition;
+
+        // Kept within the axis, as the chart keeps it.
+        public double ZoomPosition
+        {
+            get => zoomPosition;
+            set => zoomPosition = Math.Clamp(value, 0, 1);
+        }
 
         public double PlotOffset { get; set; }
 
