@@ -163,6 +163,7 @@ namespace loadpad.Launcher
             }
             Stopped = true;
             Phone.Invoke(() => Phone.Activities.ToList().ForEach(a => a.Finish()));
+            Phone.StopServices();
             Settle();
             // The app's process ends here: the subscriptions of its pages and views end with it.
             var center = MessagingCenter.Instance;

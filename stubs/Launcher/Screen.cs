@@ -38,7 +38,6 @@ namespace loadpad.Launcher
             foreach (var popup in PopupNavigation.Instance.PopupStack)
             {
                 layer++;
-                Names(popup);
                 Line(0, "popup " + popup.GetType().Name);
                 Names(popup);
                 Children(popup, 1);

@@ -13,6 +13,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -290,6 +291,9 @@ namespace Android.StandIn
             }
             service.OnStartCommand(intent, 0, ++startId);
         });
+
+        // The app's process ends: its running services end with it.
+        public static void StopServices() => services.Keys.ToList().ForEach(StopService);
 
         internal static void StopService(Type type) => Post(() =>
         {

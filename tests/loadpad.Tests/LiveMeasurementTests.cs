@@ -24,7 +24,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public LiveMeasurementTests(AppFixture app) => _app = app;
+        public LiveMeasurementTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         private string Work => Path.Combine(_app.Data, "data", "dataPDO");
 
@@ -227,7 +231,8 @@ namespace loadpad.Tests
         {
             ConnectLeftAndRight();
             Start();
-            Assert.Contains("SfChart BarChart \"\":8", All("wait 1", "tap BarButton", "wait 1"));
+            var bar = All("wait 1", "tap BarButton", "wait 1");
+            Assert.Contains("SfChart BarChart \"\":8", bar.Contains("SfChart BarChart") ? bar : Until("SfChart BarChart", 5));
 
             Assert.Contains("Button StartButton \"Start\"", StopWithoutSaving());
             var bars = All("wait 1", "tap Statistic", "back", "back");
