@@ -329,7 +329,7 @@ namespace loadpad
 
 			_realTimeLabel.Text = "";
 			RemoveChild();
-			if (PdoDataset.PD.LastOperation == Mathematics.CalculationType.FromMeasure)
+			if (PdoDataset.PD.LastOperation == Mathematics.CalculationType.FromFile)
 			{
 				_realTimeLabel.FontSize = 10;
 				if (_deviceOrientation == Orientation.Landscape)

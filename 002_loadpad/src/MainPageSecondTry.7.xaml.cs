@@ -80,10 +80,10 @@ namespace loadpad
             {
                 filename = Path.Combine(worksFolder, filename);
             }
-            if (args.FileKind == FileKind.Pdo)
+            if (args.FileKind == FileKind.Pdo && !CutOption)
             {
-                // Only PDO saves update the page's current open-file name. ASCII exports leave it
-                // unchanged.
+                // Only PDO saves update the page's current open-file name; a saved cut is a new
+                // file beside the open one. ASCII exports leave it unchanged.
                 _openFileName = filename;
             }
             switch (args.FileKind)

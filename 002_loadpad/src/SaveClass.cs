@@ -131,9 +131,7 @@ namespace loadpad
                         Encoding enc = Encoding.GetEncoding("utf-8");
                         PdoDataset.PD.Comment = comment;
                         headers.header[0].comment = enc.GetBytes(comment);
-                        // Counts UTF-16 characters, not encoded bytes; the two differ for
-                        // non-ASCII comments.
-                        headers.header[0].comment_length = comment.Length;
+                        headers.header[0].comment_length = headers.header[0].comment.Length;
                     }
 
                     if (comment != null)

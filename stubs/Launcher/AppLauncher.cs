@@ -222,10 +222,16 @@ namespace loadpad.Launcher
             _ => true
         };
 
-        private static string Tap(object item)
+        private string Tap(object item)
         {
             switch (item)
             {
+                case Chart chart when natives.TryGetValue(chart, out var native) && native is Com.Syncfusion.Charts.SfChart c:
+                    // A finger on the middle of the plot area.
+                    var clip = c.SeriesClipRect;
+                    c.TouchDown((clip.Left + clip.Right) / 2, (clip.Top + clip.Bottom) / 2);
+                    c.TouchUp((clip.Left + clip.Right) / 2, (clip.Top + clip.Bottom) / 2);
+                    return null;
                 case Button b:
                     b.SendClicked();
                     return null;

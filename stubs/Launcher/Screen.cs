@@ -39,6 +39,7 @@ namespace loadpad.Launcher
             {
                 layer++;
                 Line(0, "popup " + popup.GetType().Name);
+                Names(popup);
                 Children(popup, 1);
             }
             foreach (var popup in SfPopupLayout.OpenPopups)
@@ -173,7 +174,9 @@ namespace loadpad.Launcher
                     value = busy.IsBusy ? "busy" : "idle";
                     break;
                 case Chart chart:
-                    value = string.Join(" ", chart.Series.Select(s => $"{Quote(s.Label)}:{(s.ItemsSource as System.Collections.IEnumerable)?.Cast<object>().Count() ?? 0}"));
+                    value = string.Join(" ", chart.Series.Select(s => $"{Quote(s.Label)}:{(s.ItemsSource as System.Collections.IEnumerable)?.Cast<object>().Count() ?? 0}"
+                        + (s.IsVisible ? s.Opacity < 0.3 ? "(dim)" : "" : "(hidden)")))
+                        + (chart.PrimaryAxis == null ? "" : $" zoom {chart.PrimaryAxis.ZoomFactor:0.####} at {chart.PrimaryAxis.ZoomPosition:0.####}");
                     break;
                 case SfTreeView tree:
                     Add(depth, tree, "TreeView", null, null);

@@ -154,7 +154,7 @@ namespace loadpad.Classes
                 WriteFixed(w, header.SensorColors[i], 8);
             }
 
-            var commentLength = Math.Min(header.comment?.Length ?? 0, LibConsts.CommentLength);
+            var commentLength = Math.Min(header.comment_length, LibConsts.CommentLength);
             w.Write(commentLength);
             WriteFixed(w, header.comment, LibConsts.CommentLength);
             w.Write(header.kennung);

@@ -140,8 +140,7 @@ namespace loadpad.FilesPages
 			{
 				foreach (var f in Model.FilesList)
 				{
-					// This loop passes FileName where the daily delete passes FullFilename.
-					await Utilities.Delete(f.FileName);
+					await Utilities.Delete(f.FullFilename);
 				}
 				
 				RescanFolder();

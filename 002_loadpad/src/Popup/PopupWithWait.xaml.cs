@@ -1,7 +1,7 @@
 /*
  * Base popup that marks the app as modal while it is shown and exposes a task that completes when
  * it disappears. Each appearing creates a new completion source and subscribes to a message that
- * pops the top popup. Disappearing completes the task and clears the flag.
+ * pops the top popup. Disappearing drops that subscription, completes the task and clears the flag.
  */
 using System;
 using System.Threading.Tasks;
@@ -41,6 +41,7 @@ namespace loadpad.Popup
         }
         protected override void OnDisappearing()
         {
+            MessagingCenter.Unsubscribe<Object>(this, nameof(PopupWithWait));
             taskCompletionSource.SetResult(true);
             App.IsModal = false;
             base.OnDisappearing();

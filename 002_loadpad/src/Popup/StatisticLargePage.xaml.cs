@@ -25,8 +25,8 @@ namespace loadpad.Popup
             // The grids are filled before the header labels are set.
             FillDataGrid();
 
-            var bodyW         = Utilities.ConvertWeight( PdoDataset.PD.BodyWeight, WeightUnits.kg, LibGlobalSettings.Settings.Units );
-            // Converted from kilograms to the user's unit, then rounded to one decimal: 70.456
+            var bodyW         = Utilities.ConvertWeight( PdoDataset.PD.BodyWeight, WeightUnits.N, LibGlobalSettings.Settings.Units );
+            // Converted from newtons to the user's unit, then rounded to one decimal: 70.456
             // becomes 70.5.
             bodyW             = (float) Math.Round( bodyW, 1 );
             BodyWeightLabel.Text = bodyW.ToString();

@@ -33,7 +33,7 @@ namespace loadpad.Popup
             if (_right == _left) _right = null;
             SensorNameL.Text = _left.DeviceName;
             SensorNameR.Text = _right?.DeviceName;
-            var bw = Utilities.ConvertWeight(PdoDataset.PD.BodyWeight, WeightUnits.kg, LibGlobalSettings.Settings.Units);
+            var bw = Utilities.ConvertWeight(PdoDataset.PD.BodyWeight, WeightUnits.N, LibGlobalSettings.Settings.Units);
             // The weight is rounded to three places to match the F03 format.
             bw = (float)Math.Round(bw, 3);
             BodyWeightLabel.Text = bw.ToString("F03");

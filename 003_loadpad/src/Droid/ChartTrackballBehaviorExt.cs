@@ -204,7 +204,7 @@ namespace loadpad.Droid
             }
         }
 
-        public void SetPoint(int x, int y)
+        public void SetPoint(float x, float y)
         {
             my.X = x;
             my.Y = y;

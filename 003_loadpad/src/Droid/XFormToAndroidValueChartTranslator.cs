@@ -296,6 +296,7 @@ namespace loadpad.Droid
 						{
 							tb1.previosTime = timeW.ToOADate();
 							tb1.myTime = timeW.ToOADate();
+							tb1.SetPoint(q, 10);
 							tb1.Show(q, 10);
 							return (1);
 						}
@@ -311,6 +312,7 @@ namespace loadpad.Droid
 						{
 							tb2.previosTime = timeW.ToOADate();
 							tb2.myTime = timeW.ToOADate();
+							tb2.SetPoint(q, 10);
 							tb2.Show(q, 10);
 							return (1);
 						}

@@ -409,11 +409,11 @@ namespace CommonLib.Classes.Files
 
             _fileOffset += zoneSize.Length * 4;
 
-            // Six 64-byte zone-name slots are always skipped, but only the first three are
-            // decoded.
+            // Six 64-byte zone-name slots are always skipped; the first three, and those of any
+            // further sensors of the device, are decoded.
             for (var i = 0; i < 6; i++)
             {
-                if (i < 3)
+                if (i < Math.Max(3, (int)description.SensorCount))
                 {
                     array = new byte[64];
                     Array.Copy(buffer, _fileOffset, array, 0, 64);
@@ -438,11 +438,10 @@ namespace CommonLib.Classes.Files
                 _fileOffset += 64;
             }
 
-            // Six 8-byte zone colour slots are skipped in the same way, with only the first three
-            // read.
+            // Six 8-byte zone colour slots are skipped and read in the same way.
             for (var i = 0; i < 6; i++)
             {
-                if (i < 3)
+                if (i < Math.Max(3, (int)description.SensorCount))
                 {
                     array = new byte[8];
                     Array.Copy(buffer, _fileOffset, array, 0, 8);
