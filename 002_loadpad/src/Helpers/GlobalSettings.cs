@@ -50,6 +50,12 @@ namespace loadpad.Helpers
 
         public string OwnCloudPassword { get; set; }
 
+        /// <summary>
+        /// Root address of Google's APIs, GConfiguration.GoogleApis by default; a local replacement
+        /// of Drive and the sign-in (e.g. "http://127.0.0.1:5080/") is set here for runs and tests.
+        /// </summary>
+        public string GoogleApiServer { get; set; }
+
         public bool AutostoringToICloud { get; set; }
 
         public bool CursorDetailed { get; set; }
@@ -172,6 +178,7 @@ namespace loadpad.Helpers
             InactivityTime = 60;
             ClearFlashAfterBtTransfer = false;
             DefaulMeasurementMode = DefaulMeasurementMode.Ask;
+            GoogleApiServer = GConfiguration.GoogleApis;
         }
 
         /// <summary>
@@ -361,7 +368,7 @@ namespace loadpad.Helpers
             PatientMode = settings.GetValueOrDefault("GS_PatientMode", false);
             try
             {
-                AccelerationYAxisMinValue = settings.GetValueOrDefault("GS_AccelerationYAxisMinValue", -2);
+                AccelerationYAxisMinValue = settings.GetValueOrDefault("GS_AccelerationYAxisMinValue", -2f);
             }
             catch (Exception)
             {
@@ -370,7 +377,7 @@ namespace loadpad.Helpers
 
             try
             {
-                AccelerationYAxisMaxValue = settings.GetValueOrDefault("GS_AccelerationYAxisMaxValue", 2);
+                AccelerationYAxisMaxValue = settings.GetValueOrDefault("GS_AccelerationYAxisMaxValue", 2f);
             }
             catch (Exception)
             {
@@ -404,6 +411,7 @@ namespace loadpad.Helpers
             OwnCloudServer = settings.GetValueOrDefault("GS_OwnCloudServer", OwnCloudServer);
             OwnCloudUserName = settings.GetValueOrDefault("GS_OwnCloudUserName", OwnCloudUserName);
             OwnCloudPassword = settings.GetValueOrDefault("GS_OwnCloudPassword", OwnCloudPassword);
+            GoogleApiServer = settings.GetValueOrDefault("GS_GoogleApiServer", GoogleApiServer);
             AutostoringToICloud = settings.GetValueOrDefault("GS_iCloudEnabled", AutostoringToICloud);
             // The InactivityTime setter clamps a negative stored value to 0.
             InactivityTime = settings.GetValueOrDefault("GS_InactivityTime", InactivityTime);
@@ -491,6 +499,7 @@ namespace loadpad.Helpers
             settings.AddOrUpdateValue("GS_OwnCloudServer", OwnCloudServer);
             settings.AddOrUpdateValue("GS_OwnCloudUserName", OwnCloudUserName);
             settings.AddOrUpdateValue("GS_OwnCloudPassword", OwnCloudPassword);
+            settings.AddOrUpdateValue("GS_GoogleApiServer", GoogleApiServer);
             settings.AddOrUpdateValue("GS_iCloudEnabled", AutostoringToICloud);
             settings.AddOrUpdateValue("GS_InactivityTime", InactivityTime);
             settings.AddOrUpdateValue("GS_ClearFlashAfterBtTransfer", ClearFlashAfterBtTransfer);
@@ -550,8 +559,8 @@ namespace loadpad.Helpers
         }
 
         /// <summary>
-        /// A null input leaves the weight unchanged and nothing is saved. An empty string sets the
-        /// weight to 0 and saves it.
+        /// A null input leaves the weight unchanged and nothing is saved. An empty or non-numeric
+        /// string leaves the weight unchanged and saves the other settings.
         /// </summary>
         public static void UpdateWeightAndSave(string weight)
         {
@@ -562,7 +571,7 @@ namespace loadpad.Helpers
             // decimal separator is a comma; the catch handles this.
             try
             {
-                Settings.BodyWeight = weight == "" ? 0 : Convert.ToSingle(weight);
+                Settings.BodyWeight = Convert.ToSingle(weight);
             }
             catch (FormatException )
             {

@@ -136,6 +136,7 @@ namespace loadpad.BleNovel
             {
                 DeviceName = value;
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(DeviceName));
                 OnPropertyChanged(nameof(FriendlyName));
             }
         }
@@ -162,6 +163,12 @@ namespace loadpad.BleNovel
                 OnPropertyChanged(nameof(ConnectedImage));
                 if (value)
                 {
+                    if (!IsMeasurementStarted)
+                    {
+                        // A reconnect during a measurement sounds when its discovery starts.
+                        DependencyService.Get<IMainActivity>()?.PlaySound(FeedbackSoundType.Connect);
+                    }
+
                     ForEachCallback(callback => callback.OnConnected(this));
                 }
                 else
@@ -493,6 +500,7 @@ namespace loadpad.BleNovel
             WriteDebugLog("Connect failure: " + message);
             ErrorMessage = message;
             IsConnecting = false;
+            DependencyService.Get<IMainActivity>()?.PlaySound(FeedbackSoundType.Noconnect);
             ForEachCallback(callback => callback.OnConnectFailed(this, message));
             if (disconnect)
             {
