@@ -230,6 +230,15 @@ namespace loadpad.Plot
 
         public void ClearPlotSeries()
         {
+            // The view model's clear below empties fastLineSeries too (it is the same dictionary),
+            // so the series are made again: the old ones leave the chart.
+            if (!App.IsIOS)
+            {
+                foreach (var series in fastLineSeries.Values.SelectMany(s => s))
+                {
+                    Chart.Series.Remove(series);
+                }
+            }
 
             VM.Clear();
             VM.ClearDictionary();
@@ -369,7 +378,7 @@ namespace loadpad.Plot
                 // PrevZoom is the native relative trackball position; the shift is scaled by the
                 // zoom factor capped at 1. For example, trackball at 0.75 with factor 0.2 adds
                 // (0.75 - 0.45) * 0.2 = 0.06 to the position.
-                ZoomPosChart += (PrevZoom - (0.45)) * CurrZoom;
+                ZoomPosChart = Math.Clamp(ZoomPosChart + (PrevZoom - (0.45)) * CurrZoom, 0, 1 - CurrZoom);
                 if (!CutOption)
                 {
                     SetZoomPosition(ZoomPosChart);
@@ -852,9 +861,9 @@ namespace loadpad.Plot
             zPos = (Ca.ZoomFactor == 1) ? PrevZoom : (Ca.ZoomPosition > 0 ? Ca.ZoomPosition : 0) + PrevZoom * Ca.ZoomFactor;
             zPos = ((zPos - Ca.ZoomFactor) > 1) ? 1 - scalef : zPos;
             // The new window starts 0.45 of its width before the trackball, e.g. zPos 0.5 and
-            // scalef 0.2 give 0.41; if that cannot be computed, the given position, possibly the
-            // -0.1 sentinel, is kept.
-            position = Convert.ToDouble((zPos > 0 && zPos - (0.45) * scalef < 1) ? zPos - (0.45) * scalef : position);
+            // scalef 0.2 give 0.41, and stays within the data; if that cannot be computed, the
+            // given position, possibly the -0.1 sentinel, is kept.
+            position = Convert.ToDouble((zPos > 0 && zPos - (0.45) * scalef < 1) ? Math.Max(0, Math.Min(zPos - (0.45) * scalef, 1 - scalef)) : position);
             Ca.ZoomFactor = scalef;
             // The zoom factor is held in [0.05, 1] after taking scalef; a negative request becomes
             // 0.05.
