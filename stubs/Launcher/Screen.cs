@@ -38,8 +38,8 @@ namespace loadpad.Launcher
             foreach (var popup in PopupNavigation.Instance.PopupStack)
             {
                 layer++;
-                Line(0, "popup " + popup.GetType().Name);
                 Names(popup);
+                Line(0, "popup " + popup.GetType().Name);
                 Children(popup, 1);
             }
             foreach (var popup in SfPopupLayout.OpenPopups)

@@ -14,7 +14,11 @@ namespace loadpad.Tests
     {
         private readonly AppFixture _app;
 
-        public RecordingsTests(AppFixture app) => _app = app;
+        public RecordingsTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
         private string Work => Path.Combine(_app.Data, "data", "dataPDO");
 
