@@ -148,6 +148,8 @@ namespace loadpad.Tests
             Assert.Contains("Label \"10:20:56:", _app.Run("tap Chart"));
             var time = RunUntil("Label \"10:20:31:400\"", "tap TimeLabel", "type EditBox#3 01", "type EditBox#4 000", "tap Ok");
             Assert.Contains("TimeLabel \"00:00:01.000\"", time);
+            // The trackball stays at the typed time when its label switches.
+            Assert.Contains("Label \"10:20:31:400\"", RunUntil("", "tap TrackballOptionsButton", "wait 1"));
 
             // Zooming in around a trackball near the start keeps the window on the data.
             Assert.Contains("zoom 0.5 at 0\n", RunUntil("", "tap AddButton"));
