@@ -12,6 +12,8 @@ using Android.Bluetooth;
 using Android.Content;
 using Android.StandIn;
 using loadpad.Droid;
+using Rg.Plugins.Popup.Services;
+using Syncfusion.XForms.PopupLayout;
 using Syncfusion.XForms.TreeView;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -164,6 +166,12 @@ namespace loadpad.Launcher
             Stopped = true;
             Phone.Invoke(() => Phone.Activities.ToList().ForEach(a => a.Finish()));
             Phone.StopServices();
+            // Its popups go with its windows.
+            Phone.Invoke(() =>
+            {
+                PopupNavigation.Instance.PopupStack.Reverse().ToList().ForEach(p => PopupNavigation.Instance.RemovePageAsync(p, false));
+                SfPopupLayout.OpenPopups.ToList().ForEach(p => p.IsOpen = false);
+            });
             Settle();
             // The app's process ends here: the subscriptions of its pages and views end with it.
             var center = MessagingCenter.Instance;

@@ -71,6 +71,8 @@ namespace loadpad.Tests
 
             Directory.CreateDirectory(Path.Combine(Data, "data", "dataPDO"));
             MainPageSecondTry.FirstAppRun = true;
+            loadpad.Helpers.PdoDataset.PD = new loadpad.Helpers.PdoDataset();
+            loadpad.App.IsModal = false;
             MainPageSecondTry.StoredDevicesCount = -1;
             App = new AppLauncher(Data, Devices);
             return App.Start();
