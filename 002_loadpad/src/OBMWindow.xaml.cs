@@ -39,6 +39,7 @@ namespace loadpad
                 {
                     if (await TwoButtonsDialog.Show($"Leave this page?{Environment.NewLine}No data will be saved.", "", "Ok", "Cancel"))
                     {
+                        _model?.Unregister();
                         await Navigation.PopAsync();
                     }
                 }

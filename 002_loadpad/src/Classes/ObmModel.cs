@@ -346,10 +346,15 @@ namespace loadpad.Classes
             // A negative answer leaves the recording untouched.
             if (!await messageService.ShowDialogAsync("Abort the measurement?" + Environment.NewLine + "No data will be saved."))
                 return;
-            // Must be set before IsMeasurementStarted = false, so that the StopMeasurement this
-            // queues sends no stop commands for an aborted session.
+            // Set before IsMeasurementStarted = false, so that the StopMeasurement this queues
+            // asks for no download; the insoles are stopped here, before their flash is erased.
             _wasAborted = true;
             IsMeasurementStarted = false;
+            foreach (IBleDevice device in Devices)
+            {
+                if (device.IsConnected)
+                    device.SendStopMeasurementCommand(DateTime.Now);
+            }
             await EraseFlash();
             await ReturnToMainPage();
         }
@@ -542,6 +547,7 @@ namespace loadpad.Classes
             foreach (IBleDevice device in Devices)
             {
                 device.UnregisterCallback(this);
+                device.StreamType = Helpers.StreamTypes.Stream;
             }
             IsActive = false;
         }
@@ -693,6 +699,8 @@ namespace loadpad.Classes
             // pdo file saving produces CPU high load. 
             // It causes data loss if it is not offloaded to separate thread
             SaveClass saveClass = SaveClass.Instanse();
+            // Nothing else makes the work folder when no streamed measurement ran before.
+            System.IO.Directory.CreateDirectory(DependencyService.Get<IFileWorker>().GetWorkFolder());
             // Awaited, so that the flags below are cleared only after the save finishes or fails.
             // A failure is only logged; cleanup and exit still run.
             await Task.Run(() => 
