@@ -470,8 +470,9 @@ namespace loadpad
 
 		/// <summary>
 		/// Checks v4 firmware devices for OBM mode. If any are found, they alone replace the
-		/// connected list and OBM measurement starts. The short delay gives the devices time after
-		/// the devices page closes.
+		/// connected list and OBM measurement starts, unless an OBM session was opened meanwhile (its
+		/// start command answers as a recording insole does). The short delay gives the devices time
+		/// after the devices page closes.
 		/// </summary>
 		private async Task CheckDevicesForObm()
 		{
@@ -483,7 +484,7 @@ namespace loadpad
 					if (await device.CheckForObmMode())
 						devicesInObmMode.Add(device);
 			}
-			if (devicesInObmMode.Any())
+			if (devicesInObmMode.Any() && !InOBM)
 			{
 				App.Logger.WriteDebugLog(new LogBuilder().Init($"Found sensors in OBM:", nameof(CheckDevicesForObm)));
 				ConnectedDevices.Clear();
