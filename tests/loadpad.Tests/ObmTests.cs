@@ -17,14 +17,17 @@ namespace loadpad.Tests
     public class ObmTests : IDisposable
     {
         private readonly AppFixture _app;
-        private readonly DefaulMeasurementMode _mode = Settings.DefaulMeasurementMode;
 
-        public ObmTests(AppFixture app) => _app = app;
+        public ObmTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+        }
 
+        // The mode set here is kept for the next class.
         public void Dispose() => Phone.Invoke(() =>
         {
-            Settings.DefaulMeasurementMode = _mode;
-            Settings.ClearFlashAfterBtTransfer = false;
+            Settings.DefaulMeasurementMode = DefaulMeasurementMode.Ask;
             Settings.Save();
         });
 
@@ -48,10 +51,6 @@ namespace loadpad.Tests
         // OBM mode set as the user sets it, the left and right insole connected, Start: the OBM window records.
         private string StartObm()
         {
-            for (int i = 0; i < 4 && !_app.Run("show").Contains("(MainPageSecondTry)"); i++)
-            {
-                _app.Run("back", "tap Ok", "wait 1");
-            }
             _app.Run("tap SettingsButton", "tap ModeObmButton", "back");
             var screen = Wait(_app.Run("tap SensorsButton"), "Row \"SimSix");
             foreach (var row in new[] { "SimLeft", "SimRight", "SimSix" })
@@ -75,6 +74,8 @@ namespace loadpad.Tests
         [Fact]
         public void AnObmRecordingIsDownloadedSavedOverItsSpanAndErased()
         {
+            // A fresh phone: no work folder yet.
+            Directory.Delete(Path.Combine(_app.Data, "data", "dataPDO"));
             Phone.Invoke(() => Settings.ClearFlashAfterBtTransfer = true);
             var started = DateTime.Now;
             var recordings = Recordings("SimLeft");
