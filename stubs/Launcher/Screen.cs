@@ -39,6 +39,7 @@ namespace loadpad.Launcher
             {
                 layer++;
                 Line(0, "popup " + popup.GetType().Name);
+                Names(popup);
                 Children(popup, 1);
             }
             foreach (var popup in SfPopupLayout.OpenPopups)
