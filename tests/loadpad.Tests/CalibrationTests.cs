@@ -35,9 +35,10 @@ namespace loadpad.Tests
         {
             Home();
             var screen = _app.Run("tap SensorsButton");
-            for (int i = 0; i < 10 && !screen.Contains("Row \"SimSix"); i++)
+            // A slow scan is scanned again.
+            for (int i = 0; i < 30 && !new[] { "SimLeft", "SimRight", "SimSix" }.All(n => screen.Contains("Row \"" + n)); i++)
             {
-                screen = _app.Run("wait 1");
+                screen = _app.Run(i % 10 == 9 ? "tap Scan" : "wait 1");
             }
             foreach (var name in new[] { "SimLeft", "SimRight", "SimSix" })
             {

@@ -204,7 +204,8 @@ namespace loadpad.Tests
             {
                 _app.Run("tap Start stream");
             }
-            return _app.Run("wait 4", "tap StartButton", "wait 1", "tap " + answer);
+            WaitFor(s => s.Contains($"\"{answer}\""), _app.Run("wait 4", "tap StartButton"));
+            return _app.Run("tap " + answer);
         }
 
         // Runs "wait 1" until done holds for what the screen showed meanwhile; returns that.
