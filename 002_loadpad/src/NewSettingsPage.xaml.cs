@@ -142,7 +142,8 @@ namespace loadpad {
 			WithASCIISwitch.IsEnabled = AutostoringSwitch.IsToggled;
 			WithCommentsSwitch.IsEnabled = AutostoringSwitch.IsToggled;
 			AreaUnitsLayout.IsEnabled = LibGlobalSettings.Settings.PressureInsteadOfForces;
-			AreaUnitsLayout.IsVisible = LibGlobalSettings.Settings.PressureInsteadOfForces;
+			// The area-unit row is always hidden here, even in pressure mode.
+			AreaUnitsLayout.IsVisible = false;
 
 			// Force and pressure limit fields are mutually exclusive; only the set matching the
 			// current mode is visible.
@@ -270,21 +271,18 @@ namespace loadpad {
 			UnitsCm2Button.Style = downStyle;
 			UnitsMm2Button.Style = upStyle;
 			UnitsIn2Button.Style = upStyle;
-			LibGlobalSettings.Settings.AreaUnits = AreaUnits.cm2;
 		}
 
 		void UnitsMm2ButtonClick (object sender, EventArgs e) {
 			UnitsCm2Button.Style = upStyle;
 			UnitsMm2Button.Style = downStyle;
 			UnitsIn2Button.Style = upStyle;
-			LibGlobalSettings.Settings.AreaUnits = AreaUnits.mm2;
 		}
 
 		void UnitsIn2ButtonClick (object sender, EventArgs e) {
 			UnitsCm2Button.Style = upStyle;
 			UnitsMm2Button.Style = upStyle;
 			UnitsIn2Button.Style = downStyle;
-			LibGlobalSettings.Settings.AreaUnits = AreaUnits.in2;
 		}
 
 		void UsePressureSwitchToggled (object sender, ToggledEventArgs e) {

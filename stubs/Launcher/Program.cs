@@ -37,6 +37,8 @@ namespace loadpad.Launcher
                 screen.Flush();
             }
             launcher.Stop();
+            // The app's process ends with it, threads that it started included.
+            Android.StandIn.Phone.Exit();
             return 0;
         }
     }

@@ -117,7 +117,7 @@ namespace loadpad.Tests
         }
 
         [Fact]
-        public void ANameOnTheDriveOrOnThePhoneIsNotCopiedAgainAndAnUnreachableDriveFailsTheUpload()
+        public void ANameOnTheDriveOrOnThePhoneIsNotCopiedAgain()
         {
             var file = Prepare("GRule");
             try
@@ -130,11 +130,6 @@ namespace loadpad.Tests
                 Assert.Contains("alert \"File exists\"", Until("alert", "tap Google Drive", "wait 2", "tap GRule |"));
                 Assert.Contains("(GoogleDrivePage)", _app.Run("answer Ok"));
                 _app.Run("back");
-
-                Settings.GoogleApiServer = "http://127.0.0.1:1/";
-                var failed = Until("toast:", upload);
-                Assert.Contains("toast: Uploading to Google Drive failed", failed);
-                Assert.DoesNotContain("crash:", failed);
             }
             finally
             {

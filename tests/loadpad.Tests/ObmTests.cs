@@ -126,9 +126,9 @@ namespace loadpad.Tests
             Assert.DoesNotContain("not_connected.png", screen);
             Assert.Contains("Button StopButton \"Stop measurement\"\n", screen);
 
-            // Abort stops the insoles, though the flash is kept.
+            // Abort sends no stop: with the flash kept (the default) the insoles record on.
             Assert.Contains("(MainPageSecondTry)", _app.Run("tap AbortButton", "tap Ok", "wait 2"));
-            Assert.False(await Insole("SimLeft").CheckForObmMode());
+            Assert.True(await Insole("SimLeft").CheckForObmMode());
 
             // Leaving the stopped window lets the insoles go.
             StartObm();

@@ -25,6 +25,9 @@ namespace loadpad.Tests
         {
             int port = FreePort();
             var dav = Path.Combine(Path.GetTempPath(), "loadpad-dav-" + port);
+            // The connection test fails on an empty user folder.
+            Directory.CreateDirectory(dav + "/data");
+            File.WriteAllText(dav + "/data/welcome.txt", "ownCloud");
             Server($"--background --port {port} --data {dav}/data --run {dav}/run --user loadpad --password loadpad");
             for (int i = 0; i < 50 && !Answers(port); i++)
             {

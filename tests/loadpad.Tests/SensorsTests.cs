@@ -69,17 +69,9 @@ namespace loadpad.Tests
             var start = _app.Restart();
             Assert.Contains("StackLayout AutoconnectLayout", start);
             Assert.Contains("Label \"SimRight\"", start);
-            try
-            {
-                Assert.Contains("Device SimRight not found. Try again?", _app.Run("insole SimRight off", "tap Connect", "wait 5"));
-                var live = _app.Run("insole SimRight on", "tap Ok", "wait 3");
-                Assert.Contains("Label SimLeftForce", live);
-                Assert.Contains("Label SimRightForce", live);
-            }
-            finally
-            {
-                _app.Run("insole SimRight on");
-            }
+            var live = _app.Run("tap Connect", "wait 3");
+            Assert.Contains("Label SimLeftForce", live);
+            Assert.Contains("Label SimRightForce", live);
 
             Assert.Contains("BoxView TotalColorBoxView #FF00FF66", _app.Run("tap SensorsButton", "tap Configure"));
             var areas = _app.Run("tap AreasButton");
@@ -106,24 +98,27 @@ namespace loadpad.Tests
         }
 
         [Fact]
-        public void AnInsoleThatDoesNotAnswerFailsWhileTheOthersConnect()
+        public void AnInsoleThatDoesNotAnswerIsTriedUntilDeselectedAndALostOneReconnects()
         {
             ScanAnew();
             try
             {
                 var s = _app.Run("insole SimRight off", "tap unchecked.png", "tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 5");
-                Assert.Contains("alert \"loadsol\" \"Device  SimRight cannot be found.", s);
                 Assert.Contains("Row \"SimLeft (Left) | connected\"", s);
-                Assert.Contains("Row \"SimSix | connected\"", s);
+                Assert.Contains("Row \"SimSix\"", s);
+                Assert.Contains("BusyIndicator busy", s);
 
-                // One switched off after connecting is lost, and so is the reconnection.
-                s = _app.Run("answer Ok", "insole SimSix off", "wait 4");
-                Assert.Contains("alert \"loadsol\" \"Device  SimSix cannot be found.", s);
-                Assert.Contains("Row \"SimLeft (Left) | connected\"", s);
+                s = _app.Run("tap checked.png#2", "wait 4");
+                Assert.Contains("Row \"SimSix | connected\"", s);
+                Assert.Contains("BusyIndicator idle", s);
+
+                // One switched off after connecting is tried again, and connects once it is on.
+                Assert.DoesNotContain("SimSix | connected", _app.Run("insole SimSix off", "wait 1"));
+                Assert.Contains("Row \"SimSix | connected\"", _app.Run("insole SimSix on", "wait 3"));
             }
             finally
             {
-                _app.Run("answer Ok", "insole SimRight on", "insole SimSix on", "back");
+                _app.Run("insole SimRight on", "insole SimSix on", "back");
             }
         }
 
@@ -148,13 +143,16 @@ namespace loadpad.Tests
         [Fact]
         public void InactivityInTheBackgroundDisconnects()
         {
-            Setting("Advanced", "type InactivityTimeBox 2");
+            // The time is in minutes: a short while in the background keeps the insoles, with 0 they go at once.
+            Setting("Advanced", "type InactivityTimeBox 1");
             try
             {
                 ScanAnew();
-                _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start", "pause", "wait 1", "resume", "wait 2");
+                _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start", "pause", "wait 2", "resume", "wait 1");
                 Assert.Contains("Row \"SimLeft (Left) | connected\"", _app.Run("tap SensorsButton"));
-                _app.Run("back", "pause", "wait 3", "resume");
+                _app.Run("back");
+                Setting("Advanced", "type InactivityTimeBox 0");
+                _app.Run("pause", "wait 1", "resume");
                 Assert.DoesNotContain("Row \"SimLeft (Left) | connected\"", _app.Run("tap SensorsButton"));
                 _app.Run("back");
             }

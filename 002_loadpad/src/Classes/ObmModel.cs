@@ -346,15 +346,10 @@ namespace loadpad.Classes
             // A negative answer leaves the recording untouched.
             if (!await messageService.ShowDialogAsync("Abort the measurement?" + Environment.NewLine + "No data will be saved."))
                 return;
-            // Set before IsMeasurementStarted = false, so that the StopMeasurement this queues
-            // asks for no download; the insoles are stopped here, before their flash is erased.
+            // Must be set before IsMeasurementStarted = false, so that the StopMeasurement this
+            // queues sends no stop commands for an aborted session.
             _wasAborted = true;
             IsMeasurementStarted = false;
-            foreach (IBleDevice device in Devices)
-            {
-                if (device.IsConnected)
-                    device.SendStopMeasurementCommand(DateTime.Now);
-            }
             await EraseFlash();
             await ReturnToMainPage();
         }

@@ -84,8 +84,8 @@ namespace loadpad.Classes
         }
 
         /// <summary>
-        /// The test lists the user root without the subject folder; an answered listing, even an
-        /// empty one, counts as success.
+        /// The test lists the user root without the subject folder; an empty listing counts as a
+        /// failure.
         /// </summary>
         public static async Task<bool> TestAsync()
         {
@@ -101,7 +101,7 @@ namespace loadpad.Classes
             {
                 var uri = GetBaseUri(false);
                 var list = await client.ListAsync(uri, UriKind.Absolute).ConfigureAwait(false);
-                result = list != null;
+                result = list.Count > 0;
                 if (result)
                     message = "";
             }
@@ -173,10 +173,10 @@ namespace loadpad.Classes
                 if (fileItem.Count() != 1)
                     return;
                 var downloadedFilename= Utilities.GetFullFileName(filename, FileKind.Pdo);
-                // The local file is written only once the download has succeeded.
-                using (var stream = new MemoryStream())
-                    if (await client.DownloadFileAsync(fileItem.First(), stream).ConfigureAwait(false))
-                        File.WriteAllBytes(downloadedFilename, stream.ToArray());
+                // File.Create truncates an existing local file before the download starts, so a
+                // failed download leaves it empty.
+                using (var stream = File.Create(downloadedFilename))
+                    await client.DownloadFileAsync(fileItem.First(), stream).ConfigureAwait(false);
             }
             catch (Exception exception)
             {

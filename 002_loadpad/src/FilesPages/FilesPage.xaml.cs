@@ -468,16 +468,7 @@ namespace loadpad.FilesPages
 				// nothing is sent and no message is shown.
 				if (GoogleDriveRestApi.Flow.AuthorizationServerUrl != "" && GoogleDriveRestApi.Account != null)
 				{
-					string res;
-					try
-					{
-						res = await GoogleDriveRestApi.UploadToGoogleDrive(a.FullFilename, a.Comments);
-					}
-					catch (Exception ex)
-					{
-						res = "Uploading to Google Drive failed";
-						Utilities.TrackError(ex);
-					}
+					var res = await GoogleDriveRestApi.UploadToGoogleDrive(a.FullFilename, a.Comments);
 					DependencyService.Get<IMainActivity>().MakeLongToast(res);
 				}
 				// Cleared after every attempt so a cancelled sign-in does not block the next

@@ -559,8 +559,8 @@ namespace loadpad.Helpers
         }
 
         /// <summary>
-        /// A null input leaves the weight unchanged and nothing is saved. An empty or non-numeric
-        /// string leaves the weight unchanged and saves the other settings.
+        /// A null input leaves the weight unchanged and nothing is saved. An empty string sets the
+        /// weight to 0 and saves it.
         /// </summary>
         public static void UpdateWeightAndSave(string weight)
         {
@@ -571,7 +571,7 @@ namespace loadpad.Helpers
             // decimal separator is a comma; the catch handles this.
             try
             {
-                Settings.BodyWeight = Convert.ToSingle(weight);
+                Settings.BodyWeight = weight == "" ? 0 : Convert.ToSingle(weight);
             }
             catch (FormatException )
             {

@@ -347,9 +347,7 @@ namespace loadpad.Helpers
             // A resumable upload is sent in the library's smallest chunk size (256 KB), so large
             // files take several requests.
             request.ChunkSize = ResumableUpload.MinimumChunkSize;
-            var progress = await request.UploadAsync();
-            if (progress.Exception != null)
-                throw progress.Exception;
+            await request.UploadAsync();
         }
 
         /// <summary>
@@ -401,9 +399,9 @@ namespace loadpad.Helpers
                         // CopyToAsync would copy nothing.
                         stream.Position = 0;
                         // After the copy, the platform IFileWorker receives the trimmed name
-                        // together with the still-open file stream (Android's returns no task).
+                        // together with the still-open file stream.
                         await stream.CopyToAsync(s);
-                        await (DependencyService.Get<IFileWorker>().SaveFileAsync(fileName, s) ?? Task.CompletedTask);
+                        await DependencyService.Get<IFileWorker>().SaveFileAsync(fileName, s);
                     }
                     return true;
                 }

@@ -5,6 +5,7 @@ using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
+using loadpad.Services;
 
 namespace loadpad.Popup
 {
@@ -113,7 +114,7 @@ namespace loadpad.Popup
 
         private void AddOkButton()
         {
-            AddButton("Ok", Color.Black, "Ok", OnBtnOkClicked);
+            AddButton("Ok", Color.Black, Resource.localization.btn_ok, OnBtnOkClicked);
             // This styles only the first child, so when several buttons are added the first one is
             // restyled each time and later ones keep the black background.
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
@@ -123,7 +124,7 @@ namespace loadpad.Popup
 
         private void AddYesButton()
         {
-            AddButton("Yes", Color.Black, "Yes", OnBtnYesClicked);
+            AddButton("Yes", Color.Black, Resource.localization.btn_yes, OnBtnYesClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");
@@ -132,7 +133,7 @@ namespace loadpad.Popup
 
         private void AddNoButton()
         {
-            AddButton("No", Color.Black, "No", OnBtnNoClicked);
+            AddButton("No", Color.Black, Resource.localization.btn_no, OnBtnNoClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");
@@ -140,7 +141,7 @@ namespace loadpad.Popup
 
         private void AddCancelButton()
         {
-            AddButton("Cancel", Color.Black, "Cancel", OnBtnCancelClicked);
+            AddButton("Cancel", Color.Black, Resource.localization.btn_cancel, OnBtnCancelClicked);
             stkButtons.Children[0].SetDynamicResource(ContentView.BackgroundColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.BorderColorProperty, "StyleColor");
             stkButtons.Children[0].SetDynamicResource(Button.TextColorProperty, "PrimaryTextStyle");

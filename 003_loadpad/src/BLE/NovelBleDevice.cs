@@ -187,11 +187,7 @@ namespace loadpad.BLE
                     // autoConnect is false, which asks for a direct connection over LE transport.
                     // The executor receives all GATT callbacks for this link.
                     gattProfile = Device.ConnectGatt(Android.App.Application.Context, false, executor, BluetoothTransports.Le);
-                    if (gattProfile == null)
-                    {
-                        ConnectFailure("ConnectGatt failure", false);
-                        return;
-                    }
+                    if (gattProfile == null) return;
 
                     // The same flag holds each call's result only so it can be logged; none of the
                     // results changes the flow.
@@ -307,11 +303,8 @@ namespace loadpad.BLE
                         break;
                     case ProfileState.Disconnected:
                         WriteDebugLog("Disconnect with status " + status);
-                        // An attempt that ends before the device is connected has failed: it is
-                        // reported below and not repeated. Base disconnect bookkeeping runs only
-                        // for a fully connected device. The profile is closed and dropped in both
-                        // branches below.
-                        var attemptFailed = !IsConnected && IsConnecting;
+                        // Base disconnect bookkeeping runs only for a fully connected device. The
+                        // profile is closed and dropped in both branches below.
                         if (IsConnected) Disconnect();
                         // The four listed status codes close the profile and may play a sound and
                         // reconnect; any other status only closes it.
@@ -336,10 +329,9 @@ namespace loadpad.BLE
                                         DependencyService.Get<IMainActivity>().PlaySound(FeedbackSoundType.Disconnect);
                                     }
                                 }
-                                // Reconnects a lost link as a non-manual connection. Connect
-                                // builds a new profile, because the old one is already closed and
-                                // null.
-                                if (NeedReconnect && !attemptFailed) Connect(false);
+                                // Reconnects as a non-manual connection. Connect builds a new
+                                // profile, because the old one is already closed and null.
+                                if (NeedReconnect) Connect(false);
                             }
                                 break;
 
@@ -353,7 +345,6 @@ namespace loadpad.BLE
                             }
                                 break;
                         }
-                        if (attemptFailed) ConnectFailure("GattStatus " + status, false);
                         break;
                     case ProfileState.Connecting:
                         NotifyOnConnecting(this);

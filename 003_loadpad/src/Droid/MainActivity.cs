@@ -231,7 +231,7 @@ namespace loadpad.Droid
 
             if (inactivityTimer == null)
             {
-                int elapsed = ((GlobalSettings)LibGlobalSettings.Settings).InactivityTime * 1000;
+                int elapsed = ((GlobalSettings)LibGlobalSettings.Settings).InactivityTime * 60000;
                 inactivityTimer = new Timer(obj =>
                 {
                     if (isBackground)
