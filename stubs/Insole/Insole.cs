@@ -366,11 +366,13 @@ namespace InsoleSimulator
         private float[] NextFrame()
         {
             var frame = new float[SensorCount];
+            var multiplier = ResolutionTable.GetMultiplierS3(live.Resolution);
             if (frames.Length > 0)
             {
                 for (var i = 0; i < SensorCount; i++)
                 {
-                    frame[i] = frames[cursor][i] * live.Correction / 1000f * live.SensorCorrections[i] / 1000f;
+                    // The zero values are taken off first, as the insole measures against its zero.
+                    frame[i] = (float)Math.Max(0, frames[cursor][i] - live.Zero[i] * multiplier) * live.Correction / 1000f * live.SensorCorrections[i] / 1000f;
                 }
                 cursor = (cursor + 1) % frames.Length;
             }

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace loadpad.Tests
@@ -123,20 +126,28 @@ namespace loadpad.Tests
         }
 
         [Fact]
-        public void ZeroIsAnsweredByTheInsoleOrFails()
+        public void ZeroTakesTheUnloadedForcesOffOrFails()
         {
-            ScanAnew();
-            _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start");
-            var zeroed = _app.Run("tap ZeroButton", "tap Ok", "wait 1");
-            Assert.Contains("Button StartButton \"Start\"\n", zeroed);
-            Assert.DoesNotContain("alert", zeroed);
+            // SimLeft stands unloaded at first (20/30/40 N), then loaded (100/110/127 N).
+            var data = Path.Combine(Path.GetDirectoryName(_app.Devices), "walk-left.txt");
+            File.WriteAllLines(data, Enumerable.Repeat("100 110 127", 600).Prepend("20 30 40"));
             try
             {
+                _app.Reset();
+                ScanAnew();
+                _app.Run("tap unchecked.png", "tap Connect", "wait 3", "tap Start");
+                var zeroed = _app.Run("tap ZeroButton", "tap Ok", "wait 1");
+                Assert.Contains("Button StartButton \"Start\"\n", zeroed);
+                Assert.DoesNotContain("alert", zeroed);
+                Assert.Contains("Label \"247.3 N\"", _app.Run("tap StartButton", "tap Start stream", "wait 2"));
+
+                _app.Run("tap StartButton", "wait 1", "tap No");
                 Assert.Contains("Unloading failed", _app.Run("tap ZeroButton", "insole SimLeft off", "tap Ok", "wait 6"));
             }
             finally
             {
                 _app.Run("answer Ok", "insole SimLeft on");
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "example", "walk-left.txt"), data, true);
             }
         }
 
