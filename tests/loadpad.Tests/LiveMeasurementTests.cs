@@ -242,6 +242,33 @@ namespace loadpad.Tests
             Assert.Matches("\\(MainPageSecondTry\\)[^>]*\"SimRight 0\":[1-9]", bars);
         }
 
+        [Fact]
+        public void AnInsoleLostForASecondLeavesLostFramesBetweenItsOwnFramesInOrder()
+        {
+            ConnectLeftAndRight();
+            Start();
+            var before = Directory.GetFiles(Work, "*.pdo");
+            All("wait 2", "insole SimLeft off", "wait 1", "insole SimLeft on", "wait 4", "tap StartButton", "wait 1", "tap Yes");
+            Until("Measurement saved", 5);
+
+            var record = Read(Directory.GetFiles(Work, "*.pdo").Except(before).Single()).GetDataList("SimLeft");
+            var lost = Enumerable.Range(0, record.Count).Where(i => record[i].GetForce(0) < 0).ToList();
+            Assert.InRange(lost.Count, 50, 250);
+            Assert.Equal(lost.Count, lost[^1] - lost[0] + 1);
+            // Before the gap and after it, short of the 75th parcel received (from then on the app keeps the record in step
+            // with the clock), the frames follow the data file. The frame just before the lost ones may be the first after
+            // the reconnect, which the app keeps before it resynchronises; a parcel on the air at the drop is lost.
+            var frames = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "example", "walk-left.txt"))
+                .Select(l => l.Split(' ').Select(f => float.Parse(f, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            foreach (var part in new[] { Enumerable.Range(0, lost[0] - 1), Enumerable.Range(lost[^1] + 1, 70 * 5 - lost[0]) })
+            {
+                var kept = part.ToList();
+                bool Follows(int start) => Enumerable.Range(0, kept.Count).All(k =>
+                    Enumerable.Range(0, 3).All(j => Math.Abs(record[kept[k]].GetForce(j) - frames[(start + k) % frames.Length][j]) <= 1.5f));
+                Assert.Contains(Enumerable.Range(0, frames.Length), Follows);
+            }
+        }
+
         /// <summary>
         /// The launcher in a process of its own on a data folder, taking the commands; killed once it has shown the last one's screen.
         /// </summary>

@@ -48,7 +48,8 @@ namespace loadpad.Tests
             return screen;
         }
 
-        // OBM mode set as the user sets it, the left and right insole connected, Start: the OBM window records.
+        // OBM mode set as the user sets it, the left and right insole connected, Start right after the Sensors page
+        // closes (while the app asks the insoles whether they record): the OBM window records.
         private string StartObm()
         {
             _app.Run("tap SettingsButton", "tap ModeObmButton", "back");
@@ -62,7 +63,7 @@ namespace loadpad.Tests
                 }
             }
             Wait(_app.Run("tap Connect", "wait 2"), "SimLeft (Left) | connected", "SimRight (Right) | connected");
-            return Wait(_app.Run("tap Start", "wait 1", "tap StartButton", "wait 4"), "Measurement in progress");
+            return Wait(_app.Run("tap Start", "tap StartButton", "wait 4"), "Measurement in progress");
         }
 
         private int Recordings(string name) => Directory.GetFiles(Path.Combine(_app.Data, "insoles"), "*.rec", SearchOption.AllDirectories)

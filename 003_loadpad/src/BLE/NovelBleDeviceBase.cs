@@ -560,7 +560,6 @@ namespace loadpad.BleNovel
             MeasurementDataProducer.IsDisconnected = false;
             var producer = MeasurementDataProducer.GetDeviceProducer(DeviceName);
             producer.WasReconnected = true;
-            producer.ReceiveConTime = DateTime.Now;
             Send(new[] { CommandStart });
         }
 
@@ -633,10 +632,7 @@ namespace loadpad.BleNovel
         /// </summary>
         public async Task<bool> CheckForObmMode()
         {
-            var previous = StreamType;
-            StreamType = StreamTypes.Stream;
             var result = await WaitForConfirmation(ResponseRecording, () => SendGetOBMStatusCommand(), null, 2);
-            StreamType = previous;
             return result == ConfirmationCheckResult.Confirmed;
         }
 
