@@ -40,7 +40,7 @@ namespace loadpad.BLE
         private readonly Queue<ServiceAction> queue = new Queue<ServiceAction>();
         /// <summary>
         /// Non-null while a request is in flight. It is written from caller threads and from binder
-        /// callback threads, hence volatile. The queue itself has no lock.
+        /// callback threads, hence volatile. The queue is locked, and one Execute runs at a time.
         /// </summary>
         private volatile ServiceAction currentAction = null;
 
@@ -52,7 +52,16 @@ namespace loadpad.BLE
         protected void Clear()
         {
             currentAction = null;
-            queue.Clear();
+            lock (queue) queue.Clear();
+        }
+
+        /// <summary>
+        /// Called from the main thread and from GATT callbacks: one drain at a time, or both would
+        /// start the same action and the other's requests would be refused and dropped.
+        /// </summary>
+        public bool Execute(BluetoothGatt gatt)
+        {
+            lock (queue) return ExecuteQueue(gatt);
         }
 
         /// <summary>
@@ -60,7 +69,7 @@ namespace loadpad.BLE
         /// flight or the device is gone, and false once the queue is empty or an exception ended
         /// the drain.
         /// </summary>
-        public bool Execute(BluetoothGatt gatt)
+        private bool ExecuteQueue(BluetoothGatt gatt)
         {
             if (gatt?.Device == null)
             {
@@ -120,7 +129,7 @@ namespace loadpad.BLE
         public void Read(BluetoothGattService gattService, Guid characteristicGuid, Guid descriptorGuid)
         {
             var action = ServiceReadAction(gattService, characteristicGuid, descriptorGuid);
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceReadAction(BluetoothGattService gattService, Guid characteristicGuid, Guid descriptorGuid)
@@ -199,7 +208,7 @@ namespace loadpad.BLE
         public void EnableNotification(BluetoothGattService gattService, Guid characteristicGuid, bool enable)
         {
             var action = ServiceNotifyAction(gattService, characteristicGuid, enable);
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceNotifyAction(BluetoothGattService gattService, Guid characteristicGuid, bool enable)
@@ -255,7 +264,7 @@ namespace loadpad.BLE
         public void EnableIndication(BluetoothGattService gattService, Guid characteristicGuid, bool enable)
         {
             var action = ServiceIndicateAction(gattService, characteristicGuid, enable);
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceIndicateAction(BluetoothGattService gattService, Guid characteristicGuid, bool enable)
@@ -307,7 +316,7 @@ namespace loadpad.BLE
         public void Write(BluetoothGattService gattService, Guid Guid, byte[] value)
         {
             var action = ServiceWriteAction(gattService, Guid, value);
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceWriteAction(BluetoothGattService gattService, Guid Guid, byte[] value)
@@ -361,7 +370,7 @@ namespace loadpad.BLE
         public void ReadRssi()
         {
             var action = ServiceRssiAction();
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceRssiAction()
@@ -395,7 +404,7 @@ namespace loadpad.BLE
         public void ChangeMtu()
         {
             var action = ServiceMtuAction();
-            queue.Enqueue(action);
+            lock (queue) queue.Enqueue(action);
         }
 
         private ServiceAction ServiceMtuAction()
@@ -458,7 +467,7 @@ namespace loadpad.BLE
             // session.
             if (newState == ProfileState.Disconnected)
             {
-                queue.Clear();
+                lock (queue) queue.Clear();
                 currentAction = null;
             }
             listener.OnConnectionStateChange(gatt, status, newState);
