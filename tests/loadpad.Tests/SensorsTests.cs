@@ -101,17 +101,19 @@ namespace loadpad.Tests
         }
 
         [Fact]
-        public void AnInsoleThatDoesNotAnswerIsTriedUntilDeselectedAndALostOneReconnects()
+        public void AnInsoleThatIsOffIsTriedUntilItIsOnAndALostOneReconnects()
         {
             ScanAnew();
             try
             {
                 var s = _app.Run("insole SimRight off", "tap unchecked.png", "tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 5");
                 Assert.Contains("Row \"SimLeft (Left) | connected\"", s);
+                Assert.Contains("Row \"SimRight\"", s);
                 Assert.Contains("Row \"SimSix\"", s);
                 Assert.Contains("BusyIndicator busy", s);
 
-                s = _app.Run("tap checked.png#2", "wait 4");
+                s = _app.Run("insole SimRight on", "wait 5");
+                Assert.Contains("Row \"SimRight (Right) | connected\"", s);
                 Assert.Contains("Row \"SimSix | connected\"", s);
                 Assert.Contains("BusyIndicator idle", s);
 

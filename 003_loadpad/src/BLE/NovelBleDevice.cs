@@ -306,6 +306,8 @@ namespace loadpad.BLE
                         // Base disconnect bookkeeping runs only for a fully connected device. The
                         // profile is closed and dropped in both branches below.
                         if (IsConnected) Disconnect();
+                        // An attempt that ended is no longer connecting, so the retry below runs.
+                        IsConnecting = false;
                         // The four listed status codes close the profile and may play a sound and
                         // reconnect; any other status only closes it.
                         switch ((int) status)
