@@ -168,5 +168,23 @@ namespace loadpad.Tests
             Assert.Equal(Left.Force(100, 2).ToString("F3"), first[3]);
             Assert.Equal("1.990", rows[99].Split('\t')[0]);
         }
+
+        [Fact]
+        public void SaveAscii_NamesTheInsoleWithDataWhenTheOtherIsEmpty()
+        {
+            var path = Path.Combine(_dir, "one.pdo");
+            PdoTestFile.Write(path, "", 72.5f, 40f, new PdoTestFile.Device { Name = "Insole L", Sensors = 3 },
+                new PdoTestFile.Device { Name = "Insole R", Sensors = 1, Records = 300 });
+            var fileList = new LibFileListClass();
+            new PdoFileReader().ReadAllFile(path, fileList);
+            var txt = Path.Combine(_dir, "one.txt");
+
+            Assert.True(FileSaver.SaveAscii(txt, fileList.Header, fileList));
+
+            // The left insole recorded nothing: its five columns stay empty, before the right one's.
+            var lines = File.ReadAllLines(txt);
+            Assert.Equal("Insole R", lines[2].Split('\t')[6]);
+            Assert.Equal("1.000", lines[5].Split('\t')[6]);
+        }
     }
 }

@@ -50,7 +50,6 @@ namespace CommonLib.Classes.Files
             try
             {
                 Int32 maxCount = 0;
-                Int32 deviceCount = 0;
                 foreach (IDeviceDescription device in header.DeviceDescriptions)
                 {
                     Int32 countOfLines = fileListClass.GetDataList(device.DeviceName).Count;
@@ -61,9 +60,6 @@ namespace CommonLib.Classes.Files
                         // against a stored value that already includes the +4. For example, counts
                         // 100 then 102 give 104, and 104 is kept.
                         maxCount = countOfLines > maxCount ? countOfLines + 4 : maxCount;
-                        // Counts only devices that have data. A value of 1 enables the empty-list
-                        // handling in the header loop.
-                        deviceCount++;
                     }
                 }
 
@@ -81,25 +77,18 @@ namespace CommonLib.Classes.Files
 
                 lines[0] = lines0;
                 lines[1] = "Comment:" + header.Comment + "\n";
-                bool flagEmptyData = false;
 
+                // Every device gets its columns, an empty one too, as in the rows.
                 for (int i = 0; i < header.DevicesCount; i++)
                 {
                     IDataList currentDataList = fileListClass.GetDataList(header.DeviceDescriptions[i].DeviceName);
-                    if (deviceCount == 1 && currentDataList.Count == 0)
-                    {
-                        flagEmptyData = true;
-                        i++;
-                    }
 
                     if (i > 0)
                     {
                         lines[2] += " \t";
                     }
 
-                    IDeviceDescription deviceDescription = flagEmptyData
-                        ? header.DeviceDescriptions[i - 1]
-                        : header.DeviceDescriptions[i];
+                    IDeviceDescription deviceDescription = header.DeviceDescriptions[i];
                     // A multi-sensor device gets one column per zone. For force, it also gets one
                     // extra column named after the device. It holds the value at sensor index 0
                     // written by the row builder.
