@@ -181,7 +181,7 @@ namespace CommonLib.Classes.Files
                         {
                             foreach (string line in lines)
                             {
-                                buffer.WriteAsync(line);
+                                buffer.Write(line);
                             }
 
                             buffer.Flush();
