@@ -98,26 +98,32 @@ namespace loadpad.Tests
         }
 
         /// <summary>
-        /// 15 contacts of 40 frames at 500 N, each after 30 frames without load, at 10 ms a frame.
+        /// One insole a count of contacts (15 by default) of 40 frames at 500 N, each after 30 frames without load,
+        /// at 10 ms a frame.
         /// </summary>
-        private static LibFileListClass Walk()
+        private static LibFileListClass Walk(params int[] contacts)
         {
-            var header = new PdoHeader { DevicesCount = 1, Threshold = 30 };
-            var description = header.DeviceDescriptions[0];
-            description.DeviceName = "Insole L";
-            description.SensorCount = 1;
-            description.TimePerFrame = 10;
+            contacts = contacts.Length == 0 ? new[] { 15 } : contacts;
+            var header = new PdoHeader { DevicesCount = contacts.Length, Threshold = 30 };
             var fileList = new LibFileListClass();
             fileList.Init(header, new LibGlobalSettings());
-            fileList.AddDataList(description);
-            for (var i = 0; i < 15 * 70 + 30; i++)
+            for (var d = 0; d < contacts.Length; d++)
             {
-                IMeasurementData data = new MeasurementData(LeftRightEnum.Left) { CurrentTime = i / 100f };
-                data.SetForce(0, i % 70 >= 30 && i < 15 * 70 ? 500 : 0);
-                fileList.Add(ref data, "Insole L");
+                var description = header.DeviceDescriptions[d];
+                description.DeviceName = "Insole " + d;
+                description.SensorCount = 1;
+                description.TimePerFrame = 10;
+                fileList.AddDataList(description);
+                for (var i = 0; i < contacts[d] * 70 + 30; i++)
+                {
+                    IMeasurementData data = new MeasurementData(LeftRightEnum.Left) { CurrentTime = i / 100f };
+                    data.SetForce(0, i % 70 >= 30 && i < contacts[d] * 70 ? 500 : 0);
+                    fileList.Add(ref data, description.DeviceName);
+                }
+
+                description.RecordCount = fileList.GetDataList(description.DeviceName).Count;
             }
 
-            description.RecordCount = fileList.GetDataList("Insole L").Count;
             return fileList;
         }
 
@@ -147,6 +153,19 @@ namespace loadpad.Tests
 
             Assert.Equal(4, statistic.Statistics[0].StepCount);
             Assert.Equal(400, statistic.Statistics[0].AverageContactTime);
+        }
+
+        [Fact]
+        public async Task Calculate_ForARangePastTheShorterInsoleReportsTheFailure()
+        {
+            var fileList = Walk(15, 10);
+            var statistic = new TotalStatistic(fileList.Header);
+            var options = new CalculationOptions(2) { HowToCalculate = CalculateBy.ForRange, FrameFrom = 770, FrameTo = 1050 };
+
+            // The range starts past the second insole's last record: its figures cannot be computed, nor the balance.
+            Assert.False(await Calculations.Calculate(fileList, statistic, options));
+            Assert.Equal(4, statistic.Statistics[0].StepCount);
+            Assert.Equal("-", statistic.FoibString);
         }
 
         [Fact]

@@ -135,12 +135,13 @@ namespace CommonLib.Classes.Mathematics
                     // it was.
                     tasks[i] = CalculateOneSensor(statistic.Statistics[i], fileList.GetDataList(statistic.Devices[i].DeviceName), i);
                 }
-                // Any exception from a sensor is swallowed, and the balance, activity and cadence
-                // below still run on whatever values were left.
                 await Task.WhenAll(tasks);
             }
             catch (Exception)
             {
+                // A sensor that fails leaves its figures and those of the sensors after it
+                // uncomputed, so no balance, activity or cadence comes from them.
+                return false;
             }
 
             // MyInfinity marks a value that could not be computed; it stays only when one side has
