@@ -156,6 +156,20 @@ namespace loadpad.Tests
         }
 
         [Fact]
+        public async Task Calculate_TillCurrentCountsTheFinishedSteps()
+        {
+            var fileList = Walk();
+            var statistic = new TotalStatistic(fileList.Header);
+            // Frame 400 lies in the sixth contact.
+            var options = new CalculationOptions(1) { HowToCalculate = CalculateBy.TillCurrent, FrameTo = 400 };
+
+            await Calculations.Calculate(fileList, statistic, options);
+
+            Assert.Equal(5, statistic.Statistics[0].CurrentStepNumber);
+            Assert.Equal(5, statistic.Statistics[0].StepCount);
+        }
+
+        [Fact]
         public async Task Calculate_ForARangePastTheShorterInsoleReportsTheFailure()
         {
             var fileList = Walk(15, 10);

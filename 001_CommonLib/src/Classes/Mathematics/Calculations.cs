@@ -411,7 +411,7 @@ namespace CommonLib.Classes.Mathematics
                             // TillCurrent uses only the last finished step's contact time, not an
                             // average.
                             statistic.AverageContactTime = data.StepDefinitions[curStep].ContactTime;
-                            statistic.StepCount = curStep;
+                            statistic.StepCount = curStep + 1;
                         }
                         statistic.AveragePeakForce = data.AvgPeakForce(_options.CurFrame(statistic.Index));
                         break;
