@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -218,6 +219,14 @@ namespace loadpad.Tests
             var lines = File.ReadAllLines(txt);
             Assert.Equal("Insole R", lines[2].Split('\t')[6]);
             Assert.Equal("1.000", lines[5].Split('\t')[6]);
+        }
+
+        [Fact]
+        public void IndexOf_OfTheListInterfaceFindsTheFirstOccurrence()
+        {
+            IList<int> list = new ThreadSafeList<int>(new[] { 4, 7, 4 });
+
+            Assert.Equal(0, list.IndexOf(4));
         }
     }
 }

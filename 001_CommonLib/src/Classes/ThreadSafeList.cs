@@ -337,7 +337,7 @@ namespace CommonLib.Classes
         int IList<T>.IndexOf(T item)
         {
             lock (items)
-                return items.LastIndexOf(item);
+                return items.IndexOf(item);
         }
 
         public void Insert(long index, T item)
