@@ -445,13 +445,12 @@ namespace CommonLib.Classes.Mathematics
                     {
                         for (var i = lowerRange; i < higherRange; i++)
                             points++;
-                        // These are set to MyInfinity and then divided by points, so they stay
-                        // sentinels only when points is 0.
+                        // Not computable: these stay MyInfinity, undivided.
                         statistic.AverageLoadingRate = Consts.LibConsts.MyInfinity;
                         statistic.AverageContactTime = Consts.LibConsts.MyInfinity;
                         statistic.AveragePeakForce = Consts.LibConsts.MyInfinity;
                     }
-                    if (points > 0)
+                    if (points > 0 && statistic.AveragePeakForce != Consts.LibConsts.MyInfinity)
                     {
                         statistic.AverageLoadingRate /= points;
                         statistic.AverageContactTime /= points;
