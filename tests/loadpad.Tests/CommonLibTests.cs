@@ -222,6 +222,22 @@ namespace loadpad.Tests
         }
 
         [Fact]
+        public void ReadAllFile_InChunksGivesTheRecordsOfThePlainRead()
+        {
+            var path = Path.Combine(_dir, "long.pdo");
+            PdoTestFile.Write(path, "", 72.5f, 40f, new PdoTestFile.Device { Name = "Insole L", Sensors = 1, Records = 25000 });
+            var chunked = new LibFileListClass();
+            var plain = new LibFileListClass();
+
+            new PdoFileReader().ReadAllFile(path, chunked);
+            new PdoFileReader().ReadAllFile(path, plain, true);
+
+            Assert.Equal(25000, chunked.GetDataList("Insole L").Count);
+            Assert.Equal(plain.GetDataList("Insole L").Select(r => (r.CurrentTime, r.GetForce(0))),
+                chunked.GetDataList("Insole L").Select(r => (r.CurrentTime, r.GetForce(0))));
+        }
+
+        [Fact]
         public void IndexOf_OfTheListInterfaceFindsTheFirstOccurrence()
         {
             IList<int> list = new ThreadSafeList<int>(new[] { 4, 7, 4 });
