@@ -479,8 +479,8 @@ namespace CommonLib.Classes.Files
         /// <summary>
         /// Parses the additional header at fixed offsets from its start. The name is 16 bytes at 0
         /// and 4 bytes are skipped. Body weight is at 20, threshold at 24, and the start time is 12
-        /// bytes of text at 28. After 72 skipped bytes come cadence at 112, max cycle at 116, one
-        /// skipped int per device, 32 skipped ints, and then min cycle.
+        /// bytes of text at 28. After 72 skipped ints (288 bytes) come cadence at 328, max cycle at
+        /// 332, one skipped int per device, 32 skipped ints, and then min cycle.
         /// </summary>
         private void ReadAdditionalHeader(ref byte[] buffer)
         {
@@ -540,8 +540,8 @@ namespace CommonLib.Classes.Files
             offset += 4;
             Header.MaxCycle = (int) BitConverter.ToSingle(buffer, offset);
             offset += 4;
-            // The skipped block grows with the device count. With 2 devices, min cycle sits at 120
-            // + 8 + 128 = 256.
+            // The skipped block grows with the device count. With 2 devices, min cycle sits at 336
+            // + 8 + 128 = 472.
             for (var i = 0; i < Header.DevicesCount; i++)
             {
                 offset += 4;
