@@ -160,6 +160,19 @@ namespace loadpad.Tests
         }
 
         [Fact]
+        public void TheTrackballKeepsTheAverageCurvesPoints()
+        {
+            Write("Ave_24-03-09 10-20-30-400.pdo", "ave");
+            _app.Run("tap SettingsButton", "toggle AveragePeakForceSwitch", "back");
+            Open("Ave | 2024-03-09");
+            _app.Run("tap Chart");
+            var labels = Droid.XFormToAndroidValueChartTranslator.Chart.Behaviors.OfType<Droid.ChartTrackballBehaviorExt>()
+                .Last(t => t.ChartPointDictionary.Count > 0).ChartPointDictionary.Values.SelectMany(v => v).Select(p => p.Series.Label).ToList();
+            Assert.Contains("Walk LAve 3", labels);
+            Assert.Equal(labels.Distinct(), labels);
+        }
+
+        [Fact]
         public void ACutIsSavedAsANewFileThatReadsBackWithItsRecordsAndTheCommentOfTheOpenFileChanges()
         {
             var devices = Write("Cut_24-03-06 10-20-30-400.pdo", "whole walk");

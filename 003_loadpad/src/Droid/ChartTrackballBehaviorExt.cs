@@ -1150,8 +1150,7 @@ namespace loadpad.Droid
                         // Orders the groups by the position of "-R" in the name, which puts names
                         // without "-R" first. Each group is then ordered by Area, and the shared
                         // list is refilled in that order. The dictionary here holds no "Ave"
-                        // series, so if there were any, the refill would leave their slots
-                        // unchanged.
+                        // series, so the refill skips their slots and leaves them unchanged.
                         var chInfos = ChartPointDictionary.OrderBy(Key => Key.Key.IndexOf("-R")).ToList();
                         int chartPointInfosIndex = 0;
 
@@ -1160,6 +1159,8 @@ namespace loadpad.Droid
                             List<ChartPointInfo> items1 = item.Value.OrderBy(area => ((area.ChartDataPoint as SeriesClassModel).Area)).ToList();
                             for (int i = 0; i < item.Value.Count; i++)
                             {
+                                while (GetSeriesName(chartPointInfos[chartPointInfosIndex].Series.Label).IndexOf("Ave") != -1)
+                                    chartPointInfosIndex++;
                                 chartPointInfos[chartPointInfosIndex] = items1[i];
                                 chartPointInfosIndex++;
                             }
