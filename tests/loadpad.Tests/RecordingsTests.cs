@@ -160,9 +160,10 @@ namespace loadpad.Tests
         }
 
         [Fact]
-        public void TheTrackballKeepsTheAverageCurvesPoints()
+        public void TheTrackballKeepsTheAverageCurvesPointsAndReportsEachMoveOnce()
         {
             Write("Ave_24-03-09 10-20-30-400.pdo", "ave");
+            Write("Bve_24-03-09 11-20-30-400.pdo", "bve");
             _app.Run("tap SettingsButton", "toggle AveragePeakForceSwitch", "back");
             Open("Ave | 2024-03-09");
             _app.Run("tap Chart");
@@ -170,6 +171,17 @@ namespace loadpad.Tests
                 .Last(t => t.ChartPointDictionary.Count > 0).ChartPointDictionary.Values.SelectMany(v => v).Select(p => p.Series.Label).ToList();
             Assert.Contains("Walk LAve 3", labels);
             Assert.Equal(labels.Distinct(), labels);
+
+            // Opened again, the file's trackball moves reach the plot once each.
+            var (sent, forwarded) = (0, 0);
+            Xamarin.Forms.MessagingCenter.Subscribe<Droid.ChartTrackballBehaviorExt, object[]>(this, "Index", (s, a) => sent++);
+            Xamarin.Forms.MessagingCenter.Subscribe<IXFormToNativeValueChartTranslator, object[]>(this, "Index1", (s, a) => forwarded++);
+            Open("Bve | 2024-03-09");
+            _app.Run("tap Chart");
+            Xamarin.Forms.MessagingCenter.Unsubscribe<Droid.ChartTrackballBehaviorExt, object[]>(this, "Index");
+            Xamarin.Forms.MessagingCenter.Unsubscribe<IXFormToNativeValueChartTranslator, object[]>(this, "Index1");
+            Assert.True(sent > 0);
+            Assert.Equal(sent, forwarded);
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace loadpad.Droid
 				{
 					Chart.Behaviors.Add(tb3);
 				}
-				Xamarin.Forms.MessagingCenter.Unsubscribe<ChartTrackballBehaviorExt>(this, "Index");
+				Xamarin.Forms.MessagingCenter.Unsubscribe<ChartTrackballBehaviorExt, Object[]>(this, "Index");
 			}
 		}
 
