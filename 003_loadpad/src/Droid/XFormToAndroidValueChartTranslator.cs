@@ -80,7 +80,7 @@ namespace loadpad.Droid
 				Chart.Behaviors.Remove(tb2);
 				if (App.Pad)
 				{
-					Chart.Behaviors.Add(tb3);
+					Chart.Behaviors.Remove(tb3);
 				}
 				Xamarin.Forms.MessagingCenter.Unsubscribe<ChartTrackballBehaviorExt, Object[]>(this, "Index");
 			}
