@@ -120,6 +120,8 @@ namespace loadpad.BLE
             }
             catch (Exception ex)
             {
+                // The failed action has no request in flight, so it no longer holds the queue.
+                currentAction = null;
                 App.Logger.WriteDebugLog(gatt.Device.Address + ": Execute. Exception: ", ex);
             }
 
@@ -184,10 +186,8 @@ namespace loadpad.BLE
                         var descriptor = chr.GetDescriptor(descriptorGuid.FromGuid());
                         if (descriptor != null)
                         {
-                            // The result of ReadDescriptor is not checked, so the queue waits for
-                            // OnDescriptorRead either way.
-                            bluetoothGatt.ReadDescriptor(descriptor);
-                            return false;
+                            // A started read waits for OnDescriptorRead; a refused one is done at once.
+                            return !bluetoothGatt.ReadDescriptor(descriptor);
                         }
                         else
                         {
@@ -256,8 +256,7 @@ namespace loadpad.BLE
                 bluetoothGatt.SetCharacteristicNotification(characteristic, enable);
 
                 descriptor.SetValue(enable ? BluetoothGattDescriptor.EnableNotificationValue.ToArray() : BluetoothGattDescriptor.DisableNotificationValue.ToArray());
-                bluetoothGatt.WriteDescriptor(descriptor);
-                return false;
+                return !bluetoothGatt.WriteDescriptor(descriptor);
             }
         }
 
@@ -308,8 +307,7 @@ namespace loadpad.BLE
                 bluetoothGatt.SetCharacteristicNotification(characteristic, enable);
 
                 descriptor.SetValue(enable ? BluetoothGattDescriptor.EnableIndicationValue.ToArray() : BluetoothGattDescriptor.DisableNotificationValue.ToArray());
-                bluetoothGatt.WriteDescriptor(descriptor);
-                return false;
+                return !bluetoothGatt.WriteDescriptor(descriptor);
             }
         }
 
