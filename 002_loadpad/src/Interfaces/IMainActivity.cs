@@ -24,7 +24,7 @@ namespace loadpad
 
         void WriteDeviceDebugLog(string message);
 
-        int DevMemInfo();
+        long DevMemInfo();
 
         float GetDisplayScale();
 

@@ -72,10 +72,10 @@ namespace loadpad.Droid
         Android.Gms.Common.Apis.IResultCallback, IVersionData,
         MediaScannerConnection.IOnScanCompletedListener, IGoogleAuthenticationDelegate, AndroidX.Core.App.ActivityCompat.IOnRequestPermissionsResultCallback
     {
-        public static int DeviceMemory = 0;
+        public static long DeviceMemory = 0;
         private static readonly object locker = new object();
         public static bool isBackground = false;
-        public int DevMem { get; private set; }
+        public long DevMem { get; private set; }
         internal static MainActivity Context { get; private set; }
 
 
@@ -140,7 +140,7 @@ namespace loadpad.Droid
 
             ActivityManager.MemoryInfo mi = new ActivityManager.MemoryInfo();
             ((ActivityManager)MainActivity.Context.GetSystemService(MainActivity.ActivityService)).GetMemoryInfo(mi);
-            DeviceMemory = (int)mi.TotalMem;
+            DeviceMemory = mi.TotalMem;
             DevMem = DeviceMemory;
 
             OnNewIntent(Intent);
@@ -664,11 +664,11 @@ namespace loadpad.Droid
         }
 
 
-        public int DevMemInfo()
+        public long DevMemInfo()
         {
             ActivityManager.MemoryInfo mi = new ActivityManager.MemoryInfo();
             ((ActivityManager)MainActivity.Context.GetSystemService(MainActivity.ActivityService)).GetMemoryInfo(mi);
-            return (int)mi.TotalMem;
+            return mi.TotalMem;
         }
         private void Forms_ViewInitialized(object sender, ViewInitializedEventArgs e)
         {
