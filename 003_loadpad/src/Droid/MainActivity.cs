@@ -696,7 +696,7 @@ namespace loadpad.Droid
 
             while (!freeze)
             {
-                GetFileFolder().Wait(2500);
+                await Task.Delay(2500);
             }
 
             await Task.FromResult(1);
