@@ -69,16 +69,17 @@ namespace loadpad.Droid
                         if (isCharging || acCharge || usbCharge)
                             return BatteryStatus.Charging;
 
-                        // With no matching plug type, the raw status extra is mapped by this
+                        // With no matching plug type, the raw status extra (Android's codes 2
+                        // charging, 3 discharging, 4 not charging, 5 full) is mapped by this
                         // chain. Any other value, including the -1 default for a missing extra,
                         // gives Unknown.
-                        return status == 0
+                        return status == 2
                             ? BatteryStatus.Charging
-                            : status == 1
+                            : status == 3
                                 ? BatteryStatus.Discharging
-                                : status == 2
+                                : status == 5
                                     ? BatteryStatus.Full
-                                    : status == 3
+                                    : status == 4
                                         ? BatteryStatus.NotCharging
                                         : BatteryStatus.Unknown;
                     }
