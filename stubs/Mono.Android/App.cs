@@ -187,7 +187,7 @@ namespace Android.App
         {
             private readonly Notification n = new Notification();
 
-            public Builder(Context context, string channelId)
+            public Builder(Context context)
             {
             }
 

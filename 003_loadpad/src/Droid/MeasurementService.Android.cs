@@ -279,7 +279,7 @@ namespace loadpad.Droid
             {
                 try
                 {
-                    using (var notification = new Notification.Builder(this, "com.example.loadsol.ANDROID")
+                    using (var notification = new Notification.Builder(this)
                             .SetContentTitle(Consts.ProgramCaption)
                             .SetContentText(Resources.GetString(Resource.String.notification))
                             .SetSmallIcon(Resource.Drawable.noti)
@@ -288,7 +288,7 @@ namespace loadpad.Droid
                             .SetPriority((int)NotificationImportance.Max))
                     {
                         // Notification channels exist only on Android 8.0 (API 26) and later. The
-                        // channel id must match the one given to the builder.
+                        // builder gets the channel's id there.
                         if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
                         {
                             var notificationChannel = new NotificationChannel("com.example.loadsol.ANDROID", channelId, NotificationImportance.None);
