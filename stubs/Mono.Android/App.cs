@@ -219,7 +219,7 @@ namespace Android.App
 
     public enum NotificationImportance
     {
-        None = 0,
+        Low = 2,
         Max = 5
     }
 

@@ -291,7 +291,7 @@ namespace loadpad.Droid
                         // builder gets the channel's id there.
                         if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
                         {
-                            var notificationChannel = new NotificationChannel("com.example.loadsol.ANDROID", channelId, NotificationImportance.None);
+                            var notificationChannel = new NotificationChannel("com.example.loadsol.ANDROID", channelId, NotificationImportance.Low);
                             notificationChannel.EnableVibration(false);
                             notificationChannel.EnableLights(true);
                             Manager?.CreateNotificationChannel(notificationChannel);
