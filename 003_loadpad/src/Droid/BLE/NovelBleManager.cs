@@ -40,12 +40,17 @@ namespace loadpad.Droid.BLE
         /// </summary>
         private static readonly BluetoothScanCallback callback = new BluetoothScanCallback();
 
+        /// <summary>
+        /// Set while the LE scan of StartScan runs; the adapter's discovery flag covers classic
+        /// discovery only.
+        /// </summary>
+        private static bool _leScanning;
 
         public bool IsScanning
         {
             get
             {
-                return _adapter.IsDiscovering;
+                return IsInstalled && (_adapter.IsDiscovering || _leScanning);
             }
         }
 
@@ -130,6 +135,7 @@ namespace loadpad.Droid.BLE
             {
                 if (IsInstalled)
                     _adapter.StopLeScan(this);
+                _leScanning = false;
             });
         }
 
@@ -142,7 +148,7 @@ namespace loadpad.Droid.BLE
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 if (IsInstalled)
-                    _adapter.StartLeScan(new UUID[] { UUID.FromString(Consts.NovelLoadsolDevice) }, this);
+                    _leScanning = _adapter.StartLeScan(new UUID[] { UUID.FromString(Consts.NovelLoadsolDevice) }, this);
             });
         }
 
