@@ -187,7 +187,7 @@ namespace Android.App
         {
             private readonly Notification n = new Notification();
 
-            public Builder(Context context, string channelId)
+            public Builder(Context context)
             {
             }
 
@@ -219,7 +219,7 @@ namespace Android.App
 
     public enum NotificationImportance
     {
-        None = 0,
+        Low = 2,
         Max = 5
     }
 
