@@ -184,6 +184,7 @@ namespace loadpad.Tests
         [Fact]
         public void ALowPhoneBatteryStopsTheMeasurementAndSavesItAtOnce()
         {
+            Settings("type SubjectNameBox Zoë");
             ConnectLeftAndRight();
             Start();
             var before = Directory.GetFiles(Work, "*.pdo");
@@ -193,7 +194,8 @@ namespace loadpad.Tests
 
                 Assert.Contains("toast: Low power", stopped);
                 Assert.DoesNotContain("InputDialog", stopped);
-                Assert.Single(Directory.GetFiles(Work, "*.pdo").Except(before));
+                // The name's length in the header counts its bytes, so the name reads back whole.
+                Assert.Matches("^Zoë_[0-9.]{8} [0-9-]{12}$", Read(Directory.GetFiles(Work, "*.pdo").Except(before).Single()).Header.Filename);
             }
             finally
             {

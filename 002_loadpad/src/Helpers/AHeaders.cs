@@ -62,9 +62,8 @@ namespace loadpad.Helpers
                         {
                             path += CutDateTime;
                         }
-                        // The length counts characters, not UTF-8 bytes, and differs from the byte
-                        // count for non-ASCII subject names.
-                        header[i].mfnLength = path.Length;
+                        // The length counts UTF-8 bytes, as readers slice the byte field by it.
+                        header[i].mfnLength = System.Text.Encoding.UTF8.GetByteCount(path);
                         header[i].filename = System.Text.Encoding.UTF8.GetBytes(path);
                     }
                     catch (Exception exp)
@@ -86,7 +85,7 @@ namespace loadpad.Helpers
                     //device name: full device name
                     if (device.DeviceName != null)
                     {
-                        header[i].DeviceNameLength = device.DeviceName.Length;
+                        header[i].DeviceNameLength = System.Text.Encoding.UTF8.GetByteCount(device.DeviceName);
                         header[i].DeviceName = System.Text.Encoding.UTF8.GetBytes(device.DeviceName);
                     }
 
@@ -105,14 +104,14 @@ namespace loadpad.Helpers
                         {
                             if (device.SensorCount == 1)
                             {
-                                header[i].sensor_names_length[sensorcount] = device.DeviceName.Length;
+                                header[i].sensor_names_length[sensorcount] = System.Text.Encoding.UTF8.GetByteCount(device.DeviceName);
                                 header[i].SensorNames[sensorcount] = System.Text.Encoding.UTF8.GetBytes(device.DeviceName);
                             }
                             else
                             {
                                 // The +2 accounts for the "::" separator. For "L1" and zone
-                                // "Heel", that gives 2 + 4 + 2 = 8.
-                                header[i].sensor_names_length[sensorcount] = device.DeviceName.Length + device.Zones[sensorcount].Name.Length + 2;
+                                // "Heel", that gives 2 + 4 + 2 = 8 bytes.
+                                header[i].sensor_names_length[sensorcount] = System.Text.Encoding.UTF8.GetByteCount(device.DeviceName + device.Zones[sensorcount].Name) + 2;
                                 header[i].SensorNames[sensorcount] = System.Text.Encoding.UTF8.GetBytes(device.DeviceName + "::" + device.Zones[sensorcount].Name);
                             }
                         }
