@@ -335,6 +335,16 @@ namespace loadpad.Tests
         }
 
         [Fact]
+        public void ASerializerMadeWithItsDevicesWritesTheirForceFrames()
+        {
+            var insole = DispatchProxy.Create<IBleDevice, Insole>();
+            var serializer = new DataSerializeClass(new System.Collections.ObjectModel.ObservableCollection<IBleDevice> { insole }, null);
+            serializer.SerializeForceToFile(new byte[16], 0, 16, insole);
+            serializer.CloseFiles();
+            Assert.Equal(16, new FileInfo(Path.Combine(Work, "temp", "ParcelTest.dat")).Length);
+        }
+
+        [Fact]
         public void ParcelsWithANumberMissingBecomeFramesOneEach10msWithTheLostOnesRecovered()
         {
             var insole = DispatchProxy.Create<IBleDevice, Insole>();

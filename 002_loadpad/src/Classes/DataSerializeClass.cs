@@ -57,16 +57,17 @@ namespace loadpad.Classes
 
         public DataSerializeClass()
         {
-            // The base constructor runs before the derived one sets Devices, so
-            // CreateDirectoryForFile sees Devices as null here and opens no per-device force
-            // files.
+            // Devices is null here, so CreateDirectoryForFile opens no per-device force files
+            // until it runs again once Devices is set.
             workFolder = DependencyService.Get<IFileWorker>().GetWorkFolder();
             CreateDirectoryForFile();
         }
 
-        public DataSerializeClass(ObservableCollection<IBleDevice> _devices, string bSynch) : this()
+        public DataSerializeClass(ObservableCollection<IBleDevice> _devices, string bSynch)
         {
             Devices = _devices;
+            workFolder = DependencyService.Get<IFileWorker>().GetWorkFolder();
+            CreateDirectoryForFile();
             DeviceName = null;
             MeasurementStruct.Clear();
             foreach (var item in _devices)
