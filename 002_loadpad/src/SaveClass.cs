@@ -54,8 +54,8 @@ namespace loadpad
         }
 
         /// <summary>
-        /// Returns the base file name used, or null if an exception escaped. startLine/endLine of
-        /// -1 select the whole recording.
+        /// Returns the base file name used, or null if an exception escaped or the OBM save failed.
+        /// startLine/endLine of -1 select the whole recording.
         /// </summary>
         public string SaveStandartPDO(ThreadSafeList<AccelerationValue> accelerationValues, DataFilePDO[] values, AHeaders headers, bool withASCII, string comment, string baseFileName = null,
            bool onlyASCII = false, int startLine = -1, int endLine = -1, bool useOBMSave = false)
@@ -177,6 +177,11 @@ namespace loadpad
                                 FileSaved?.Invoke(this, new FileSavedEventArgs(filename, FileKind.Pdo, "Measurement saved", comment));
 
                             }
+                            else if (useOBMSave)
+                            {
+                                FileSavingError?.Invoke(this, new FileSavingErrorEventArgs(filename, FileKind.Pdo, "File saving error"));
+                                return null;
+                            }
                         }
 
                         if (!isOK && !useOBMSave)
@@ -208,9 +213,7 @@ namespace loadpad
                                     // same translator.
                                     _myPDO.fileStream.Close();
 
-                                    // This result sets isOK only; saveRes stays as it was before
-                                    // the exception.
-                                    isOK = PartSaveARecClass.Init("").CreateBigFile(filename, _myPDO);
+                                    saveRes = isOK = PartSaveARecClass.Init("").CreateBigFile(filename, _myPDO);
                                 }
                                
                                 if (saveRes)
