@@ -132,8 +132,10 @@ namespace loadpad.Tests
         public void CancellingTheBipedalCalibrationStopsItsMeasurement()
         {
             Connect("SimLeft", "SimRight");
-            Assert.Contains("Please shift load towards", _app.Run("tap BipedalCalibrationButton", "tap Ok", "tap Ok", "wait 1", "tap Ok", "wait 1"));
+            Assert.Contains("Please shift load towards", _app.Run("tap BipedalCalibrationButton", "type EditBox 70,5", "tap Ok", "tap Ok", "wait 1", "tap Ok", "wait 1"));
             Assert.True(Insole("SimLeft").IsMeasurementStarted);
+            // The weight typed with a decimal comma is taken as such.
+            Assert.Equal(70.5f, LibGlobalSettings.Settings.BodyWeight);
 
             var screen = All("tap Cancel", "wait 1");
             Assert.Contains("alert \"loadsol\" \"Calibration process failed", screen);

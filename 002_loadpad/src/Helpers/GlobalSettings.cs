@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using CommonLib.Classes;
@@ -567,19 +568,18 @@ namespace loadpad.Helpers
             if (weight == null)
                 return;
 
-            // Convert.ToSingle parses using the current culture, so "70.5" can fail where the
-            // decimal separator is a comma; the catch handles this.
+            // A comma is read as the decimal separator too, so "70,5" and "70.5" both give 70.5
+            // whatever the culture.
             try
             {
-                Settings.BodyWeight = weight == "" ? 0 : Convert.ToSingle(weight);
+                Settings.BodyWeight = weight == "" ? 0 : Convert.ToSingle(weight.Replace(',', '.'), CultureInfo.InvariantCulture);
             }
             catch (FormatException )
             {
-                // The retry turns commas into dots and removes minus signs, so "-70,5" becomes
-                // 70.5. If it still fails to parse, or equals the current weight, the method
-                // returns early.
+                // The retry also removes minus signs, so "70,5-" becomes 70.5. If it still fails
+                // to parse, or equals the current weight, the method returns early.
                 float weiInKg;
-                if (!float.TryParse(weight.Replace(',', '.').Replace("-", ""), out weiInKg))
+                if (!float.TryParse(weight.Replace(',', '.').Replace("-", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out weiInKg))
                     return;
                 if (MathHelper.IsEqual(Settings.BodyWeight, weiInKg))
                     return;
