@@ -198,6 +198,7 @@ namespace loadpad.Tests
             Write("Six_24-03-08 10-20-30-400.pdo", "six", six);
             Patch("Six_24-03-08 10-20-30-400.pdo", new[] { six }, 0, 100, 112, -1);
             Write("Day_24-03-08 11-20-30-400.pdo", "same day");
+            Write("Und_08-03-2024_12-20-30-400.pdo", "underscore");
             Write("nounderscore.pdo", "other");
 
             var main = Open("Six | 2024-03-08");
@@ -211,12 +212,23 @@ namespace loadpad.Tests
             var files = Screen("idle", "hold Six | 2024-03-08", "tap Delete current", "tap Ok", "wait 1");
             Assert.DoesNotContain("Six |", files);
             Assert.Contains("Day |", files);
+            Assert.Contains("Node \"Und | 2024-03-08 12:20:30", files);
             files = Screen("idle", "hold Day | 2024-03-08", "tap Delete daily", "tap Ok", "wait 1");
             Assert.DoesNotContain("Node \"Data collection on 2024-03-08\"", files);
 
             Screen("idle", "tap Delete all", "tap Ok", "wait 1");
             _app.Run("back");
             Assert.Empty(Directory.GetFiles(Work, "*.pdo"));
+
+            // In a folder whose path has an underscore, the ASCII export is found and deleted with its file.
+            var folder = Directory.CreateTempSubdirectory("loadpad_rec").FullName;
+            var pdo = Path.Combine(folder, "Ann_24-03-09 10-20-30-400.pdo");
+            PdoTestFile.Write(pdo, "", 686.7f, 40f, new PdoTestFile.Device { Name = "Walk L", Sensors = 3, Records = 10 });
+            File.WriteAllText(Path.Combine(folder, "AnnASCII_24-03-09 10-20-30-400.txt"), "");
+            Assert.True(loadpad.FilesPagesHelpers.NovelFileInfo.CreateFromPdoFile(pdo).Result.HaveASCII);
+            loadpad.Helpers.Utilities.Delete(pdo).Wait();
+            Assert.Empty(Directory.GetFiles(folder));
+            Directory.Delete(folder);
         }
     }
 }

@@ -145,8 +145,10 @@ namespace loadpad.FilesPagesHelpers
                         }
                         else
                         {
+                            // The underscore between date and time (r4) reads as the space the
+                            // formats have.
                             if (dtList2[0].Length > 1)
-                                tempDate = dtList2[0].Substring(1, dtList2[0].Length - 1);
+                                tempDate = dtList2[0].Substring(1, dtList2[0].Length - 1).Replace('_', ' ');
                         }
 
 
@@ -357,12 +359,12 @@ namespace loadpad.FilesPagesHelpers
                     };
 
                     var actualFilename = filename.Replace(".pdo", "");
-                    var index = actualFilename.IndexOf("_", StringComparison.Ordinal);
+                    var index = actualFilename.IndexOf("_", actualFilename.LastIndexOf('/') + 1, StringComparison.Ordinal);
                     if (index > -1)
                     {
                         // The export is looked for by inserting "ASCII" before the first
-                        // underscore, so "Ann_x.pdo" maps to "AnnASCII_x.txt".
-                        bool fileExists = Utilities.Exists(actualFilename.Substring(0, index) + "ASCII" + actualFilename.Substring(index, actualFilename.Length - index) + ".txt");
+                        // underscore of the name, so "Ann_x.pdo" maps to "AnnASCII_x.txt".
+                        bool fileExists = Utilities.Exists(actualFilename.Substring(0, index) + "ASCII" + actualFilename.Substring(index, actualFilename.Length - index) + ".txt", FileKind.Ascii);
                         nfi.HaveASCII = fileExists;
                     }
 

@@ -318,9 +318,9 @@ namespace loadpad.Helpers
             if (fileKind == FileKind.Pdo)
             {
                 // A measurement file may have a companion text file whose name inserts "ASCII"
-                // before the first underscore; that file is deleted too when present.
+                // before the first underscore of the name; that file is deleted too when present.
                 filename = filename.Replace(".pdo", ".txt");
-                var pos = filename.IndexOf("_");
+                var pos = filename.IndexOf("_", filename.LastIndexOf('/') + 1);
                 if (pos > -1)
                 {
                     string s1 = filename.Substring(0, pos);
