@@ -71,6 +71,7 @@ namespace loadpad.Classes
             }
             catch (Exception ex)
             {
+                result = false;
                 message = GetErrorMessage(ex);
             }
             finally
