@@ -105,8 +105,7 @@ namespace loadpad.Helpers
 
             // Every unit is first brought to kilograms; coefficients are "units per kilogram", so
             // dividing by the source coefficient normalises and multiplying by the target one
-            // converts. Example: 22.046 lb / 2.2046 = 10 kg, then * 9.81 = 98.1 kN under this
-            // scale.
+            // converts. Example: 22.046 lb / 2.2046 = 10 kg, then * 9.81 = 98.1 N.
             float calcKilo = value / unitsFromCoeff;
 
             float unitsToCoeff;
@@ -417,7 +416,7 @@ namespace loadpad.Helpers
                 .NumberDecimalSeparator);
 
             // Both separators are mapped to the culture one so input typed in either style parses.
-            textValue = textValue.Replace(',', separatorChar).Replace('.', separatorChar);
+            textValue = textValue?.Replace(',', separatorChar).Replace('.', separatorChar);
 
             if (string.IsNullOrWhiteSpace(textValue)) return 0;
             try
