@@ -118,7 +118,10 @@ public class SignalRViewModel : BaseModelClass, IDisposable
         }
 
         await Task.Yield();
-        SRHubConnection = new HubConnectionBuilder().WithUrl(ConnectionString).Build();
+        SRHubConnection = new HubConnectionBuilder().WithUrl(ConnectionString, delegate (HttpConnectionOptions options)
+        {
+            options.AccessTokenProvider = () => Task.FromResult("<access-token>");
+        }).Build();
         SetupEvents();
         await Connect();
     }
