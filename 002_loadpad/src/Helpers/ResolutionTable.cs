@@ -116,6 +116,6 @@ public static class ResolutionTable
             }
         }
 
-        return "5/10 N";
+        return "5 N";
     }
 }
