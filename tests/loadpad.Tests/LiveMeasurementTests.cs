@@ -184,6 +184,7 @@ namespace loadpad.Tests
         [Fact]
         public void ALowPhoneBatteryStopsTheMeasurementAndSavesItAtOnce()
         {
+            Settings("type SubjectNameBox Zoë");
             ConnectLeftAndRight();
             Start();
             var before = Directory.GetFiles(Work, "*.pdo");
@@ -193,7 +194,8 @@ namespace loadpad.Tests
 
                 Assert.Contains("toast: Low power", stopped);
                 Assert.DoesNotContain("InputDialog", stopped);
-                Assert.Single(Directory.GetFiles(Work, "*.pdo").Except(before));
+                // The name's length in the header counts its bytes, so the name reads back whole.
+                Assert.Matches("^Zoë_[0-9.]{8} [0-9-]{12}$", Read(Directory.GetFiles(Work, "*.pdo").Except(before).Single()).Header.Filename);
             }
             finally
             {
@@ -330,6 +332,16 @@ namespace loadpad.Tests
                 }
                 return values.TryGetValue(name, out var value) ? value : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
             }
+        }
+
+        [Fact]
+        public void ASerializerMadeWithItsDevicesWritesTheirForceFrames()
+        {
+            var insole = DispatchProxy.Create<IBleDevice, Insole>();
+            var serializer = new DataSerializeClass(new System.Collections.ObjectModel.ObservableCollection<IBleDevice> { insole }, null);
+            serializer.SerializeForceToFile(new byte[16], 0, 16, insole);
+            serializer.CloseFiles();
+            Assert.Equal(16, new FileInfo(Path.Combine(Work, "temp", "ParcelTest.dat")).Length);
         }
 
         [Fact]
