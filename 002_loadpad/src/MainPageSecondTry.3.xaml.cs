@@ -36,12 +36,13 @@ namespace loadpad
             // prompts begin.
             await Task.Yield();
 
-            // Calibration needs exactly one pair. First() below throws if the two devices are not
-            // one left and one right.
+            // Calibration needs exactly one pair. Two devices that are not one left and one right
+            // fail it at once.
             if (ConnectedDevices.Count != 2) return;
 
-            var firstDevice = ConnectedDevices.First(d => d.LeftRight == LeftRightEnum.Left);
-            var secondDevice = ConnectedDevices.First(d => d.LeftRight == LeftRightEnum.Right);
+            var firstDevice = ConnectedDevices.FirstOrDefault(d => d.LeftRight == LeftRightEnum.Left);
+            var secondDevice = ConnectedDevices.FirstOrDefault(d => d.LeftRight == LeftRightEnum.Right);
+            if (firstDevice == null || secondDevice == null) stage = 8;
 
             int _L;
             int _R;

@@ -140,6 +140,13 @@ namespace loadpad.Tests
             Assert.Contains("toast: Measurement stopped", screen);
             Assert.False(Insole("SimLeft").IsMeasurementStarted || Insole("SimRight").IsMeasurementStarted);
             _app.Run("answer Ok");
+
+            // Two insoles that are not a left and a right one fail the calibration.
+            Connect("SimLeft", "SimSix");
+            screen = All("tap BipedalCalibrationButton", "wait 1");
+            Assert.Contains("alert \"loadsol\" \"Calibration process failed", screen);
+            Assert.DoesNotContain("crash", screen);
+            _app.Run("answer Ok");
         }
     }
 }
