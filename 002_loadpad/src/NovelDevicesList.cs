@@ -143,7 +143,6 @@ namespace loadpad
         public void DoCollectionChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(e);
-            PropertyChanged?.Invoke(this, e);
         }
 
         public void DoCollectionChanged()
@@ -193,10 +192,16 @@ namespace loadpad
         }
 
         /// <summary>
-        /// RaisePropertyChanged and DoCollectionChanged(sender, e) raise this event; the latter also
-        /// raises the base collection's.
+        /// RaisePropertyChanged raises this event, and so does every change the base collection
+        /// reports (Count, Item[], DoCollectionChanged(sender, e)).
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
+
+        protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            PropertyChanged?.Invoke(this, e);
+        }
 
         public virtual void RaisePropertyChanged(string aName)
         {

@@ -45,6 +45,9 @@ namespace loadpad.Tests
             Assert.Contains("Row \"SimLeft\"", list);
             Assert.Contains("Row \"SimSix\"", list);
             Assert.Contains("Button \"Connect\" (disabled)", list);
+            // A selected insole removed with the others leaves nothing to connect.
+            Assert.Contains("Button \"Connect\" (disabled)", _app.Run("tap unchecked.png", "tap Remove all", "tap Ok", "wait 1"));
+            _app.Run("tap Scan", "wait 1");
 
             var connected = _app.Run("tap unchecked.png", "tap unchecked.png", "tap Connect", "wait 3");
             Assert.Contains("Row \"SimLeft (Left) | connected\"", connected);
