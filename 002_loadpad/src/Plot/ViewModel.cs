@@ -210,6 +210,9 @@ namespace loadpad.Plot
                             pnt = ocSens1[curPointx + 1];
                         else if (ocSens1.Count == curPointx + 1)
                             pnt = ocSens1[curPointx];
+                        // The trackball goes to the detail point inserted for the sample.
+                        if (pnt.ForcePoint == index)
+                            dt = pnt.TimeValueInt;
 
                         if (LibGlobalSettings.Settings.AveragePeakForce)
                         {
