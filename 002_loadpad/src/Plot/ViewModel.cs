@@ -541,9 +541,8 @@ namespace loadpad.Plot
                                 i,
                                 (byte)3));
 
-                            // Areas 1 and 2 are only marked when area 0 is unset. Area 0 was set
-                            // just above, so this block never runs.
-                            if (!SeriesCollectionAreas[deviceName][0])
+                            // Areas 1 and 2 are marked once, as area 0 is above.
+                            if (!SeriesCollectionAreas[deviceName][1])
                             {
                                 SeriesCollectionAreas[deviceName][1] = true;
                                 if (sens > 1)
