@@ -1366,7 +1366,7 @@ namespace loadpad.Plot
                 var eerr = FileListClass.FLC.InsoleDataDictionary.Keys.First();
                 var ererrr = FileListClass.FLC.InsoleDataDictionary.Keys.Last();
                 // Item sources are detached during the batch, so the chart does not redraw on
-                // every insert. They are reattached before BatchCommit.
+                // every insert. They are reattached before BatchCommit, in finally.
                 chart.BatchBegin();
                 foreach (var names in FileListClass.FLC.InsoleDataDictionary.Keys)
                 {
@@ -1616,21 +1616,28 @@ namespace loadpad.Plot
                             IOSPlotEvent.None);
                     }
                 }
-                foreach (var DeviceColle in FileListClass.FLC.InsoleDataDictionary.Keys)
-                {
-                    for (var i = 0; i < LiveCollection[DeviceColle].Count; i++)
-                    {
-                        lineSeries[DeviceColle][i].ItemsSource = LiveCollection[DeviceColle][i];
-
-                    }
-                }
-                chart.BatchCommit();
-
                 return true;
             }
             catch (Exception error)
             {
                 Utilities.TrackError(error);
+            }
+            finally
+            {
+                // Every path out, an early return or an error included, reattaches what was
+                // detached and ends the batch, so the chart is not left blank and frozen.
+                foreach (var DeviceColle in FileListClass.FLC.InsoleDataDictionary.Keys)
+                {
+                    if (!string.IsNullOrEmpty(DeviceColle) && LiveCollection.ContainsKey(DeviceColle) && lineSeries.ContainsKey(DeviceColle))
+                    {
+                        for (var i = 0; i < LiveCollection[DeviceColle].Count; i++)
+                        {
+                            lineSeries[DeviceColle][i].ItemsSource = LiveCollection[DeviceColle][i];
+
+                        }
+                    }
+                }
+                chart.BatchCommit();
             }
 
             return true;
