@@ -1948,10 +1948,9 @@ namespace loadpad.Plot
                     {
                         for (int i = realTimeUpdateAcceleration; i < sss; i++)
                         {
-                            // Only even acceleration indices are plotted, so the rewound samples
-                            // are not added twice. An odd rewind, however, can shift which samples
-                            // are even.
-                            if (i % 2 == 0)
+                            // Only even acceleration indices are plotted, and only those after the
+                            // last plotted one, so the rewound samples are not added twice.
+                            if (i % 2 == 0 && (LiveCollectionOx.Count == 0 || LiveCollectionOx[LiveCollectionOx.Count - 1].ForcePoint < i))
                             {
                                 var a0Value = a0Collection[i];
                                 LiveCollectionOx.Add(new SeriesClassModel(a0Value.time, Convert.ToSingle(a0Value.mAX), i, (byte)0));
