@@ -2133,6 +2133,11 @@ namespace loadpad.Plot
             double ave = dList.AvgPeakForce(pointNumber);
             if (ave != LibConsts.MyInfinity)
             {
+                // As in the rest of the average series, a pressure is shown as force per area.
+                if (LibGlobalSettings.Settings.IsPressurePresent)
+                {
+                    ave /= (dList.Description.TotalArea * 1000);
+                }
                 if (ave == 0)
                 {
                     liveDataPoints.Insert(curPoint1, new SeriesClassModel(time, 0, pointNumber, (byte)11));
