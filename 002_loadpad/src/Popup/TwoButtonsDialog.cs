@@ -88,6 +88,9 @@ namespace loadpad.Popup
             // Cleared again in ClosePopup; it stays set if the popup closes by any other route.
             App.IsModal = true;
 
+            // A popup closed other than by its buttons is not confirmed, whatever an earlier
+            // dialog returned.
+            result = DialogResult.Cancel;
             // Show does not wait for the user, so this polls every 100 ms until a button closes
             // the popup.
             popup.Show(false);
@@ -95,8 +98,6 @@ namespace loadpad.Popup
             {
                 await Task.Delay(100);
             }
-            // If no button ran since the last dialog, this reads the earlier dialog's result, or
-            // Cancel's default only if the enum's default is Cancel.
             return result == DialogResult.Ok;
         }
 
