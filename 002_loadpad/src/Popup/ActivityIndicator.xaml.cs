@@ -1,8 +1,8 @@
 /*
  * Shows one shared busy popup over a page and feeds it a percentage that only rises. Show claims a
  * lock-guarded visible flag, stores the page and pushes the popup. Percent updates the label only
- * while the popup is visible. Hide clears the flag, removes the popup and awaits its closing
- * before releasing the instance.
+ * while the popup is visible. Hide clears the flag and, unless a Show claimed it again meanwhile,
+ * releases the instance, removes the popup and awaits its closing.
  */
 using System;
 using System.Linq;
@@ -95,24 +95,35 @@ namespace loadpad.Popup
 
                 await Task.Delay(100);
 
-                if (parentPage != null)
+                // A Show during the delay keeps the popup that is still shown. Otherwise this Hide
+                // takes the instance and its page over, so a Show while it closes pushes a fresh
+                // one instead of counting on the closing one.
+                LoadIndicator closing;
+                Xamarin.Forms.Page closingPage;
+                lock (_lock)
                 {
-                    // Removal is attempted only while a LoadIndicator is still on the popup stack.
-                    if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Any(page => page is LoadIndicator))
-                        await Rg.Plugins.Popup.Extensions.NavigationExtension.RemovePopupPageAsync(parentPage.Navigation, indicator, true);
+                    if (isVisible)
+                        return;
 
+                    closing = indicator;
+                    closingPage = parentPage;
+                    indicator = null;
                     parentPage = null;
                 }
 
-                if (indicator != null)
+                if (closingPage != null)
                 {
-                    Helpers.Utilities.HideProgress(indicator.BusyIndicator);
-                    // Waits until OnDisappearing completes the close task, so the next Show
-                    // creates a fresh instance.
-                    if (indicator?.PopupClosedTask != null)
-                        await indicator?.PopupClosedTask;
+                    // Removal is attempted only while a LoadIndicator is still on the popup stack.
+                    if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Any(page => page is LoadIndicator))
+                        await Rg.Plugins.Popup.Extensions.NavigationExtension.RemovePopupPageAsync(closingPage.Navigation, closing, true);
+                }
 
-                    indicator = null;
+                if (closing != null)
+                {
+                    Helpers.Utilities.HideProgress(closing.BusyIndicator);
+                    // Waits until OnDisappearing completes the close task.
+                    if (closing.PopupClosedTask != null)
+                        await closing.PopupClosedTask;
                 }
             }
             catch (Exception e)
