@@ -56,13 +56,16 @@ namespace loadpad
 
         /// <summary>
         /// Unregisters before saving, so no model messages arrive while the list is persisted.
+        /// Whether the page goes to the main screen is read before the save, which may outlast the
+        /// push of ConfigPage.
         /// </summary>
         protected override async void OnDisappearing()
         {
             Model.Unregister();
+            var leavingToMain = toMain;
             await Model.Devices.Save();
 
-            if (toMain)
+            if (leavingToMain)
             {
                 // Listeners are told whether the device list differs from its state when the page
                 // was prepared.
