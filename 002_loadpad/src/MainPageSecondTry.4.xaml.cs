@@ -441,6 +441,7 @@ namespace loadpad
 					if (measureError)
 					{
 						StopMeasurement(StopMeasurementReason.DisbalanceError);
+						return false; // runs only once
 					}
 				}
 
