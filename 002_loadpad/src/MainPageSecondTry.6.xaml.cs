@@ -315,16 +315,12 @@ namespace loadpad
 				}
 			}
 
+			// The label is taken from whichever layout holds it: the other orientation's after a
+			// turn, this orientation's when called again without one.
 			void RemoveChild()
 			{
-				if (_deviceOrientation == Orientation.Landscape)
-				{
-					RemoveChildFromLayout(LegendTimeLayout);
-				}
-				else
-				{
-					RemoveChildFromLayout(UpperLabel);
-				}
+				RemoveChildFromLayout(LegendTimeLayout);
+				RemoveChildFromLayout(UpperLabel);
 			}
 
 			_realTimeLabel.Text = "";
