@@ -209,13 +209,14 @@ namespace loadpad.Components
                                     break;
                                 case VisibleArea.Lateral:
                                     color = Device.PdoZones[2].ZoneColor;
-                                    // Lateral and medial sit at forefoot height, shifted left to
-                                    // 0.42 and right to 0.58 of the width.
-                                    rectangle = new Rectangle(0.42, 0.25, 0.1, 0.2);
+                                    // Lateral and medial sit at forefoot height, on a left foot
+                                    // shifted left to 0.42 and right to 0.58 of the width; a right
+                                    // foot has them the other way round.
+                                    rectangle = new Rectangle(LeftRight == LeftRightEnum.Right ? 0.58 : 0.42, 0.25, 0.1, 0.2);
                                     break;
                                 case VisibleArea.Medial:
                                     color = Device.PdoZones[1].ZoneColor;
-                                    rectangle = new Rectangle(0.58, 0.25, 0.1, 0.2);
+                                    rectangle = new Rectangle(LeftRight == LeftRightEnum.Right ? 0.42 : 0.58, 0.25, 0.1, 0.2);
                                     break;
                                 default:
                                     rectangle = new Rectangle(.5, .5, .1, .2);
