@@ -302,10 +302,11 @@ namespace loadpad
 						else
 						{
 							Utilities.TrackError(new InvalidOperationException("Device " + name + " is not ready, removing"));
-							// A device that is not ready is removed from the descriptions. After
-							// that, the description indexes no longer match the ConnectedDevices
-							// indexes for the devices that follow it.
-							PdoDataset.PD.DeviceDescriptions = PdoDataset.PD.DeviceDescriptions.Where(e => e.DeviceName != name).ToArray();
+							// A device that is not ready is removed from the descriptions, by its
+							// slot, and from the connected list, so that the devices that follow
+							// keep one index in both, here and in the common setup.
+							PdoDataset.PD.DeviceDescriptions = PdoDataset.PD.DeviceDescriptions.Where((e, i) => i != ctr).ToArray();
+							ConnectedDevices.RemoveAt(ctr--);
 						}
 					}
 					break;
