@@ -210,6 +210,9 @@ namespace loadpad.Plot
                             pnt = ocSens1[curPointx + 1];
                         else if (ocSens1.Count == curPointx + 1)
                             pnt = ocSens1[curPointx];
+                        // The trackball goes to the detail point inserted for the sample.
+                        if (pnt.ForcePoint == index)
+                            dt = pnt.TimeValueInt;
 
                         if (LibGlobalSettings.Settings.AveragePeakForce)
                         {
@@ -538,9 +541,8 @@ namespace loadpad.Plot
                                 i,
                                 (byte)3));
 
-                            // Areas 1 and 2 are only marked when area 0 is unset. Area 0 was set
-                            // just above, so this block never runs.
-                            if (!SeriesCollectionAreas[deviceName][0])
+                            // Areas 1 and 2 are marked once, as area 0 is above.
+                            if (!SeriesCollectionAreas[deviceName][1])
                             {
                                 SeriesCollectionAreas[deviceName][1] = true;
                                 if (sens > 1)
@@ -1364,7 +1366,7 @@ namespace loadpad.Plot
                 var eerr = FileListClass.FLC.InsoleDataDictionary.Keys.First();
                 var ererrr = FileListClass.FLC.InsoleDataDictionary.Keys.Last();
                 // Item sources are detached during the batch, so the chart does not redraw on
-                // every insert. They are reattached before BatchCommit.
+                // every insert. They are reattached before BatchCommit, in finally.
                 chart.BatchBegin();
                 foreach (var names in FileListClass.FLC.InsoleDataDictionary.Keys)
                 {
@@ -1614,21 +1616,28 @@ namespace loadpad.Plot
                             IOSPlotEvent.None);
                     }
                 }
-                foreach (var DeviceColle in FileListClass.FLC.InsoleDataDictionary.Keys)
-                {
-                    for (var i = 0; i < LiveCollection[DeviceColle].Count; i++)
-                    {
-                        lineSeries[DeviceColle][i].ItemsSource = LiveCollection[DeviceColle][i];
-
-                    }
-                }
-                chart.BatchCommit();
-
                 return true;
             }
             catch (Exception error)
             {
                 Utilities.TrackError(error);
+            }
+            finally
+            {
+                // Every path out, an early return or an error included, reattaches what was
+                // detached and ends the batch, so the chart is not left blank and frozen.
+                foreach (var DeviceColle in FileListClass.FLC.InsoleDataDictionary.Keys)
+                {
+                    if (!string.IsNullOrEmpty(DeviceColle) && LiveCollection.ContainsKey(DeviceColle) && lineSeries.ContainsKey(DeviceColle))
+                    {
+                        for (var i = 0; i < LiveCollection[DeviceColle].Count; i++)
+                        {
+                            lineSeries[DeviceColle][i].ItemsSource = LiveCollection[DeviceColle][i];
+
+                        }
+                    }
+                }
+                chart.BatchCommit();
             }
 
             return true;
@@ -1939,10 +1948,9 @@ namespace loadpad.Plot
                     {
                         for (int i = realTimeUpdateAcceleration; i < sss; i++)
                         {
-                            // Only even acceleration indices are plotted, so the rewound samples
-                            // are not added twice. An odd rewind, however, can shift which samples
-                            // are even.
-                            if (i % 2 == 0)
+                            // Only even acceleration indices are plotted, and only those after the
+                            // last plotted one, so the rewound samples are not added twice.
+                            if (i % 2 == 0 && (LiveCollectionOx.Count == 0 || LiveCollectionOx[LiveCollectionOx.Count - 1].ForcePoint < i))
                             {
                                 var a0Value = a0Collection[i];
                                 LiveCollectionOx.Add(new SeriesClassModel(a0Value.time, Convert.ToSingle(a0Value.mAX), i, (byte)0));
@@ -2125,6 +2133,11 @@ namespace loadpad.Plot
             double ave = dList.AvgPeakForce(pointNumber);
             if (ave != LibConsts.MyInfinity)
             {
+                // As in the rest of the average series, a pressure is shown as force per area.
+                if (LibGlobalSettings.Settings.IsPressurePresent)
+                {
+                    ave /= (dList.Description.TotalArea * 1000);
+                }
                 if (ave == 0)
                 {
                     liveDataPoints.Insert(curPoint1, new SeriesClassModel(time, 0, pointNumber, (byte)11));
