@@ -57,8 +57,8 @@ namespace loadpad.Classes
 
         public DataSerializeClass()
         {
-            // Devices is null here, so CreateDirectoryForFile opens no per-device force files
-            // until it runs again once Devices is set.
+            // Devices is null here, so CreateDirectoryForFile opens no per-device force files;
+            // the constructor with a device list sets Devices before it runs.
             workFolder = DependencyService.Get<IFileWorker>().GetWorkFolder();
             CreateDirectoryForFile();
         }
