@@ -23,7 +23,13 @@ namespace loadpad.Tests
             {
                 _app.Run("tap SensorsButton");
             }
-            return _app.Run("tap Remove all", "tap Ok", "wait 1", "tap Scan", "wait 1");
+            // Remove all stops a running scan (the first open's), but an insole that scan heard meanwhile can still be
+            // added after the list was cleared, ahead of the others: it is removed again, the scan being stopped by then.
+            if (_app.Run("tap Remove all", "tap Ok", "wait 1").Contains("Row "))
+            {
+                _app.Run("tap Remove all", "tap Ok", "wait 1");
+            }
+            return _app.Run("tap Scan", "wait 1");
         }
 
         private void Setting(string tab, string command, string check = null)
@@ -39,9 +45,11 @@ namespace loadpad.Tests
         [Fact]
         public void ScanConnectTwoInsolesAndGoLive()
         {
-            _app.Run("tap SensorsButton");
+            // The first open scans by itself; each scan is stopped before the list is cleared, so that no insole it
+            // heard meanwhile is added after the removal.
+            _app.Run("tap SensorsButton", "tap Scan", "wait 1");
             Assert.DoesNotContain("Row ", _app.Run("tap Remove all", "tap Ok", "wait 1"));
-            var list = _app.Run("tap Scan", "wait 1");
+            var list = _app.Run("tap Scan", "wait 1", "tap Scan", "wait 1");
             Assert.Contains("Row \"SimLeft\"", list);
             Assert.Contains("Row \"SimSix\"", list);
             Assert.Contains("Button \"Connect\" (disabled)", list);
