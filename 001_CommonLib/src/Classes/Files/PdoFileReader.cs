@@ -138,8 +138,7 @@ namespace CommonLib.Classes.Files
 
                     for (var i = 0; i < Header.DevicesCount; i++)
                     {
-                        var i1 = i;
-                        var description = Header.DeviceDescriptions[i1];
+                        var description = Header.DeviceDescriptions[i];
                         // Devices with no name get no data list, and ReadForcePieces skips them.
                         if (description.DeviceName != null)
                         {
@@ -151,9 +150,9 @@ namespace CommonLib.Classes.Files
                         if (oldReadingMethod)
                         {
                             var length = ForcesArraySize(i);
-                            forcesBuffers[i1] = new byte[length];
+                            forcesBuffers[i] = new byte[length];
 
-                            await _stream.ReadAsync(forcesBuffers[i1], 0, length);
+                            await _stream.ReadAsync(forcesBuffers[i], 0, length);
                         }
                     }
 
@@ -246,8 +245,7 @@ namespace CommonLib.Classes.Files
 
                     for (var i = 0; i < Header.DevicesCount; i++)
                     {
-                        var i1 = i;
-                        var description = Header.DeviceDescriptions[i1];
+                        var description = Header.DeviceDescriptions[i];
                         if (description.DeviceName != null)
                         {
                             fileList.AddDataList(description);
@@ -256,9 +254,9 @@ namespace CommonLib.Classes.Files
                         if (oldReadingMethod)
                         {
                             var length = ForcesArraySize(i);
-                            forcesBuffers[i1] = new byte[length];
+                            forcesBuffers[i] = new byte[length];
 
-                            _stream.Read(forcesBuffers[i1], 0, length);
+                            _stream.Read(forcesBuffers[i], 0, length);
                         }
                     }
 
@@ -911,12 +909,12 @@ namespace CommonLib.Classes.Files
             var tempBuffers = forcesBuffers;
             for (var i = 0; i < forcesBuffers.Length; i++)
             {
-                var i1 = i;
-                tasks[i1] = new Task(async () =>
+                var deviceIndex = i;
+                tasks[deviceIndex] = new Task(async () =>
                 {
-                    await ReadOneForceData(ref tempBuffers[i1], Header.DeviceDescriptions[i1]);
+                    await ReadOneForceData(ref tempBuffers[deviceIndex], Header.DeviceDescriptions[deviceIndex]);
                 });
-                tasks[i1].Start();
+                tasks[deviceIndex].Start();
             }
 
             Task.WaitAll(tasks);
