@@ -710,7 +710,7 @@ namespace CommonLib.Classes.Files
             readSize = readCount * recordSize;
 
             // Number of chunks needed to cover the block, plus one.
-            var bigCounter = count / readCount + 1;
+            var chunkCount = count / readCount + 1;
 
             try
             {
@@ -719,15 +719,15 @@ namespace CommonLib.Classes.Files
                 var procCount = Math.Max(1, Environment.ProcessorCount / 2);
 
                 // One part per chunk.
-                var partc = bigCounter;
+                var partCount = chunkCount;
                 var dataPiece = new System.Collections.Generic.List<IMeasurementData>[procCount];
 
                 // Each batch starts procCount consecutive parts and waits for them. part is
                 // advanced inside the inner loop, so a batch covers parts part … part + procCount
                 // − 1.
-                for (var part = 0; part <= partc;)
+                for (var part = 0; part <= partCount;)
                 {
-                    Task[] datasets = new Task[procCount];
+                    Task[] pieceTasks = new Task[procCount];
 
                     for (var i = 0; i < procCount; i++)
                     {
@@ -736,15 +736,12 @@ namespace CommonLib.Classes.Files
 
                     for (var i = 0; i < procCount; i++)
                     {
-                        var i2 = i;
-                        var part2 = part;
-
-                        datasets[i] = ReadData(i2, part2, partc, dataPiece);
+                        pieceTasks[i] = ReadData(i, part, partCount, dataPiece);
 
                         part++;
                     }
 
-                    Task.WaitAll(datasets);
+                    Task.WaitAll(pieceTasks);
                     for (var i = 0; i < procCount; i++)
                     {
                         if (dataPiece[i].Count > 0)
@@ -765,8 +762,8 @@ namespace CommonLib.Classes.Files
 
                     lock (_lock)
                     {
-                        // Reports the next part number against partc as progress.
-                        _callback?.Invoke(part + 1, partc);
+                        // Reports the next part number against partCount as progress.
+                        _callback?.Invoke(part + 1, partCount);
                     }
                 }
             }
@@ -777,19 +774,18 @@ namespace CommonLib.Classes.Files
 
             return true;
 
-            // Decodes one chunk: part number part1 at byte offset part1 × readSize within the
-            // device block. Parts at or beyond partc return true without reading.
-            async Task<bool> ReadData(int i2, int part1, int partc, System.Collections.Generic.List<IMeasurementData>[] dataPiece)
+            // Decodes one chunk: part number part at byte offset part × readSize within the
+            // device block. Parts at or beyond partCount return true without reading.
+            async Task<bool> ReadData(int slot, int part, int partCount, System.Collections.Generic.List<IMeasurementData>[] dataPiece)
             {
-                var i = i2;
-                var cycle = bigCounter;
-                if (partc != 0)
+                var cycle = chunkCount;
+                if (partCount != 0)
                 {
-                    if (part1 < partc)
+                    if (part < partCount)
                     {
-                        // cycle = part1 + 1, so the loop below runs exactly once, for this part's
+                        // cycle = part + 1, so the loop below runs exactly once, for this part's
                         // chunk.
-                        cycle = part1 + 1;
+                        cycle = part + 1;
                     }
                     else
                     {
@@ -799,9 +795,9 @@ namespace CommonLib.Classes.Files
 
                 byte[] buffer = null;
 
-                var shift = part1 * readSize;
+                var shift = part * readSize;
 
-                for (int bcounter = cycle, num4 = part1; num4 < bcounter; num4 += 1)
+                for (var chunk = part; chunk < cycle; chunk += 1)
                 {
                     try
                     {
@@ -829,9 +825,9 @@ namespace CommonLib.Classes.Files
                         {
                             try
                             {
-                                var p = BitConverter.ToSingle(buffer, a * recordSize);
+                                var time = BitConverter.ToSingle(buffer, a * recordSize);
                                 // A zero time after the first record ends the chunk.
-                                if (a != 0 && p == 0f)
+                                if (a != 0 && time == 0f)
                                 {
                                     break;
                                 }
@@ -841,17 +837,17 @@ namespace CommonLib.Classes.Files
                                     CurrentTime = BitConverter.ToSingle(buffer, a * recordSize)
                                 };
 
-                                if (dataPiece[i].Count > 0)
+                                if (dataPiece[slot].Count > 0)
                                 {
                                     // Within this piece, a record is dropped if its time jumps
                                     // more than 1 ahead of the previous kept record or goes
                                     // backwards.
-                                    if (record.CurrentTime - dataPiece[i][dataPiece[i].Count - 1].CurrentTime > 1)
+                                    if (record.CurrentTime - dataPiece[slot][dataPiece[slot].Count - 1].CurrentTime > 1)
                                     {
                                         continue;
                                     }
 
-                                    if (record.CurrentTime < dataPiece[i][dataPiece[i].Count - 1].CurrentTime)
+                                    if (record.CurrentTime < dataPiece[slot][dataPiece[slot].Count - 1].CurrentTime)
                                     {
                                         continue;
                                     }
@@ -872,7 +868,7 @@ namespace CommonLib.Classes.Files
                                     record.IsRecovered = true;
                                 }
 
-                                dataPiece[i].Add(record);
+                                dataPiece[slot].Add(record);
                             }
                             catch (Exception)
                             {
