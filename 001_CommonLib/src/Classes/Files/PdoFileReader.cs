@@ -332,18 +332,18 @@ namespace CommonLib.Classes.Files
         /// <summary>
         /// Parses one device header at _fileOffset. Filename, Comment, Kennung and the limits live
         /// on the shared Header, so each device's values replace the previous device's values.
-        /// Per-device values go to DeviceDescriptions[shift].
+        /// Per-device values go to DeviceDescriptions[deviceIndex].
         /// </summary>
-        private void ReadOneHeader(ref byte[] buffer, int shift)
+        private void ReadOneHeader(ref byte[] buffer, int deviceIndex)
         {
-            var description = Header.DeviceDescriptions[shift];
+            var description = Header.DeviceDescriptions[deviceIndex];
             // Length-prefixed name, checked against the buffer before copying so a bad length
             // throws InvalidDataException.
-            var num = BitConverter.ToInt32(buffer, _fileOffset);
+            var length = BitConverter.ToInt32(buffer, _fileOffset);
             _fileOffset += 4;
-            CheckLength(buffer, _fileOffset, num);
-            var array = new byte[num];
-            Array.Copy(buffer, _fileOffset, array, 0, num);
+            CheckLength(buffer, _fileOffset, length);
+            var array = new byte[length];
+            Array.Copy(buffer, _fileOffset, array, 0, length);
 
             Header.Filename = ByteArrayToString(array);
 
@@ -363,16 +363,16 @@ namespace CommonLib.Classes.Files
             }
 
             _fileOffset += 4;
-            num = BitConverter.ToInt32(buffer, _fileOffset);
+            length = BitConverter.ToInt32(buffer, _fileOffset);
             _fileOffset += 4;
 
             // The device name is a 64-byte field with its own length prefix. With a zero length
             // the name stays unset and the side is left unchanged.
-            if (num > 0)
+            if (length > 0)
             {
-                CheckLength(buffer, _fileOffset, num);
-                array = new byte[num];
-                Array.Copy(buffer, _fileOffset, array, 0, num);
+                CheckLength(buffer, _fileOffset, length);
+                array = new byte[length];
+                Array.Copy(buffer, _fileOffset, array, 0, length);
                 // UTF-8 decoding keeps null padding, so the nulls are stripped. A name made only
                 // of nulls or spaces becomes empty, Last() throws, and the whole read returns -1.
                 description.DeviceName = ByteArrayToString(array).Trim().Replace("\0", "");
@@ -449,15 +449,15 @@ namespace CommonLib.Classes.Files
                 _fileOffset += 8;
             }
 
-            num = BitConverter.ToInt32(buffer, _fileOffset);
+            length = BitConverter.ToInt32(buffer, _fileOffset);
             // The length is checked at the position after its own 4 bytes, where the text starts.
             // The text field has the fixed size CommentLength regardless of the actual length.
-            CheckLength(buffer, _fileOffset + 4, num);
-            array = new byte[num];
+            CheckLength(buffer, _fileOffset + 4, length);
+            array = new byte[length];
             _fileOffset += 4;
-            if (num > 0)
+            if (length > 0)
             {
-                Array.Copy(buffer, _fileOffset, array, 0, num);
+                Array.Copy(buffer, _fileOffset, array, 0, length);
                 Header.Comment = ByteArrayToString(array);
             }
 
@@ -973,7 +973,7 @@ namespace CommonLib.Classes.Files
         /// <summary>
         /// A 4-byte time plus a 4-byte float for each of the given number of sensors.
         /// </summary>
-        private int ForceRecordSize(int length) => (length + 1) * 4;
+        private int ForceRecordSize(int sensorCount) => (sensorCount + 1) * 4;
 
         /// <summary>
         /// Byte size of one device's force block. For example, 1000 records with 2 sensors give
