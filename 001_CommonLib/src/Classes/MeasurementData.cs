@@ -5,38 +5,38 @@ namespace CommonLib.Classes;
 
 public struct MeasurementData : IMeasurementData, IEquatable<MeasurementData>
 {
-    private byte bah;
+    private byte currentParcelNumber;
 
     private byte flags;
 
-    private float bai;
+    private float fti;
 
-    private float baj;
+    private float currentTime;
 
     private readonly IForcesStruct Forces;
 
     public byte CurrentParcelNumber { readonly get
     {
-        return bah;
+        return currentParcelNumber;
     } set
     {
-        bah = value;
+        currentParcelNumber = value;
     } }
 
     public float FTI { readonly get
     {
-        return bai;
+        return fti;
     } set
     {
-        bai = value;
+        fti = value;
     } }
 
     public float CurrentTime { readonly get
     {
-        return baj;
+        return currentTime;
     } set
     {
-        baj = value;
+        currentTime = value;
     } }
 
     public MeasurementData(LeftRightEnum leftRight)
