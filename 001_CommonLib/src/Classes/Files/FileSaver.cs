@@ -25,7 +25,7 @@ namespace CommonLib.Classes.Files
             
             // Becomes true when any per-device start or end point differs from StartLine/EndLine.
             // The row range is then widened to span every device's window.
-            bool f = false;
+            bool pointsDiffer = false;
 
             if (StartPoints != null && EndPoints != null)
             {
@@ -33,7 +33,7 @@ namespace CommonLib.Classes.Files
                 {
                     if (StartLine != StartPoints[i])
                     {
-                        f = true;
+                        pointsDiffer = true;
                     }
                 }
 
@@ -41,7 +41,7 @@ namespace CommonLib.Classes.Files
                 {
                     if (EndLine != EndPoints[i])
                     {
-                        f = true;
+                        pointsDiffer = true;
                     }
                 }
             }
@@ -73,9 +73,7 @@ namespace CommonLib.Classes.Files
 
                 // Keeps only the part after the last directory separator. With no separator,
                 // LastIndexOf gives -1, so the whole string is used.
-                string lines0 = "File: " + filename.Substring(filename.LastIndexOf(Path.DirectorySeparatorChar) + 1) + "\n";
-
-                lines[0] = lines0;
+                lines[0] = "File: " + filename.Substring(filename.LastIndexOf(Path.DirectorySeparatorChar) + 1) + "\n";
                 lines[1] = "Comment:" + header.Comment + "\n";
 
                 // Every device gets its columns, an empty one too, as in the rows.
@@ -114,18 +112,18 @@ namespace CommonLib.Classes.Files
 
                     // The unit caption is repeated once per sensor column so that the caption row
                     // lines up with the name row.
-                    string tempFix = fileListClass.Settings.IsPressurePresent ? "Pressure[kPa]" : "Force[N]";
+                    string unitCaption = fileListClass.Settings.IsPressurePresent ? "Pressure[kPa]" : "Force[N]";
 
                     for (int j = 0; j < currentDataList.Description.SensorCount; j++)
                     {
-                        lines[3] += tempFix + "\t";
+                        lines[3] += unitCaption + "\t";
                     }
 
                     // Matches the extra device column added for multi-sensor force data. The row
                     // builder adds the same column under the same condition.
                     if (currentDataList.Description.SensorCount > 1 && !fileListClass.Settings.IsPressurePresent)
                     {
-                        lines[3] += tempFix + "\t";
+                        lines[3] += unitCaption + "\t";
                     }
                 }
 
@@ -169,7 +167,6 @@ namespace CommonLib.Classes.Files
 
 
                 lines[3] += "\n";
-                int ctest = 0;
 
                 using (FileStream fs = new FileStream(filename, FileMode.Create))
                 {
@@ -192,7 +189,7 @@ namespace CommonLib.Classes.Files
                             {
                                 // Each loop index is an absolute row number. Rows are built
                                 // independently on worker threads.
-                                Parallel.For(startIndex, endIndex, (lines) =>
+                                Parallel.For(startIndex, endIndex, (row) =>
                                 {
                                     var sbLine = new System.Text.StringBuilder();
 
@@ -202,10 +199,10 @@ namespace CommonLib.Classes.Files
                                         {
                                             // The per-device window holds its start point and
                                             // ends before its end point, as the row range does.
-                                            bool ch = EndPoints == null || lines < EndPoints[d];
-                                            bool ch2 = StartPoints == null || lines >= StartPoints[d];
+                                            bool beforeEnd = EndPoints == null || row < EndPoints[d];
+                                            bool fromStart = StartPoints == null || row >= StartPoints[d];
 
-                                            bool f3 = ch && ch2;
+                                            bool inWindow = beforeEnd && fromStart;
 
                                             IDataList dataList =
                                                 fileListClass.GetDataList(header.DeviceDescriptions[d].DeviceName);
@@ -213,18 +210,18 @@ namespace CommonLib.Classes.Files
                                             // When this is false, the device's cells are left
                                             // empty but their tabs are still written, so later
                                             // columns stay aligned.
-                                            bool f2 = lines < dataList.Count && f3;
-                                            if (f2)
+                                            bool writeValues = row < dataList.Count && inWindow;
+                                            if (writeValues)
                                             {
                                                 // Both branches format the time with three decimals.
-                                                if (dataList[lines].CurrentTime < 10000)
+                                                if (dataList[row].CurrentTime < 10000)
                                                 {
 
-                                                    sbLine.Append(string.Format("{0:F3}", dataList[lines].CurrentTime));
+                                                    sbLine.Append(string.Format("{0:F3}", dataList[row].CurrentTime));
                                                 }
                                                 else
                                                 {
-                                                    sbLine.Append(string.Format("{0:F3}", (double)dataList[lines].CurrentTime));
+                                                    sbLine.Append(string.Format("{0:F3}", (double)dataList[row].CurrentTime));
                                                 }
                                             }
 
@@ -232,10 +229,10 @@ namespace CommonLib.Classes.Files
 
                                             for (int sensor = 1; sensor <= dataList.Description.SensorCount; sensor++)
                                             {
-                                                if (f2)
+                                                if (writeValues)
                                                 {
                                                     sbLine.Append(string.Format("{0:F3}",
-                                                        dataList.GetValueForDisplay(lines, sensor, false)));
+                                                        dataList.GetValueForDisplay(row, sensor, false)));
                                                 }
 
                                                 sbLine.Append("\t");
@@ -247,10 +244,10 @@ namespace CommonLib.Classes.Files
                                             if (dataList.Description.SensorCount != 1 &&
                                                 !fileListClass.Settings.IsPressurePresent)
                                             {
-                                                if (f2)
+                                                if (writeValues)
                                                 {
                                                     sbLine.Append(string.Format("{0:F3}",
-                                                        dataList.GetValueForDisplay(lines, 0, false)));
+                                                        dataList.GetValueForDisplay(row, 0, false)));
                                                 }
 
                                                 sbLine.Append("\t");
@@ -261,10 +258,8 @@ namespace CommonLib.Classes.Files
                                             fileListClass.AccValues.Count > 0)
                                         {
 
-                                            long lineAcc = lines;
+                                            long lineAcc = row;
 
-                                            ctest++;
-                                            
                                             void UpdateLineValues(long lineAcc)
                                             {
                                                 if (fileListClass.AccValues[lineAcc].time < 10000)
@@ -297,7 +292,7 @@ namespace CommonLib.Classes.Files
                                                 // AccStartIndex + 1, and the stop index is
                                                 // inclusive. For example, with AccStartIndex 50 and
                                                 // start 200, row 203 reads sample 54.
-                                                lineAcc = AccStartIndex + 1 + (lines - start);
+                                                lineAcc = AccStartIndex + 1 + (row - start);
                                                 if (lineAcc <= AccStopIndex)
                                                 {
                                                     UpdateLineValues(lineAcc);
@@ -308,7 +303,7 @@ namespace CommonLib.Classes.Files
                                                 // Without a window, the acceleration sample shares
                                                 // the row's index and is written only while samples
                                                 // remain.
-                                                if (fileListClass.AccValues.Count > lines)
+                                                if (fileListClass.AccValues.Count > row)
                                                 {
                                                     UpdateLineValues(lineAcc);
                                                 }
@@ -318,7 +313,7 @@ namespace CommonLib.Classes.Files
                                         // The slot is relative to the chunk start. Each iteration
                                         // fills only its own slot, so joining keeps file order
                                         // regardless of thread scheduling.
-                                        bufferLines[lines - startIndex] = sbLine.ToString();
+                                        bufferLines[row - startIndex] = sbLine.ToString();
                                     }
                                     catch (Exception err)
                                     {
@@ -334,7 +329,7 @@ namespace CommonLib.Classes.Files
                             try
                             {
                                 // Для файлов, в которых много линий
-                                if (f)
+                                if (pointsDiffer)
                                 {
                                     start = StartPoints.Min();
                                     end = EndPoints.Max();
@@ -363,15 +358,15 @@ namespace CommonLib.Classes.Files
                                         // The final chunk holds the remainder and ends at `end`
                                         // rather than at a full 100000 rows.
                                         bufferLines = new string[j != countOfParts ? 100000 : count % 100000];
-                                        long startIndex1 = start + j * 100000;
-                                        long endIndex1 = start + (j + 1) * 100000;
+                                        long chunkStart = start + j * 100000;
+                                        long chunkEnd = start + (j + 1) * 100000;
                                         if (j != countOfParts)
                                         {
-                                            BuildBuffer(startIndex1, endIndex1);
+                                            BuildBuffer(chunkStart, chunkEnd);
                                         }
                                         else
                                         {
-                                            BuildBuffer(startIndex1, end);
+                                            BuildBuffer(chunkStart, end);
                                         }
 
                                         // WriteLine ends each chunk with a newline, so the next
