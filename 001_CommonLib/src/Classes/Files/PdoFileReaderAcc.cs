@@ -89,17 +89,17 @@ namespace CommonLib.Classes.Files
           try
           {
             int pos = 0;
-            int deviceLength = 80000;
+            int chunkLength = 80000;
             // 80000 bytes divide by 16 into whole chunks of 5000 samples.
-            double ddCount = deviceLength / 16;
-            if (Convert.ToInt32(ddCount) != ddCount)
+            double chunkSamples = chunkLength / 16;
+            if (Convert.ToInt32(chunkSamples) != chunkSamples)
             {
-              deviceLength = Convert.ToInt32(ddCount);
+              chunkLength = Convert.ToInt32(chunkSamples);
             }
 
             // One extra pass covers the remainder; with 12000 samples that makes 3 reads of at
             // most 80000 bytes.
-            var reading = count / (int)ddCount + 1;
+            var reading = count / (int)chunkSamples + 1;
             for (int i = 0; i < reading; i++)
             {
               lock (this)
@@ -107,16 +107,16 @@ namespace CommonLib.Classes.Files
                 stream.Position = startPos + pos;
                 // The last read is cut to the bytes that remain, and the sample count shrinks to
                 // match.
-                if (pos + deviceLength > size)
+                if (pos + chunkLength > size)
                 {
-                  deviceLength = size - pos;
-                  ddCount = deviceLength / 16;
+                  chunkLength = size - pos;
+                  chunkSamples = chunkLength / 16;
                 }
-                buffer = reader.ReadBytes(deviceLength);
-                pos += deviceLength;
+                buffer = reader.ReadBytes(chunkLength);
+                pos += chunkLength;
               }
 
-              ReadData(ref buffer, ddCount);
+              ReadData(ref buffer, chunkSamples);
               // Reports progress as the chunk index against the total number of chunks.
               _callback?.Invoke(i, reading);
             }
