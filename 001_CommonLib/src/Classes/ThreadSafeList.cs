@@ -85,12 +85,12 @@ namespace CommonLib.Classes
             get
             {
                 lock (items)
-                    return items[(int)index];
+                    return items[index];
             }
             set
             {
                 lock (items)
-                    items[(int)index] = value;
+                    items[index] = value;
             }
         }
 
