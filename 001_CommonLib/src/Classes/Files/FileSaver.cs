@@ -174,14 +174,14 @@ namespace CommonLib.Classes.Files
                     // outside the text it writes.
                     using (BufferedStream buffStream = new BufferedStream(fs, 512000))
                     {
-                        using (StreamWriter buffer = new StreamWriter(fs))
+                        using (StreamWriter writer = new StreamWriter(fs))
                         {
                             foreach (string line in lines)
                             {
-                                buffer.Write(line);
+                                writer.Write(line);
                             }
 
-                            buffer.Flush();
+                            writer.Flush();
                             string[] bufferLines = null;
 
 
@@ -371,7 +371,7 @@ namespace CommonLib.Classes.Files
 
                                         // WriteLine ends each chunk with a newline, so the next
                                         // chunk starts on a fresh line.
-                                        buffer.WriteLine(string.Join("\n", bufferLines));
+                                        writer.WriteLine(string.Join("\n", bufferLines));
                                         // Dropping the reference lets the chunk's strings be
                                         // collected before the next chunk is built.
                                         bufferLines = null;
@@ -383,7 +383,7 @@ namespace CommonLib.Classes.Files
                                     // sized to the whole range.
                                     bufferLines = new string[end - start];
                                     BuildBuffer(start, end);
-                                    buffer.WriteLine(string.Join("\n", bufferLines));
+                                    writer.WriteLine(string.Join("\n", bufferLines));
                                     bufferLines = null;
                                 }
                             }
@@ -391,10 +391,10 @@ namespace CommonLib.Classes.Files
                             {
                                 // Flushing and closing happen even when building fails, so rows
                                 // written so far reach the file.
-                                buffer.Flush();
+                                writer.Flush();
                                 buffStream.Flush();
                                 fs.Flush();
-                                buffer.Close();
+                                writer.Close();
                                 buffStream.Close();
                             }
                         }
