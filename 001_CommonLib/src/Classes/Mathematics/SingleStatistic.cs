@@ -264,20 +264,20 @@ namespace CommonLib.Classes.Mathematics
                 return data.StrideCount;
             }
 
-            int stepBetween = 0;
+            int stepFrom = 0;
             for (int i = lower; i < upper; i++)
             {
 
                 if (data[i].InStep && found)
                 {
                     timeFrom = data[i].CurrentTime;
-                    stepBetween = data.GetStepNumber(i);
+                    stepFrom = data.GetStepNumber(i);
 
                     // If the first in-step frame carries no step number, the first defined step
                     // starting inside the range is used instead.
-                    if (options.HowToCalculate == CalculateBy.ForRange && stepBetween == -1 && data.StepDefinitions != null && data.StepDefinitions.Count > 0)
+                    if (options.HowToCalculate == CalculateBy.ForRange && stepFrom == -1 && data.StepDefinitions != null && data.StepDefinitions.Count > 0)
                     {
-                        stepBetween = data.StepDefinitions.First(t => t.StepStart <= upper && t.StepStart > lower).StepNumber;
+                        stepFrom = data.StepDefinitions.First(t => t.StepStart <= upper && t.StepStart > lower).StepNumber;
                     }
 
                     break;
@@ -323,7 +323,7 @@ namespace CommonLib.Classes.Mathematics
             }
 
             // Negative or zero when no qualifying end step is found.
-            var stepCount = stepTo - stepBetween;
+            var stepCount = stepTo - stepFrom;
             return stepCount;
         }
 
