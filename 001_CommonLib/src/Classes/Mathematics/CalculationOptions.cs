@@ -79,12 +79,12 @@ namespace CommonLib.Classes.Mathematics
             // gives 0, and a FrameFrom of 5 gives 5.
             if (HowToCalculate != CalculateBy.ForRange)
                 return 0;
-            Int32 up = int.MaxValue;
-            if (up == int.MaxValue && FrameFrom != -1)
+            Int32 lower = int.MaxValue;
+            if (lower == int.MaxValue && FrameFrom != -1)
             {
-                up = FrameFrom;
+                lower = FrameFrom;
             }
-            return Math.Max(up, 0);
+            return Math.Max(lower, 0);
         }
 
         internal Int32 GetUpperBound(Int32 count)
