@@ -44,8 +44,8 @@ namespace loadpad
             var secondDevice = ConnectedDevices.FirstOrDefault(d => d.LeftRight == LeftRightEnum.Right);
             if (firstDevice == null || secondDevice == null) stage = 8;
 
-            int _L;
-            int _R;
+            int rightFactor;
+            int leftFactor;
 
             switch (stage)
             {
@@ -147,12 +147,12 @@ namespace loadpad
                 case 7:
                     // TryCalculateCalibrationFactors returning false means the captured totals gave
                     // no usable factors, which counts as a failure.
-                    if (TryCalculateCalibrationFactors(out _L, out _R, firstDevice, secondDevice))
+                    if (TryCalculateCalibrationFactors(out rightFactor, out leftFactor, firstDevice, secondDevice))
                     {
-                        // The value from the right-hand result goes to the left device and the
-                        // left-hand result goes to the right device.
-                        firstDevice.SendCalibrationCorrectionFactorCommand(_R);
-                        secondDevice.SendCalibrationCorrectionFactorCommand(_L);
+                        // The first factor goes with the right foot's readings and the second with
+                        // the left foot's, so each device gets the factor of its own readings.
+                        firstDevice.SendCalibrationCorrectionFactorCommand(leftFactor);
+                        secondDevice.SendCalibrationCorrectionFactorCommand(rightFactor);
 
                         // Factors are already sent at this point. The password gates only the
                         // command that stores them on the device.

@@ -270,26 +270,26 @@ namespace loadpad
 
 		private void AccelerationSwitchToggled(object sender, ToggledEventArgs args)
 		{
-			var conToggled = sender as Switch;
+			var toggledSwitch = sender as Switch;
 
-			string axeName = conToggled.AutomationId;
+			string axeName = toggledSwitch.AutomationId;
 			// An AutomationId not matching an axis name falls back to index 0.
-			byte deviceIndex = 0;
+			byte axisIndex = 0;
 			switch (axeName)
 			{
 				case "accX":
-					deviceIndex = 0;
+					axisIndex = 0;
 					break;
 				case "accY":
-					deviceIndex = 1;
+					axisIndex = 1;
 					break;
 				case "accZ":
-					deviceIndex = 2;
+					axisIndex = 2;
 					break;
 			}
 
-			plotV.SeriesAccelerationVisibility(deviceIndex, args.Value);
-			IsAccelerationToggled[deviceIndex] = args.Value;
+			plotV.SeriesAccelerationVisibility(axisIndex, args.Value);
+			IsAccelerationToggled[axisIndex] = args.Value;
 			DrawLegend();
 		}
 

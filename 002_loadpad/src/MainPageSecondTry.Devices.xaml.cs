@@ -150,14 +150,14 @@ namespace loadpad
             mainActivity.ForcePosition();
 		}
 
-		public void OnPosTrackballChange(int index, int tbnum)
+		public void OnPosTrackballChange(int index, int trackballNumber)
 		{
 			if (!FileListClass.FLC.InRange(index))
 				return;
             if (App.Video) Time2video (index);
 			// The time label is used for file playback and for every trackball other than the
 			// first. With gait calculations, the first trackball shows forces instead.
-			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile || tbnum != 1)
+			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile || trackballNumber != 1)
 			{
 				var measurementTime = FileListClass.FLC.GetLongerDataList()[index].CurrentTimeTS;
 				// Sample times are relative to the start of the recording. When the header has no
@@ -168,7 +168,7 @@ namespace loadpad
 				else
 					measurementTime = measurementTime + FileListClass.FLC.Header.StartMeasurementTime.TimeOfDay;
 				_realTimeLabel.Text = Utilities.FormatTime(measurementTime);
-				if (CutOption && tbnum == 1)
+				if (CutOption && trackballNumber == 1)
 					CutTime = new DateTime() + measurementTime;
 			}
 			else

@@ -86,27 +86,27 @@ namespace loadpad
 
 			if (ConnectedDevices.All(device => device.FirmwareVersion == FirmwareVersions.v4))
 			{
-				var useObm = false;
+				var useStream = false;
 				switch (((GlobalSettings)LibGlobalSettings.Settings).DefaulMeasurementMode)
 				{
 					case DefaulMeasurementMode.Ask:
 						// The flag is true when streaming is chosen and false when the
 						// onboard-memory path runs below, so the Obm setting maps to false and the
 						// Stream setting to true.
-						useObm = await TwoButtonsDialog.Show("Do you want to use the onboard memory " + Environment.NewLine + "or continue with streaming the data to your smartphone?", "", "Start stream", "Start OBM");
+						useStream = await TwoButtonsDialog.Show("Do you want to use the onboard memory " + Environment.NewLine + "or continue with streaming the data to your smartphone?", "", "Start stream", "Start OBM");
 						break;
 					case DefaulMeasurementMode.Obm:
-						useObm = false;
+						useStream = false;
 						break;
 					case DefaulMeasurementMode.Stream:
-						useObm = true;
+						useStream = true;
 						break;
 				}
 
 				// This branch runs only when every connected sensor reports firmware v4. It sends
 				// a start command so the sensors can be checked before the onboard-memory
 				// recording, then returns, so none of the streaming setup below runs.
-				if (!useObm)
+				if (!useStream)
 				{
 					if (ConnectedDevices.Count > 4)
 					{
@@ -618,9 +618,9 @@ namespace loadpad
 			}
 		}
 
-		private void MakeFeedbackFor(IDataList data, int value, int curSensor, ref bool soundStarted)
+		private void MakeFeedbackFor(IDataList data, int index, int curSensor, ref bool soundStarted)
 		{
-			var curValue = data.GetValueForDisplay(value, curSensor,
+			var curValue = data.GetValueForDisplay(index, curSensor,
 				LibGlobalSettings.Settings.AudioOn == AudioOnType.AveForce);
 
 			// A negative display value is skipped and gives no feedback.
@@ -798,33 +798,33 @@ namespace loadpad
 
 				plotV.SetSeriesAnimDuration(false);
 
-				var workFile = DependencyService.Get<IFileWorker>();
+				var fileWorker = DependencyService.Get<IFileWorker>();
 
-				var workingDirectory = fileInfo.FullFilename;
+				var fileName = fileInfo.FullFilename;
 
 				// The full file name is preferred, and the short name is used when it is empty.
-				if (string.IsNullOrEmpty(workingDirectory))
-					workingDirectory = fileInfo.FileName;
+				if (string.IsNullOrEmpty(fileName))
+					fileName = fileInfo.FileName;
 
-				if (string.IsNullOrEmpty(workingDirectory))
+				if (string.IsNullOrEmpty(fileName))
 				{
 					DependencyService.Get<IMainActivity>().MakeLongToast("File does not exist");
 					return;
 				}
 
-				workingDirectory = Utilities.GetFullFileName(workingDirectory, FileKind.Pdo);
+				fileName = Utilities.GetFullFileName(fileName, FileKind.Pdo);
 
-				if (!Utilities.Exists(workingDirectory, FileKind.Pdo))
+				if (!Utilities.Exists(fileName, FileKind.Pdo))
 				{
 					DependencyService.Get<IMainActivity>().MakeLongToast("File does not exist");
 					return;
 				}
 
-				_openFileName = workingDirectory;
+				_openFileName = fileName;
 
 				PdoDataset.PD.LastOperation = Mathematics.CalculationType.FromFile;
 
-				var path = workFile.GetDeviceSpecificPath(workingDirectory);
+				var path = fileWorker.GetDeviceSpecificPath(fileName);
 
 				await new PdoFileReaderAcc().ReadAllFileAccAsync(path, FLC, false, (curr, total) =>
 				{
