@@ -152,7 +152,7 @@ namespace loadpad
             {
                 case 0:
                     return device.IsToggled;
-                case 11:
+                case AveSwitchIndex:
                     return device.IsAveToggled;
                 default:
                     if (index > 0 && index <= 6)

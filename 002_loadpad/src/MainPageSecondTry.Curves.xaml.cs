@@ -105,7 +105,7 @@ namespace loadpad
 				// average, "F" for total force, or the 1-based zone number. CurveSwitchToggled
 				// splits on 'Ъ' to recover the device and curve, so a device name must not contain
 				// 'Ъ'.
-				sw.AutomationId = device.DeviceName + "ЪA";
+				sw.AutomationId = device.DeviceName + SwitchSeparator + SwitchAve;
 				sw.OnColor = device.TotalColor;
 				isToggled = device.IsAveToggled;
 			}
@@ -114,14 +114,14 @@ namespace loadpad
 				label.Text = " " + device.PdoZones[index - 1].Name;
 				if (LibGlobalSettings.Settings.IsPressurePresent)
 					label.Text = device.DeviceName + " -" + label.Text;
-				sw.AutomationId = device.DeviceName + "Ъ" + index;
+				sw.AutomationId = device.DeviceName + SwitchSeparator + index;
 				sw.OnColor = device.PdoZones[index - 1].ZoneColor;
 				isToggled = device.PdoZones[index - 1].IsToggled;
 			}
 			else
 			{
 				label.Text = device.DeviceName;
-				sw.AutomationId = device.DeviceName + "ЪF";
+				sw.AutomationId = device.DeviceName + SwitchSeparator + SwitchFullDevice;
 				sw.OnColor = device.TotalColor;
 				isToggled = device.IsToggled;
 			}
@@ -139,7 +139,7 @@ namespace loadpad
 		private void CurveSwitchToggled(object sender, ToggledEventArgs args)
 		{
 			string automationId = ((Switch) sender).AutomationId;
-			var t = automationId.Split('Ъ');
+			var t = automationId.Split(SwitchSeparator);
 			var d = PdoDataset.PD.DeviceDescriptions.FirstOrDefault(d => d.DeviceName == t[0]);
 			if (d == null)
 			{
@@ -151,14 +151,14 @@ namespace loadpad
 			int j;
 			switch (curveType)
 			{
-				case "F":
+				case SwitchFullDevice:
 					j = 0;
 					d.IsToggled = args.Value;
 					break;
-				case "A":
+				case SwitchAve:
 					// The average series sits after the total and zone series. A one-sensor device
 					// uses index 1; a 4-sensor device uses 4 + 1 = 5.
-					j = (int) (d.SensorCount == 1 ? d.SensorCount : d.SensorCount + 1);
+					j = d.SensorCount == 1 ? d.SensorCount : d.SensorCount + 1;
 					d.IsAveToggled = args.Value;
 					break;
 				default:

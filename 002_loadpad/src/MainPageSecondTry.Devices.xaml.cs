@@ -107,12 +107,12 @@ namespace loadpad
 				// Hooks Pressed and Released on every button inside the layout, including buttons
 				// inside nested layouts. Calling this twice on the same layout adds the handlers
 				// twice.
-				if (element as Button is Button button)
+				if (element is Button button)
 				{
 					button.Pressed += ButtonPressed;
 					button.Released += ButtonReleased;
 				}
-				else if (element as Layout is Layout newLayout)
+				else if (element is Layout newLayout)
 				{
 					ProceedButtonsInLayout(newLayout);
 				}
@@ -140,7 +140,7 @@ namespace loadpad
 		/// </summary>
 		public void Time2video (int index)
 		{
-			CommonLib.Interfaces.IDataList insoleDataList = (CommonLib.Interfaces.IDataList)FileListClass.FLC.InsoleDataDictionary.Values.First();
+			CommonLib.Interfaces.IDataList insoleDataList = FileListClass.FLC.InsoleDataDictionary.Values.First();
 			if (index >= insoleDataList.Count)
 				return;
 			TimeSpan currentSensorTimespan = insoleDataList[index].CurrentTimeTS;
@@ -297,7 +297,7 @@ namespace loadpad
 							if (!FileListClass.FLC.InsoleDataDictionary.ContainsKey(name))
 								FileListClass.FLC.AddDataList(PdoDataset.PD.DeviceDescriptions[ctr]);
 							plotV.Init(name, device.SensorCount);
-							var mdProducer = MeasurementDataProducer.GetDeviceProducer(name);
+							MeasurementDataProducer.GetDeviceProducer(name);
 						}
 						else
 						{

@@ -222,9 +222,9 @@ namespace loadpad
             ClearLabels();
             IsMeasurementStarted = false;
             firstDevice.UnregisterCallback(this);
-            ((IBleCommand)firstDevice).SendStopMeasurementCommand(DateTime.MinValue);
+            firstDevice.SendStopMeasurementCommand(DateTime.MinValue);
             secondDevice.UnregisterCallback(this);
-            ((IBleCommand)secondDevice).SendStopMeasurementCommand(DateTime.MinValue);
+            secondDevice.SendStopMeasurementCommand(DateTime.MinValue);
             ForceReceiveType = ForceReceiveTypes.None;
         }
 
