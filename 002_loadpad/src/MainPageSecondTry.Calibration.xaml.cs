@@ -266,20 +266,20 @@ namespace loadpad
                 }
                 if (LibGlobalSettings.Settings.IsPressurePresent && PdoDataset.PD.DeviceDescriptions != null && PdoDataset.PD.DeviceDescriptions.Length > 0)
                 {
-                    float zmn = 0.01f;
+                    float minArea = 0.01f;
 
 
                     foreach (var z in PdoDataset.PD.DeviceDescriptions[0].Zones)
                     {
-                        if (z.Area.ValueM < zmn && z.Area.ValueM > 0)
-                            zmn = z.Area.ValueM;
+                        if (z.Area.ValueM < minArea && z.Area.ValueM > 0)
+                            minArea = z.Area.ValueM;
                     }
 
                     // Pressure scale is the file's peak force divided by the smallest positive
                     // zone area times 1000. The area search starts at 0.01, so larger zones are
                     // ignored. For example, MaxForce 500 with a smallest zone of 0.005 gives 500 /
                     // 5 = 100.
-                    _maxPlotYvalue = FLC.MaxForce / (zmn * 1000);
+                    _maxPlotYvalue = FLC.MaxForce / (minArea * 1000);
                 }
             }
             UpdatePlotYaxis(_maxPlotYvalue);

@@ -382,8 +382,8 @@ namespace loadpad
             int GetMaxZoom()
             {
                 int MaxZoom;
-                double _maxCount = FileListClass.FLC.MaxCount;
-                if (_maxCount > 1.0 * 100000 && _maxCount < 1.0 * 1000000)
+                double maxCount = FileListClass.FLC.MaxCount;
+                if (maxCount > 1.0 * 100000 && maxCount < 1.0 * 1000000)
                 {
                     if (FileListClass.FLC.MaxTime < 5 * 60 * 60)
                     {
@@ -394,11 +394,11 @@ namespace loadpad
                         MaxZoom = 12;
                     }
                 }
-                else if (_maxCount > 1.0 * 1000000 && _maxCount < 1.0 * 10000000)
+                else if (maxCount > 1.0 * 1000000 && maxCount < 1.0 * 10000000)
                 {
                     MaxZoom = 12;
                 }
-                else if (_maxCount > 1.0 * 10000000 && _maxCount < 1.0 * 100000000)
+                else if (maxCount > 1.0 * 10000000 && maxCount < 1.0 * 100000000)
                 {
                     MaxZoom = 15;
                 }
@@ -536,12 +536,12 @@ namespace loadpad
 
                 if (button.AutomationId == "forward")
                 {
-                    IXFormToNativeValueChartTranslator def = DependencyService.Get<IXFormToNativeValueChartTranslator>();
-                    def.TrackballHide();
+                    IXFormToNativeValueChartTranslator chartTranslator = DependencyService.Get<IXFormToNativeValueChartTranslator>();
+                    chartTranslator.TrackballHide();
                     if(CutOption)
-                        def.TrackballCutHide();
-                    def.setZoomPosition();
-                    def.getTime();
+                        chartTranslator.TrackballCutHide();
+                    chartTranslator.setZoomPosition();
+                    chartTranslator.getTime();
 
                     // Forward moves only while the window's left edge is before 1 - factor, that
                     // is, while the right edge has not reached the end.
@@ -654,7 +654,7 @@ namespace loadpad
                         return;
                     }
 
-                    await Task.Run(() => SaveClass(comment));
+                    await Task.Run(() => SavePdoFile(comment));
                 }
                 else
                 {
@@ -676,7 +676,7 @@ namespace loadpad
                     }
                     else
                     {
-                        await Task.Run(() => SaveClass(comment));
+                        await Task.Run(() => SavePdoFile(comment));
                     }
                 }
             }
@@ -698,7 +698,7 @@ namespace loadpad
         /// <summary>
         /// Saves the record, or only its cut, as a PDO file with the comment.
         /// </summary>
-        private void SaveClass(string comment)
+        private void SavePdoFile(string comment)
         {
             var accelerationValues = LibGlobalSettings.Settings.Acceleration ? FileListClass.FLC.AccValues : null;
             if (CutOption)
