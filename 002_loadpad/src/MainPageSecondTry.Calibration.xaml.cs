@@ -254,7 +254,7 @@ namespace loadpad
             else
                 _maxPlotYvalue = LibGlobalSettings.Settings.MaxForce;
 
-            // File-based scaling applies only while the last operation is ELC and the option is
+            // File-based scaling applies only while the last operation is FromFile and the option is
             // on. Otherwise the configured pressure or force maximum is used.
             if (LibGlobalSettings.Settings.UseMaxForceFromFile && this.LastOperation == Mathematics.CalculationType.FromFile)
             {
@@ -448,7 +448,7 @@ namespace loadpad
                 plotV.DisableCut();
 
 
-                // When the last result came from ELC, this tap only resets to DiscreteCoP and
+                // When the last operation is FromFile, this tap only resets to FromMeasure and
                 // biofeedback selection. No zeroing is done until the next tap.
                 if (LastOperation == Mathematics.CalculationType.FromFile)
                 {

@@ -122,7 +122,7 @@ namespace loadpad
         }
 
         /// <summary>
-        /// For a loaded record (NoData) the legend shows acceleration only if acceleration values
+        /// For a loaded record (FromFile) the legend shows acceleration only if acceleration values
         /// were stored. During a measurement it follows the acceleration setting. Any other
         /// operation shows none.
         /// </summary>

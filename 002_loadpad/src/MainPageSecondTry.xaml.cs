@@ -220,8 +220,8 @@ namespace loadpad
                 SetButtonsEnabled();
                 SetupSelectingCurvesFrame();
                 PdoDataset.PD.LastOperation = value;
-                // Exactly one of the two data panels is visible: live values for RealTime, file
-                // data for OfflineFile.
+                // Exactly one of the two data panels is visible: live values for FromMeasure, file
+                // data for FromFile.
                 MeasurementDataStackLayout.IsVisible = LastOperation == CalculationType.FromMeasure;
                 FileDataStackLayout.IsVisible = LastOperation == CalculationType.FromFile;
                 if (LastOperation == CalculationType.FromMeasure)
