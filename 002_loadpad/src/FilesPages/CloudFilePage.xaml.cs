@@ -121,7 +121,7 @@ namespace loadpad.FilesPages
             {
                 StackLayout main = new StackLayout() { Orientation = StackOrientation.Vertical };
                 StackLayout root = new StackLayout() { Orientation = StackOrientation.Horizontal };
-                Label Delete = new Label
+                Label deleteLabel = new Label
                 {
                     Text = "Delete current",
                     FontSize = 16,
@@ -130,9 +130,9 @@ namespace loadpad.FilesPages
                     Margin = new Thickness(30, 10, 10, 10),
                     TextColor = Color.Red
                 };
-                Delete.BindingContext = Delete;
-                TapGestureRecognizer Delete_Tapped = new TapGestureRecognizer() { NumberOfTapsRequired = 1 };
-                Delete_Tapped.Tapped += (s, e) =>
+                deleteLabel.BindingContext = deleteLabel;
+                TapGestureRecognizer deleteTapGestureRecognizer = new TapGestureRecognizer() { NumberOfTapsRequired = 1 };
+                deleteTapGestureRecognizer.Tapped += (s, e) =>
                 {
                     // The delete runs only when the held node's content is an IFileInfo. After
                     // deleting, the popup is closed.
@@ -140,8 +140,8 @@ namespace loadpad.FilesPages
                     DeleteCurrentClick(file);
                     popup.IsOpen = false;
                 };
-                Delete.GestureRecognizers.Add(Delete_Tapped);
-                root.Children.Add(Delete);
+                deleteLabel.GestureRecognizers.Add(deleteTapGestureRecognizer);
+                root.Children.Add(deleteLabel);
                 main.Children.Add(root);
                 return main;
             });

@@ -248,7 +248,7 @@ namespace loadpad.FilesPages
 
 			// Files that CreateFromPdoFile cannot turn into an info object (null result) are left
 			// out of the list rather than failing the scan.
-			async Task bgr(string filename)
+			async Task AddFileInfo(string filename)
 			{
 				FilesPagesHelpers.NovelFileInfo fileInfo = await FilesPagesHelpers.NovelFileInfo.CreateFromPdoFile(filename);
 				if (fileInfo != null)
@@ -277,11 +277,11 @@ namespace loadpad.FilesPages
 				{
 					try
 					{
-						// Up to 32 files are parsed concurrently, which is why bgr adds to the
+						// Up to 32 files are parsed concurrently, which is why AddFileInfo adds to the
 						// shared list under a lock.
 						await filenames.ForEachAsync(32, async f =>
 						{
-							await bgr(f);
+							await AddFileInfo(f);
 						});
 					}
 					catch (Exception ex)
@@ -292,7 +292,7 @@ namespace loadpad.FilesPages
 						fileinfos.Clear();
 						for (int i = 0; i < filenames.Length; ++i)
 						{
-							await bgr(filenames[i]);
+							await AddFileInfo(filenames[i]);
 						}
 					}
 				}

@@ -31,7 +31,7 @@ namespace loadpad.FilesPages
 				ConnectionToServer client = new ConnectionToServer();
 				// This deferred query reads FilesList as left by the last list request. First()
 				// throws if no entry has this name.
-				var ind = ConnectionToServer.FilesList.Where(x => x.Value.Name == SelectedFile.FileName).Select(X => X.Key);
+				var fileKeys = ConnectionToServer.FilesList.Where(x => x.Value.Name == SelectedFile.FileName).Select(x => x.Key);
 				client.ProgressChanged += (s, args) =>
 				{
 					// The update is posted to the main thread because BusyIndicator is a UI
@@ -43,7 +43,7 @@ namespace loadpad.FilesPages
 					});
 				};
 
-				await client.RunClient(null, TypeOfMessage.GETFILE, ind.First(), null);
+				await client.RunClient(null, TypeOfMessage.GETFILE, fileKeys.First(), null);
 				MessagingCenter.Send<Page>(this, "DownloadComplete");
 			}, args);
 		}

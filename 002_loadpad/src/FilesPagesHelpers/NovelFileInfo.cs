@@ -324,7 +324,7 @@ namespace loadpad.FilesPagesHelpers
                     // Name lengths above 252 are ignored, and the full path is kept as the name
                     // instead.
                     if (namelen > 252) { namelen = 0; }
-                    string FfileName = filename;
+                    string filenameFromFile = filename;
                     byte[] filenameData;
                     if (namelen > 0)
                     {
@@ -332,7 +332,7 @@ namespace loadpad.FilesPagesHelpers
                         // One more byte than namelen is read, which covers a terminator stored
                         // after the name.
                         await fs.ReadAsync(filenameData, 0, namelen + 1);
-                        FfileName = Utilities.ByteArrayToString(filenameData);
+                        filenameFromFile = Utilities.ByteArrayToString(filenameData);
                     }
 
                     // Get comments
@@ -352,7 +352,7 @@ namespace loadpad.FilesPagesHelpers
 
                     // Duration is the longer of the two devices' frame count times frame duration,
                     // in milliseconds; for example 1000 frames at 40 gives 40 seconds.
-                    NovelFileInfo nfi = new NovelFileInfo(Path.GetFileName(filename), FfileName)
+                    NovelFileInfo nfi = new NovelFileInfo(Path.GetFileName(filename), filenameFromFile)
                     {
                         Duration = TimeSpan.FromMilliseconds(Math.Max(framesCount1 * timePerFrame1, framesCount2 * timePerFrame2)),
                         Comments = comments, HaveASCII = false, FullFilename = filename
