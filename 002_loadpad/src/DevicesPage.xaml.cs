@@ -84,10 +84,10 @@ namespace loadpad
         internal void OnCheckBoxTapped(object sender, EventArgs e)
         {
             Interfaces.IBleDevice actual;
-            var Image = sender as Image;
-            if (Image != null)
+            var image = sender as Image;
+            if (image != null)
             {
-                actual = (Interfaces.IBleDevice)Image.BindingContext;
+                actual = (Interfaces.IBleDevice)image.BindingContext;
             }
             else
             {

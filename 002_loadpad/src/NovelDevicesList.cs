@@ -90,9 +90,9 @@ namespace loadpad
         {
             get
             {
-                byte NovelSelectedDevicesCount = this.SelectedDevicesCount;
+                byte selectedCount = this.SelectedDevicesCount;
                 // For example, 0 gives false, 6 gives true and 7 gives false.
-                return ((NovelSelectedDevicesCount <= 6) && (NovelSelectedDevicesCount > 0));
+                return ((selectedCount <= Consts.MaxConnectionsCount) && (selectedCount > 0));
             }
         }
 

@@ -43,20 +43,20 @@ namespace loadpad
                 }
             }
 
-            var TapGestureRecognizer = new TapGestureRecognizer
+            var tapGestureRecognizer = new TapGestureRecognizer
             {
                 NumberOfTapsRequired = 1
             };
             // One recognizer is shared by every cell. The tapped label's own background colour
             // becomes the selection.
-            TapGestureRecognizer.Tapped += (sender, e) =>
+            tapGestureRecognizer.Tapped += (sender, e) =>
             {
                 Selected = (sender as Label).BackgroundColor;
             };
 
-            foreach (View View in ColorGrid.Children)
+            foreach (View view in ColorGrid.Children)
             {
-                (View as Label).GestureRecognizers.Add(TapGestureRecognizer);
+                (view as Label).GestureRecognizers.Add(tapGestureRecognizer);
             }
         }
 

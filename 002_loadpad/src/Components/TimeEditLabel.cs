@@ -85,9 +85,9 @@ namespace loadpad.Components
             GestureRecognizers.Add(timeTap);
         }
 
-        public async Task<bool> ShowTimeLabel(TimeSpan _oldTime, bool cut = false)
+        public async Task<bool> ShowTimeLabel(TimeSpan oldTime, bool cut = false)
         {
-            var page = new InputTimeDialog(cut ? _oldTime : RealTime, MaxTime);
+            var page = new InputTimeDialog(cut ? oldTime : RealTime, MaxTime);
 
             if (cut)
                 page.ChangeCaptionSecondTime();
@@ -99,7 +99,7 @@ namespace loadpad.Components
                 return false;
             // An unchanged main time raises no event; a cut time is always reported when
             // confirmed.
-            if (_oldTime == page.TimeValue && !cut)
+            if (oldTime == page.TimeValue && !cut)
                 return false;
             if (cut)
             {

@@ -28,12 +28,12 @@ namespace loadpad.Popup
                 for (var b = 0; b < PdoDataset.PD.DevicesCount; b++)
                 {
                     var dev = PdoDataset.PD.DeviceDescriptions[b];
-                    var l1 = new Label { Text = dev.DeviceName };
-                    DataGrid.Children.Add(l1, 0, b);
-                    var l2 = new Label { Text = FileListClass.FLC.GetDataList(dev.DeviceName).DropQty.ToString() };
-                    DataGrid.Children.Add(l2, 1, b);
-                    var l3 = new Label { Text = Math.Round(FileListClass.FLC.GetDataList(dev.DeviceName).DropQtyPercent, 2).ToString() };
-                    DataGrid.Children.Add(l3, 2, b);
+                    var nameLabel = new Label { Text = dev.DeviceName };
+                    DataGrid.Children.Add(nameLabel, 0, b);
+                    var dropsLabel = new Label { Text = FileListClass.FLC.GetDataList(dev.DeviceName).DropQty.ToString() };
+                    DataGrid.Children.Add(dropsLabel, 1, b);
+                    var percentLabel = new Label { Text = Math.Round(FileListClass.FLC.GetDataList(dev.DeviceName).DropQtyPercent, 2).ToString() };
+                    DataGrid.Children.Add(percentLabel, 2, b);
                 }
             }
             finally

@@ -31,10 +31,10 @@ namespace loadpad.Popup
             ParentLayout.Children.Clear();
             var title = new Label() { Text = "Set biofeedback", FontAttributes = FontAttributes.Bold };
             ParentLayout.Children.Add(title);
-            var bfbLabel = CommonLib.Classes.LibGlobalSettings.Settings.AudioOn == CommonLib.Classes.AudioOnType.Force;
+            var forceFeedback = CommonLib.Classes.LibGlobalSettings.Settings.AudioOn == CommonLib.Classes.AudioOnType.Force;
             var description = new Label
             {
-                Text = bfbLabel
+                Text = forceFeedback
                     ? "Select sensor for biofeedback"
                     : CommonLib.Classes.LibGlobalSettings.Settings.IsPressurePresent
                         ? "Select pressure instead of ave pressure (for the sensor with more that one area)"
@@ -50,7 +50,7 @@ namespace loadpad.Popup
                     AddButton(deviceName, "", 0);
                 }
 
-                if (bfbLabel)
+                if (forceFeedback)
                 {
                     //только для стелек с более чем одним элементом
                     if (deviceDescriptions[i].SensorCount <= 1) continue;

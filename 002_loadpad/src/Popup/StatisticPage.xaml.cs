@@ -40,10 +40,10 @@ namespace loadpad.Popup
             BWUnits.Text = " " + LibGlobalSettings.Settings.Units.ToString();
             // The threshold shown depends on whether the last calculation came from a file or a
             // live measurement.
-            var FileThreshold = _parent.LastOperation == CalculationType.FromFile
+            var threshold = _parent.LastOperation == CalculationType.FromFile
                                     ? LibGlobalSettings.Settings.LowerThresholdFile
                                     : LibGlobalSettings.Settings.LowerThresholdMeasure;
-            ThresholdLabel.Text = FileThreshold.ToString();
+            ThresholdLabel.Text = threshold.ToString();
             TimePerFrameLabel.Text = _left.TimePerFrame.ToString();
             // This must run before the SetText calls below, because they derive their decimal
             // places from the value it returns. For example, a precision of 2 gives peak force 3
@@ -203,12 +203,12 @@ namespace loadpad.Popup
         {
             foreach (var item in view.Children)
             {
-                var l = item as Label;
-                if (l != null)
-                    l.FontSize = 13;
-                var la = item as Layout;
-                if (la != null)
-                    SetSize(la);
+                var label = item as Label;
+                if (label != null)
+                    label.FontSize = 13;
+                var layout = item as Layout;
+                if (layout != null)
+                    SetSize(layout);
             }
         }
 
