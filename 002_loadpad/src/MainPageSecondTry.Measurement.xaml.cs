@@ -571,7 +571,7 @@ namespace loadpad
 				if (!LibGlobalSettings.Settings.Biofeedback || FLC.IsEmpty ||
 				    _sensorForBiofeedback == ("   ok   ", -1) ||
 				    _sensorForBiofeedback == ("   none   ", -1) ||
-				    _sensorForBiofeedback == ("", -1))
+				    _sensorForBiofeedback == SensorNotSelected)
 					return;
 
 				var sensor = _sensorForBiofeedback.SensorNo;

@@ -141,7 +141,7 @@ namespace loadpad
                 usepressure = 0;
                 pressureunit = 0;
                 areas = new float[36];
-                sensType = new byte[6];
+                sensType = new byte[Consts.SensTypeArray];
                 // Padding block of 1882 floats; its size keeps the additional-data block at a
                 // fixed total length.
                 dummy = new float[1882];
