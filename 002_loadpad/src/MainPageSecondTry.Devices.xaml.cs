@@ -107,12 +107,12 @@ namespace loadpad
 				// Hooks Pressed and Released on every button inside the layout, including buttons
 				// inside nested layouts. Calling this twice on the same layout adds the handlers
 				// twice.
-				if (element as Button is Button button)
+				if (element is Button button)
 				{
 					button.Pressed += ButtonPressed;
 					button.Released += ButtonReleased;
 				}
-				else if (element as Layout is Layout newLayout)
+				else if (element is Layout newLayout)
 				{
 					ProceedButtonsInLayout(newLayout);
 				}
@@ -140,7 +140,7 @@ namespace loadpad
 		/// </summary>
 		public void Time2video (int index)
 		{
-			CommonLib.Interfaces.IDataList insoleDataList = (CommonLib.Interfaces.IDataList)FileListClass.FLC.InsoleDataDictionary.Values.First();
+			CommonLib.Interfaces.IDataList insoleDataList = FileListClass.FLC.InsoleDataDictionary.Values.First();
 			if (index >= insoleDataList.Count)
 				return;
 			TimeSpan currentSensorTimespan = insoleDataList[index].CurrentTimeTS;
@@ -150,14 +150,14 @@ namespace loadpad
             mainActivity.ForcePosition();
 		}
 
-		public void OnPosTrackballChange(int index, int tbnum)
+		public void OnPosTrackballChange(int index, int trackballNumber)
 		{
 			if (!FileListClass.FLC.InRange(index))
 				return;
             if (App.Video) Time2video (index);
 			// The time label is used for file playback and for every trackball other than the
 			// first. With gait calculations, the first trackball shows forces instead.
-			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile || tbnum != 1)
+			if (_lastOperation == CommonLib.Classes.Mathematics.CalculationType.FromFile || trackballNumber != 1)
 			{
 				var measurementTime = FileListClass.FLC.GetLongerDataList()[index].CurrentTimeTS;
 				// Sample times are relative to the start of the recording. When the header has no
@@ -168,7 +168,7 @@ namespace loadpad
 				else
 					measurementTime = measurementTime + FileListClass.FLC.Header.StartMeasurementTime.TimeOfDay;
 				_realTimeLabel.Text = Utilities.FormatTime(measurementTime);
-				if (CutOption && tbnum == 1)
+				if (CutOption && trackballNumber == 1)
 					CutTime = new DateTime() + measurementTime;
 			}
 			else
@@ -297,7 +297,7 @@ namespace loadpad
 							if (!FileListClass.FLC.InsoleDataDictionary.ContainsKey(name))
 								FileListClass.FLC.AddDataList(PdoDataset.PD.DeviceDescriptions[ctr]);
 							plotV.Init(name, device.SensorCount);
-							var mdProducer = MeasurementDataProducer.GetDeviceProducer(name);
+							MeasurementDataProducer.GetDeviceProducer(name);
 						}
 						else
 						{

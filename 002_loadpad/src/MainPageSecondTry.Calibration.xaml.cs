@@ -44,8 +44,8 @@ namespace loadpad
             var secondDevice = ConnectedDevices.FirstOrDefault(d => d.LeftRight == LeftRightEnum.Right);
             if (firstDevice == null || secondDevice == null) stage = 8;
 
-            int _L;
-            int _R;
+            int rightFactor;
+            int leftFactor;
 
             switch (stage)
             {
@@ -147,12 +147,12 @@ namespace loadpad
                 case 7:
                     // TryCalculateCalibrationFactors returning false means the captured totals gave
                     // no usable factors, which counts as a failure.
-                    if (TryCalculateCalibrationFactors(out _L, out _R, firstDevice, secondDevice))
+                    if (TryCalculateCalibrationFactors(out rightFactor, out leftFactor, firstDevice, secondDevice))
                     {
-                        // The value from the right-hand result goes to the left device and the
-                        // left-hand result goes to the right device.
-                        firstDevice.SendCalibrationCorrectionFactorCommand(_R);
-                        secondDevice.SendCalibrationCorrectionFactorCommand(_L);
+                        // The first factor goes with the right foot's readings and the second with
+                        // the left foot's, so each device gets the factor of its own readings.
+                        firstDevice.SendCalibrationCorrectionFactorCommand(leftFactor);
+                        secondDevice.SendCalibrationCorrectionFactorCommand(rightFactor);
 
                         // Factors are already sent at this point. The password gates only the
                         // command that stores them on the device.
@@ -254,7 +254,7 @@ namespace loadpad
             else
                 _maxPlotYvalue = LibGlobalSettings.Settings.MaxForce;
 
-            // File-based scaling applies only while the last operation is ELC and the option is
+            // File-based scaling applies only while the last operation is FromFile and the option is
             // on. Otherwise the configured pressure or force maximum is used.
             if (LibGlobalSettings.Settings.UseMaxForceFromFile && this.LastOperation == Mathematics.CalculationType.FromFile)
             {
@@ -266,20 +266,20 @@ namespace loadpad
                 }
                 if (LibGlobalSettings.Settings.IsPressurePresent && PdoDataset.PD.DeviceDescriptions != null && PdoDataset.PD.DeviceDescriptions.Length > 0)
                 {
-                    float zmn = 0.01f;
+                    float minArea = 0.01f;
 
 
                     foreach (var z in PdoDataset.PD.DeviceDescriptions[0].Zones)
                     {
-                        if (z.Area.ValueM < zmn && z.Area.ValueM > 0)
-                            zmn = z.Area.ValueM;
+                        if (z.Area.ValueM < minArea && z.Area.ValueM > 0)
+                            minArea = z.Area.ValueM;
                     }
 
                     // Pressure scale is the file's peak force divided by the smallest positive
                     // zone area times 1000. The area search starts at 0.01, so larger zones are
                     // ignored. For example, MaxForce 500 with a smallest zone of 0.005 gives 500 /
                     // 5 = 100.
-                    _maxPlotYvalue = FLC.MaxForce / (zmn * 1000);
+                    _maxPlotYvalue = FLC.MaxForce / (minArea * 1000);
                 }
             }
             UpdatePlotYaxis(_maxPlotYvalue);
@@ -448,7 +448,7 @@ namespace loadpad
                 plotV.DisableCut();
 
 
-                // When the last result came from ELC, this tap only resets to DiscreteCoP and
+                // When the last operation is FromFile, this tap only resets to FromMeasure and
                 // biofeedback selection. No zeroing is done until the next tap.
                 if (LastOperation == Mathematics.CalculationType.FromFile)
                 {
