@@ -17,7 +17,6 @@ using Xamarin.Forms.Xaml;
 using XFormsColor = Xamarin.Forms.Color;
 using loadpad.Classes;
 using CommonLib.Interfaces;
-using NEWTON = Syncfusion.SfChart.XForms.NiceScale;
 using loadpad.Popup;
 using System.Net.Sockets;
 using ByteSizeLib;

@@ -31,10 +31,6 @@ namespace Syncfusion.SfChart.XForms
         public double Start { get; set; }
     }
 
-    public class NiceScale
-    {
-    }
-
     public class ChartZoomStartEventArgs : EventArgs
     {
     }
