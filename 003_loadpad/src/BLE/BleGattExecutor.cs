@@ -311,34 +311,33 @@ namespace loadpad.BLE
             }
         }
 
-        public void Write(BluetoothGattService gattService, Guid Guid, byte[] value)
+        public void Write(BluetoothGattService gattService, Guid characteristicGuid, byte[] value)
         {
-            var action = ServiceWriteAction(gattService, Guid, value);
+            var action = ServiceWriteAction(gattService, characteristicGuid, value);
             lock (queue) queue.Enqueue(action);
         }
 
-        private ServiceAction ServiceWriteAction(BluetoothGattService gattService, Guid Guid, byte[] value)
+        private ServiceAction ServiceWriteAction(BluetoothGattService gattService, Guid characteristicGuid, byte[] value)
         {
-            return new ServiceWriteClass(gattService, Guid, value);
+            return new ServiceWriteClass(gattService, characteristicGuid, value);
         }
 
         private class ServiceWriteClass : ServiceAction
         {
             private readonly BluetoothGattService gattService;
-            private readonly Guid Guid;
+            private readonly Guid characteristicGuid;
             private readonly byte[] value;
 
-            public ServiceWriteClass(BluetoothGattService gattService, Guid Guid, byte[] value)
+            public ServiceWriteClass(BluetoothGattService gattService, Guid characteristicGuid, byte[] value)
             {
                 this.gattService = gattService;
-                this.Guid = Guid;
+                this.characteristicGuid = characteristicGuid;
                 this.value = value;
             }
 
             public override bool Execute(BluetoothGatt bluetoothGatt)
             {
-                var chr = Guid;
-                BluetoothGattCharacteristic characteristic = gattService.GetCharacteristic(chr.FromGuid());
+                BluetoothGattCharacteristic characteristic = gattService.GetCharacteristic(characteristicGuid.FromGuid());
 
                 if (characteristic != null)
                 {
@@ -358,7 +357,7 @@ namespace loadpad.BLE
                 }
                 else
                 {
-                    WriteDebugLog(bluetoothGatt, "write: characteristic not found: " + Guid.ToString());
+                    WriteDebugLog(bluetoothGatt, "write: characteristic not found: " + characteristicGuid.ToString());
                 }
 
                 return true;

@@ -634,7 +634,7 @@ namespace loadpad.BLE
         /// <summary>
         /// Follows the same rules as ReadService, for a write.
         /// </summary>
-        public void WriteService(BluetoothGattService service, Guid Guid, byte[] value)
+        public void WriteService(BluetoothGattService service, Guid characteristicGuid, byte[] value)
         {
             if (service == null) return;
 
@@ -647,7 +647,7 @@ namespace loadpad.BLE
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                executor.Write(service, Guid, value);
+                executor.Write(service, characteristicGuid, value);
                 if (!executor.Execute(gattProfile)) Disconnect();
             });
         }
@@ -655,7 +655,7 @@ namespace loadpad.BLE
         /// <summary>
         /// Unlike reads and writes, a false result from Execute here does not disconnect.
         /// </summary>
-        private void EnableNotification(BluetoothGattService service, Guid Guid, bool enabled)
+        private void EnableNotification(BluetoothGattService service, Guid characteristicGuid, bool enabled)
         {
             if (service == null) return;
 
@@ -668,12 +668,12 @@ namespace loadpad.BLE
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                executor.EnableNotification(service, Guid, enabled);
+                executor.EnableNotification(service, characteristicGuid, enabled);
                 executor.Execute(gattProfile);
             });
         }
 
-        private void EnableIndication(BluetoothGattService service, Guid Guid, bool enabled)
+        private void EnableIndication(BluetoothGattService service, Guid characteristicGuid, bool enabled)
         {
             if (service == null) return;
 
@@ -686,7 +686,7 @@ namespace loadpad.BLE
 
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                executor.EnableIndication(service, Guid, enabled);
+                executor.EnableIndication(service, characteristicGuid, enabled);
                 executor.Execute(gattProfile);
             });
         }
