@@ -542,14 +542,14 @@ namespace loadpad.BLE
         /// <summary>
         /// Rssi is updated only on success; a failed reading is only logged.
         /// </summary>
-        public void OnReadRemoteRssi(BluetoothGatt gatt, int aRssi, GattStatus status)
+        public void OnReadRemoteRssi(BluetoothGatt gatt, int rssi, GattStatus status)
         {
             if (status == GattStatus.Success)
             {
-                Rssi = aRssi;
+                Rssi = rssi;
             }
 
-            WriteDebugLog("OnReadRemoteRssi: " + status + ", rssi: " + aRssi);
+            WriteDebugLog("OnReadRemoteRssi: " + status + ", rssi: " + rssi);
         }
 
         /// <summary>
