@@ -59,14 +59,14 @@ namespace loadpad.Droid
                         var status = battery.GetIntExtra(Android.OS.BatteryManager.ExtraStatus, -1);
                         var plugged = battery.GetIntExtra(Android.OS.BatteryManager.ExtraPlugged, -1);
 
-                        var isCharging = plugged == (int) Android.OS.BatteryPlugged.Ac;
-                        var acCharge = plugged == (int)Android.OS.BatteryPlugged.Usb;
-                        var usbCharge = false;
+                        var acPlugged = plugged == (int) Android.OS.BatteryPlugged.Ac;
+                        var usbPlugged = plugged == (int)Android.OS.BatteryPlugged.Usb;
+                        var wirelessPlugged = false;
 #pragma warning disable CS0618 // Typ / Element ist veraltet
-                        usbCharge = (plugged == (int) Android.OS.BatteryPlugged.Wireless);
+                        wirelessPlugged = (plugged == (int) Android.OS.BatteryPlugged.Wireless);
 #pragma warning restore CS0618 // Typ / Element ist veraltet
 
-                        if (isCharging || acCharge || usbCharge)
+                        if (acPlugged || usbPlugged || wirelessPlugged)
                             return BatteryStatus.Charging;
 
                         // With no matching plug type, the raw status extra (Android's codes 2
@@ -103,24 +103,24 @@ namespace loadpad.Droid
                         var status = battery.GetIntExtra(Android.OS.BatteryManager.ExtraStatus, -1);
                         var plugged = battery.GetIntExtra(Android.OS.BatteryManager.ExtraPlugged, -1);
 
-                        var isCharging = plugged == (int) Android.OS.BatteryPlugged.Ac;
-                        var acCharge = plugged == (int) Android.OS.BatteryPlugged.Usb;
-                        var usbCharge = false;
+                        var acPlugged = plugged == (int) Android.OS.BatteryPlugged.Ac;
+                        var usbPlugged = plugged == (int) Android.OS.BatteryPlugged.Usb;
+                        var wirelessPlugged = false;
 #pragma warning disable CS0618 // Typ / Element ist veraltet
-                        usbCharge = (plugged == (int) Android.OS.BatteryPlugged.Wireless);
+                        wirelessPlugged = (plugged == (int) Android.OS.BatteryPlugged.Wireless);
 #pragma warning restore CS0618 // Typ / Element ist veraltet
 
                         // No Ac, Usb or Wireless plug means running on battery; this includes the
                         // -1 default when the plugged extra is missing.
-                        if ((!isCharging) && (!acCharge) && (!usbCharge))
+                        if ((!acPlugged) && (!usbPlugged) && (!wirelessPlugged))
                             return PowerSource.Battery;
 
                         // Ac is tested before Usb, and Usb before Wireless.
-                        return isCharging
+                        return acPlugged
                             ? PowerSource.Ac
-                            : acCharge
+                            : usbPlugged
                                 ? PowerSource.Usb
-                                : usbCharge
+                                : wirelessPlugged
                                     ? PowerSource.Wireless
                                     : PowerSource.Other;
                     }
