@@ -265,7 +265,7 @@ namespace loadpad.Droid
 
         protected override void OnSaveInstanceState(Bundle outState)
         {
-            outState.PutBoolean("has_service_been_started", IsMeasurementStarted);
+            outState.PutBoolean(AndroidConstants.ServiceStartedKey, IsMeasurementStarted);
 
             App.Logger.WriteDebugLog("OnSaveInstanceState");
 
@@ -277,9 +277,9 @@ namespace loadpad.Droid
             base.OnNewIntent(intent);
 
             Bundle extras = intent?.Extras;
-            if (extras != null && extras.ContainsKey("has_service_been_started"))
+            if (extras != null && extras.ContainsKey(AndroidConstants.ServiceStartedKey))
             {
-                IsMeasurementStarted = extras.GetBoolean("has_service_been_started");
+                IsMeasurementStarted = extras.GetBoolean(AndroidConstants.ServiceStartedKey);
             }
 
             CheckFileToOpen(intent);
@@ -430,7 +430,7 @@ namespace loadpad.Droid
             IsMeasurementStarted = true;
 
             startServiceIntent = new Android.Content.Intent(Context, typeof(MeasurementService));
-            startServiceIntent.SetAction("SimpleBT.action.START_SERVICE");
+            startServiceIntent.SetAction(AndroidConstants.ActionStartService);
 
             MessagingCenter.Subscribe<Android.App.Service>(this, "dataReady", service =>
             {
@@ -450,7 +450,7 @@ namespace loadpad.Droid
             MessagingCenter.Unsubscribe<Android.App.Service>(this, "dataReady");
 
             stopServiceIntent = new Android.Content.Intent(Context, typeof(MeasurementService));
-            stopServiceIntent.SetAction("SimpleBT.action.STOP_SERVICE");
+            stopServiceIntent.SetAction(AndroidConstants.ActionStopService);
 
             Context.StopService(stopServiceIntent);
 

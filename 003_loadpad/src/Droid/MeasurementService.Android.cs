@@ -172,7 +172,7 @@ namespace loadpad.Droid
                 return StartCommandResult.Sticky;
             }
 
-            if (intent.Action.Equals("SimpleBT.action.START_SERVICE"))
+            if (intent.Action.Equals(AndroidConstants.ActionStartService))
             {
                 if (IsMeasurementStarted)
                 {
@@ -200,7 +200,7 @@ namespace loadpad.Droid
                     App.Logger.WriteDebugLog("OnStartCommand: The service is starting.");
                 }
             }
-            else if (intent.Action.Equals("SimpleBT.action.STOP_SERVICE"))
+            else if (intent.Action.Equals(AndroidConstants.ActionStopService))
             {
                 IsMeasurementStarted = false;
 
@@ -268,7 +268,7 @@ namespace loadpad.Droid
             sensorTimeReference = 0;
             App.Logger.WriteDebugLog("OnDestroy: The started service is shutting down.");
             // The same id that RegisterForegroundService passes to StartForeground.
-            Manager?.Cancel(10000);
+            Manager?.Cancel(AndroidConstants.ServiceRunningNotificationId);
 
             base.OnDestroy();
         }
@@ -302,7 +302,7 @@ namespace loadpad.Droid
 
                         // A foreground service with an ongoing notification makes Android less
                         // likely to kill the process while recording.
-                        StartForeground(10000, not);
+                        StartForeground(AndroidConstants.ServiceRunningNotificationId, not);
                     }
                 }
                 catch (Exception e)
@@ -320,9 +320,9 @@ namespace loadpad.Droid
             var nt = new Intent(this, typeof(MainActivity));
             // Tapping the notification opens MainActivity with the STOP action and an extra flag.
             // The stop happens only where that activity acts on the flag.
-            nt.SetAction("SimpleBT.action.STOP_SERVICE");
+            nt.SetAction(AndroidConstants.ActionStopService);
             nt.SetFlags(ActivityFlags.SingleTop);
-            nt.PutExtra("has_service_been_started", true);
+            nt.PutExtra(AndroidConstants.ServiceStartedKey, true);
             return PendingIntent.GetActivity(this, 0, nt, PendingIntentFlags.UpdateCurrent);
         }
 
