@@ -818,7 +818,7 @@ namespace loadpad.Droid
 
             if (permissions.Count > 0)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, permissions.ToArray(), 2);
+                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, permissions.ToArray(), OurRequest);
             }
         }
 
