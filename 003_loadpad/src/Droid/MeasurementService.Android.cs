@@ -279,7 +279,7 @@ namespace loadpad.Droid
             {
                 try
                 {
-                    using (var notification = new Notification.Builder(this)
+                    using (var builder = new Notification.Builder(this)
                             .SetContentTitle(Consts.ProgramCaption)
                             .SetContentText(Resources.GetString(Resource.String.notification))
                             .SetSmallIcon(Resource.Drawable.noti)
@@ -295,14 +295,12 @@ namespace loadpad.Droid
                             notificationChannel.EnableVibration(false);
                             notificationChannel.EnableLights(true);
                             Manager?.CreateNotificationChannel(notificationChannel);
-                            notification.SetChannelId("com.example.loadsol.ANDROID");
+                            builder.SetChannelId("com.example.loadsol.ANDROID");
                         }
-
-                        var not = notification.Build();
 
                         // A foreground service with an ongoing notification makes Android less
                         // likely to kill the process while recording.
-                        StartForeground(AndroidConstants.ServiceRunningNotificationId, not);
+                        StartForeground(AndroidConstants.ServiceRunningNotificationId, builder.Build());
                     }
                 }
                 catch (Exception e)
@@ -317,13 +315,13 @@ namespace loadpad.Droid
 
         private PendingIntent BuildIntentToShowMainActivity()
         {
-            var nt = new Intent(this, typeof(MainActivity));
+            var intent = new Intent(this, typeof(MainActivity));
             // Tapping the notification opens MainActivity with the STOP action and an extra flag.
             // The stop happens only where that activity acts on the flag.
-            nt.SetAction(AndroidConstants.ActionStopService);
-            nt.SetFlags(ActivityFlags.SingleTop);
-            nt.PutExtra(AndroidConstants.ServiceStartedKey, true);
-            return PendingIntent.GetActivity(this, 0, nt, PendingIntentFlags.UpdateCurrent);
+            intent.SetAction(AndroidConstants.ActionStopService);
+            intent.SetFlags(ActivityFlags.SingleTop);
+            intent.PutExtra(AndroidConstants.ServiceStartedKey, true);
+            return PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent);
         }
 
         public void SerializeForce(IBleDevice device)
@@ -335,7 +333,7 @@ namespace loadpad.Droid
             var dataList = FileListClass.FLC.GetDataList(nameKey);
             if (dataList == null)
                 return;
-            int way = 0;
+            int serializedCount = 0;
             int selector = 0;
             byte[] data;
             var Count = dataList.Count;
@@ -352,7 +350,7 @@ namespace loadpad.Droid
                     { 
                         serializeObject.SerializeForce(device, dataList[i], ref data, ref selector);
                     }
-                    way++;
+                    serializedCount++;
                 }
                 // Updated before the file write, so if writing throws these entries are not
                 // retried.
