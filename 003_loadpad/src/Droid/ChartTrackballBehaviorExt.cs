@@ -464,7 +464,7 @@ namespace loadpad.Droid
                 {
                     // In cut mode the first cursor moves only when the touch lands within 40 dp of
                     // it. isFirst records whether it was grabbed, and OnTouchMove reads it.
-                    isFirst = Math.Abs(((float)my.X) - x) < 40 * Utilities.DisplayDensity;
+                    isFirst = Math.Abs(my.X - x) < 40 * Utilities.DisplayDensity;
 
                     if (isFirst)
                     {

@@ -58,7 +58,7 @@ namespace loadpad.Droid
 
         public void ScanFileOrFolder(string[] paths)
         {
-            MediaScannerConnection.ScanFile((Context)(MainActivity.Context), paths, null, null);
+            MediaScannerConnection.ScanFile(MainActivity.Context, paths, null, null);
         }
 
         public void ScanFileOrFolder(string path)
@@ -69,7 +69,7 @@ namespace loadpad.Droid
             f.SetWritable(true);
 
             string[] paths = { f.ToString(), f.Name };
-            MediaScannerConnection.ScanFile((Context)(MainActivity.Context), paths, null, null);
+            MediaScannerConnection.ScanFile(MainActivity.Context, paths, null, null);
         }
 
         public void SaveDebug(string filename, StringBuilder sb)

@@ -13,7 +13,7 @@ namespace loadpad.Droid.BLE
         /// </summary>
         public IBleDevice CreateDevice(NovelDevicesList owner, string id)
         {
-            return (IBleDevice)new NovelBleDevice(owner, id);
+            return new NovelBleDevice(owner, id);
         }
     }
 }

@@ -172,7 +172,7 @@ namespace loadpad.Droid.BLE
 
         public Interfaces.IBleManager GetManager()
         {
-            return (Interfaces.IBleManager)Manager;
+            return Manager;
         }
 
         public class BluetoothScanCallback : ScanCallback
@@ -191,7 +191,7 @@ namespace loadpad.Droid.BLE
 
         public bool EnableBluetooth()
         {
-            return (bool)BluetoothAdapter.DefaultAdapter.Enable();
+            return BluetoothAdapter.DefaultAdapter.Enable();
         }
 
 

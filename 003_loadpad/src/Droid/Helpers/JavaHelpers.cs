@@ -20,8 +20,7 @@ namespace loadpad.Droid.Helpers
             {
                 return System.Guid.Parse(@"00000000-0000-0000-0000-000000000000");
             }
-            var result= System.Guid.Parse(uuid.ToString());
-            return result;
+            return System.Guid.Parse(uuid.ToString());
         }
 
         public static bool AreEqual(System.Guid guid, UUID uuid)
