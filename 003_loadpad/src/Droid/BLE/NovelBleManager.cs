@@ -28,7 +28,7 @@ namespace loadpad.Droid.BLE
         /// Null when the hardware has no Bluetooth; IsInstalled checks this before the adapter is
         /// used.
         /// </summary>
-        private static readonly BluetoothAdapter _adapter = ((BluetoothManager)Application.Context.GetSystemService("bluetooth")).Adapter;
+        private static readonly BluetoothAdapter _adapter = ((BluetoothManager)Application.Context.GetSystemService(Context.BluetoothService)).Adapter;
         private static BluetoothLeScanner Scanner => _adapter != null ? _adapter.BluetoothLeScanner : null;
 
         private static int _Rssi;

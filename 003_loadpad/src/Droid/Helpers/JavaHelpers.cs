@@ -18,7 +18,7 @@ namespace loadpad.Droid.Helpers
             // A null UUID maps to Guid.Empty instead of throwing.
             if (uuid == null)
             {
-                return System.Guid.Parse(@"00000000-0000-0000-0000-000000000000");
+                return System.Guid.Empty;
             }
             return System.Guid.Parse(uuid.ToString());
         }
