@@ -403,10 +403,10 @@ namespace loadpad.Droid
 
             foreach (var item in chInfos)
             {
-                List<ChartPointInfo> items1 = item.Value.OrderBy(area => ((area.ChartDataPoint as SeriesClassModel).Area)).ToList();
+                List<ChartPointInfo> sortedItems = item.Value.OrderBy(area => ((area.ChartDataPoint as SeriesClassModel).Area)).ToList();
                 for (int i = 0; i < item.Value.Count; i++)
                 {
-                    chartPointInfos [chartPointInfosIndex] = items1 [i];
+                    chartPointInfos [chartPointInfosIndex] = sortedItems [i];
                     chartPointInfosIndex++;
                 }
             }
@@ -745,13 +745,13 @@ namespace loadpad.Droid
 
                             // Both cleft and cright end as the last point with a positive Area, so
                             // the first and last device lists are read at the same data point.
-                            foreach (var info1 in chartPointInfos)
+                            foreach (var pointInfo in chartPointInfos)
                             {
-                                var data = info1.ChartDataPoint as SeriesClassModel;
+                                var data = pointInfo.ChartDataPoint as SeriesClassModel;
                                 if ((data != null) && (data.Area > 0))
                                 {
-                                    cleft = info1;
-                                    cright = info1;
+                                    cleft = pointInfo;
+                                    cright = pointInfo;
                                 }
                             }
 
@@ -833,21 +833,21 @@ namespace loadpad.Droid
                                 {
                                     if ((cright != null) || (cleft != null))
                                     {
-                                        ChartPointInfo info1 = cleft;
+                                        ChartPointInfo pointInfo = cleft;
                                         if (cleft == null)
-                                            info1 = cright;
+                                            pointInfo = cright;
 
                                         IDataList res = FileListClass.FLC.GetLongerDataList();
                                         int curRow = -1;
-                                        SeriesClassModel data1 = info1.ChartDataPoint as SeriesClassModel;
-                                        if (data1 != null)
+                                        SeriesClassModel data = pointInfo.ChartDataPoint as SeriesClassModel;
+                                        if (data != null)
                                         {
                                             // ForcePoint equal to Count gets through this test,
                                             // but the next check moves it back to the last row, so
                                             // res is never indexed at Count.
-                                            if (data1.ForcePoint <= res.Count)
+                                            if (data.ForcePoint <= res.Count)
                                             {
-                                                curRow = (int)data1.ForcePoint;
+                                                curRow = (int)data.ForcePoint;
                                             }
                                         }
 
@@ -936,11 +936,11 @@ namespace loadpad.Droid
 
                                         StringBuilder TrackBallStatistic = new StringBuilder();
 
-                                        int iDevNames = FileListClass.FLC.InsoleDataDictionary.Count;
+                                        int insoleCount = FileListClass.FLC.InsoleDataDictionary.Count;
                                         // One or two insoles get the L/R layout. Three or more get
                                         // one block per device, and zero uses the single-insole
                                         // report.
-                                        if ((iDevNames > 0) && (iDevNames <= 2))
+                                        if ((insoleCount > 0) && (insoleCount <= 2))
                                         {
 
                                             if (!cutOption || (NumofChartTrackBall != 2))
@@ -1023,15 +1023,15 @@ namespace loadpad.Droid
                                                 }
                                             }
                                         }
-                                        else if (iDevNames > 2)
+                                        else if (insoleCount > 2)
                                         {
-                                            bool po = (Orientation.Landscape == Resources.System.Configuration.Orientation);
+                                            bool isLandscape = (Orientation.Landscape == Resources.System.Configuration.Orientation);
                                             foreach (var singleStatistic in totalStatistic.Statistics)
                                             {
                                                 // In landscape only the last character of the device
                                                 // name is shown, which keeps each line short.
                                                 string endDeviceName = singleStatistic.DeviceName.Substring(singleStatistic.DeviceName.Length - 1, 1);
-                                                TrackBallStatistic.Append((po ? "" : "\n") + (po ? endDeviceName + " St" : singleStatistic.DeviceName + "\n St ") + singleStatistic.CurrentStepNumber + " Ct:" + CheckForInfinity(singleStatistic.AverageContactTime) + " ms\n");
+                                                TrackBallStatistic.Append((isLandscape ? "" : "\n") + (isLandscape ? endDeviceName + " St" : singleStatistic.DeviceName + "\n St ") + singleStatistic.CurrentStepNumber + " Ct:" + CheckForInfinity(singleStatistic.AverageContactTime) + " ms\n");
 
                                                 if (!LibGlobalSettings.Settings.IsPressurePresent)
                                                 {
@@ -1156,12 +1156,12 @@ namespace loadpad.Droid
 
                         foreach (var item in chInfos)
                         {
-                            List<ChartPointInfo> items1 = item.Value.OrderBy(area => ((area.ChartDataPoint as SeriesClassModel).Area)).ToList();
+                            List<ChartPointInfo> sortedItems = item.Value.OrderBy(area => ((area.ChartDataPoint as SeriesClassModel).Area)).ToList();
                             for (int i = 0; i < item.Value.Count; i++)
                             {
                                 while (GetSeriesName(chartPointInfos[chartPointInfosIndex].Series.Label).IndexOf("Ave") != -1)
                                     chartPointInfosIndex++;
-                                chartPointInfos[chartPointInfosIndex] = items1[i];
+                                chartPointInfos[chartPointInfosIndex] = sortedItems[i];
                                 chartPointInfosIndex++;
                             }
                         }
@@ -1221,11 +1221,10 @@ namespace loadpad.Droid
         /// </summary>
         private string GetSeriesName(string Name)
         {
-            string n = Name;
             int nlen = Name.Length;
             int nstart = 0;
             int nCount = nlen - 2 - nstart;
-            return n.Substring(nstart, nCount);
+            return Name.Substring(nstart, nCount);
         }
 
         public int GetPositionIndex()
