@@ -291,13 +291,13 @@ namespace loadpad.Droid
 					if (!SecondTrackBall)
 					{
 						// GetPreviousTime gives a screen X; 0 or below means no matching point.
-						float q = tb1.GetPreviousTime(timeW.ToOADate());
-						if (q > 0)
+						float pointX = tb1.GetPreviousTime(timeW.ToOADate());
+						if (pointX > 0)
 						{
 							tb1.previosTime = timeW.ToOADate();
 							tb1.myTime = timeW.ToOADate();
-							tb1.SetPoint(q, 10);
-							tb1.Show(q, 10);
+							tb1.SetPoint(pointX, 10);
+							tb1.Show(pointX, 10);
 							return (1);
 						}
 						else
@@ -307,13 +307,13 @@ namespace loadpad.Droid
 					}
 					else
 					{
-						float q = tb2.GetPreviousTime(timeW.ToOADate());
-						if (q > 0)
+						float pointX = tb2.GetPreviousTime(timeW.ToOADate());
+						if (pointX > 0)
 						{
 							tb2.previosTime = timeW.ToOADate();
 							tb2.myTime = timeW.ToOADate();
-							tb2.SetPoint(q, 10);
-							tb2.Show(q, 10);
+							tb2.SetPoint(pointX, 10);
+							tb2.Show(pointX, 10);
 							return (1);
 						}
 						else
