@@ -28,7 +28,7 @@ namespace loadpad.Droid.BLE
         /// Null when the hardware has no Bluetooth; IsInstalled checks this before the adapter is
         /// used.
         /// </summary>
-        private static readonly BluetoothAdapter _adapter = ((BluetoothManager)Application.Context.GetSystemService("bluetooth")).Adapter;
+        private static readonly BluetoothAdapter _adapter = ((BluetoothManager)Application.Context.GetSystemService(Context.BluetoothService)).Adapter;
         private static BluetoothLeScanner Scanner => _adapter != null ? _adapter.BluetoothLeScanner : null;
 
         private static int _Rssi;
@@ -172,7 +172,7 @@ namespace loadpad.Droid.BLE
 
         public Interfaces.IBleManager GetManager()
         {
-            return (Interfaces.IBleManager)Manager;
+            return Manager;
         }
 
         public class BluetoothScanCallback : ScanCallback
@@ -191,7 +191,7 @@ namespace loadpad.Droid.BLE
 
         public bool EnableBluetooth()
         {
-            return (bool)BluetoothAdapter.DefaultAdapter.Enable();
+            return BluetoothAdapter.DefaultAdapter.Enable();
         }
 
 

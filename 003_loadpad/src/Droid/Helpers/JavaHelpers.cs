@@ -18,10 +18,9 @@ namespace loadpad.Droid.Helpers
             // A null UUID maps to Guid.Empty instead of throwing.
             if (uuid == null)
             {
-                return System.Guid.Parse(@"00000000-0000-0000-0000-000000000000");
+                return System.Guid.Empty;
             }
-            var result= System.Guid.Parse(uuid.ToString());
-            return result;
+            return System.Guid.Parse(uuid.ToString());
         }
 
         public static bool AreEqual(System.Guid guid, UUID uuid)
