@@ -28,8 +28,8 @@ namespace loadpad.Classes
         {
             public int bufferLength;
             public byte[] buffer;
-            public int num;
-            public int _size;
+            public int parcelNumber;
+            public int parcelsInPacket;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace loadpad.Classes
             {
                 // Keys are device Names, but force files are keyed by DeviceName; the two
                 // dictionaries are looked up by different properties.
-                MeasurementStruct.Add(item.Name, new DeviceData { bufferLength = 0, buffer = null, num = 0, _size = 0 });
+                MeasurementStruct.Add(item.Name, new DeviceData { bufferLength = 0, buffer = null, parcelNumber = 0, parcelsInPacket = 0 });
                 MeasurementCount.Add(item.Name, 0);
             }
         }
@@ -131,8 +131,8 @@ namespace loadpad.Classes
                 // A new packet starts when the parcel count or parcel number changes, the buffer
                 // is full, or frames switch to another device; the old packet is flushed first.
                 if (data.buffer != null && (
-                                             data._size != args.ParcelsInPacket ||
-                                             data.num != args.Data.CurrentParcelNumber ||
+                                             data.parcelsInPacket != args.ParcelsInPacket ||
+                                             data.parcelNumber != args.Data.CurrentParcelNumber ||
                                              data.buffer.Length <= data.bufferLength ||
                                              DeviceName != args.Device.Name))
                 {
@@ -145,8 +145,8 @@ namespace loadpad.Classes
                             4];
                 }
 
-                data.num = args.Data.CurrentParcelNumber;
-                data._size = args.ParcelsInPacket;
+                data.parcelNumber = args.Data.CurrentParcelNumber;
+                data.parcelsInPacket = args.ParcelsInPacket;
 
                 // Only the last device seen is remembered, so frames alternating between devices
                 // flush after every single frame.
@@ -214,12 +214,12 @@ namespace loadpad.Classes
                     ForcesDictionary.Add(Devices[device_num].DeviceName, File.OpenWrite(fn));
                 }
 
-            bnu("Headers.dat", ref MainHeaderStream);
-            bnu("AddMotion.dat", ref AddMotionHeaderStream);
+            OpenTempFile("Headers.dat", ref MainHeaderStream);
+            OpenTempFile("AddMotion.dat", ref AddMotionHeaderStream);
 
             // The BinaryWriter is created only if acc.dat opened; SerializeAcc does nothing while
             // it is null.
-            if (bnu("acc.dat", ref accelerationStream))
+            if (OpenTempFile("acc.dat", ref accelerationStream))
                 binaryWriter = new BinaryWriter(accelerationStream);
         }
 
@@ -372,7 +372,7 @@ namespace loadpad.Classes
         /// Opens or creates a temp file for shared read/write. On failure it logs, leaves the
         /// stream unchanged and returns false.
         /// </summary>
-        private bool bnu(string filename, ref FileStream stream)
+        private bool OpenTempFile(string filename, ref FileStream stream)
         {
             try
             {
