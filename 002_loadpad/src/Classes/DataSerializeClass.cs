@@ -259,7 +259,7 @@ namespace loadpad.Classes
                     // bytes; a shorter backup buffer throws, and the error is reported in the
                     // catch.
                     await AddMotionHeaderStream.WriteAsync(backupMotionAddHeadersBuffer, 0,
-                        LibConsts.AdditionalHeaderLength + 24);
+                        LibConsts.AdditionalHeaderLength + LibConsts.MotionHeaderLength);
                     await AddMotionHeaderStream.FlushAsync();
                 }
 

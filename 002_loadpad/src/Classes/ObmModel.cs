@@ -1048,7 +1048,7 @@ namespace loadpad.Classes
                     logger.WriteDebugLog(new LogBuilder().Init($"RequestType.EraseFlash {data.ResponceCode}", "OnForceData").AddDevice(device));
                     // Only response code 49 counts as an erase confirmation. Other codes leave the
                     // device in EraseFlash until the timeout.
-                    if (data.ResponceCode == 49)
+                    if (data.ResponceCode == IBleDevice.FlashErasedConfirmationCode)
                     {
                         dispatchers[device].State = RequestType.None;
                         confirmations++;
