@@ -171,9 +171,9 @@ namespace loadpad.Classes
             // Parcel number 0xFF is reset to 1, so the gap check starts counting again from the
             // bottom.
             if (currentParcelNumber == 0xFF) currentParcelNumber = 1;
-            // This is really frames per parcel, e.g. 12 forces for 4 sensors give 3; multiplied by
+            // Frames per parcel, e.g. 12 forces for 4 sensors give 3; multiplied by
             // parcelsInPacket it gives the expected frame count reported with each frame.
-            var sensorCount = rawData.Forces.Length/rawData.Device.SensorCount;
+            var framesInParcel = rawData.Forces.Length/rawData.Device.SensorCount;
             for (int i = 0; i < rawData.Forces.Length; i ++)
             {
                 if (i % rawData.Device.SensorCount == 0)
@@ -188,7 +188,7 @@ namespace loadpad.Classes
 
                     totalFramesCountCalulated = rawData.Device.TotalFramesCount;
 
-                    TransferData?.Invoke(this, new DataTransferEventArgs(_device, measurementData, (short)(parcelsInPacket * sensorCount)));
+                    TransferData?.Invoke(this, new DataTransferEventArgs(_device, measurementData, (short)(parcelsInPacket * framesInParcel)));
                 }
             }
 
