@@ -23,7 +23,7 @@ namespace loadpad.Helpers
         private static ushort SecondParcelNum = 0;
         private IBleDevice _device;
         private bool _synchronizeAfterReconnect;
-        private int countT = 0;
+        private int packetCount = 0;
         private static bool _isSynchronized = false;
 
         public bool IsMeasurementStarted
@@ -129,7 +129,7 @@ namespace loadpad.Helpers
             }
             SkippedParcelsCount = 0;
             IsDeviceRegistered = false;
-            countT = 0;
+            packetCount = 0;
             WasReconnected = false;
             desyncInterval = 30000f;
 
@@ -276,12 +276,12 @@ namespace loadpad.Helpers
                 {
                     if (Device.StoredScanPeriod > 20)
                     {
-                        if (countT % 15 == 0)
+                        if (packetCount % 15 == 0)
                         {             
                             CheckDesyncLong3(dataRet, Device, rawData);
                         }
                     }
-                    else if (countT % 75 == 0)
+                    else if (packetCount % 75 == 0)
                     {
                         if (!isNewDevice)
                         {
@@ -291,7 +291,7 @@ namespace loadpad.Helpers
                             }
                         }
                     }
-                    countT += 1;
+                    packetCount += 1;
                 }
 
                 // Once a reconnect is seen, SilentRecover keeps counting up on every packet until
@@ -534,8 +534,7 @@ namespace loadpad.Helpers
                     if (framesCountAdd >= (double)FramesInParcel)
                     {
                         framesCount = (int)Math.Round(framesCountAdd, 0);
-                        int tmp = FramesInParcel;
-                        int rem = (int)Math.Round((float)framesCount / (float)tmp,0);
+                        int rem = (int)Math.Round((float)framesCount / (float)FramesInParcel,0);
                         int FramesAddNum = rem * FramesInParcel;
                         for (var i = 0; i < FramesAddNum; i++)
                         {
@@ -712,12 +711,12 @@ namespace loadpad.Helpers
                     }                        
 
                     lastData = dataList[dataList.Count - 1];
-                    float tsMilliseconds = (float)ts.TotalMilliseconds / 1000f;
-                    if (((dataList.Count == 0 && tsMilliseconds >= dataList.MaxTime) || (tsMilliseconds >= dataList.MaxTime)) && SynchronizeAfterReconnect == false)
+                    float tsSeconds = (float)ts.TotalMilliseconds / 1000f;
+                    if (((dataList.Count == 0 && tsSeconds >= dataList.MaxTime) || (tsSeconds >= dataList.MaxTime)) && SynchronizeAfterReconnect == false)
                     {
                         float maxTime;
-                        if (MeasurementDataProducer.FullReconnect) { maxTime = (float)(tsMilliseconds); }
-                        else { maxTime = (((float)(tsMilliseconds) > FileListClass.FLC.MaxTime) ? ((float)(tsMilliseconds)) : FileListClass.FLC.MaxTime); }
+                        if (MeasurementDataProducer.FullReconnect) { maxTime = tsSeconds; }
+                        else { maxTime = ((tsSeconds > FileListClass.FLC.MaxTime) ? (tsSeconds) : FileListClass.FLC.MaxTime); }
 
                         float fill = (float)((maxTime - dataList[dataList.Count - 1].CurrentTime) / (float)((float)rawData.Device.StoredScanPeriod / 1000f));
                         lastData = data != dataList[dataList.Count - 1] ? dataList[dataList.Count - 1] : data;
@@ -747,7 +746,7 @@ namespace loadpad.Helpers
                     else
                     {
                         int modifier;
-                        modifier = (int)(Math.Round(((dataList.MaxTime - tsMilliseconds) / (float)((float)rawData.Device.StoredScanPeriod / 1000f)), 0));
+                        modifier = (int)(Math.Round(((dataList.MaxTime - tsSeconds) / (float)((float)rawData.Device.StoredScanPeriod / 1000f)), 0));
 
                         float lastCT = Single.MaxValue;
                         // This finds the earliest last-frame time across all stored devices. It is
