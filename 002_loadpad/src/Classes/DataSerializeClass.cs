@@ -141,7 +141,7 @@ namespace loadpad.Classes
                     // parcels from a 16-sensor device take 10 * 17 * 4 = 680 bytes.
                     lock (_syncLock1)
                         data.buffer = new byte[
-                            args.ParcelsInPacket * (((IDescriptionWithAreas)args.Device).SensorCount + 1) *
+                            args.ParcelsInPacket * (args.Device.SensorCount + 1) *
                             4];
                 }
 
@@ -156,7 +156,7 @@ namespace loadpad.Classes
                     lock (_syncLock1)
                         data.buffer =
                             new byte[
-                                args.ParcelsInPacket * (((IDescriptionWithAreas)args.Device).SensorCount + 1) *
+                                args.ParcelsInPacket * (args.Device.SensorCount + 1) *
                                 4];
 
                 // bufferLength is advanced by reference inside SerializeForce, so it always points
@@ -297,7 +297,7 @@ namespace loadpad.Classes
 
         public void SerializeForce(IBleDevice device, IMeasurementData data, ref byte[] buffer, ref int selector)
         {
-            var sensorsCount = ((IDescriptionWithAreas)device).SensorCount;
+            var sensorsCount = device.SensorCount;
             try
             {
                 // Frame layout: the current time as 4 bytes, then one 4-byte value per sensor in

@@ -172,7 +172,7 @@ namespace loadpad.Helpers
                     {
                         // The packet carries SensorCount forces per frame, laid out frame after
                         // frame. Example: 48 forces / 16 sensors = 3 frames in a parcel.
-                        FramesInParcel = Convert.ToInt16(rawData.Forces.Length / ((IDescriptionWithAreas)Device).SensorCount);
+                        FramesInParcel = Convert.ToInt16(rawData.Forces.Length / Device.SensorCount);
                     }
 
                     isNewDevice = true;
@@ -218,10 +218,10 @@ namespace loadpad.Helpers
                 {
                     // A new frame starts at every multiple of SensorCount, so i is the index of
                     // the first force of that frame.
-                    if (i % ((IDescriptionWithAreas)rawData.Device).SensorCount == 0)
+                    if (i % rawData.Device.SensorCount == 0)
                     {
                         IMeasurementData data = MeasurementDataFactory.Create(rawData, false);
-                        for (var j = 0; j < ((IDescriptionWithAreas)rawData.Device).SensorCount; j++)
+                        for (var j = 0; j < rawData.Device.SensorCount; j++)
                         {
                             data.SetForce(j, rawData.Forces[i + j]);
                         }
@@ -239,7 +239,7 @@ namespace loadpad.Helpers
                         }
                         else
                         {
-                            FileListClass.FLC.Add(ref data, ((IBaseDescription)Device).DeviceName);
+                            FileListClass.FLC.Add(ref data, Device.DeviceName);
                         }
 
                         if (SynchronizeAfterReconnect && Device.NotEmptyCount)
@@ -361,16 +361,16 @@ namespace loadpad.Helpers
             if ((newFrames > 0) && (newFrames <= 32767))
             {
 
-                float[] forces = new float[newFrames * ((IDescriptionWithAreas)rawData.Device).SensorCount];
+                float[] forces = new float[newFrames * rawData.Device.SensorCount];
                 float[] timestamps = new float[newFrames];
 
                 for (int i = 0; i < newFrames; i++)
                 {
-                    for (int j = 0; j < ((IDescriptionWithAreas)rawData.Device).SensorCount; j++)
+                    for (int j = 0; j < rawData.Device.SensorCount; j++)
                     {
                         // The forces are flattened frame after frame. Example: frame 2, sensor 5
                         // with 16 sensors is at index 2*16+5 = 37.
-                        forces[i * ((IDescriptionWithAreas)rawData.Device).SensorCount + j] = dataList[SignalRFrameCount + i].GetForce(j);
+                        forces[i * rawData.Device.SensorCount + j] = dataList[SignalRFrameCount + i].GetForce(j);
                     }
                     timestamps[i] = dataList[SignalRFrameCount + i].CurrentTime;
                 }
@@ -387,7 +387,7 @@ namespace loadpad.Helpers
                     return;
                 }
 
-                MainPageSecondTry.WebChartModel.SendRealtimeMessage(timestamps, forces, newFrames, ((IDescriptionWithAreas)rawData.Device).SensorCount, Convert.ToInt16(((IBaseDescription)rawData.Device).MultiSensorLayout), ((IBaseDescription)rawData.Device).DeviceName, LibGlobalSettings.Settings.PatientID);
+                MainPageSecondTry.WebChartModel.SendRealtimeMessage(timestamps, forces, newFrames, rawData.Device.SensorCount, Convert.ToInt16(rawData.Device.MultiSensorLayout), rawData.Device.DeviceName, LibGlobalSettings.Settings.PatientID);
                 SignalRFrameCount = dataList.Count;
             }
             else
@@ -468,7 +468,7 @@ namespace loadpad.Helpers
                             for (var i = 0; i < framesCount; i++)
                             {
                                 var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                                IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                                 if (!synchronizeAfterReconnect)
                                 {
                                     newData.CopyForces(lastData.GetForces());
@@ -539,7 +539,7 @@ namespace loadpad.Helpers
                         for (var i = 0; i < FramesAddNum; i++)
                         {
                             var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                            IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                            IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                             if (!synchronizeAfterReconnect)
                             {
                                 newData.CopyForces(lastData.GetForces());
@@ -630,7 +630,7 @@ namespace loadpad.Helpers
                     for (var i = 0; i < framesCount; i++)
                     {
                         var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                        IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                        IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                         if (!synchronizeAfterReconnect)
                         {
                             newData.CopyForces(lastData.GetForces());
@@ -731,7 +731,7 @@ namespace loadpad.Helpers
                                 for (var i = 0; i < fN; i++)
                                 {
                                     var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                    IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)Device).SensorCount);
+                                    IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, Device.SensorCount);
                                     if (!synchronizeAfterReconnect)
                                     {
                                         newData.CopyForces(lastData.GetForces());

@@ -21,7 +21,7 @@ public static class MeasurementDataFactory
             IsService = rawData.IsService
         };
         rawData.Device.TotalFramesCount++;
-        data.FillForcesInDroppedFrame(((IDescriptionWithAreas)rawData.Device).SensorCount);
+        data.FillForcesInDroppedFrame(rawData.Device.SensorCount);
         return data;
     }
 
@@ -50,7 +50,7 @@ public static class MeasurementDataFactory
         device.TotalFramesCount++;
         if (isRecovered)
         {
-            data.FillForcesInDroppedFrame(((IDescriptionWithAreas)device).SensorCount);
+            data.FillForcesInDroppedFrame(device.SensorCount);
         }
         else
         {

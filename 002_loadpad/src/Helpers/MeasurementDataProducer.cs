@@ -146,7 +146,7 @@ public static class MeasurementDataProducer
 
     public static void Produce(IRawMeasurementData rawData)
     {
-        GetDeviceProducer(((IBaseDescription)rawData.Device).DeviceName).Produce(rawData);
+        GetDeviceProducer(rawData.Device.DeviceName).Produce(rawData);
     }
 
     public static bool CanAddAcceleration()

@@ -88,7 +88,7 @@ public class PdoDataset : PdoHeader
                 return 0.0;
             }
 
-            byte timePerFrame = ((IBaseDescription)base.DeviceDescriptions[0]).TimePerFrame;
+            byte timePerFrame = base.DeviceDescriptions[0].TimePerFrame;
             if (timePerFrame == 0)
             {
                 return time;

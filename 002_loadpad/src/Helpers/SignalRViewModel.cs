@@ -251,7 +251,7 @@ public class SignalRViewModel : BaseModelClass, IDisposable
                 if (IsConnected)
                 {
                     byte[] crypt = CryptClass.GetCrypt(true, true);
-                    IZone[] zones = ((IDescriptionWithAreas)device).Zones;
+                    IZone[] zones = device.Zones;
                     float[] array = new float[zones.Length];
                     for (int i = 0; i < zones.Length; i++)
                     {
