@@ -80,12 +80,12 @@ namespace loadpad.Classes
 
         public void WriteDebugLog(string message, bool flush =false)
         {
-            WriteDebugLog(new LogBuilder().Init(message).NeedFlush(flush) as LogBuilder);
+            WriteDebugLog(new LogBuilder().Init(message).NeedFlush(flush));
         }
 
         public void WriteDebugLog(string message, Exception e, bool flush = false)
         {
-            WriteDebugLog(new LogBuilder().Init(message).AddException(e).NeedFlush(flush) as LogBuilder);
+            WriteDebugLog(new LogBuilder().Init(message).AddException(e).NeedFlush(flush));
         }
 
         public void WriteDebugLog(LogBuilder builder)

@@ -10,7 +10,7 @@ namespace loadpad.Helpers
         /// </summary>
         public static Single ToFloat(this DateTime a)
         {
-            return a.Hour * 3600 + a.Minute * 60 + a.Second + (Single)(a.Millisecond / 1000.0f);
+            return a.Hour * 3600 + a.Minute * 60 + a.Second + a.Millisecond / 1000.0f;
         }
     }
     public static class ByteArrayExtensions

@@ -18,8 +18,7 @@ public class PdoDataset : PdoHeader
         }
         set
         {
-            IDeviceDescription[] deviceDescriptions = value;
-            base.DeviceDescriptions = deviceDescriptions;
+            base.DeviceDescriptions = value;
         }
     }
 
@@ -66,8 +65,7 @@ public class PdoDataset : PdoHeader
             return;
         }
 
-        IDeviceDescription[] array = new PdoDeviceDescription[count];
-        base.DeviceDescriptions = array;
+        base.DeviceDescriptions = new PdoDeviceDescription[count];
         for (int i = 0; i < count; i++)
         {
             base.DeviceDescriptions[i] = new PdoDeviceDescription();

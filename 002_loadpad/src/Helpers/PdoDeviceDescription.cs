@@ -31,9 +31,7 @@ public class PdoDeviceDescription : DeviceDescription, IPdoDeviceDescription, ID
 
     public PdoDeviceDescription()
     {
-        PdoDeviceDescription pdoDeviceDescription = this;
-        IZone[] array = new PdoZone[6];
-        pdoDeviceDescription.Zones = array;
+        Zones = new PdoZone[6];
         for (int i = 0; i < Zones.Length; i++)
         {
             Zones[i] = new PdoZone();
