@@ -90,8 +90,7 @@ namespace loadpad.Helpers
             // A second pass in the same dictionary order lines up with the task array index.
             foreach (var val in InsoleDataDictionary)
             {
-                int j = i;
-                if (tasks[j].Status != TaskStatus.Canceled)
+                if (tasks[i].Status != TaskStatus.Canceled)
                 {
                     val.Value.FinalizeStatistic();
                 }

@@ -14,7 +14,6 @@ public class PdoZone : Zone, IPdoZone, IZone
         {
             if (base.ColorName == null)
             {
-                _ = ZoneColor;
                 return Utilities.GetHexColor(ZoneColor);
             }
 
@@ -50,16 +49,16 @@ public class PdoZone : Zone, IPdoZone, IZone
     {
         int colorPosition = settings.GetValueOrDefault(prefix + string.Format("Area[{0}]Color", i), -1);
         ZoneColor = ColorTable.TryReadColor(colorPosition);
-        string valueOrDefault = settings.GetValueOrDefault(prefix + string.Format("AreaNames[{0}]", i), Consts.NoData);
-        if (valueOrDefault != Consts.NoData)
+        string areaName = settings.GetValueOrDefault(prefix + string.Format("AreaNames[{0}]", i), Consts.NoData);
+        if (areaName != Consts.NoData)
         {
-            base.Name = valueOrDefault;
+            base.Name = areaName;
         }
 
-        float valueOrDefault2 = settings.GetValueOrDefault(prefix + string.Format("AreaArea[{0}]", i), -1f);
-        if (valueOrDefault2 != -1f)
+        float area = settings.GetValueOrDefault(prefix + string.Format("AreaArea[{0}]", i), -1f);
+        if (area != -1f)
         {
-            base.Area.ValueM = valueOrDefault2;
+            base.Area.ValueM = area;
         }
     }
 }
