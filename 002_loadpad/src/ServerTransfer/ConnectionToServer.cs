@@ -291,8 +291,8 @@ namespace loadpad.ServerTransfer
 			BinaryWriter writer = null;
 
 			var fileName = FilesList[id].Name;
-			var calculateNextSymbol = fileName.Length - 4;
-			fileName = fileName[(0)..calculateNextSymbol];
+			var nameLength = fileName.Length - 4;
+			fileName = fileName[(0)..nameLength];
 
 			ReadFileDataStruct dataStruct;
 			do
@@ -486,11 +486,11 @@ namespace loadpad.ServerTransfer
 					ushort filepart = 1;
 
 					var metafiletrance = new MetaFileTrance() { parts = (uint)((file.Length + TranferMaxLength - 1) / TranferMaxLength) };
-					var calculateNextSymbol = (file.Length <= TranferMaxLength || file.Length - file.Position <= TranferMaxLength) ? (int)(file.Length - file.Position) : TranferMaxLength;
+					var chunkLength = (file.Length <= TranferMaxLength || file.Length - file.Position <= TranferMaxLength) ? (int)(file.Length - file.Position) : TranferMaxLength;
 					
-					while (calculateNextSymbol > 0)
+					while (chunkLength > 0)
 					{
-						fileTransferer.barray = file.binaryFileReader.ReadBytes(calculateNextSymbol);
+						fileTransferer.barray = file.binaryFileReader.ReadBytes(chunkLength);
 						fileTransferer.barraylength = fileTransferer.barray.Length;
 						fileTransferer.Part = filepart;
 
@@ -554,7 +554,7 @@ namespace loadpad.ServerTransfer
 						}
 						Device.BeginInvokeOnMainThread(progressChanger);
 
-						calculateNextSymbol = (file.Length <= TranferMaxLength || file.Length - file.Position <= TranferMaxLength) ? (int)(file.Length - file.Position) : TranferMaxLength;
+						chunkLength = (file.Length <= TranferMaxLength || file.Length - file.Position <= TranferMaxLength) ? (int)(file.Length - file.Position) : TranferMaxLength;
 					}
 					
 					if (message != TypeOfMessage.FileExists && message != TypeOfMessage.FileTransferred)
@@ -598,7 +598,7 @@ namespace loadpad.ServerTransfer
 				finally
 				{
 					if (file != null)
-						((IDisposable)file).Dispose();
+						file.Dispose();
 				}
 			}
 			catch (Exception e)
@@ -714,13 +714,13 @@ namespace loadpad.ServerTransfer
 
 				if (bytes == 4)
 				{
-					var rr = BitConverter.ToInt32(buffer, 0);
-					if (rr == 12345)
+					var code = BitConverter.ToInt32(buffer, 0);
+					if (code == 12345)
 					{
 						Console.Write("StartToTramsfere");
 						break;
 					}
-					if (rr == 54321)
+					if (code == 54321)
 					{
 						Console.Write("File Downloaded");
 						break;
