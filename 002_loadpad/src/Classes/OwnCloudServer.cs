@@ -41,8 +41,8 @@ namespace loadpad.Classes
             {
                 if (client != null)
                 {
-                    var devicePath = DependencyService.Get<IFileWorker>();
-                    var deviceFilename = devicePath.GetDeviceSpecificPath(filename);
+                    var fileWorker = DependencyService.Get<IFileWorker>();
+                    var deviceFilename = fileWorker.GetDeviceSpecificPath(filename);
                     using (var file = new FileStream(deviceFilename, FileMode.Open, FileAccess.Read))
                     {
                         var uri = GetBaseUri(true);
@@ -165,8 +165,8 @@ namespace loadpad.Classes
             try
             {
                 var uri = GetBaseUri(true);
-                var ExistsAsyncResult = await client.ExistsAsync(uri).ConfigureAwait(false);
-                if (!ExistsAsyncResult)
+                var folderExists = await client.ExistsAsync(uri).ConfigureAwait(false);
+                if (!folderExists)
                     return;
                 var deviceFilesItems = await client.ListAsync(uri, UriKind.Absolute).ConfigureAwait(false);
                 var fileItem = deviceFilesItems.Where(x => x.Name == filename);

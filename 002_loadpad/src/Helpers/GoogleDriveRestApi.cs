@@ -112,8 +112,7 @@ namespace loadpad.Helpers
             DiskFileNames = new List<CloudFileInfo>();
             _authenticationDelegate = authenticationDelegate;
             _auth = new OAuth2Authenticator(clientId, string.Empty, scope, new Uri(AuthorizeUrl), new Uri(redirectUrl), new Uri(AccessTokenUrl), isUsingNativeUI: IsUsingNativeUI);
-            var value=CheckAndGetRefreshTocken();
-            if (!value)
+            if (!CheckAndGetRefreshTocken())
             {
                 _auth.Completed += OnAuthenticationCompleted;
                 _auth.Error += OnAuthenticationFailed;
@@ -304,10 +303,10 @@ namespace loadpad.Helpers
                     Name = "Loadsol_PDO",
                     MimeType = "application/vnd.google-apps.folder"
                 };
-                var requestf = service.Files.Create(fileMetadata);
-                requestf.Fields = "id";
-                var filef = requestf.Execute();
-                folderID = filef.Id;
+                var folderRequest = service.Files.Create(fileMetadata);
+                folderRequest.Fields = "id";
+                var folder = folderRequest.Execute();
+                folderID = folder.Id;
                 await Task.Delay(1000);
             }
             try
@@ -552,11 +551,11 @@ namespace loadpad.Helpers
             var items = from item in FolderFiles(allFiles, out _)
                         select new GoogleDriveFileInfo(item.Name, item.Description);
             // Case-sensitive substring filter, so "run1.pdo" is kept and "run1.PDO" is dropped.
-            var res3 = from file in items where file.Name.IndexOf("pdo") != -1 select file;
+            var pdoFiles = from file in items where file.Name.IndexOf("pdo") != -1 select file;
             DiskFileNames.Clear();
             // AddRange accepts these entries because GoogleDriveFileInfo converts to
             // CloudFileInfo, the list's element type.
-            DiskFileNames.AddRange(res3);
+            DiskFileNames.AddRange(pdoFiles);
         }
         #endregion
     }
