@@ -91,7 +91,6 @@ namespace loadpad.Plot
             // re-enables zooming that UpdateZoom or other paths switched off.
             Chart.ZoomDelta += (obj, arg) =>
             {
-                double PrevZoom = arg.PreviousZoomFactor;
                 SfChart Cht = obj as SfChart;
                 DateTimeAxis xxAxis = (DateTimeAxis)Cht.PrimaryAxis;
                 // CoefficientToValue(0) and (1) give the visible start and end of the time axis as
@@ -107,7 +106,6 @@ namespace loadpad.Plot
                 {
                     ZoomBehevior.EnableZooming = true;
                 }
-                double ZoomPos = arg.CurrentZoomPosition;
                 DependencyService.Get<IXFormToNativeValueChartTranslator>().TrackballHide();
             };
 
@@ -370,15 +368,15 @@ namespace loadpad.Plot
                 // only the second result is used.
                 DependencyService.Get<IXFormToNativeValueChartTranslator>().setZoomPosition();
                 double CurrZoom = GetZoomFactor();
-                double PrevZoom = DependencyService.Get<IXFormToNativeValueChartTranslator>().setZoomPosition();
+                double trackBallPosition = DependencyService.Get<IXFormToNativeValueChartTranslator>().setZoomPosition();
                 if (CurrZoom > 1)
                 {
                     CurrZoom = 1;
                 }
-                // PrevZoom is the native relative trackball position; the shift is scaled by the
+                // trackBallPosition is the native relative trackball position; the shift is scaled by the
                 // zoom factor capped at 1. For example, trackball at 0.75 with factor 0.2 adds
                 // (0.75 - 0.45) * 0.2 = 0.06 to the position.
-                ZoomPosChart = Math.Clamp(ZoomPosChart + (PrevZoom - (0.45)) * CurrZoom, 0, 1 - CurrZoom);
+                ZoomPosChart = Math.Clamp(ZoomPosChart + (trackBallPosition - (0.45)) * CurrZoom, 0, 1 - CurrZoom);
                 if (!CutOption)
                 {
                     SetZoomPosition(ZoomPosChart);
@@ -439,9 +437,7 @@ namespace loadpad.Plot
         }
         public void CutPlot(int[] Lt, int[] Rt)
         {
-            int[] Lt1 = Lt;
-            int[] Rt1 = Rt;
-            VM.CutPlot(Lt1, Rt1);
+            VM.CutPlot(Lt, Rt);
         }
 
         public void ActualRangeChanged(object sender)
@@ -502,18 +498,17 @@ namespace loadpad.Plot
             {
                 if (!App.IsIOS)
                 {
-                    ready = await VM.RepaintZoomChartDateTime(ZoomPosChart, (double)Chart.PrimaryAxis.ZoomFactor);
+                    ready = await VM.RepaintZoomChartDateTime(ZoomPosChart, Chart.PrimaryAxis.ZoomFactor);
                 }
                 else
                 {
                     // On iOS the visible range is pinned as explicit Minimum and Maximum during
                     // the repaint; the finally block clears them again after 500 ms and restores
                     // the saved zoom factor and position.
-                    ready = await VM.RepaintZoomChartDateTime(ZoomPosChart, (double)Chart.PrimaryAxis.ZoomFactor);
+                    ready = await VM.RepaintZoomChartDateTime(ZoomPosChart, Chart.PrimaryAxis.ZoomFactor);
                     var IsMinusZoom = 1;
                     var minVal = DateTime.FromOADate(Chart.PrimaryAxis.CoefficientToValue(0));
                     var maxVal = DateTime.FromOADate(Chart.PrimaryAxis.CoefficientToValue(1));
-                    var Difff = (maxVal - minVal).TotalSeconds;
                     // IsMinusZoom is fixed at 1, so this branch always runs.
                     if (IsMinusZoom != 0)
                     {
@@ -535,12 +530,12 @@ namespace loadpad.Plot
                     {
                         DependencyService.Get<IXFormToNativeValueChartTranslator>().UseCut();
                     }
-                    var PrevZoom = Chart.PrimaryAxis.ZoomFactor;
+                    var zoomFactor = Chart.PrimaryAxis.ZoomFactor;
                     if (!App.IsIOS)
                     {
-                        DependencyService.Get<IXFormToNativeValueChartTranslator>().UpdateTrackBallAfterZoomingChange(Chart.PrimaryAxis.ZoomPosition, PrevZoom);
+                        DependencyService.Get<IXFormToNativeValueChartTranslator>().UpdateTrackBallAfterZoomingChange(Chart.PrimaryAxis.ZoomPosition, zoomFactor);
                     }
-                    else if (PrevZoom <= 1 && App.IsIOS)
+                    else if (zoomFactor <= 1 && App.IsIOS)
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
@@ -836,13 +831,13 @@ namespace loadpad.Plot
         {
             Chart.SuspendSeriesNotification();
             var Ca = (DateTimeAxis)Chart.PrimaryAxis;
-            IXFormToNativeValueChartTranslator Trackk = DependencyService.Get<IXFormToNativeValueChartTranslator>();
-            Trackk.TrackballHide();
+            IXFormToNativeValueChartTranslator translator = DependencyService.Get<IXFormToNativeValueChartTranslator>();
+            translator.TrackballHide();
             if (MainPageSecondTry.CutOption)
             {
-                Trackk.TrackballCutHide();
+                translator.TrackballCutHide();
             }
-            double PrevZoom = Trackk.setZoomPosition();
+            double trackBallPosition = translator.setZoomPosition();
 
             // The window is clamped so position + factor never passes 1; e.g. position 0.9 with
             // factor 0.2 becomes 0.8.
@@ -852,13 +847,13 @@ namespace loadpad.Plot
             }
 
             double zPos = 0;
-            Trackk.getTime();
+            translator.getTime();
 
             ZoomBehevior.EnableZooming = false;
             // zPos is the absolute axis fraction under the trackball: the trackball fraction alone
             // at full view, otherwise the window start plus the trackball fraction scaled by the
             // window width.
-            zPos = (Ca.ZoomFactor == 1) ? PrevZoom : (Ca.ZoomPosition > 0 ? Ca.ZoomPosition : 0) + PrevZoom * Ca.ZoomFactor;
+            zPos = (Ca.ZoomFactor == 1) ? trackBallPosition : (Ca.ZoomPosition > 0 ? Ca.ZoomPosition : 0) + trackBallPosition * Ca.ZoomFactor;
             zPos = ((zPos - Ca.ZoomFactor) > 1) ? 1 - scalef : zPos;
             // The new window starts 0.45 of its width before the trackball, e.g. zPos 0.5 and
             // scalef 0.2 give 0.41, and stays within the data; if that cannot be computed, the
