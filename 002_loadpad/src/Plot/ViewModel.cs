@@ -250,9 +250,9 @@ namespace loadpad.Plot
 
             try
             {
-                // cc is the longer of the two first-sensor series. The cut positions index into
+                // longerSeries is the longer of the two first-sensor series. The cut positions index into
                 // it.
-                var cc = LiveCollection[FileListClass.FLC.InsoleDataDictionary.First().Key][0].Count >
+                var longerSeries = LiveCollection[FileListClass.FLC.InsoleDataDictionary.First().Key][0].Count >
                          LiveCollection[FileListClass.FLC.InsoleDataDictionary.Last().Key][0].Count
                     ?
                          LiveCollection[FileListClass.FLC.InsoleDataDictionary.First().Key][0]
@@ -280,7 +280,7 @@ namespace loadpad.Plot
                     // is 0, the series position is mapped to a raw sample index through
                     // ForcePoint.
                     pL = m1.CurrentTime == 0
-                                 ? (int)cc[leftPoints[0]].ForcePoint
+                                 ? (int)longerSeries[leftPoints[0]].ForcePoint
                                  : FileListClass.FLC.InsoleDataDictionary[firstDevice].LastIndexOf(m1);
                 }
 
@@ -291,7 +291,7 @@ namespace loadpad.Plot
                 else
                 {
                     pR = m2.CurrentTime == 0
-                                 ? (int)cc[rightPoints[0]].ForcePoint
+                                 ? (int)longerSeries[rightPoints[0]].ForcePoint
                                  : FileListClass.FLC.InsoleDataDictionary[firstDevice].LastIndexOf(m2);
                 }
 
@@ -306,7 +306,7 @@ namespace loadpad.Plot
                 }
 
                 // Both devices get the same cut range, which is derived from the series chosen in
-                // cc.
+                // longerSeries.
                 leftIndxDL[0] = pL; leftIndxDL[1] = pR;
                 rigthIndxDL[0] = pL; rigthIndxDL[1] = pR;
 
@@ -314,16 +314,16 @@ namespace loadpad.Plot
                 {
                     if (FileListClass.FLC.AccValues.Count > 0)
                     {
-                        var lastOrDefault =
+                        var accAtCutStart =
                             FileListClass.FLC.AccValues.LastOrDefault(df => df.time <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pL].CurrentTime);
                         // The acceleration start is one sample before the last acceleration value
                         // at or before the cut start time. When nothing matches, IndexOf gives -1,
                         // and the result is -2.
-                        accIndxDL[0] = (int)FileListClass.FLC.AccValues.IndexOf(lastOrDefault) - 1;
+                        accIndxDL[0] = FileListClass.FLC.AccValues.IndexOf(accAtCutStart) - 1;
 
-                        var defaultOrDefault =
+                        var accAtCutEnd =
                             FileListClass.FLC.AccValues.LastOrDefault(df => df.time <= FileListClass.FLC.InsoleDataDictionary[firstDevice][pR].CurrentTime);
-                        accIndxDL[1] = (int)FileListClass.FLC.AccValues.IndexOf(defaultOrDefault);
+                        accIndxDL[1] = FileListClass.FLC.AccValues.IndexOf(accAtCutEnd);
                     }
                 }
                 else
@@ -351,8 +351,7 @@ namespace loadpad.Plot
             }
             catch (Exception ex)
             {
-                IMainActivity inter = DependencyService.Get<IMainActivity>();
-                inter.MakeLongToast("Something was wrong. Repeat please.");
+                DependencyService.Get<IMainActivity>().MakeLongToast("Something was wrong. Repeat please.");
             }
             // The result is true even after an exception. Callers learn of the failure only
             // through the toast.
@@ -422,41 +421,41 @@ namespace loadpad.Plot
             var secondDevice = FileListClass.FLC.GetDataList(secondDeviceKey);
             if (axis != null)
             {
-                var firstFirstCount = firstDevice?.Count;
-                var secondSecondCount = secondDevice?.Count;
+                var firstCount = firstDevice?.Count;
+                var secondCount = secondDevice?.Count;
                 axis.EnableAutoIntervalOnZooming = true;
                 axis.RangePadding = DateTimeRangePadding.Auto;
 
                 // Axis label spacing is chosen from the sample count of the larger device.
                 // Nullable comparisons with a missing device are false.
-                if (secondSecondCount > 1000000 || firstFirstCount > 1000000)
+                if (secondCount > 1000000 || firstCount > 1000000)
                 {
                     axis.IntervalType = DateTimeIntervalType.Minutes;
                     axis.Interval = 30;
                 }
-                else if (secondSecondCount > 150000 || firstFirstCount > 150000)
+                else if (secondCount > 150000 || firstCount > 150000)
                 {
                     axis.IntervalType = DateTimeIntervalType.Minutes;
                     axis.Interval = 5;
                 }
-                else if (secondSecondCount > 100000 || firstFirstCount > 100000)
+                else if (secondCount > 100000 || firstCount > 100000)
                 {
                     axis.IntervalType = DateTimeIntervalType.Minutes;
                     axis.Interval = 2;
                 }
-                else if ((secondSecondCount < 40000 || firstFirstCount < 40000)
-                         && (secondSecondCount > 5000 || firstFirstCount > 5000))
+                else if ((secondCount < 40000 || firstCount < 40000)
+                         && (secondCount > 5000 || firstCount > 5000))
                 {
                     axis.IntervalType = DateTimeIntervalType.Seconds;
                     axis.Interval = 10;
                 }
-                else if (secondSecondCount < 1000 || firstFirstCount < 1000)
+                else if (secondCount < 1000 || firstCount < 1000)
                 {
                     axis.IntervalType = DateTimeIntervalType.Seconds;
                     axis.Interval = 1;
                 }
-                else if ((secondSecondCount < 5000 || firstFirstCount < 40000)
-                         && (secondSecondCount > 1000 || firstFirstCount > 10000))
+                else if ((secondCount < 5000 || firstCount < 40000)
+                         && (secondCount > 1000 || firstCount > 10000))
                 {
                     axis.IntervalType = DateTimeIntervalType.Seconds;
                     axis.Interval = 3;
@@ -499,9 +498,8 @@ namespace loadpad.Plot
 
             // Devices are filled in parallel. Each one writes only to its own collections, but the
             // ObservableCollections notify the chart from worker threads.
-            Parallel.ForEach(FileListClass.FLC.InsoleDataDictionary.Keys, (Keys) =>
+            Parallel.ForEach(FileListClass.FLC.InsoleDataDictionary.Keys, (deviceName) =>
             {
-                var deviceName = Keys;
                 var deviceDataList = FileListClass.FLC.GetDataList(deviceName);
                 if (deviceDataList is {Count: 0} || string.IsNullOrEmpty(deviceName) || !LiveCollection.ContainsKey(deviceName))
                     return;
@@ -1041,8 +1039,6 @@ namespace loadpad.Plot
             try
             {
                 if (FileListClass.FLC.InsoleDataDictionary.Keys.Count == 0) return true;
-                var eerr = FileListClass.FLC.InsoleDataDictionary.Keys.First();
-                var ererrr = FileListClass.FLC.InsoleDataDictionary.Keys.Last();
 
                 var colection = FileListClass.FLC.GetLongerDataList();
                 if (colection != null && colection.Count > 0)
@@ -1169,7 +1165,7 @@ namespace loadpad.Plot
                     ratio = 1;
                 }
 
-                bool ZoomUpdatePlo(string deviceName)
+                bool ZoomUpdatePlot(string deviceName)
                 {
                     bool pointAdded = false;
                     if (zoomPos < 0)
@@ -1312,14 +1308,14 @@ namespace loadpad.Plot
                 }
 
                 bool PointAdd = false;
-                Task[] pointAdd = new Task[FileListClass.FLC.InsoleDataDictionary.Count];
+                Task[] deviceTasks = new Task[FileListClass.FLC.InsoleDataDictionary.Count];
                 var count = 0;
                 foreach (var DeviceCollectionArray in FileListClass.FLC.InsoleDataDictionary)
                 {
-                    pointAdd[count] = Task.Run(() =>
+                    deviceTasks[count] = Task.Run(() =>
                     {
 
-                        bool PointAdd1 = ZoomUpdatePlo(DeviceCollectionArray.Key);
+                        bool PointAdd1 = ZoomUpdatePlot(DeviceCollectionArray.Key);
                         // Both device tasks write this flag without a lock. Only a transition to
                         // true is recorded.
                         if (!PointAdd) PointAdd = PointAdd1;
@@ -1330,7 +1326,7 @@ namespace loadpad.Plot
 
                 // The wait ends after 1 second, so a device may still be filling when acceleration
                 // and the average are zoomed.
-                Task.WaitAll(pointAdd, 1000);
+                Task.WaitAll(deviceTasks, 1000);
                 PointAdded = PointAdd;
                 ZoomUpdateAcc(zoomPos, zoomFactor, IOSPlotEvent.None).Wait();
                 if (LibGlobalSettings.Settings.AveragePeakForce)
@@ -1363,18 +1359,16 @@ namespace loadpad.Plot
             try
             {
                 if (FileListClass.FLC.InsoleDataDictionary.Keys.Count == 0) return true;
-                var eerr = FileListClass.FLC.InsoleDataDictionary.Keys.First();
-                var ererrr = FileListClass.FLC.InsoleDataDictionary.Keys.Last();
                 // Item sources are detached during the batch, so the chart does not redraw on
                 // every insert. They are reattached before BatchCommit, in finally.
                 chart.BatchBegin();
-                foreach (var names in FileListClass.FLC.InsoleDataDictionary.Keys)
+                foreach (var deviceName in FileListClass.FLC.InsoleDataDictionary.Keys)
                 {
-                    if (!string.IsNullOrEmpty(names) && LiveCollection.ContainsKey(names) && lineSeries.ContainsKey(names))
+                    if (!string.IsNullOrEmpty(deviceName) && LiveCollection.ContainsKey(deviceName) && lineSeries.ContainsKey(deviceName))
                     {
-                        for (var i = 0; i < LiveCollection[names].Count; i++)
+                        for (var i = 0; i < LiveCollection[deviceName].Count; i++)
                         {
-                            lineSeries[names][i].ItemsSource = null;
+                            lineSeries[deviceName][i].ItemsSource = null;
                         }
                     }
                 }
@@ -1451,7 +1445,7 @@ namespace loadpad.Plot
                     ratio = 1;
                 }
 
-                void ZoomUpdatePlo(string deviceName)
+                void ZoomUpdatePlot(string deviceName)
                 {
                     if (zoomPos < 0)
                         zoomPos = 0;
@@ -1593,7 +1587,7 @@ namespace loadpad.Plot
                 {
                     deviceCollectionTasks[taskCount] = Task.Run(() =>
                     {
-                        ZoomUpdatePlo(DeviceCollectionArray.Key);
+                        ZoomUpdatePlot(DeviceCollectionArray.Key);
                     });
                     taskCount++;
                 }
@@ -1626,13 +1620,13 @@ namespace loadpad.Plot
             {
                 // Every path out, an early return or an error included, reattaches what was
                 // detached and ends the batch, so the chart is not left blank and frozen.
-                foreach (var DeviceColle in FileListClass.FLC.InsoleDataDictionary.Keys)
+                foreach (var deviceName in FileListClass.FLC.InsoleDataDictionary.Keys)
                 {
-                    if (!string.IsNullOrEmpty(DeviceColle) && LiveCollection.ContainsKey(DeviceColle) && lineSeries.ContainsKey(DeviceColle))
+                    if (!string.IsNullOrEmpty(deviceName) && LiveCollection.ContainsKey(deviceName) && lineSeries.ContainsKey(deviceName))
                     {
-                        for (var i = 0; i < LiveCollection[DeviceColle].Count; i++)
+                        for (var i = 0; i < LiveCollection[deviceName].Count; i++)
                         {
-                            lineSeries[DeviceColle][i].ItemsSource = LiveCollection[DeviceColle][i];
+                            lineSeries[deviceName][i].ItemsSource = LiveCollection[deviceName][i];
 
                         }
                     }
@@ -1915,8 +1909,7 @@ namespace loadpad.Plot
 
             if (oldSensors > (int)(DispalyTime % (LibGlobalSettings.Settings.IntervalLength * 1000)))
             {
-                IFileWorker CollectCG_s = DependencyService.Get<IFileWorker>();
-                CollectCG_s.CollectCG();
+                DependencyService.Get<IFileWorker>().CollectCG();
             }
             UpdateScale(oldDisplayTime);
 
@@ -1941,12 +1934,12 @@ namespace loadpad.Plot
                 var a0Collection = FileListClass.FLC.AccValues;
                 if (a0Collection != null)
                 {
-                    var sss = a0Collection.Count;
+                    var accCount = a0Collection.Count;
                     // The rewind below keeps this value at zero or above. The next pass starts at
                     // the previous count minus 5, once more than 50 samples exist.
                     if (realTimeUpdateAcceleration > -1)
                     {
-                        for (int i = realTimeUpdateAcceleration; i < sss; i++)
+                        for (int i = realTimeUpdateAcceleration; i < accCount; i++)
                         {
                             // Only even acceleration indices are plotted, and only those after the
                             // last plotted one, so the rewound samples are not added twice.
@@ -1959,7 +1952,7 @@ namespace loadpad.Plot
                             }
                         }
                     }
-                    realTimeUpdateAcceleration = sss;
+                    realTimeUpdateAcceleration = accCount;
                     if (realTimeUpdateAcceleration > 50)
                         realTimeUpdateAcceleration -= 5;
                 }
