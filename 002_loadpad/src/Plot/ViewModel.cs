@@ -518,7 +518,7 @@ namespace loadpad.Plot
                             deviceDataList[i].CurrentTime,
                             deviceDataList.GetValueForDisplay(i, 0),
                             i,
-                            (byte)1));
+                            (byte)AreaName.LeftS));
 
                         if (!SeriesCollectionAreas[deviceName][0])
                         {
@@ -531,13 +531,13 @@ namespace loadpad.Plot
                                 deviceDataList[i].CurrentTime,
                                 deviceDataList.GetValueForDisplay(i, 1),
                                 i,
-                                (byte)2));
+                                (byte)AreaName.LeftSA1));
 
                             LiveCollection[deviceName][2].Add(new SeriesClassModel(
                                 deviceDataList[i].CurrentTime,
                                 deviceDataList.GetValueForDisplay(i, 2),
                                 i,
-                                (byte)3));
+                                (byte)AreaName.LeftSA2));
 
                             // Areas 1 and 2 are marked once, as area 0 is above.
                             if (!SeriesCollectionAreas[deviceName][1])
@@ -555,7 +555,7 @@ namespace loadpad.Plot
                                     deviceDataList[i].CurrentTime,
                                     deviceDataList.GetValueForDisplay(i, 3),
                                     i,
-                                    (byte)4));
+                                    (byte)AreaName.LeftSA3));
 
                                 if (!SeriesCollectionAreas[deviceName][3])
                                 {
