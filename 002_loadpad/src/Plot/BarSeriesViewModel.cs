@@ -30,11 +30,11 @@ namespace loadpad.Plot
             // Negative readings are dropped, so the bar keeps its last value.
             if (value < 0)
                 return;
-            int preci = Helpers.GlobalSettings.GetPrecision();
-            Datas[index].YValue = Math.Round(value, preci);
+            int precision = Helpers.GlobalSettings.GetPrecision();
+            Datas[index].YValue = Math.Round(value, precision);
             // The stock bar is the rest up to the maximum, e.g. max 100 and value 37.456 at
             // precision 1 give 37.5 and 62.5.
-            StockDatas[index].YValue = Math.Round(MaxYvalue - value, preci);
+            StockDatas[index].YValue = Math.Round(MaxYvalue - value, precision);
         }
 
         public void AddDatas(IDeviceDescription device, int index, string name)

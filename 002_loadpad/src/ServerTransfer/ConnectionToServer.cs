@@ -49,12 +49,12 @@ namespace loadpad.ServerTransfer
 			if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
 			{
 				var chainStatuses = chain.ChainStatus;
-				Console.WriteLine("Certificate error: {0}", (object)sslPolicyErrors);
+				Console.WriteLine("Certificate error: {0}", sslPolicyErrors);
 
 				foreach (var chainStatus in chainStatuses)
 				{
-					Console.WriteLine("Certificate status: {0}", (object)chainStatus.Status);
-					Console.WriteLine("Certificate info: {0}", (object)chainStatus.StatusInformation);
+					Console.WriteLine("Certificate status: {0}", chainStatus.Status);
+					Console.WriteLine("Certificate info: {0}", chainStatus.StatusInformation);
 				}
 			}
 			return false;
