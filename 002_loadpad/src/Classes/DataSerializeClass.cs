@@ -28,8 +28,8 @@ namespace loadpad.Classes
         {
             public int bufferLength;
             public byte[] buffer;
-            public int num;
-            public int _size;
+            public int parcelNumber;
+            public int parcelsInPacket;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace loadpad.Classes
             {
                 // Keys are device Names, but force files are keyed by DeviceName; the two
                 // dictionaries are looked up by different properties.
-                MeasurementStruct.Add(item.Name, new DeviceData { bufferLength = 0, buffer = null, num = 0, _size = 0 });
+                MeasurementStruct.Add(item.Name, new DeviceData { bufferLength = 0, buffer = null, parcelNumber = 0, parcelsInPacket = 0 });
                 MeasurementCount.Add(item.Name, 0);
             }
         }
@@ -131,8 +131,8 @@ namespace loadpad.Classes
                 // A new packet starts when the parcel count or parcel number changes, the buffer
                 // is full, or frames switch to another device; the old packet is flushed first.
                 if (data.buffer != null && (
-                                             data._size != args.ParcelsInPacket ||
-                                             data.num != args.Data.CurrentParcelNumber ||
+                                             data.parcelsInPacket != args.ParcelsInPacket ||
+                                             data.parcelNumber != args.Data.CurrentParcelNumber ||
                                              data.buffer.Length <= data.bufferLength ||
                                              DeviceName != args.Device.Name))
                 {
@@ -141,12 +141,12 @@ namespace loadpad.Classes
                     // parcels from a 16-sensor device take 10 * 17 * 4 = 680 bytes.
                     lock (_syncLock1)
                         data.buffer = new byte[
-                            args.ParcelsInPacket * (((IDescriptionWithAreas)args.Device).SensorCount + 1) *
+                            args.ParcelsInPacket * (args.Device.SensorCount + 1) *
                             4];
                 }
 
-                data.num = args.Data.CurrentParcelNumber;
-                data._size = args.ParcelsInPacket;
+                data.parcelNumber = args.Data.CurrentParcelNumber;
+                data.parcelsInPacket = args.ParcelsInPacket;
 
                 // Only the last device seen is remembered, so frames alternating between devices
                 // flush after every single frame.
@@ -156,7 +156,7 @@ namespace loadpad.Classes
                     lock (_syncLock1)
                         data.buffer =
                             new byte[
-                                args.ParcelsInPacket * (((IDescriptionWithAreas)args.Device).SensorCount + 1) *
+                                args.ParcelsInPacket * (args.Device.SensorCount + 1) *
                                 4];
 
                 // bufferLength is advanced by reference inside SerializeForce, so it always points
@@ -214,12 +214,12 @@ namespace loadpad.Classes
                     ForcesDictionary.Add(Devices[device_num].DeviceName, File.OpenWrite(fn));
                 }
 
-            bnu("Headers.dat", ref MainHeaderStream);
-            bnu("AddMotion.dat", ref AddMotionHeaderStream);
+            OpenTempFile("Headers.dat", ref MainHeaderStream);
+            OpenTempFile("AddMotion.dat", ref AddMotionHeaderStream);
 
             // The BinaryWriter is created only if acc.dat opened; SerializeAcc does nothing while
             // it is null.
-            if (bnu("acc.dat", ref accelerationStream))
+            if (OpenTempFile("acc.dat", ref accelerationStream))
                 binaryWriter = new BinaryWriter(accelerationStream);
         }
 
@@ -259,7 +259,7 @@ namespace loadpad.Classes
                     // bytes; a shorter backup buffer throws, and the error is reported in the
                     // catch.
                     await AddMotionHeaderStream.WriteAsync(backupMotionAddHeadersBuffer, 0,
-                        LibConsts.AdditionalHeaderLength + 24);
+                        LibConsts.AdditionalHeaderLength + LibConsts.MotionHeaderLength);
                     await AddMotionHeaderStream.FlushAsync();
                 }
 
@@ -297,7 +297,7 @@ namespace loadpad.Classes
 
         public void SerializeForce(IBleDevice device, IMeasurementData data, ref byte[] buffer, ref int selector)
         {
-            var sensorsCount = ((IDescriptionWithAreas)device).SensorCount;
+            var sensorsCount = device.SensorCount;
             try
             {
                 // Frame layout: the current time as 4 bytes, then one 4-byte value per sensor in
@@ -372,7 +372,7 @@ namespace loadpad.Classes
         /// Opens or creates a temp file for shared read/write. On failure it logs, leaves the
         /// stream unchanged and returns false.
         /// </summary>
-        private bool bnu(string filename, ref FileStream stream)
+        private bool OpenTempFile(string filename, ref FileStream stream)
         {
             try
             {

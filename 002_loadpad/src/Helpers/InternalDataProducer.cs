@@ -23,7 +23,7 @@ namespace loadpad.Helpers
         private static ushort SecondParcelNum = 0;
         private IBleDevice _device;
         private bool _synchronizeAfterReconnect;
-        private int countT = 0;
+        private int packetCount = 0;
         private static bool _isSynchronized = false;
 
         public bool IsMeasurementStarted
@@ -129,7 +129,7 @@ namespace loadpad.Helpers
             }
             SkippedParcelsCount = 0;
             IsDeviceRegistered = false;
-            countT = 0;
+            packetCount = 0;
             WasReconnected = false;
             desyncInterval = 30000f;
 
@@ -172,7 +172,7 @@ namespace loadpad.Helpers
                     {
                         // The packet carries SensorCount forces per frame, laid out frame after
                         // frame. Example: 48 forces / 16 sensors = 3 frames in a parcel.
-                        FramesInParcel = Convert.ToInt16(rawData.Forces.Length / ((IDescriptionWithAreas)Device).SensorCount);
+                        FramesInParcel = Convert.ToInt16(rawData.Forces.Length / Device.SensorCount);
                     }
 
                     isNewDevice = true;
@@ -218,10 +218,10 @@ namespace loadpad.Helpers
                 {
                     // A new frame starts at every multiple of SensorCount, so i is the index of
                     // the first force of that frame.
-                    if (i % ((IDescriptionWithAreas)rawData.Device).SensorCount == 0)
+                    if (i % rawData.Device.SensorCount == 0)
                     {
                         IMeasurementData data = MeasurementDataFactory.Create(rawData, false);
-                        for (var j = 0; j < ((IDescriptionWithAreas)rawData.Device).SensorCount; j++)
+                        for (var j = 0; j < rawData.Device.SensorCount; j++)
                         {
                             data.SetForce(j, rawData.Forces[i + j]);
                         }
@@ -239,7 +239,7 @@ namespace loadpad.Helpers
                         }
                         else
                         {
-                            FileListClass.FLC.Add(ref data, ((IBaseDescription)Device).DeviceName);
+                            FileListClass.FLC.Add(ref data, Device.DeviceName);
                         }
 
                         if (SynchronizeAfterReconnect && Device.NotEmptyCount)
@@ -276,12 +276,12 @@ namespace loadpad.Helpers
                 {
                     if (Device.StoredScanPeriod > 20)
                     {
-                        if (countT % 15 == 0)
+                        if (packetCount % 15 == 0)
                         {             
                             CheckDesyncLong3(dataRet, Device, rawData);
                         }
                     }
-                    else if (countT % 75 == 0)
+                    else if (packetCount % 75 == 0)
                     {
                         if (!isNewDevice)
                         {
@@ -291,7 +291,7 @@ namespace loadpad.Helpers
                             }
                         }
                     }
-                    countT += 1;
+                    packetCount += 1;
                 }
 
                 // Once a reconnect is seen, SilentRecover keeps counting up on every packet until
@@ -361,16 +361,16 @@ namespace loadpad.Helpers
             if ((newFrames > 0) && (newFrames <= 32767))
             {
 
-                float[] forces = new float[newFrames * ((IDescriptionWithAreas)rawData.Device).SensorCount];
+                float[] forces = new float[newFrames * rawData.Device.SensorCount];
                 float[] timestamps = new float[newFrames];
 
                 for (int i = 0; i < newFrames; i++)
                 {
-                    for (int j = 0; j < ((IDescriptionWithAreas)rawData.Device).SensorCount; j++)
+                    for (int j = 0; j < rawData.Device.SensorCount; j++)
                     {
                         // The forces are flattened frame after frame. Example: frame 2, sensor 5
                         // with 16 sensors is at index 2*16+5 = 37.
-                        forces[i * ((IDescriptionWithAreas)rawData.Device).SensorCount + j] = dataList[SignalRFrameCount + i].GetForce(j);
+                        forces[i * rawData.Device.SensorCount + j] = dataList[SignalRFrameCount + i].GetForce(j);
                     }
                     timestamps[i] = dataList[SignalRFrameCount + i].CurrentTime;
                 }
@@ -387,7 +387,7 @@ namespace loadpad.Helpers
                     return;
                 }
 
-                MainPageSecondTry.WebChartModel.SendRealtimeMessage(timestamps, forces, newFrames, ((IDescriptionWithAreas)rawData.Device).SensorCount, Convert.ToInt16(((IBaseDescription)rawData.Device).MultiSensorLayout), ((IBaseDescription)rawData.Device).DeviceName, LibGlobalSettings.Settings.PatientID);
+                MainPageSecondTry.WebChartModel.SendRealtimeMessage(timestamps, forces, newFrames, rawData.Device.SensorCount, Convert.ToInt16(rawData.Device.MultiSensorLayout), rawData.Device.DeviceName, LibGlobalSettings.Settings.PatientID);
                 SignalRFrameCount = dataList.Count;
             }
             else
@@ -468,7 +468,7 @@ namespace loadpad.Helpers
                             for (var i = 0; i < framesCount; i++)
                             {
                                 var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                                IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                                 if (!synchronizeAfterReconnect)
                                 {
                                     newData.CopyForces(lastData.GetForces());
@@ -534,13 +534,12 @@ namespace loadpad.Helpers
                     if (framesCountAdd >= (double)FramesInParcel)
                     {
                         framesCount = (int)Math.Round(framesCountAdd, 0);
-                        int tmp = FramesInParcel;
-                        int rem = (int)Math.Round((float)framesCount / (float)tmp,0);
+                        int rem = (int)Math.Round((float)framesCount / (float)FramesInParcel,0);
                         int FramesAddNum = rem * FramesInParcel;
                         for (var i = 0; i < FramesAddNum; i++)
                         {
                             var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                            IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                            IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                             if (!synchronizeAfterReconnect)
                             {
                                 newData.CopyForces(lastData.GetForces());
@@ -631,7 +630,7 @@ namespace loadpad.Helpers
                     for (var i = 0; i < framesCount; i++)
                     {
                         var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                        IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)device).SensorCount);
+                        IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, device.SensorCount);
                         if (!synchronizeAfterReconnect)
                         {
                             newData.CopyForces(lastData.GetForces());
@@ -712,12 +711,12 @@ namespace loadpad.Helpers
                     }                        
 
                     lastData = dataList[dataList.Count - 1];
-                    float tsMilliseconds = (float)ts.TotalMilliseconds / 1000f;
-                    if (((dataList.Count == 0 && tsMilliseconds >= dataList.MaxTime) || (tsMilliseconds >= dataList.MaxTime)) && SynchronizeAfterReconnect == false)
+                    float tsSeconds = (float)ts.TotalMilliseconds / 1000f;
+                    if (((dataList.Count == 0 && tsSeconds >= dataList.MaxTime) || (tsSeconds >= dataList.MaxTime)) && SynchronizeAfterReconnect == false)
                     {
                         float maxTime;
-                        if (MeasurementDataProducer.FullReconnect) { maxTime = (float)(tsMilliseconds); }
-                        else { maxTime = (((float)(tsMilliseconds) > FileListClass.FLC.MaxTime) ? ((float)(tsMilliseconds)) : FileListClass.FLC.MaxTime); }
+                        if (MeasurementDataProducer.FullReconnect) { maxTime = tsSeconds; }
+                        else { maxTime = ((tsSeconds > FileListClass.FLC.MaxTime) ? (tsSeconds) : FileListClass.FLC.MaxTime); }
 
                         float fill = (float)((maxTime - dataList[dataList.Count - 1].CurrentTime) / (float)((float)rawData.Device.StoredScanPeriod / 1000f));
                         lastData = data != dataList[dataList.Count - 1] ? dataList[dataList.Count - 1] : data;
@@ -732,7 +731,7 @@ namespace loadpad.Helpers
                                 for (var i = 0; i < fN; i++)
                                 {
                                     var synchronizeAfterReconnect = SynchronizeAfterReconnect;
-                                    IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, ((IDescriptionWithAreas)Device).SensorCount);
+                                    IMeasurementData newData = MeasurementDataFactory.Create(lastData, synchronizeAfterReconnect, rawData, Device.SensorCount);
                                     if (!synchronizeAfterReconnect)
                                     {
                                         newData.CopyForces(lastData.GetForces());
@@ -747,7 +746,7 @@ namespace loadpad.Helpers
                     else
                     {
                         int modifier;
-                        modifier = (int)(Math.Round(((dataList.MaxTime - tsMilliseconds) / (float)((float)rawData.Device.StoredScanPeriod / 1000f)), 0));
+                        modifier = (int)(Math.Round(((dataList.MaxTime - tsSeconds) / (float)((float)rawData.Device.StoredScanPeriod / 1000f)), 0));
 
                         float lastCT = Single.MaxValue;
                         // This finds the earliest last-frame time across all stored devices. It is
