@@ -240,7 +240,7 @@ namespace loadpad
             App.Logger.WriteDebugLog(new LogBuilder().Init($"ResponceCode: {data.ResponceCode}", "OnForceData").AddDevice(device));
             // Only a service packet with response code 49 ends the erase wait; all other data is
             // just logged.
-            if (data.IsService && data.ResponceCode == 49)  // erase flash complete
+            if (data.IsService && data.ResponceCode == IBleDevice.FlashErasedConfirmationCode)  // erase flash complete
             {
                 wasConfirmed = true;
             }
